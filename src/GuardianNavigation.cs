@@ -130,7 +130,7 @@ namespace LeylineGuardian
         void Plan(Vector3 destination)
         {
             corners = new Vector3[0]; corner = 0;
-            NavMeshHit start, end;
+            NavMeshHit start, end = default(NavMeshHit);
             // The guardian is anchored only if navmesh lies within 2 m and within 1.6 vertically.
             // Once set, hasNavigationAnchor stays true and lets terrain routes run off the navmesh
             // later.

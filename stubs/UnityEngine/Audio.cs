@@ -1,0 +1,130 @@
+// Stand-in for Unity's audio: AudioClip holding PCM samples (Create/SetData/GetData) and AudioSource
+// with plain playback state (nothing is heard): the clip's time advances with pitch each frame and
+// stops at the clip's end unless looping; one-shots are kept until their clip has played out.
+using System;
+using System.Collections.Generic;
+
+namespace UnityEngine
+{
+    public enum AudioRolloffMode { Logarithmic, Linear, Custom }
+
+    public sealed class AudioClip : Object
+    {
+        float[] data = new float[0];
+        AudioClip() { }
+
+        public int samples { get; private set; }
+        public int channels { get; private set; }
+        public int frequency { get; private set; }
+        public float length => frequency > 0 ? samples / (float)frequency : 0f;
+
+        public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream)
+        {
+            if (channels < 1) throw new ArgumentException("Number of channels in created clip must be greater than 0.");
+            if (frequency < 1) throw new ArgumentException("Frequency in created clip must be greater than 0.");
+            if (lengthSamples < 1) throw new ArgumentException("Length of created clip must be larger than 0.");
+            return new AudioClip { name = name, samples = lengthSamples, channels = channels, frequency = frequency,
+                data = new float[(long)lengthSamples * channels] };
+        }
+        // Offsets count sample frames; like Unity, a write or read running past the end wraps to the start.
+        public bool SetData(float[] data, int offsetSamples)
+        {
+            if (data == null) throw new ArgumentNullException(nameof(data));
+            if (offsetSamples < 0 || offsetSamples >= samples) throw new ArgumentException("AudioClip.SetData failed; invalid offsetSamples");
+            int total = this.data.Length, start = offsetSamples * channels;
+            for (int i = 0; i < Math.Min(data.Length, total); i++) this.data[(start + i) % total] = data[i];
+            return true;
+        }
+        public bool GetData(float[] data, int offsetSamples)
+        {
+            if (data == null) throw new ArgumentNullException(nameof(data));
+            if (offsetSamples < 0 || offsetSamples >= samples) throw new ArgumentException("AudioClip.GetData failed; invalid offsetSamples");
+            int total = this.data.Length, start = offsetSamples * channels;
+            for (int i = 0; i < Math.Min(data.Length, total); i++) data[i] = this.data[(start + i) % total];
+            return true;
+        }
+        protected override Object CloneObject()
+        {
+            var copy = (AudioClip)base.CloneObject();
+            copy.data = (float[])data.Clone();
+            return copy;
+        }
+    }
+
+    public sealed class AudioSource : Behaviour
+    {
+        AudioClip clipValue;
+        float volumeValue = 1f, pitchValue = 1f, spatialBlendValue, minDistanceValue = 1f, maxDistanceValue = 500f, dopplerValue = 1f;
+        int priorityValue = 128;
+        [NonSerialized] bool playing;
+        [NonSerialized] float playTime;
+        [NonSerialized] List<(AudioClip clip, float volumeScale, float remaining)> shots = new List<(AudioClip, float, float)>();
+
+        public AudioClip clip
+        {
+            get => clipValue;
+            set { if (ReferenceEquals(value, clipValue)) return; clipValue = value; playing = false; playTime = 0f; }
+        }
+        public float volume { get => volumeValue; set => volumeValue = Mathf.Clamp01(value); }
+        public float pitch { get => pitchValue; set => pitchValue = Mathf.Clamp(value, -3f, 3f); }
+        public bool loop { get; set; }
+        public bool playOnAwake { get; set; } = true;
+        public float spatialBlend { get => spatialBlendValue; set => spatialBlendValue = Mathf.Clamp01(value); }
+        public float minDistance { get => minDistanceValue; set => minDistanceValue = Mathf.Max(0f, value); }
+        public float maxDistance { get => maxDistanceValue; set => maxDistanceValue = Mathf.Max(0f, value); }
+        public AudioRolloffMode rolloffMode { get; set; } = AudioRolloffMode.Logarithmic;
+        public float dopplerLevel { get => dopplerValue; set => dopplerValue = Mathf.Clamp(value, 0f, 5f); }
+        public int priority { get => priorityValue; set => priorityValue = Mathf.Clamp(value, 0, 256); }
+        /// <summary>Playback position in seconds of the clip.</summary>
+        public float time
+        {
+            get => playTime;
+            set { if (clipValue) playTime = Mathf.Clamp(value, 0f, clipValue.length); }
+        }
+        /// <summary>True while the clip or any one-shot is sounding.</summary>
+        public bool isPlaying => playing || shots.Count > 0;
+        /// <summary>Stand-in only (Unity exposes no such list): the one-shots still sounding, with
+        /// their volume scale and the clip seconds left to play.</summary>
+        public IReadOnlyList<(AudioClip clip, float volumeScale, float remaining)> oneShots => shots;
+
+        public void Play()
+        {
+            if (!isActiveAndEnabled) { Debug.LogWarning("Can not play a disabled audio source"); return; }
+            if (!clipValue) return;
+            playing = true;
+            playTime = 0f;
+        }
+        public void Stop() { playing = false; playTime = 0f; shots.Clear(); }
+        public void PlayOneShot(AudioClip clip) => PlayOneShot(clip, 1f);
+        public void PlayOneShot(AudioClip clip, float volumeScale)
+        {
+            if (!clip) { Debug.LogError("PlayOneShot was called with a null AudioClip."); return; }
+            if (!isActiveAndEnabled) { Debug.LogWarning("Can not play a disabled audio source"); return; }
+            shots.Add((clip, volumeScale, clip.length));
+        }
+
+        internal override void Message(string message)
+        {
+            if (message == "OnEnable" && playOnAwake && clipValue) Play();
+            else if (message == "OnDisable") Stop();
+        }
+        internal override void EngineUpdate(float dt)
+        {
+            float step = dt * pitchValue;
+            if (playing)
+            {
+                float length = clipValue ? clipValue.length : 0f, t = playTime + step;
+                if (!clipValue) { playing = false; t = 0f; }
+                else if (loop && length > 0f) { t %= length; if (t < 0f) t += length; }
+                else if (t >= length || t < 0f) { playing = false; t = 0f; }
+                playTime = t;
+            }
+            for (int i = shots.Count - 1; i >= 0; i--)
+            {
+                var s = shots[i];
+                s.remaining -= Math.Abs(step);
+                if (s.remaining <= 0f || !s.clip) shots.RemoveAt(i); else shots[i] = s;
+            }
+        }
+    }
+}
