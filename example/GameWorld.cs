@@ -51,6 +51,8 @@ public static class GameWorld
         var loader = new GameObject("BepInEx_Manager");
         UnityEngine.Object.DontDestroyOnLoad(loader);
         Type type = Assembly.LoadFrom(dll).GetTypes().First(t => t.IsDefined(typeof(BepInPlugin)) && typeof(BaseUnityPlugin).IsAssignableFrom(t));
+        BepInPlugin metadata = type.GetCustomAttribute<BepInPlugin>();
+        Debug.Log("[BepInEx] Loading [" + metadata.Name + " " + metadata.Version + "]");
         return (BaseUnityPlugin)loader.AddComponent(type);
     }
 

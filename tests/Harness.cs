@@ -11,11 +11,14 @@ static class Game
 {
     public const float Frame = 1f / 30f;
     public static string Config;
+    public static readonly System.Text.StringBuilder Log = new System.Text.StringBuilder();
 
     public static void Start(string config = null)
     {
         Stop();
         Config = config ?? Path.Combine(Path.GetTempPath(), "leyline-tests", Guid.NewGuid().ToString("N"));
+        Log.Clear();
+        Debug.Sink = line => Log.AppendLine(line);
         GameWorld.Start(Config);
         Engine.Step(Frame);
     }
@@ -27,4 +30,14 @@ static class Game
     }
 
     public static void Run(float seconds) => Engine.Run(seconds, Frame);
+
+    /// <summary>The live Guardian of the scene, or null.</summary>
+    public static LeylineGuardian.GuardianBoss Guardian()
+    {
+        LeylineGuardian.GuardianBoss[] found = UnityEngine.Object.FindObjectsOfType<LeylineGuardian.GuardianBoss>();
+        Assert.True(found.Length <= 1, "more than one Guardian");
+        return found.Length == 1 ? found[0] : null;
+    }
+
+    public static string Errors => Log.ToString().Contains("[Error") || Log.ToString().Contains("[Exception]") ? Log.ToString() : "";
 }

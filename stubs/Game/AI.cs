@@ -97,7 +97,8 @@ public class AICEnemyDetection : AICondition
 {
     public float DetectionRange = 20f;
 
-    /// <summary>Looks for detectable characters of a targetable faction and locks onto the first.</summary>
+    /// <summary>Looks for characters of a targetable faction within reach of their detectability
+    /// (metres, up to the detection range) and locks onto the first.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void Update()
     {
@@ -107,7 +108,8 @@ public class AICEnemyDetection : AICondition
         foreach (Collider found in Physics.OverlapSphere(transform.position, DetectionRange, Global.DetectabilityEmittersMask, QueryTriggerInteraction.Collide))
         {
             DetectabilityEmitter emitter = found.GetComponent<DetectabilityEmitter>();
-            if (!emitter || !emitter.enabled || emitter.OwnerChar == ai.Character || !emitter.OwnerChar || !emitter.OwnerChar.Alive) continue;
+            if (!emitter || !emitter.enabled || emitter.OwnerChar == ai.Character || !emitter.OwnerChar || !emitter.OwnerChar.Alive
+                || Vector3.Distance(emitter.transform.position, transform.position) > emitter.Detectability) continue;
             if (targeting.IsTargetable(emitter.Faction)) { Detected(emitter.OwnerChar.LockingPoint); return; }
         }
     }

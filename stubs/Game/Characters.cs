@@ -283,7 +283,7 @@ public static class CharacterBuilder
         GameObject detect = Child(root, "Detectability", new Vector3(0f, 1f, 0f), DetectabilityLayer);
         var detectVolume = detect.AddComponent<SphereCollider>(); detectVolume.isTrigger = true; detectVolume.radius = 0.8f;
         DetectabilityEmitter emitter = detect.AddComponent<DetectabilityEmitter>();
-        emitter.OwnerChar = character; emitter.Faction = faction;
+        emitter.OwnerChar = character; emitter.Faction = faction; emitter.Detectability = emitter.VisualDetectability = 15f;
         var fields = System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance;
         typeof(Character).GetField("m_lockingPoint", fields).SetValue(character, lockingPoint);
         typeof(Character).GetField("m_detectabilityEmitter", fields).SetValue(character, emitter);

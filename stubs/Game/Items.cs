@@ -280,9 +280,10 @@ public class ResourcesPrefabManager
 
     public Item GetItemPrefab(int itemID) => ITEM_PREFABS.TryGetValue(itemID.ToString(), out Item item) && item ? item : null;
 
-    /// <summary>Takes the game's item prefabs: they stay inactive and survive scene changes.</summary>
+    /// <summary>Takes the game's item prefabs, dropping any that no longer exist: they stay inactive and survive scene changes.</summary>
     public void Load(params Item[] prefabs)
     {
+        foreach (string stale in ITEM_PREFABS.Where(p => !p.Value).Select(p => p.Key).ToList()) ITEM_PREFABS.Remove(stale);
         foreach (Item prefab in prefabs)
         {
             prefab.IsPrefab = true;

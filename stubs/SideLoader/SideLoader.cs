@@ -134,6 +134,7 @@ namespace SideLoader
             if (Description != null) prefab.Description = Description;
             if (StatsHolder != null) StatsHolder.Apply(prefab);
             ApplyItem(prefab);
+            Debug.Log("[SideLoader] applied item template " + New_ItemID + " " + prefab.Name);
             OnTemplateApplied?.Invoke(prefab);
         }
         internal virtual void ApplyItem(Item prefab) { }
