@@ -89,6 +89,7 @@ public static class Program
         {
             Vector3 way = Vector3.ProjectOnPlane(goal - player.transform.position, Vector3.up);
             if (way.magnitude < 0.3f) break;
+            if (player.IsInKnockback) { Engine.Step(Frame); continue; }
             player.transform.rotation = Quaternion.LookRotation(way);
             player.CharacterController.Move(way.normalized * Mathf.Min(4f * Frame, way.magnitude) + Vector3.down * 0.5f);
             Engine.Step(Frame);

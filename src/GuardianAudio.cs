@@ -235,7 +235,7 @@ namespace LeylineGuardian
             return source;
         }
 
-        /// <summary>Moves the loop to its point and fades its gain toward the target; at 0 it stops.</summary>
+        /// <summary>Moves the loop to its point and fades its gain toward the target; silent, it stops.</summary>
         internal void Loop(AudioSource source, Vector3 at, float gain, float dt, float pitch)
         {
             if (!source || !loopGains.TryGetValue(source, out float current)) return;
@@ -244,8 +244,8 @@ namespace LeylineGuardian
             source.transform.position = at;
             source.pitch = pitch;
             source.volume = Mathf.Clamp01(current * Level(loopCategories[source]));
-            if (current > 0f && source.clip && !source.isPlaying) source.Play();
-            else if (current <= 0f && source.isPlaying) source.Stop();
+            if (source.volume > 0f && source.clip && !source.isPlaying) source.Play();
+            else if (source.volume <= 0f && source.isPlaying) source.Stop();
         }
 
         /// <summary>The loop's faded gain, pitch and place, as replicas receive them; zeros for a missing loop.</summary>

@@ -1,3 +1,4 @@
+using System.Linq;
 using System;
 using System.IO;
 using UnityEngine;
@@ -40,4 +41,25 @@ static class Game
     }
 
     public static string Errors => Log.ToString().Contains("[Error") || Log.ToString().Contains("[Exception]") ? Log.ToString() : "";
+}
+
+/// <summary>Puts the player in front of the Guardian at a distance, facing it.</summary>
+static class Arena
+{
+    public static LeylineGuardian.GuardianBoss Ready()
+    {
+        Game.Start();
+        Game.Run(3.5f);
+        return Game.Guardian();
+    }
+
+    public static void Place(Character who, float distance, float side = 0f)
+    {
+        LeylineGuardian.GuardianBoss guardian = Game.Guardian();
+        Transform t = guardian.transform;
+        who.transform.position = t.position + t.forward * distance + t.right * side;
+        who.transform.rotation = Quaternion.LookRotation(Vector3.ProjectOnPlane(t.position - who.transform.position, Vector3.up));
+    }
+
+    public static int Hits(string mix) => Game.Log.ToString().Split('\n').Count(l => l.Contains("-> Player: " + mix));
 }

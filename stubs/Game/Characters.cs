@@ -79,9 +79,9 @@ public class Character : Photon.MonoBehaviour
         DamageList taken = Stats.Resist(damage);
         Stats.ReceiveDamage(taken.TotalDamage);
         if (Undying && Stats.CurrentHealth <= 0f) Stats.SetHealth(1f);
-        if (Alive) Impact(knockBack * (1f - Stats.ImpactResistance / 100f), hitDir, dealer);
         Debug.Log("[Hit] " + (dealer ? dealer.name : source ? source.name : "?") + " -> " + name + ": " + taken
             + "; health " + Stats.CurrentHealth.ToString("0.#") + "/" + Stats.MaxHealth.ToString("0.#") + (Alive ? "" : " (dead)"));
+        if (Alive) Impact(knockBack * (1f - Stats.ImpactResistance / 100f), hitDir, dealer);
         CharacterAI ai = GetComponent<CharacterAI>();
         if (ai && dealer) ai.CharHurt(dealer);
         return taken;

@@ -7,6 +7,7 @@ using System.Linq;
 using System.Runtime.CompilerServices;
 using UnityEngine;
 
+[Serializable]
 public sealed class DamageType
 {
     public enum Types { Physical, Ethereal, Decay, Electric, Frost, Fire }
@@ -15,9 +16,10 @@ public sealed class DamageType
     public DamageType(Types type, float damage) { Type = type; Damage = damage; }
 }
 
+[Serializable]
 public sealed class DamageList
 {
-    public readonly List<DamageType> List = new List<DamageType>();
+    public List<DamageType> List = new List<DamageType>();
     public DamageList(params DamageType[] types) { List.AddRange(types.Select(t => new DamageType(t.Type, t.Damage))); }
     public void Add(DamageType type) { List.Add(type); }
     public float TotalDamage => List.Sum(d => d.Damage);
