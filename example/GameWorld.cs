@@ -33,7 +33,7 @@ public static class GameWorld
         QuestEventDictionary.RefreshExistingQuestEvents();
         LoadPrefabs();
         Global.Lobby = new LobbySystem();
-        Player = CharacterBuilder.Build("Player", Character.Factions.Player, Vector3.zero, Quaternion.identity, false, 250f);
+        Player = CharacterBuilder.Build("Player", Character.Factions.Player, Vector3.zero, Quaternion.identity, false, 500f);
         Player.UID = "local.player"; Player.IsLocalPlayer = Player.IsWorldHost = true;
         Player.OwnerPlayerSys = new PlayerSystem { ControlledCharacter = Player };
         Global.Lobby.PlayersInLobby.Add(Player.OwnerPlayerSys);
@@ -101,6 +101,68 @@ public static class GameWorld
     }
     static DTNode Menu(params (string text, string meta, int next)[] lines) =>
         new DTNode { Choices = lines.Select(l => new System.Collections.Generic.KeyValuePair<IStatement, int>(new Statement(l.text, l.meta), l.next)).ToList() };
+
+    /// <summary>Puts n of an item in the player's pouch, in stacks as large as the item allows.</summary>
+    public static bool Give(int itemID, int count)
+    {
+        while (count > 0)
+        {
+            Item item = ItemManager.Instance.GenerateItemNetwork(itemID);
+            if (!item) return false;
+            item.RemainingAmount = item.IsStackable ? Math.Min(count, item.MaxStackAmount) : 1;
+            count -= item.RemainingAmount;
+            Player.Inventory.TakeItemToPouch(item);
+        }
+        return true;
+    }
+
+    public static bool Equip(int itemID)
+    {
+        Weapon weapon = Player.Inventory.GetOwnedItems(itemID).OfType<Weapon>().FirstOrDefault();
+        if (weapon) Player.Inventory.EquipItem(weapon);
+        return weapon;
+    }
+
+    /// <summary>Walks the player toward a point at 4 m/s until there (or 60 s have passed).</summary>
+    public static Vector3 Walk(Vector3 goal)
+    {
+        const float frame = 1f / 30f;
+        for (float t = 0f; t < 60f && Player.Alive; t += frame)
+        {
+            Vector3 way = Vector3.ProjectOnPlane(goal - Player.transform.position, Vector3.up);
+            if (way.magnitude < 0.3f) break;
+            if (!Player.IsInKnockback)
+            {
+                Player.transform.rotation = Quaternion.LookRotation(way);
+                Player.CharacterController.Move(way.normalized * Mathf.Min(4f * frame, way.magnitude) + Vector3.down * 0.5f);
+            }
+            Engine.Step(frame);
+        }
+        return Player.transform.position;
+    }
+
+    /// <summary>Locks onto the nearest lock-on point within 25 m that the player may target, and faces it.</summary>
+    public static bool Lock()
+    {
+        LockingPoint point = Physics.OverlapSphere(Player.transform.position, 25f, Global.LockingPointsMask, QueryTriggerInteraction.Collide)
+            .Select(c => c.GetComponent<LockingPoint>()).Where(p => p && p.OwnerChar && p.OwnerChar != Player && p.OwnerChar.Alive && Player.TargetingSystem.IsTargetable(p.OwnerChar))
+            .OrderBy(p => Vector3.Distance(p.transform.position, Player.transform.position)).FirstOrDefault();
+        if (!point) return false;
+        Player.TargetingSystem.SetLockingPoint(point);
+        Player.transform.rotation = Quaternion.LookRotation(Vector3.ProjectOnPlane(point.transform.position - Player.transform.position, Vector3.up));
+        return true;
+    }
+
+    /// <summary>Takes everything from a lootable container within 5 m.</summary>
+    public static bool Loot()
+    {
+        ItemContainer pouch = UnityEngine.Object.FindObjectsOfType<ItemContainer>()
+            .FirstOrDefault(c => c != Player.Inventory.Pouch && c.GetComponent<InteractionLoot>() && c.CanInteract
+                && Vector3.Distance(c.transform.position, Player.transform.position) < 5f);
+        if (!pouch) return false;
+        foreach (Item item in pouch.GetContainedItems()) Player.Inventory.TakeItemToPouch(item);
+        return true;
+    }
 
     /// <summary>The game's item prefabs the plug-in clones or counts: two maces and the materials.</summary>
     static void LoadPrefabs()

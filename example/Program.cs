@@ -41,25 +41,13 @@ public static class Program
         switch (word[0])
         {
             case "wait": Engine.Run(F(word[1]), Frame); break;
-            case "move": Walk(new Vector3(F(word[1]), player.transform.position.y, F(word[2]))); break;
+            case "move": Console.WriteLine("player at " + GameWorld.Walk(new Vector3(F(word[1]), player.transform.position.y, F(word[2])))); break;
             case "attack": player.SendPerformAttackTrivial(0, 0, false); Engine.Run(1.2f, Frame); break;
             case "special": player.SendPerformAttackTrivial(2, 2, false); Engine.Run(1.8f, Frame); break;
             case "block": player.Blocking = word[1] == "on"; break;
-            case "equip":
-                Weapon weapon = player.Inventory.GetOwnedItems(int.Parse(word[1])).OfType<Weapon>().FirstOrDefault();
-                if (weapon) player.Inventory.EquipItem(weapon); else Console.WriteLine("no such weapon in the pouch");
-                Engine.Step(Frame); break;
-            case "give":
-                for (int left = int.Parse(word[2]); left > 0;)
-                {
-                    Item item = ItemManager.Instance.GenerateItemNetwork(int.Parse(word[1]));
-                    if (!item) { Console.WriteLine("no such item"); break; }
-                    item.RemainingAmount = item.IsStackable ? Math.Min(left, item.MaxStackAmount) : 1;
-                    left -= item.RemainingAmount;
-                    player.Inventory.TakeItemToPouch(item);
-                }
-                Engine.Step(Frame); break;
-            case "lock": Lock(player); break;
+            case "equip": if (!GameWorld.Equip(int.Parse(word[1]))) Console.WriteLine("no such weapon in the pouch"); Engine.Step(Frame); break;
+            case "give": if (!GameWorld.Give(int.Parse(word[1]), int.Parse(word[2]))) Console.WriteLine("no such item"); Engine.Step(Frame); break;
+            case "lock": Console.WriteLine(GameWorld.Lock() ? "locked on " + player.TargetingSystem.LockedCharacter.name : "nothing to lock on"); break;
             case "shoot":
                 Vector3 aim = player.TargetingSystem.LockingPoint ? player.TargetingSystem.LockingPoint.transform.position : player.transform.position + player.transform.forward * 10f + Vector3.up;
                 Vector3 muzzle = player.transform.position + Vector3.up * 1.4f;
@@ -70,7 +58,7 @@ public static class Program
                 if (smith) smith.StartDialogue(player); else Console.WriteLine("nobody to talk to here");
                 break;
             case "choose": if (!GameWorld.Panel.SelectChoice(int.Parse(word[1]))) Console.WriteLine("no such choice"); break;
-            case "loot": Loot(player); break;
+            case "loot": if (!GameWorld.Loot()) Console.WriteLine("nothing to loot here"); Engine.Step(Frame); break;
             case "npc": GameWorld.Npc(word[1], new Vector3(F(word[2]), player.transform.position.y, F(word[3]))); Engine.Step(Frame); break;
             case "save": SaveManager.Instance.Save(word[1]); Console.WriteLine("saved " + word[1]); break;
             case "load": SaveManager.Instance.Load(word[1]); GameWorld.EnterScene(UnityEngine.SceneManagement.SceneManager.GetActiveScene().name); Engine.Step(Frame); break;
@@ -79,42 +67,6 @@ public static class Program
             case "status": Status(); break;
             default: Console.WriteLine("usage: " + Usage); break;
         }
-    }
-
-    /// <summary>Walks the player toward a point at 4 m/s until there (or 60 s have passed).</summary>
-    static void Walk(Vector3 goal)
-    {
-        Character player = GameWorld.Player;
-        for (float t = 0f; t < 60f && player.Alive; t += Frame)
-        {
-            Vector3 way = Vector3.ProjectOnPlane(goal - player.transform.position, Vector3.up);
-            if (way.magnitude < 0.3f) break;
-            if (player.IsInKnockback) { Engine.Step(Frame); continue; }
-            player.transform.rotation = Quaternion.LookRotation(way);
-            player.CharacterController.Move(way.normalized * Mathf.Min(4f * Frame, way.magnitude) + Vector3.down * 0.5f);
-            Engine.Step(Frame);
-        }
-        Console.WriteLine("player at " + player.transform.position);
-    }
-
-    static void Lock(Character player)
-    {
-        LockingPoint point = Physics.OverlapSphere(player.transform.position, 25f, Global.LockingPointsMask, QueryTriggerInteraction.Collide)
-            .Select(c => c.GetComponent<LockingPoint>()).Where(p => p && p.OwnerChar && p.OwnerChar != player && p.OwnerChar.Alive && player.TargetingSystem.IsTargetable(p.OwnerChar))
-            .OrderBy(p => Vector3.Distance(p.transform.position, player.transform.position)).FirstOrDefault();
-        if (point) { player.TargetingSystem.SetLockingPoint(point); player.transform.rotation = Quaternion.LookRotation(Vector3.ProjectOnPlane(point.transform.position - player.transform.position, Vector3.up)); }
-        Console.WriteLine(player.TargetingSystem.LockedCharacter ? "locked on " + player.TargetingSystem.LockedCharacter.name : "nothing to lock on");
-    }
-
-    /// <summary>Takes everything from a lootable container within reach.</summary>
-    static void Loot(Character player)
-    {
-        ItemContainer pouch = UnityEngine.Object.FindObjectsOfType<ItemContainer>()
-            .FirstOrDefault(c => c != player.Inventory.Pouch && c.GetComponent<InteractionLoot>() && c.CanInteract
-                && Vector3.Distance(c.transform.position, player.transform.position) < 5f);
-        if (!pouch) { Console.WriteLine("nothing to loot here"); return; }
-        foreach (Item item in pouch.GetContainedItems()) player.Inventory.TakeItemToPouch(item);
-        Engine.Step(Frame);
     }
 
     static void Status()

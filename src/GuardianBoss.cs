@@ -808,7 +808,7 @@ namespace LeylineGuardian {
         deathCollapse.Begin(); deathCollapse.Apply(asset.Clips[3].Duration);
         corpsePose = GuardianCorpsePose.Capture(model);
       }
-      model.Play(3, 0f); model.Sample(asset.Clips[3].Duration);
+      model.Play(3, 0f); model.Seek(asset.Clips[3].Duration);
       corpsePose.Apply(model);
       if (coreLight) coreLight.intensity = 0f;
       corpsePouch = GuardianCorpseLoot.Enable(Character); PositionCorpseLoot();

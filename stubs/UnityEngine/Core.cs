@@ -641,14 +641,14 @@ namespace UnityEngine.SceneManagement
         internal static readonly Scene Persistent = new Scene(-1, "DontDestroyOnLoad");
         public static event Events.UnityAction<Scene, Scene> activeSceneChanged;
         public static Scene GetActiveScene() => active;
-        /// <summary>Unloads the active scene's objects (not those kept with DontDestroyOnLoad), makes a
-        /// new scene of that name active and raises activeSceneChanged. The host then builds the scene.</summary>
+        /// <summary>Makes a new scene of that name active, raises activeSceneChanged, then unloads the
+        /// old scene's objects (not those kept with DontDestroyOnLoad). The host then builds the scene.</summary>
         public static void LoadScene(string sceneName)
         {
             Scene old = active;
-            Engine.Unload(old);
             active = new Scene(nextHandle++, sceneName);
             activeSceneChanged?.Invoke(old, active);
+            Engine.Unload(old);
         }
     }
 }
