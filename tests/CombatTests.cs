@@ -79,9 +79,8 @@ public class CombatTests
         var target = typeof(GuardianBoss).GetField("combatTarget", BindingFlags.NonPublic | BindingFlags.Instance);
         Assert.Same(bandit, target.GetValue(guardian));
         Character player = GameWorld.Player;
-        Item mace = ItemManager.Instance.GenerateItemNetwork(2020100);
-        player.Inventory.TakeItemToPouch(mace);
-        player.Inventory.EquipItem((Weapon)mace);
+        GameWorld.Give(2020100, 1);
+        GameWorld.Equip(2020100);
         Arena.Place(player, -1.5f);
         Game.Run(0.1f);
         float before = guardian.Character.Stats.CurrentHealth;

@@ -65,7 +65,7 @@ public class AIState : MonoBehaviour
 
 public class AISCombat : AIState
 {
-    public float AttackCooldown = 1.5f, AttackDamage = 8f, AttackImpact = 10f, AttackAngle = 30f;
+    public float AttackCooldown = 1.5f, AttackDamage = 20f, AttackImpact = 10f, AttackAngle = 30f;
     private float m_angleToTarget;
     float nextAttack;
 
@@ -144,7 +144,7 @@ public class AISquadMember : MonoBehaviour
 public class RaycastProjectile : MonoBehaviour
 {
     public Character OwnerCharacter;
-    public float Speed = 30f, Lifespan = 3f, Damage = 10f, Impact = 10f;
+    public float Speed = 30f, Lifespan = 3f, Damage = 25f, Impact = 10f;
     Vector3 direction;
 
     public static RaycastProjectile Shoot(Character owner, Vector3 from, Vector3 direction)

@@ -101,7 +101,7 @@ public class Character : Photon.MonoBehaviour
         if (amount <= 0f) return;
         Stability = Mathf.Max(0f, Stability - amount);
         if (Stability <= 0f) AutoKnock(true, direction, dealer);
-        else if (amount >= 10f) { CharHurtType = HurtType.Hurt; knockback = Mathf.Max(knockback, 0.5f); }
+        else if (amount >= 15f) { CharHurtType = HurtType.Hurt; knockback = Mathf.Max(knockback, 0.5f); }
     }
 
     public void AutoKnock(bool down, Vector3 direction, Character dealer)
