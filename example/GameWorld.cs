@@ -20,8 +20,9 @@ public static class GameWorld
     public static DialoguePanel Panel;
     public static BaseUnityPlugin Plugin;
 
-    /// <summary>Boots the game, loads the plug-in from its DLL, raises packs-loaded, enters the Guardian's scene.</summary>
-    public static void Start(string configFolder)
+    /// <summary>Boots the game, loads the plug-in from its DLL, raises packs-loaded, enters the Guardian's
+    /// scene. Player 1 hosts the world; another player joins it.</summary>
+    public static void Start(string configFolder, int playerNumber = 1)
     {
         Paths.ConfigPath = configFolder;
         var managers = new GameObject("Game managers");
@@ -33,8 +34,9 @@ public static class GameWorld
         QuestEventDictionary.RefreshExistingQuestEvents();
         LoadPrefabs();
         Global.Lobby = new LobbySystem();
-        Player = CharacterBuilder.Build("Player", Character.Factions.Player, Vector3.zero, Quaternion.identity, false, 500f);
-        Player.UID = "local.player"; Player.IsLocalPlayer = Player.IsWorldHost = true;
+        Player = CharacterBuilder.Build(playerNumber == 1 ? "Player" : "Player " + playerNumber, Character.Factions.Player, Vector3.zero, Quaternion.identity, false, 500f);
+        Player.UID = playerNumber == 1 ? "local.player" : "local.player." + playerNumber;
+        Player.IsLocalPlayer = true; Player.IsWorldHost = playerNumber == 1;
         Player.OwnerPlayerSys = new PlayerSystem { ControlledCharacter = Player };
         Global.Lobby.PlayersInLobby.Add(Player.OwnerPlayerSys);
         UnityEngine.Object.DontDestroyOnLoad(Player.gameObject);

@@ -15,7 +15,10 @@ public static class Program
     public static int Main(string[] args)
     {
         Debug.Sink = line => Console.WriteLine("[" + Time.time.ToString("0.00", CultureInfo.InvariantCulture) + "s] " + line);
-        GameWorld.Start(Path.Combine(Directory.GetCurrentDirectory(), "BepInEx", "config"));
+        // Co-op: "master <link>" hosts, "client <link>" joins; the link is a file path both runs share.
+        bool coop = args.Length == 2 && (args[0] == "master" || args[0] == "client");
+        if (coop) PlayerSync.Join(args[1], args[0] == "master");
+        GameWorld.Start(Path.Combine(Directory.GetCurrentDirectory(), "BepInEx", "config"), coop && args[0] == "client" ? 2 : 1);
         Engine.Step(Frame);
         string line;
         while ((line = Console.ReadLine()) != null)

@@ -125,7 +125,7 @@ namespace LeylineGuardian
             }
             } catch (Exception scope) when (!(scope is IOException || scope is InvalidDataException || scope is EndOfStreamException)) {
                 if (Time.realtimeSinceStartup >= nextFailure) { nextFailure = Time.realtimeSinceStartup + 10f; plugin.Failure(scope); }
-            } finally { Receiving = false; }
+            } catch (Exception) { } finally { Receiving = false; }
         }
         static bool WeaponName(string name) { return name == "hammer_wave" || name == "brand_attach" || name == "brand_burst"; }
         static bool OwnedNear(string uid, int sender, Vector3 point, float range)

@@ -17,15 +17,24 @@ static class Game
     public static void Start(string config = null)
     {
         Stop();
+        Begin(config);
+    }
+
+    /// <summary>Starts the world without clearing the one before, e.g. a room joined; player 2 joins player 1's world.</summary>
+    public static void Begin(string config, int playerNumber = 1)
+    {
         Config = config ?? Path.Combine(Path.GetTempPath(), "leyline-tests", Guid.NewGuid().ToString("N"));
         Log.Clear();
         Debug.Sink = line => Log.AppendLine(line);
-        GameWorld.Start(Config);
+        GameWorld.Start(Config, playerNumber);
         Engine.Step(Frame);
     }
 
     public static void Stop()
     {
+        // The room is left first, so tearing this world down sends nothing to a recorded link.
+        PhotonNetwork.offlineMode = true; PhotonNetwork.inRoom = false; PhotonNetwork.Transport = null;
+        PhotonNetwork.player = new PhotonPlayer(true, 1); PhotonNetwork.masterClient = null; PhotonNetwork.playerList = new PhotonPlayer[0];
         Engine.Reset();
         Engine.Flush();
     }

@@ -1,8 +1,11 @@
 // Stand-in for Photon's classic networking API (PUN): offline by default; rooms, players,
 // events and RPCs are plain data. A room's traffic goes through PhotonNetwork.Transport, which the
-// host sets; without one, nothing leaves this process.
+// host sets (PhotonFileLink carries it between two runs through files); without one, nothing
+// leaves this process.
 using System;
 using System.Collections.Generic;
+using System.Globalization;
+using System.IO;
 using System.Linq;
 using System.Reflection;
 using UnityEngine;
@@ -24,6 +27,8 @@ public sealed class PunRPC : Attribute { }
 public static class PhotonNetwork
 {
     public delegate void EventCallback(byte eventCode, object content, int senderId);
+    // Photon's own code for a remote procedure call.
+    internal const byte RpcEvent = 200;
     public static bool offlineMode = true;
     public static bool inRoom;
     public static PhotonPlayer player = new PhotonPlayer(true, 1);
@@ -33,6 +38,9 @@ public static class PhotonNetwork
     public static bool isNonMasterClientInRoom => inRoom && !isMasterClient;
     public static EventCallback OnEventCall;
 
+    /// <summary>Where raised events go (the host's link to the other players); null sends nothing.</summary>
+    public static Action<byte, object, int[]> Transport;
+
     /// <summary>Sends an event to the room through the transport; offline or outside a room it goes nowhere.</summary>
     public static bool RaiseEvent(byte eventCode, object content, bool sendReliable, RaiseEventOptions options)
     {
@@ -41,11 +49,26 @@ public static class PhotonNetwork
         return true;
     }
 
-    /// <summary>Where raised events go (the host's link to the other players); null sends nothing.</summary>
-    public static Action<byte, object, int[]> Transport;
-
     /// <summary>Delivers an event that arrived from another player, as Photon's dispatch does.</summary>
-    public static void Deliver(byte eventCode, object content, int senderId) => OnEventCall?.Invoke(eventCode, content, senderId);
+    public static void Deliver(byte eventCode, object content, int senderId)
+    {
+        if (eventCode == RpcEvent && content is object[] call && call.Length == 3)
+        {
+            Character target = CharacterManager.Instance ? CharacterManager.Instance.GetCharacter(call[0] as string) : null;
+            if (target && target.photonView) target.photonView.Invoke((string)call[1], (object[])call[2]);
+            return;
+        }
+        OnEventCall?.Invoke(eventCode, content, senderId);
+    }
+
+    /// <summary>Joins a room of the given players; the first is the master.</summary>
+    public static void JoinRoom(int localID, params int[] players)
+    {
+        offlineMode = false; inRoom = true;
+        playerList = players.Select(id => new PhotonPlayer(id == localID, id)).ToArray();
+        player = playerList.First(p => p.IsLocal);
+        masterClient = playerList[0];
+    }
 }
 
 public class PhotonView : UnityEngine.MonoBehaviour
@@ -53,11 +76,22 @@ public class PhotonView : UnityEngine.MonoBehaviour
     public PhotonPlayer owner = PhotonNetwork.player;
     public bool isMine => owner == PhotonNetwork.player;
 
-    /// <summary>Calls a [PunRPC] method of this object's components where the target is this peer.</summary>
+    /// <summary>Calls a [PunRPC] method of this object: here when this peer is a target, and on the
+    /// other peers through the transport (addressed by the character's UID).</summary>
     public void RPC(string methodName, PhotonTargets target, params object[] parameters)
     {
-        bool local = target == PhotonTargets.All || target == PhotonTargets.MasterClient && PhotonNetwork.isMasterClient;
-        if (!local) return;
+        bool here = target == PhotonTargets.All || target == PhotonTargets.MasterClient && PhotonNetwork.isMasterClient;
+        if (here) Invoke(methodName, parameters);
+        if (target != PhotonTargets.MasterClient || !PhotonNetwork.isMasterClient)
+        {
+            Character character = GetComponent<Character>();
+            if (character) PhotonNetwork.RaiseEvent(PhotonNetwork.RpcEvent, new object[] { character.UID, methodName, parameters },
+                true, new RaiseEventOptions { TargetActors = target == PhotonTargets.MasterClient ? new[] { PhotonNetwork.masterClient.ID } : null });
+        }
+    }
+
+    internal void Invoke(string methodName, object[] parameters)
+    {
         foreach (UnityEngine.MonoBehaviour behaviour in GetComponents<UnityEngine.MonoBehaviour>())
         {
             MethodInfo method = behaviour.GetType().GetMethod(methodName, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
@@ -71,5 +105,110 @@ namespace Photon
     public class MonoBehaviour : UnityEngine.MonoBehaviour
     {
         public PhotonView photonView => GetComponent<PhotonView>();
+    }
+}
+
+/// <summary>
+/// Stand-in network for two runs on one machine: every event this peer raises is appended, with
+/// the time since joining that it was raised, to its outgoing file; the other peer's file is read as
+/// it grows and each event is delivered once this peer has been in the room as long, as coming from
+/// its sender. A run
+/// started after the other has finished replays it in step.
+/// </summary>
+public sealed class PhotonFileLink : UnityEngine.MonoBehaviour
+{
+    string outgoing, incoming;
+    long read;
+    float joined;
+    readonly Queue<string[]> pending = new Queue<string[]>();
+
+    /// <summary>Joins a two-player room (the master is 1, the client 2) linked through these files.</summary>
+    public static PhotonFileLink Join(string path, bool master)
+    {
+        PhotonNetwork.JoinRoom(master ? 1 : 2, 1, 2);
+        var host = new GameObject("Photon file link");
+        DontDestroyOnLoad(host);
+        PhotonFileLink link = host.AddComponent<PhotonFileLink>();
+        link.joined = Time.time;
+        link.outgoing = path + (master ? ".master" : ".client");
+        link.incoming = path + (master ? ".client" : ".master");
+        File.WriteAllText(link.outgoing, "");
+        PhotonNetwork.Transport = link.Send;
+        return link;
+    }
+
+    void Send(byte code, object content, int[] targets)
+    {
+        string line = string.Join("\t", (Time.time - joined).ToString("R", CultureInfo.InvariantCulture), PhotonNetwork.player.ID.ToString(),
+            targets == null ? "-" : string.Join(",", targets), code.ToString(), Convert.ToBase64String(PhotonCodec.Write(content)));
+        File.AppendAllText(outgoing, line + "\n");
+    }
+
+    void Update()
+    {
+        if (File.Exists(incoming))
+            using (var stream = new FileStream(incoming, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
+            {
+                stream.Position = read;
+                string text = new StreamReader(stream).ReadToEnd();
+                int end = text.LastIndexOf('\n') + 1;
+                read += System.Text.Encoding.UTF8.GetByteCount(text.Substring(0, end));
+                foreach (string line in text.Substring(0, end).Split(new[] { '\n' }, StringSplitOptions.RemoveEmptyEntries)) pending.Enqueue(line.Split('\t'));
+            }
+        while (pending.Count > 0 && float.Parse(pending.Peek()[0], CultureInfo.InvariantCulture) <= Time.time - joined)
+        {
+            string[] e = pending.Dequeue();
+            if (e[2] != "-" && !e[2].Split(',').Contains(PhotonNetwork.player.ID.ToString())) continue;
+            PhotonNetwork.Deliver(byte.Parse(e[3]), PhotonCodec.Read(Convert.FromBase64String(e[4])), int.Parse(e[1]));
+        }
+    }
+}
+
+/// <summary>Photon's wire format for the types events carry, as plain tagged binary.</summary>
+static class PhotonCodec
+{
+    public static byte[] Write(object value)
+    {
+        var stream = new MemoryStream();
+        using (var writer = new BinaryWriter(stream)) Put(writer, value);
+        return stream.ToArray();
+    }
+    static void Put(BinaryWriter w, object value)
+    {
+        switch (value)
+        {
+            case null: w.Write('n'); break;
+            case bool b: w.Write('o'); w.Write(b); break;
+            case byte b: w.Write('y'); w.Write(b); break;
+            case int i: w.Write('i'); w.Write(i); break;
+            case float f: w.Write('f'); w.Write(f); break;
+            case string s: w.Write('s'); w.Write(s); break;
+            case byte[] bytes: w.Write('b'); w.Write(bytes.Length); w.Write(bytes); break;
+            case int[] ints: w.Write('I'); w.Write(ints.Length); foreach (int i in ints) w.Write(i); break;
+            case Vector3 v: w.Write('v'); w.Write(v.x); w.Write(v.y); w.Write(v.z); break;
+            case object[] items: w.Write('a'); w.Write(items.Length); foreach (object item in items) Put(w, item); break;
+            default: throw new ArgumentException("Photon cannot serialise " + value.GetType());
+        }
+    }
+    public static object Read(byte[] data)
+    {
+        using (var reader = new BinaryReader(new MemoryStream(data))) return Get(reader);
+    }
+    static object Get(BinaryReader r)
+    {
+        switch (r.ReadChar())
+        {
+            case 'n': return null;
+            case 'o': return r.ReadBoolean();
+            case 'y': return r.ReadByte();
+            case 'i': return r.ReadInt32();
+            case 'f': return r.ReadSingle();
+            case 's': return r.ReadString();
+            case 'b': return r.ReadBytes(r.ReadInt32());
+            case 'I': return Enumerable.Range(0, r.ReadInt32()).Select(_ => r.ReadInt32()).ToArray();
+            case 'v': return new Vector3(r.ReadSingle(), r.ReadSingle(), r.ReadSingle());
+            case 'a': return Enumerable.Range(0, r.ReadInt32()).Select(_ => Get(r)).ToArray();
+            default: throw new InvalidDataException("Unknown Photon type");
+        }
     }
 }

@@ -198,12 +198,33 @@ namespace SideLoader
         public Func<bool> ShouldSpawn;
         public event Action<Character, string> OnSpawn;
         static readonly List<SL_Character> templates = new List<SL_Character>();
+        // SideLoader's own network event: spawns, destructions and a late joiner's request for them.
+        internal const byte NetworkEvent = 198;
+        internal static readonly Dictionary<string, (SL_Character template, Character character, string extra)> Spawned =
+            new Dictionary<string, (SL_Character, Character, string)>();
+
+        static SL_Character() { PhotonNetwork.OnEventCall += Receive; }
 
         public void ApplyTemplate() { if (!templates.Contains(this)) templates.Add(this); }
         public void Unregister() { templates.Remove(this); }
 
-        /// <summary>Spawns a native character from this template and raises OnSpawn once it has initialised.</summary>
+        /// <summary>Spawns a native character from this template, on the other players' games too when
+        /// this is the master of a room, and raises OnSpawn once it has initialised.</summary>
         public Character Spawn(Vector3 position, Vector3 rotation, string characterUID, string extraData = null)
+        {
+            Character character = Build(position, rotation, characterUID, extraData);
+            if (PhotonNetwork.isMasterClient) Announce(character, extraData, null);
+            return character;
+        }
+
+        internal static void Announce(Character character, string extraData, int[] to)
+        {
+            var spawn = Spawned[character.UID];
+            PhotonNetwork.RaiseEvent(NetworkEvent, new object[] { "spawn", spawn.template.UID, character.UID,
+                character.transform.position, character.transform.eulerAngles, extraData ?? "" }, true, new RaiseEventOptions { TargetActors = to });
+        }
+
+        Character Build(Vector3 position, Vector3 rotation, string characterUID, string extraData)
         {
             Character character = CharacterBuilder.Build(Name, Faction, position, Quaternion.Euler(rotation), true, Health ?? 100f);
             character.UID = characterUID;
@@ -215,20 +236,50 @@ namespace SideLoader
             if (Barrier != null) stats.Barrier = Barrier.Value;
             if (Damage_Resists != null) stats.DamageResistance = (float[])Damage_Resists.Clone();
             character.GetComponent<LootableOnDeath>().enabled = LootableOnDeath;
-            SL.Run(Announce(character, extraData));
+            Spawned[characterUID] = (this, character, extraData);
+            SL.Run(Initialised(character, extraData));
             return character;
         }
-        IEnumerator Announce(Character character, string extraData)
+        IEnumerator Initialised(Character character, string extraData)
         {
             while (character && !(character.IsStartInitDone && character.IsLateInitDone)) yield return null;
             if (character) OnSpawn?.Invoke(character, extraData);
+        }
+
+        static void Receive(byte code, object content, int sender)
+        {
+            if (code != NetworkEvent || !(content is object[] e) || e.Length == 0) return;
+            string kind = e[0] as string;
+            if (kind == "request" && PhotonNetwork.isMasterClient)
+                foreach (var spawn in Spawned.Values.Where(s => s.character).ToList()) Announce(spawn.character, spawn.extra, new[] { sender });
+            if (PhotonNetwork.masterClient == null || sender != PhotonNetwork.masterClient.ID) return;
+            if (kind == "spawn" && e.Length == 6 && CharacterManager.Instance && !CharacterManager.Instance.GetCharacter((string)e[2]))
+            {
+                SL_Character template = templates.FirstOrDefault(t => t.UID == (string)e[1]);
+                if (template == null) return;
+                Character copy = template.Build((Vector3)e[3], (Vector3)e[4], (string)e[2], (string)e[5]);
+                // The master runs this character; here it only follows.
+                copy.photonView.owner = PhotonNetwork.masterClient;
+                copy.GetComponent<CharacterAI>().enabled = false;
+            }
+            if (kind == "destroy" && e.Length == 2) CustomCharacters.DestroyCharacterLocal(CharacterManager.Instance ? CharacterManager.Instance.GetCharacter((string)e[1]) : null);
         }
     }
 
     public static class CustomCharacters
     {
-        public static void DestroyCharacterRPC(Character character) { if (character) UnityEngine.Object.Destroy(character.gameObject); }
+        /// <summary>Destroys a character here and, from the master, on the other players' games.</summary>
+        public static void DestroyCharacterRPC(Character character)
+        {
+            if (!character) return;
+            if (PhotonNetwork.isMasterClient) PhotonNetwork.RaiseEvent(SL_Character.NetworkEvent, new object[] { "destroy", character.UID }, true, null);
+            DestroyCharacterLocal(character);
+        }
         public static void DestroyCharacterLocal(Character character) { if (character) UnityEngine.Object.Destroy(character.gameObject); }
-        public static void RequestSpawnedCharacters() { }
+        /// <summary>Asks the master for the characters it has spawned.</summary>
+        public static void RequestSpawnedCharacters()
+        {
+            PhotonNetwork.RaiseEvent(SL_Character.NetworkEvent, new object[] { "request" }, true, new RaiseEventOptions { TargetActors = new[] { PhotonNetwork.masterClient.ID } });
+        }
     }
 }
