@@ -64,8 +64,6 @@ namespace BepInEx.Logging
         public string SourceName { get; }
         public ManualLogSource(string sourceName) { SourceName = sourceName; }
         void Log(string level, object data) => UnityEngine.Debug.Sink("[" + level + ":" + SourceName + "] " + data);
-        public void LogInfo(object data) => Log("Info   ", data);
-        public void LogMessage(object data) => Log("Message", data);
         public void LogWarning(object data) => Log("Warning", data);
         public void LogError(object data) => Log("Error  ", data);
     }

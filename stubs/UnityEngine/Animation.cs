@@ -1,7 +1,7 @@
 // Stand-in for Unity's Mecanim animation: Animator with a plain one-layer playback engine that plays
 // a controller's clips (through an AnimatorOverrideController's overrides) and fires their
 // AnimationEvents on the GameObject's scripts; RuntimeAnimatorController, AnimatorOverrideController,
-// AnimationClip, AnimationEvent, AnimatorClipInfo; Avatar/AvatarBuilder as the source of isHuman.
+// AnimationClip, AnimationEvent, AnimatorClipInfo.
 // There are no curves, blend trees or state machines: a state is named after its original clip.
 using System;
 using System.Collections.Generic;
@@ -53,7 +53,6 @@ namespace UnityEngine
 
         // In Unity the length comes from the clip's curves; the stand-in holds no curves, so the host sets it.
         public float length { get; set; }
-        public float frameRate { get; set; } = 60f;
         public WrapMode wrapMode { get; set; }
         public bool isLooping => wrapMode == WrapMode.Loop;
         // Unity hands out and stores copies, kept sorted by time.
@@ -116,7 +115,6 @@ namespace UnityEngine
         }
         AnimationClip[] Originals() => controller ? controller.EffectiveClips().Where(c => (object)c != null).Distinct().ToArray() : new AnimationClip[0];
 
-        public int overridesCount => Originals().Length;
         public void GetOverrides(List<KeyValuePair<AnimationClip, AnimationClip>> overrides)
         {
             if (overrides == null) throw new ArgumentNullException(nameof(overrides));
@@ -165,8 +163,8 @@ namespace UnityEngine
             set { if (ReferenceEquals(value, controller)) return; controller = value; StopPlayback(); }
         }
         public bool applyRootMotion { get; set; }
-        public Avatar avatar { get; set; }
-        public bool isHuman => avatar && avatar.isHuman;
+        // There are no rigs here, so no animator has a humanoid avatar.
+        public bool isHuman => false;
 
         /// <summary>Starts the state named after an original clip of the controller; an override
         /// controller plays the clip that overrides it. The state advances on the next frame.</summary>
@@ -265,43 +263,6 @@ namespace UnityEngine
                     .Where(m => m.Name == name && m.GetParameters().Length <= 1)
                     .OrderByDescending(m => m.GetParameters().Length).FirstOrDefault();
             return receivers[(type, name)] = found;
-        }
-    }
-
-    public class Avatar : Object
-    {
-        internal Avatar() { }
-        public bool isValid { get; internal set; }
-        public bool isHuman { get; internal set; }
-    }
-
-    public struct HumanBone
-    {
-        public string boneName { get; set; }
-        public string humanName { get; set; }
-    }
-
-    public struct HumanDescription
-    {
-        public HumanBone[] human;
-    }
-
-    public static class AvatarBuilder
-    {
-        static readonly string[] required = { "Hips", "LeftUpperLeg", "RightUpperLeg", "LeftLowerLeg", "RightLowerLeg", "LeftFoot", "RightFoot",
-            "Spine", "Head", "LeftUpperArm", "RightUpperArm", "LeftLowerArm", "RightLowerArm", "LeftHand", "RightHand" };
-
-        /// <summary>Builds a humanoid avatar; it is valid when every mapped bone exists under the
-        /// GameObject and Unity's fifteen required human bones are mapped.</summary>
-        public static Avatar BuildHumanAvatar(GameObject go, HumanDescription humanDescription)
-        {
-            if (!go) throw new ArgumentNullException(nameof(go));
-            HumanBone[] bones = humanDescription.human ?? new HumanBone[0];
-            var names = new HashSet<string>(go.GetComponentsInChildren<Transform>(true).Select(t => t.name));
-            var missing = bones.Where(b => !names.Contains(b.boneName ?? "")).Select(b => b.boneName)
-                .Concat(required.Where(r => !bones.Any(b => b.humanName == r))).ToArray();
-            if (missing.Length > 0) Debug.LogError("Avatar '" + go.name + "' is invalid; missing bones: " + string.Join(", ", missing));
-            return new Avatar { name = go.name, isValid = missing.Length == 0, isHuman = missing.Length == 0 };
         }
     }
 }

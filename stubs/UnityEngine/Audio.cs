@@ -54,7 +54,7 @@ namespace UnityEngine
     public sealed class AudioSource : Behaviour
     {
         AudioClip clipValue;
-        float volumeValue = 1f, pitchValue = 1f, spatialBlendValue, minDistanceValue = 1f, maxDistanceValue = 500f, dopplerValue = 1f;
+        float volumeValue = 1f, pitchValue = 1f, spatialBlendValue, maxDistanceValue = 500f;
         int priorityValue = 128;
         [NonSerialized] bool playing;
         [NonSerialized] float playTime;
@@ -70,10 +70,8 @@ namespace UnityEngine
         public bool loop { get; set; }
         public bool playOnAwake { get; set; } = true;
         public float spatialBlend { get => spatialBlendValue; set => spatialBlendValue = Mathf.Clamp01(value); }
-        public float minDistance { get => minDistanceValue; set => minDistanceValue = Mathf.Max(0f, value); }
         public float maxDistance { get => maxDistanceValue; set => maxDistanceValue = Mathf.Max(0f, value); }
         public AudioRolloffMode rolloffMode { get; set; } = AudioRolloffMode.Logarithmic;
-        public float dopplerLevel { get => dopplerValue; set => dopplerValue = Mathf.Clamp(value, 0f, 5f); }
         public int priority { get => priorityValue; set => priorityValue = Mathf.Clamp(value, 0, 256); }
         /// <summary>Playback position in seconds of the clip.</summary>
         public float time

@@ -345,9 +345,6 @@ namespace UnityEngine
             catch (TargetInvocationException e) { Debug.LogException(e.InnerException); }
         }
         public Coroutine StartCoroutine(IEnumerator routine) => Engine.Start(this, routine);
-        public void StopCoroutine(Coroutine routine) { if (routine != null) routine.stopped = true; }
-        public void StopAllCoroutines() => Engine.StopCoroutines(this);
-        public static void print(object message) => Debug.Log(message);
     }
 
     public sealed class Transform : Component, IEnumerable
@@ -360,8 +357,6 @@ namespace UnityEngine
 
         public Transform parent { get => parentTransform; set => SetParent(value, true); }
         public Transform root { get { Transform t = this; while (t.parentTransform != null) t = t.parentTransform; return t; } }
-        public int childCount => children.Count;
-        public Transform GetChild(int index) => children[index];
         public IEnumerator GetEnumerator() => children.ToArray().GetEnumerator();
 
         internal void SetParentRaw(Transform value)
@@ -418,7 +413,6 @@ namespace UnityEngine
             }
         }
         public Vector3 eulerAngles { get => rotation.eulerAngles; set => rotation = Quaternion.Euler(value); }
-        public Vector3 localEulerAngles { get => localRotation.eulerAngles; set => localRotation = Quaternion.Euler(value); }
         public Vector3 forward { get => rotation * Vector3.forward; set => rotation = Quaternion.LookRotation(value); }
         public Vector3 up => rotation * Vector3.up;
         public Vector3 right => rotation * Vector3.right;
@@ -427,7 +421,6 @@ namespace UnityEngine
         public Vector3 InverseTransformPoint(Vector3 point) => worldToLocalMatrix.MultiplyPoint3x4(point);
         public Vector3 TransformDirection(Vector3 direction) => rotation * direction;
         public Vector3 InverseTransformDirection(Vector3 direction) => Quaternion.Inverse(rotation) * direction;
-        public Vector3 TransformVector(Vector3 vector) => localToWorldMatrix.MultiplyVector(vector);
         public bool IsChildOf(Transform other)
         {
             for (Transform t = this; t != null; t = t.parentTransform) if (t == other) return true;
@@ -444,7 +437,6 @@ namespace UnityEngine
             }
             return current;
         }
-        public void LookAt(Vector3 worldPosition) { Vector3 d = worldPosition - position; if (d.sqrMagnitude > 0f) rotation = Quaternion.LookRotation(d); }
     }
 
     public sealed class Coroutine
@@ -468,12 +460,9 @@ namespace UnityEngine
     {
         public static float deltaTime { get; internal set; }
         public static float fixedDeltaTime { get; set; } = 0.02f;
-        public static float unscaledDeltaTime => deltaTime;
         public static float time { get; internal set; }
-        public static float unscaledTime => time;
         public static float realtimeSinceStartup { get; internal set; }
         public static int frameCount { get; internal set; }
-        public static float timeScale { get; set; } = 1f;
     }
 
     public static class Application
@@ -489,7 +478,6 @@ namespace UnityEngine
         public static void LogWarning(object message) => Sink("[Warning] " + message);
         public static void LogError(object message) => Sink("[Error] " + message);
         public static void LogException(Exception exception) => Sink("[Exception] " + exception);
-        public static void DrawLine(Vector3 start, Vector3 end, Color color, float duration = 0f) { }
     }
 
     /// <summary>The frame loop. Stand-in only: the host (the example or a test) calls Step once a
@@ -626,7 +614,6 @@ namespace UnityEngine.SceneManagement
         readonly int handle;
         public string name { get; }
         internal Scene(int handle, string name) { this.handle = handle; this.name = name; }
-        public bool IsValid() => handle != 0;
         public bool Equals(Scene other) => handle == other.handle;
         public override bool Equals(object other) => other is Scene s && Equals(s);
         public override int GetHashCode() => handle;

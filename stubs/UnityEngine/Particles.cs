@@ -315,15 +315,6 @@ namespace UnityEngine
         public CollisionModule collision => new CollisionModule(this);
 
         public bool isPlaying => playing && !paused;
-        public int particleCount => particles.Count;
-        /// <summary>Copies the live particles into the array; returns how many were copied.</summary>
-        public int GetParticles(Particle[] particles)
-        {
-            if (particles == null) throw new ArgumentNullException(nameof(particles));
-            int n = Math.Min(particles.Length, this.particles.Count);
-            this.particles.CopyTo(0, particles, 0, n);
-            return n;
-        }
 
         IEnumerable<ParticleSystem> Systems(bool withChildren) => withChildren ? GetComponentsInChildren<ParticleSystem>(true) : new[] { this };
 

@@ -406,13 +406,10 @@ namespace UnityEngine
         public void SetColor(string name, Color value) => colors[name] = value;
         public Color GetColor(string name) => colors.TryGetValue(name, out Color c) ? c : Default(name) is Color d ? d : default;
         public void SetFloat(string name, float value) => floats[name] = value;
-        public float GetFloat(string name) => floats.TryGetValue(name, out float f) ? f : Default(name) is float d ? d : 0f;
         public void SetTexture(string name, Texture value) => textures[name] = value;
         public Texture GetTexture(string name) => textures.TryGetValue(name, out Texture t) && t ? t : null;
 
         public void EnableKeyword(string keyword) => keywords.Add(keyword);
-        public void DisableKeyword(string keyword) => keywords.Remove(keyword);
-        public bool IsKeywordEnabled(string keyword) => keywords.Contains(keyword);
     }
 
     public sealed class MaterialPropertyBlock
@@ -442,7 +439,6 @@ namespace UnityEngine
         public TextureWrapMode wrapMode { get; set; } = TextureWrapMode.Repeat;
         public FilterMode filterMode { get; set; } = FilterMode.Bilinear;
         public int anisoLevel { get; set; } = 1;
-        public virtual bool isReadable => false;
         internal void Allocate(int width, int height, Color32 fill)
         {
             w = width; h = height;
@@ -482,7 +478,6 @@ namespace UnityEngine
             }
         }
 
-        public override bool isReadable => readable;
         void Readable()
         {
             if (!readable) throw new InvalidOperationException("Texture '" + name + "' is not readable, the texture memory can not be accessed from scripts.");
@@ -490,7 +485,6 @@ namespace UnityEngine
         int Wrap(int v, int size) => wrapMode == TextureWrapMode.Clamp ? Mathf.Clamp(v, 0, size - 1) : ((v % size) + size) % size;
 
         public void SetPixel(int x, int y, Color color) { Readable(); pixels[Wrap(y, h) * w + Wrap(x, w)] = color; }
-        public Color GetPixel(int x, int y) { Readable(); return pixels[Wrap(y, h) * w + Wrap(x, w)]; }
         public void SetPixels(Color[] colors)
         {
             Readable();
@@ -498,7 +492,6 @@ namespace UnityEngine
             if (colors.Length != pixels.Length) throw new ArgumentException("Texture2D.SetPixels: the array has " + colors.Length + " colors but the texture has " + pixels.Length + " pixels.");
             for (int i = 0; i < colors.Length; i++) pixels[i] = colors[i];
         }
-        public Color[] GetPixels() { Readable(); return pixels.Select(p => (Color)p).ToArray(); }
         public void Apply(bool updateMipmaps = true, bool makeNoLongerReadable = false)
         {
             Readable();
