@@ -49,6 +49,13 @@ static class Game
         return found.Length == 1 ? found[0] : null;
     }
 
+    /// <summary>Runs frames until a Guardian is there (at most about 7 s) and returns it.</summary>
+    public static LeylineGuardian.GuardianBoss AwaitGuardian()
+    {
+        for (int frame = 0; frame < 200 && !Guardian(); frame++) Engine.Step(Frame);
+        return Guardian();
+    }
+
     public static string Errors => Log.ToString().Contains("[Error") || Log.ToString().Contains("[Exception]") ? Log.ToString() : "";
 }
 

@@ -38,8 +38,7 @@ public class LifecycleTests
         Game.Run(1f);
         SaveManager.Instance.Load(SaveFile());
         GameWorld.EnterScene(GameWorld.GuardianScene);
-        for (int frame = 0; frame < 200 && !Game.Guardian(); frame++) Engine.Step(Game.Frame);
-        return Game.Guardian();
+        return Game.AwaitGuardian();
     }
 
     [Fact]

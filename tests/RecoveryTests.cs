@@ -31,8 +31,7 @@ public class RecoveryTests
         float stored = GuardianEncounterStore.Current.Health;
         Assert.InRange(stored, 830f, 850f);
         GameWorld.EnterScene(GameWorld.GuardianScene);
-        for (int frame = 0; frame < 200 && !Game.Guardian(); frame++) Engine.Step(Game.Frame);
-        Assert.True(Game.Guardian().Character.Stats.CurrentHealth >= stored);
+        Assert.True(Game.AwaitGuardian().Character.Stats.CurrentHealth >= stored);
     }
 
     [Fact]

@@ -45,7 +45,7 @@ namespace BepInEx
     public abstract class BaseUnityPlugin : UnityEngine.MonoBehaviour
     {
         public PluginInfo Info { get; }
-        public ManualLogSource Logger { get; }
+        protected ManualLogSource Logger { get; }
         public ConfigFile Config { get; }
         protected BaseUnityPlugin()
         {

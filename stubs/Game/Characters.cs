@@ -51,7 +51,6 @@ public class Character : Photon.MonoBehaviour
     public bool IsLateInitDone { get; private set; }
     public bool IsInKnockback => knockback > 0f;
     public bool IsPhotonPlayerLocal => OwnerPlayerSys != null && (!photonView || photonView.isMine);
-    public string Name { get => name; set => name = value; }
 
     void Awake() { if (string.IsNullOrEmpty(UID)) UID = Guid.NewGuid().ToString("N"); CharacterManager.Register(this); }
     void Start() { IsStartInitDone = true; }

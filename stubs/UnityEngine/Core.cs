@@ -128,13 +128,13 @@ namespace UnityEngine
         {
             for (Type t = type; t != null && t != typeof(Component) && t != typeof(Object) && t != typeof(object); t = t.BaseType)
                 foreach (FieldInfo field in t.GetFields(Fields))
-                    if ((t != typeof(Behaviour) || field.Name == "enabledValue") && !field.IsNotSerialized && Copyable(field.FieldType))
+                    if ((t != typeof(Behaviour) || field.Name == "enabledValue") && !field.IsDefined(typeof(NonSerializedAttribute)) && Copyable(field.FieldType))
                         field.SetValue(to, CopyValue(field.GetValue(from), map));
         }
         static bool Copyable(Type t) => t.IsValueType || t == typeof(string) || typeof(Object).IsAssignableFrom(t)
             || t.IsArray && Copyable(t.GetElementType())
             || t.IsGenericType && t.GetGenericTypeDefinition() == typeof(List<>) && Copyable(t.GetGenericArguments()[0])
-            || t.IsClass && t.IsSerializable && !typeof(Delegate).IsAssignableFrom(t) && !(t.Namespace ?? "").StartsWith("System");
+            || t.IsClass && t.IsDefined(typeof(SerializableAttribute), false) && !typeof(Delegate).IsAssignableFrom(t) && !(t.Namespace ?? "").StartsWith("System");
         static object CopyValue(object value, Dictionary<Object, Object> map)
         {
             switch (value)
