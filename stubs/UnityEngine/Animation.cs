@@ -20,9 +20,6 @@ namespace UnityEngine
         public string functionName { get; set; } = "";
         public float time { get; set; }
         public int intParameter { get; set; }
-        public float floatParameter { get; set; }
-        public string stringParameter { get; set; } = "";
-        public Object objectReferenceParameter { get; set; }
         public SendMessageOptions messageOptions { get; set; } = SendMessageOptions.RequireReceiver;
         public bool isFiredByAnimator => fired;
         public AnimatorClipInfo animatorClipInfo
@@ -243,9 +240,6 @@ namespace UnityEngine
                     object value;
                     if (p == typeof(AnimationEvent)) value = e;
                     else if (p == typeof(int)) value = e.intParameter;
-                    else if (p == typeof(float)) value = e.floatParameter;
-                    else if (p == typeof(string)) value = e.stringParameter;
-                    else if (typeof(Object).IsAssignableFrom(p)) value = p.IsInstanceOfType(e.objectReferenceParameter) ? e.objectReferenceParameter : null;
                     else { Debug.LogError("AnimationEvent '" + e.functionName + "' has an unsupported parameter type " + p.Name); continue; }
                     args = new[] { value };
                 }

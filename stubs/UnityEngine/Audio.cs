@@ -1,8 +1,7 @@
-// Stand-in for Unity's audio: AudioClip holding PCM samples (Create/SetData/GetData) and AudioSource
-// with plain playback state (nothing is heard): the clip's time advances with pitch each frame and
-// stops at the clip's end unless looping; one-shots are kept until their clip has played out.
+// Stand-in for Unity's audio: AudioClip holding PCM samples (Create/SetData) and AudioSource with
+// plain playback state (nothing is heard): the clip's time advances with pitch each frame and stops
+// at the clip's end unless looping.
 using System;
-using System.Collections.Generic;
 
 namespace UnityEngine
 {
@@ -35,14 +34,6 @@ namespace UnityEngine
             for (int i = 0; i < Math.Min(data.Length, total); i++) this.data[(start + i) % total] = data[i];
             return true;
         }
-        public bool GetData(float[] data, int offsetSamples)
-        {
-            if (data == null) throw new ArgumentNullException(nameof(data));
-            if (offsetSamples < 0 || offsetSamples >= samples) throw new ArgumentException("AudioClip.GetData failed; invalid offsetSamples");
-            int total = this.data.Length, start = offsetSamples * channels;
-            for (int i = 0; i < Math.Min(data.Length, total); i++) data[i] = this.data[(start + i) % total];
-            return true;
-        }
         protected override Object CloneObject()
         {
             var copy = (AudioClip)base.CloneObject();
@@ -55,10 +46,8 @@ namespace UnityEngine
     {
         AudioClip clipValue;
         float volumeValue = 1f, pitchValue = 1f, spatialBlendValue, maxDistanceValue = 500f;
-        int priorityValue = 128;
         [NonSerialized] bool playing;
         [NonSerialized] float playTime;
-        [NonSerialized] List<(AudioClip clip, float volumeScale, float remaining)> shots = new List<(AudioClip, float, float)>();
 
         public AudioClip clip
         {
@@ -72,18 +61,13 @@ namespace UnityEngine
         public float spatialBlend { get => spatialBlendValue; set => spatialBlendValue = Mathf.Clamp01(value); }
         public float maxDistance { get => maxDistanceValue; set => maxDistanceValue = Mathf.Max(0f, value); }
         public AudioRolloffMode rolloffMode { get; set; } = AudioRolloffMode.Logarithmic;
-        public int priority { get => priorityValue; set => priorityValue = Mathf.Clamp(value, 0, 256); }
         /// <summary>Playback position in seconds of the clip.</summary>
         public float time
         {
             get => playTime;
             set { if (clipValue) playTime = Mathf.Clamp(value, 0f, clipValue.length); }
         }
-        /// <summary>True while the clip or any one-shot is sounding.</summary>
-        public bool isPlaying => playing || shots.Count > 0;
-        /// <summary>Stand-in only (Unity exposes no such list): the one-shots still sounding, with
-        /// their volume scale and the clip seconds left to play.</summary>
-        public IReadOnlyList<(AudioClip clip, float volumeScale, float remaining)> oneShots => shots;
+        public bool isPlaying => playing;
 
         public void Play()
         {
@@ -92,14 +76,7 @@ namespace UnityEngine
             playing = true;
             playTime = 0f;
         }
-        public void Stop() { playing = false; playTime = 0f; shots.Clear(); }
-        public void PlayOneShot(AudioClip clip) => PlayOneShot(clip, 1f);
-        public void PlayOneShot(AudioClip clip, float volumeScale)
-        {
-            if (!clip) { Debug.LogError("PlayOneShot was called with a null AudioClip."); return; }
-            if (!isActiveAndEnabled) { Debug.LogWarning("Can not play a disabled audio source"); return; }
-            shots.Add((clip, volumeScale, clip.length));
-        }
+        public void Stop() { playing = false; playTime = 0f; }
 
         internal override void Message(string message)
         {
@@ -108,21 +85,12 @@ namespace UnityEngine
         }
         internal override void EngineUpdate(float dt)
         {
-            float step = dt * pitchValue;
-            if (playing)
-            {
-                float length = clipValue ? clipValue.length : 0f, t = playTime + step;
-                if (!clipValue) { playing = false; t = 0f; }
-                else if (loop && length > 0f) { t %= length; if (t < 0f) t += length; }
-                else if (t >= length || t < 0f) { playing = false; t = 0f; }
-                playTime = t;
-            }
-            for (int i = shots.Count - 1; i >= 0; i--)
-            {
-                var s = shots[i];
-                s.remaining -= Math.Abs(step);
-                if (s.remaining <= 0f || !s.clip) shots.RemoveAt(i); else shots[i] = s;
-            }
+            if (!playing) return;
+            float length = clipValue ? clipValue.length : 0f, t = playTime + dt * pitchValue;
+            if (!clipValue) { playing = false; t = 0f; }
+            else if (loop && length > 0f) { t %= length; if (t < 0f) t += length; }
+            else if (t >= length || t < 0f) { playing = false; t = 0f; }
+            playTime = t;
         }
     }
 }

@@ -459,10 +459,8 @@ namespace UnityEngine
     public static class Time
     {
         public static float deltaTime { get; internal set; }
-        public static float fixedDeltaTime { get; set; } = 0.02f;
         public static float time { get; internal set; }
         public static float realtimeSinceStartup { get; internal set; }
-        public static int frameCount { get; internal set; }
     }
 
     public static class Application
@@ -496,8 +494,7 @@ namespace UnityEngine
         /// components, LateUpdate, then the destructions due.</summary>
         public static void Step(float dt)
         {
-            Time.deltaTime = dt; Time.fixedDeltaTime = dt;
-            Time.time += dt; Time.realtimeSinceStartup += dt; Time.frameCount++;
+            Time.deltaTime = dt; Time.time += dt; Time.realtimeSinceStartup += dt;
             Starts();
             Each("FixedUpdate");
             Starts();

@@ -183,7 +183,7 @@ namespace UnityEngine
         }
 
         /// <summary>A live particle, in the system's simulation space (rotation3D in degrees, as in Unity).</summary>
-        public struct Particle
+        internal struct Particle
         {
             public Vector3 position { get; set; }
             public Vector3 velocity { get; set; }

@@ -750,11 +750,6 @@ namespace UnityEngine
             if (index < 0 || index >= points.Length) { Debug.LogError("LineRenderer.SetPosition index out of bounds!"); return; }
             points[index] = position;
         }
-        public Vector3 GetPosition(int index)
-        {
-            if (index < 0 || index >= points.Length) { Debug.LogError("LineRenderer.GetPosition index out of bounds!"); return Vector3.zero; }
-            return points[index];
-        }
         /// <summary>Sets the first positionCount points (positionCount itself is not changed), as in Unity.</summary>
         public void SetPositions(Vector3[] positions)
         {
