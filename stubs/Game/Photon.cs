@@ -110,16 +110,22 @@ namespace Photon
 
 /// <summary>
 /// Stand-in network for two runs on one machine: every event this peer raises is appended, with
-/// the time since joining that it was raised, to its outgoing file; the other peer's file is read as
-/// it grows and each event is delivered once this peer has been in the room as long, as coming from
-/// its sender. A run
-/// started after the other has finished replays it in step.
+/// the time since joining that it was raised, to its outgoing file, and so is this peer's clock
+/// each frame; the other peer's file is read as it grows and each event is delivered once this peer
+/// has been in the room as long, as coming from its sender. While the other peer is running, a
+/// frame waits for its clock to catch up, so the two keep in step; a run started after the other has
+/// finished replays it in step.
 /// </summary>
 public sealed class PhotonFileLink : UnityEngine.MonoBehaviour
 {
+    // A peer whose clock has not moved for this many real seconds is idle or gone: nobody waits for it,
+    // nor for a peer not seen yet.
+    const double Idle = 2.0;
     string outgoing, incoming;
     long read;
-    float joined;
+    float joined, peerClock;
+    bool peerSeen, peerLeft;
+    readonly System.Diagnostics.Stopwatch sincePeerMoved = System.Diagnostics.Stopwatch.StartNew();
     readonly Queue<string[]> pending = new Queue<string[]>();
 
     /// <summary>Joins a two-player room (the master is 1, the client 2) linked through these files.</summary>
@@ -134,28 +140,47 @@ public sealed class PhotonFileLink : UnityEngine.MonoBehaviour
         link.incoming = path + (master ? ".client" : ".master");
         File.WriteAllText(link.outgoing, "");
         PhotonNetwork.Transport = link.Send;
+        AppDomain.CurrentDomain.ProcessExit += (sender, e) => link.Leave();
         return link;
     }
 
+    float Clock => Time.time - joined;
+
     void Send(byte code, object content, int[] targets)
     {
-        string line = string.Join("\t", (Time.time - joined).ToString("R", CultureInfo.InvariantCulture), PhotonNetwork.player.ID.ToString(),
-            targets == null ? "-" : string.Join(",", targets), code.ToString(), Convert.ToBase64String(PhotonCodec.Write(content)));
-        File.AppendAllText(outgoing, line + "\n");
+        File.AppendAllText(outgoing, string.Join("\t", Clock.ToString("R", CultureInfo.InvariantCulture), PhotonNetwork.player.ID.ToString(),
+            targets == null ? "-" : string.Join(",", targets), code.ToString(), Convert.ToBase64String(PhotonCodec.Write(content))) + "\n");
+    }
+
+    void Leave() { if (outgoing != null) File.AppendAllText(outgoing, "left\n"); outgoing = null; }
+    void OnDestroy() => Leave();
+
+    void Read()
+    {
+        if (!File.Exists(incoming)) return;
+        using (var stream = new FileStream(incoming, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
+        {
+            stream.Position = read;
+            string text = new StreamReader(stream).ReadToEnd();
+            text = text.Substring(0, text.LastIndexOf('\n') + 1);
+            read += System.Text.Encoding.UTF8.GetByteCount(text);
+            foreach (string line in text.Split(new[] { '\n' }, StringSplitOptions.RemoveEmptyEntries))
+            {
+                string[] fields = line.Split('\t');
+                if (fields[0] == "left") peerLeft = true;
+                else if (fields[0] == "clock") { peerClock = float.Parse(fields[1], CultureInfo.InvariantCulture); peerSeen = true; sincePeerMoved.Restart(); }
+                else pending.Enqueue(fields);
+            }
+        }
     }
 
     void Update()
     {
-        if (File.Exists(incoming))
-            using (var stream = new FileStream(incoming, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
-            {
-                stream.Position = read;
-                string text = new StreamReader(stream).ReadToEnd();
-                int end = text.LastIndexOf('\n') + 1;
-                read += System.Text.Encoding.UTF8.GetByteCount(text.Substring(0, end));
-                foreach (string line in text.Substring(0, end).Split(new[] { '\n' }, StringSplitOptions.RemoveEmptyEntries)) pending.Enqueue(line.Split('\t'));
-            }
-        while (pending.Count > 0 && float.Parse(pending.Peek()[0], CultureInfo.InvariantCulture) <= Time.time - joined)
+        if (outgoing == null) return;
+        File.AppendAllText(outgoing, "clock\t" + Clock.ToString("R", CultureInfo.InvariantCulture) + "\n");
+        Read();
+        while (peerSeen && !peerLeft && peerClock < Clock && sincePeerMoved.Elapsed.TotalSeconds < Idle) { System.Threading.Thread.Sleep(1); Read(); }
+        while (pending.Count > 0 && float.Parse(pending.Peek()[0], CultureInfo.InvariantCulture) <= Clock)
         {
             string[] e = pending.Dequeue();
             if (e[2] != "-" && !e[2].Split(',').Contains(PhotonNetwork.player.ID.ToString())) continue;
