@@ -17,7 +17,7 @@ public class WeaponTests
 
     static void Talk()
     {
-        var smith = Object.FindObjectOfType<NodeCanvas.DialogueTrees.DialogueTreeController>();
+        var smith = Object.FindObjectsOfType<NodeCanvas.DialogueTrees.DialogueTreeController>().Single();
         smith.StartDialogue(GameWorld.Player);
     }
 

@@ -110,7 +110,6 @@ public class Character : Photon.MonoBehaviour
         CharHurtType = down ? HurtType.Knockdown : HurtType.Hurt;
         knockback = down ? 2f : 0.5f;
         Debug.Log("[Knock] " + name + (down ? " is knocked down" : " staggers"));
-        if (down) Stability = 0f;
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -142,7 +141,8 @@ public class Character : Photon.MonoBehaviour
         if (WeaponHand) WeaponHand.localRotation = Quaternion.identity;
     }
 
-    /// <summary>The master answers a client's request for this character's state.</summary>
+    /// <summary>A client asks the master for this character's state; here that state travels in the
+    /// plug-in's own frames, so the master has nothing more to send.</summary>
     [PunRPC]
     public void RequestSyncInfo() { }
 }

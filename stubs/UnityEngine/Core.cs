@@ -35,7 +35,6 @@ namespace UnityEngine
 
         /// <summary>Destroys at the end of the current frame, like Unity.</summary>
         public static void Destroy(Object o) { if (o) Engine.QueueDestroy(o); }
-        public static void Destroy(Object o, float delay) { if (o) Engine.QueueDestroy(o, delay); }
         public static void DestroyImmediate(Object o) { if (o) Engine.DestroyNow(o); }
         public static void DontDestroyOnLoad(Object o)
         {
@@ -45,25 +44,19 @@ namespace UnityEngine
         internal virtual void OnDestroyed() { }
         protected virtual Object CloneObject() => (Object)MemberwiseClone();
 
-        public static T Instantiate<T>(T original) where T : Object
+        public static T Instantiate<T>(T original) where T : Object => Instantiate(original, null);
+        /// <summary>A copy; GameObjects and components copy their whole hierarchy, under the parent when one is given.</summary>
+        public static T Instantiate<T>(T original, Transform parent) where T : Object
         {
-            if (original is GameObject go) return (T)(Object)Cloner.Clone(go, null);
+            if (original is GameObject go) return (T)(Object)Cloner.Clone(go, parent);
             if (original is Component c)
             {
-                GameObject copy = Cloner.Clone(c.gameObject, null);
-                int index = c.gameObject.components.IndexOf(c);
-                return (T)(Object)copy.components[index];
+                GameObject copy = Cloner.Clone(c.gameObject, parent);
+                return (T)(Object)copy.components[c.gameObject.components.IndexOf(c)];
             }
             Object clone = original.CloneObject();
             clone.Reset(original.name + "(Clone)");
             return (T)clone;
-        }
-        public static T Instantiate<T>(T original, Transform parent) where T : Object
-        {
-            T clone = Instantiate(original);
-            GameObject go = clone as GameObject ?? (clone as Component)?.gameObject;
-            if (go) go.transform.SetParent(parent, false);
-            return clone;
         }
         internal void Reset(string newName)
         {
@@ -83,7 +76,6 @@ namespace UnityEngine
             }
             return found.ToArray();
         }
-        public static T FindObjectOfType<T>() where T : Object => FindObjectsOfType<T>().FirstOrDefault();
     }
 
     /// <summary>Copies a GameObject hierarchy the way Instantiate does: each component is made anew
@@ -454,18 +446,12 @@ namespace UnityEngine
         internal readonly float seconds;
         public WaitForSeconds(float seconds) { this.seconds = seconds; }
     }
-    public sealed class WaitForEndOfFrame : YieldInstruction { }
 
     public static class Time
     {
         public static float deltaTime { get; internal set; }
         public static float time { get; internal set; }
         public static float realtimeSinceStartup { get; internal set; }
-    }
-
-    public static class Application
-    {
-        public static bool isPlaying => true;
     }
 
     public static class Debug
@@ -485,7 +471,7 @@ namespace UnityEngine
         internal static readonly List<GameObject> Objects = new List<GameObject>();
         static readonly List<Behaviour> behaviours = new List<Behaviour>();
         static readonly List<Coroutine> coroutines = new List<Coroutine>();
-        static readonly List<(Object target, float at)> doomed = new List<(Object, float)>();
+        static readonly List<Object> doomed = new List<Object>();
 
         internal static void Register(Behaviour b) { if (!behaviours.Contains(b)) behaviours.Add(b); }
         internal static void Unregister(Behaviour b) => behaviours.Remove(b);
@@ -562,11 +548,11 @@ namespace UnityEngine
             c.done = true;
         }
 
-        internal static void QueueDestroy(Object target, float delay = 0f)
+        internal static void QueueDestroy(Object target)
         {
-            if (target.destroyQueued && delay <= 0f) return;
-            target.destroyQueued = delay <= 0f;
-            doomed.Add((target, Time.time + delay));
+            if (target.destroyQueued) return;
+            target.destroyQueued = true;
+            doomed.Add(target);
         }
         internal static void DestroyNow(Object target)
         {
@@ -574,18 +560,21 @@ namespace UnityEngine
             target.OnDestroyed();
             target.destroyed = true;
         }
-        /// <summary>Carries out the destructions that are due.</summary>
+        /// <summary>Carries out the destructions asked for, and those they ask for in turn.</summary>
         public static void Flush()
         {
-            while (doomed.Any(d => d.at <= Time.time + 1e-6f))
-                foreach (var (target, at) in doomed.ToArray())
-                    if (at <= Time.time + 1e-6f) { doomed.Remove((target, at)); DestroyNow(target); }
+            while (doomed.Count > 0)
+            {
+                Object[] due = doomed.ToArray();
+                doomed.Clear();
+                foreach (Object target in due) DestroyNow(target);
+            }
         }
         /// <summary>Destroys every object, kept ones too, and stops every coroutine: a fresh start for the next host.</summary>
         public static void Reset()
         {
             foreach (GameObject go in Objects.ToArray()) if (go && go.transform.parent == null) DestroyNow(go);
-            foreach (var (target, _) in doomed) DestroyNow(target);
+            foreach (Object target in doomed) DestroyNow(target);
             doomed.Clear(); coroutines.Clear();
         }
         /// <summary>Destroys every object of the given scene, as unloading it does.</summary>
