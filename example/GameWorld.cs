@@ -15,6 +15,8 @@ using UnityEngine.SceneManagement;
 public static class GameWorld
 {
     public const string GuardianScene = "ChersoneseNewTerrain", TownScene = "CierzoNewTerrain";
+    /// <summary>The length of a frame: the world runs at 30 frames a second.</summary>
+    public const float Frame = 1f / 30f;
     public static readonly Vector3 GuardianSpot = new Vector3(974.2406f, 29.694042f, 1107.3657f);
     public static Character Player;
     public static DialoguePanel Panel;
@@ -128,17 +130,16 @@ public static class GameWorld
     /// <summary>Walks the player toward a point at 4 m/s until there (or 60 s have passed).</summary>
     public static Vector3 Walk(Vector3 goal)
     {
-        const float frame = 1f / 30f;
-        for (float t = 0f; t < 60f && Player.Alive; t += frame)
+        for (float t = 0f; t < 60f && Player.Alive; t += Frame)
         {
             Vector3 way = Vector3.ProjectOnPlane(goal - Player.transform.position, Vector3.up);
             if (way.magnitude < 0.3f) break;
             if (!Player.IsInKnockback)
             {
                 Player.transform.rotation = Quaternion.LookRotation(way);
-                Player.CharacterController.Move(way.normalized * Mathf.Min(4f * frame, way.magnitude) + Vector3.down * 0.5f);
+                Player.CharacterController.Move(way.normalized * Mathf.Min(4f * Frame, way.magnitude) + Vector3.down * 0.5f);
             }
-            Engine.Step(frame);
+            Engine.Step(Frame);
         }
         return Player.transform.position;
     }

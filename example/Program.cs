@@ -10,7 +10,7 @@ using UnityEngine;
 /// </summary>
 public static class Program
 {
-    const float Frame = 1f / 30f;
+    const float Frame = GameWorld.Frame;
 
     public static int Main(string[] args)
     {

@@ -10,7 +10,7 @@ using Xunit;
 /// <summary>Starts the example's world with the plug-in, as the example does, in a fresh config folder.</summary>
 static class Game
 {
-    public const float Frame = 1f / 30f;
+    public const float Frame = GameWorld.Frame;
     public static string Config;
     public static readonly System.Text.StringBuilder Log = new System.Text.StringBuilder();
 
