@@ -279,7 +279,7 @@ namespace LeylineGuardian
                     // The lease marks whether this target was a direct hit and is disposed right
                     // after the damage call.
                     using var followup = new HammerFollowupLease(character, direct != null && direct.Contains(character));
-                    LeylineWeaponHits.Damage(weapon, character, contact, 10, 14, 65);
+                    LeylineWeaponHits.Damage(weapon, character, contact, 10, 14, 65, true, true);
                 }
             }
         }

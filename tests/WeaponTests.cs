@@ -93,12 +93,15 @@ public class WeaponTests
     [Fact]
     public void FaultPulsePlaysTheSmashAndItsImpactShakesTheGroundAroundIt()
     {
-        Foes(9024782, 3);
+        Character[] foes = Foes(9024782, 3);
         GameWorld.Player.SendPerformAttackTrivial(2, 2, false);
         Game.Run(0.5f);
         Assert.Equal("Faultbreaker overhead smash", GameWorld.Player.Animator.GetCurrentAnimatorClipInfo(0)[0].clip.name);
         Game.Run(1f);
         Assert.Equal(4, Game.Log.ToString().Split('\n').Count(l => l.Contains("Player -> Bandit: 10 Physical + 14 Ethereal")));
+        // A foe the wave alone reaches is knocked down and gains Pain.
+        Assert.Contains("Pain", foes[1].StatusEffects);
+        Assert.Equal(Character.HurtType.Knockdown, foes[1].CharHurtType);
         Game.Log.Clear();
         GameWorld.Player.SendPerformAttackTrivial(2, 2, false);
         Game.Run(2f);
