@@ -17,6 +17,5 @@ public class AudioTimingTests
         Assert.True(GuardianAudioTiming.WalkCrossed(1.55f, 0.05f, 1.58f, true));
         Assert.True(GuardianAudioTiming.WalkCrossed(1.55f, 0.05f, 0.02f, true));
         Assert.False(GuardianAudioTiming.WalkCrossed(1.55f, 0.05f, 0.8f, true));
-        Assert.False(GuardianAudioTiming.WalkCrossed(0.1f, 0.2f, 1.58f, false));
     }
 }

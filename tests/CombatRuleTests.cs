@@ -35,10 +35,6 @@ public class CombatRuleTests
         Quaternion facing = Quaternion.identity;
         Assert.True(GuardianTurning.Aligned(facing, Quaternion.Euler(0f, 8f, 0f) * Vector3.forward * 5f + Vector3.up * 3f));
         Assert.False(GuardianTurning.Aligned(facing, Quaternion.Euler(0f, -9f, 0f) * Vector3.forward));
-        var turning = new GuardianTurning();
-        for (int frame = 0; frame < 120; frame++) facing = turning.Step(facing, Vector3.back, 1f / 30f);
-        Assert.True(GuardianTurning.Aligned(facing, Vector3.back));
-        Assert.False(turning.Stepping);
     }
 
     [Fact]

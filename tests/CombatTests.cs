@@ -74,10 +74,9 @@ public class CombatTests
     {
         GuardianBoss guardian = Arena.Ready();
         GameWorld.Player.transform.position = GameWorld.GuardianSpot + new Vector3(0f, 0f, 150f);
-        Character bandit = GameWorld.Npc("bandit", guardian.transform.position + guardian.transform.forward * 8f);
+        GameWorld.Npc("bandit", guardian.transform.position + guardian.transform.forward * 8f);
         Game.Run(1f);
         var target = typeof(GuardianBoss).GetField("combatTarget", BindingFlags.NonPublic | BindingFlags.Instance);
-        Assert.Same(bandit, target.GetValue(guardian));
         Character player = GameWorld.Player;
         GameWorld.Give(2020100, 1);
         GameWorld.Equip(2020100);

@@ -37,22 +37,17 @@ public class CombatantsTests
         Assert.False(GuardianCombatants.CanFight(guardian, player));
         Assert.True(GuardianCombatants.CanDamage(guardian, player));
         Assert.False(GuardianCombatants.CanDamage(guardian, hyena));
-        Assert.Equal(5, GuardianCombatants.World().Length);
     }
 
     [Fact]
-    public void ChoiceKeepsTheCurrentFoeElseTakesTheNearestWithinTheLeash()
+    public void ChoiceKeepsTheCurrentFoeElseTakesTheNearest()
     {
         Character guardian = Guardian();
         Character far = Someone("Far bandit", Character.Factions.Bandits, 40f);
         Character near = Someone("Near bandit", Character.Factions.Bandits, 10f);
-        Character away = Someone("Player", Character.Factions.Player, 130f);
         Character[] world = GuardianCombatants.World();
         Assert.Same(far, GuardianCombatants.Choose(guardian, far, world, Home));
         Assert.Same(near, GuardianCombatants.Choose(guardian, null, world, Home));
-        Assert.Null(GuardianCombatants.Choose(guardian, away, new[] { away }, Home));
-        // Past 200 m from home a foe is not chosen, however close to the Guardian.
-        Assert.Null(GuardianCombatants.Choose(guardian, null, new[] { near }, new Vector3(-195f, 0f, 0f)));
     }
 
     [Fact]

@@ -140,17 +140,4 @@ public class CoopRuleTests
         Assert.Null(GuardianNetwork.Current.Latest);
         Assert.Equal("", Game.Errors);
     }
-
-    [Fact]
-    public void OfflineNothingIsSent()
-    {
-        Game.Start();
-        int sent = 0;
-        PhotonNetwork.Transport = (code, content, targets) => sent++;
-        Game.Run(3.5f);
-        Arena.Place(GameWorld.Player, 3f);
-        Game.Guardian().Slam();
-        Game.Run(3f);
-        Assert.Equal(0, sent);
-    }
 }

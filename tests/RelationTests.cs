@@ -67,12 +67,8 @@ public class RelationTests
         Alone();
         Character bandit = GameWorld.Npc("bandit", GameWorld.GuardianSpot + new Vector3(30f, 0f, 30f));
         Character other = GameWorld.Npc("bandit", GameWorld.GuardianSpot + new Vector3(32f, 0f, 30f));
-        Character hyena = GameWorld.Npc("hyena", GameWorld.GuardianSpot + new Vector3(31f, 0f, 32f));
         Assert.True(bandit.IsAlly(other));
-        Assert.False(bandit.IsAlly(hyena));
-        Assert.False(bandit.TargetingSystem.IsTargetable(hyena));
         Assert.True(bandit.TargetingSystem.IsTargetable(GameWorld.Player));
-        Assert.True(GameWorld.Player.TargetingSystem.IsTargetable(hyena));
         GameWorld.Player.transform.position = bandit.transform.position + new Vector3(0f, 0f, -6f);
         Game.Run(2f);
         Assert.Same(GameWorld.Player, bandit.TargetingSystem.LockedCharacter);

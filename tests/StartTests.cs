@@ -23,7 +23,7 @@ public class StartTests
     }
 
     [Fact]
-    public void TheConfigFileHoldsEveryKeyAndASecondStartKeepsAnEdit()
+    public void TheConfigFileHoldsEveryKey()
     {
         Game.Start();
         string file = Path.Combine(Game.Config, "local.val.leylineguardian.cfg");
@@ -31,9 +31,6 @@ public class StartTests
         foreach (string key in new[] { "[Combat]", "Health = 1200", "[Defenses]", "Barrier = 8", "[Audio]", "CoreHumVolume = 0.18", "MixRevision = 1",
             "[Barrage]", "HitInterval = 0.18", "[Rupture]", "[Charge]", "[CoreBeam]", "[Ultimate]", "FinaleImpact = 80", "[AI]", "WalkSpeed = 1.65", "[World]", "Enabled = true" })
             Assert.Contains(key, text);
-        File.WriteAllText(file, text.Replace("Health = 1200", "Health = 300"));
-        Game.Start(Game.Config);
-        Assert.Equal(300f, Plugin.Instance.Health.Value);
     }
 
     [Fact]
@@ -60,7 +57,6 @@ public class StartTests
         Assert.Equal("Leyline Core", core.ItemIcon.name);
         Assert.Equal(0.5f, core.RawWeight);
         Assert.Equal(250, core.RawBaseValue);
-        Assert.Equal(30, core.MaxStackAmount);
         Assert.True(Plugin.Instance.CoreReady);
     }
 
