@@ -1,6 +1,7 @@
-// Stand-in for the Unity engine's object model: Object with Unity's null semantics, GameObject,
-// Component, Transform with a real hierarchy, Behaviour/MonoBehaviour with their messages and
-// coroutines, Time, Debug and the frame loop that drives them (Engine.Step, stand-in only).
+// Stand-in for the Unity engine's object model: Object with Unity's null semantics, Destroy and
+// Instantiate, GameObject, Component, Transform with a real hierarchy, Behaviour/MonoBehaviour with
+// their messages and coroutines, scenes, Time, Debug and the frame loop that drives them (Engine.Step,
+// stand-in only).
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -19,7 +20,6 @@ namespace UnityEngine
 
         public virtual string name { get => objectName; set => objectName = value ?? ""; }
         public int GetInstanceID() => instanceID;
-        public override string ToString() => name + " (" + GetType().Name + ")";
 
         static bool IsNull(Object o) => (object)o == null || o.destroyed;
         public static implicit operator bool(Object o) => !IsNull(o);
@@ -161,7 +161,6 @@ namespace UnityEngine
         public string tag = "Untagged";
         public bool activeSelf { get; internal set; } = true;
 
-        public GameObject() : this("New Game Object") { }
         public GameObject(string name)
         {
             this.name = name;
@@ -170,7 +169,6 @@ namespace UnityEngine
             components.Add(transform);
             Engine.Objects.Add(this);
         }
-        public GameObject gameObject => this;
         public bool activeInHierarchy => !destroyed && activeSelf && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
 
         public void SetActive(bool value)
@@ -223,29 +221,6 @@ namespace UnityEngine
                 if (t.gameObject.activeInHierarchy || t == transform) { T found = t.gameObject.GetComponent<T>(); if (found != null) return found; }
             return default;
         }
-        /// <summary>Calls the named method on every MonoBehaviour of this object, as Unity does for animation events.</summary>
-        public void SendMessage(string methodName, object value = null, SendMessageOptions options = SendMessageOptions.RequireReceiver)
-        {
-            bool received = false;
-            foreach (Component c in components.ToArray())
-            {
-                if (!(c is MonoBehaviour mb) || !mb) continue;
-                for (Type type = c.GetType(); type != null && type != typeof(MonoBehaviour); type = type.BaseType)
-                {
-                    MethodInfo method = type.GetMethods(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly)
-                        .FirstOrDefault(m => m.Name == methodName && m.GetParameters().Length <= 1
-                            && (m.GetParameters().Length == 0 || value != null && m.GetParameters()[0].ParameterType.IsInstanceOfType(value)));
-                    if (method == null) continue;
-                    received = true;
-                    try { method.Invoke(c, method.GetParameters().Length == 0 ? null : new[] { value }); }
-                    catch (TargetInvocationException e) { Debug.LogException(e.InnerException); }
-                    break;
-                }
-            }
-            if (!received && options == SendMessageOptions.RequireReceiver)
-                Debug.LogError("SendMessage " + methodName + " has no receiver on " + name);
-        }
-        public void SendMessage(string methodName, SendMessageOptions options) => SendMessage(methodName, null, options);
         public bool CompareTag(string value) => tag == value;
 
         internal override void OnDestroyed()
@@ -271,14 +246,11 @@ namespace UnityEngine
         public GameObject gameObject { get; internal set; }
         public Transform transform => gameObject.transform;
         public override string name { get => gameObject ? gameObject.name : base.name; set { if (gameObject) gameObject.name = value; } }
-        public string tag { get => gameObject.tag; set => gameObject.tag = value; }
         public T GetComponent<T>() => gameObject.GetComponent<T>();
-        public Component GetComponent(Type type) => gameObject.GetComponent(type);
         public T[] GetComponents<T>() => gameObject.GetComponents<T>();
         public T GetComponentInChildren<T>(bool includeInactive = false) => gameObject.GetComponentInChildren<T>(includeInactive);
         public T[] GetComponentsInChildren<T>(bool includeInactive = false) => gameObject.GetComponentsInChildren<T>(includeInactive);
         public T GetComponentInParent<T>() => gameObject.GetComponentInParent<T>();
-        public void SendMessage(string methodName, object value = null, SendMessageOptions options = SendMessageOptions.RequireReceiver) => gameObject.SendMessage(methodName, value, options);
         public bool CompareTag(string value) => gameObject.CompareTag(value);
         internal override void OnDestroyed() { if (gameObject) gameObject.components.Remove(this); }
     }
@@ -347,7 +319,7 @@ namespace UnityEngine
         public Quaternion localRotation = Quaternion.identity;
         public Vector3 localScale = Vector3.one;
 
-        public Transform parent { get => parentTransform; set => SetParent(value, true); }
+        public Transform parent => parentTransform;
         public Transform root { get { Transform t = this; while (t.parentTransform != null) t = t.parentTransform; return t; } }
         public IEnumerator GetEnumerator() => children.ToArray().GetEnumerator();
 
@@ -404,8 +376,8 @@ namespace UnityEngine
                 return s;
             }
         }
-        public Vector3 eulerAngles { get => rotation.eulerAngles; set => rotation = Quaternion.Euler(value); }
-        public Vector3 forward { get => rotation * Vector3.forward; set => rotation = Quaternion.LookRotation(value); }
+        public Vector3 eulerAngles => rotation.eulerAngles;
+        public Vector3 forward => rotation * Vector3.forward;
         public Vector3 up => rotation * Vector3.up;
         public Vector3 right => rotation * Vector3.right;
         public void SetPositionAndRotation(Vector3 position, Quaternion rotation) { this.position = position; this.rotation = rotation; }
@@ -611,7 +583,7 @@ namespace UnityEngine.SceneManagement
     {
         static int nextHandle = 1;
         static Scene active = new Scene(nextHandle++, "");
-        internal static readonly Scene Persistent = new Scene(-1, "DontDestroyOnLoad");
+        internal static readonly Scene Persistent = new Scene(-1, "");
         public static event Events.UnityAction<Scene, Scene> activeSceneChanged;
         public static Scene GetActiveScene() => active;
         /// <summary>Makes a new scene of that name active, raises activeSceneChanged, then unloads the
