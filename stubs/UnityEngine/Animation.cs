@@ -1,8 +1,7 @@
-// Stand-in for Unity's Mecanim animation: Animator with a plain one-layer playback engine that plays
-// a controller's clips (through an AnimatorOverrideController's overrides) and fires their
-// AnimationEvents on the GameObject's scripts; RuntimeAnimatorController, AnimatorOverrideController,
-// AnimationClip, AnimationEvent, AnimatorClipInfo.
-// There are no curves, blend trees or state machines: a state is named after its original clip.
+// Stand-in for Unity's Mecanim animation: an Animator that plays one clip of its controller at a
+// time, once, from the start (through an AnimatorOverrideController's overrides), and calls the
+// clip's AnimationEvents on the GameObject's scripts as their times pass. A state is named after
+// its original clip; there are no curves, layers or blending.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -10,69 +9,37 @@ using System.Reflection;
 
 namespace UnityEngine
 {
-    public enum WrapMode { Default = 0, Once = 1, Clamp = 1, Loop = 2, PingPong = 4, ClampForever = 8 }
-
     public sealed class AnimationEvent
     {
-        [NonSerialized] bool fired;
-        [NonSerialized] AnimatorClipInfo clipInfo;
-
-        public string functionName { get; set; } = "";
+        public string functionName { get; set; }
         public float time { get; set; }
         public int intParameter { get; set; }
         public SendMessageOptions messageOptions { get; set; } = SendMessageOptions.RequireReceiver;
-        public bool isFiredByAnimator => fired;
-        public AnimatorClipInfo animatorClipInfo
-        {
-            get { if (!fired) throw new ArgumentException("AnimationEvent was not fired by Animator"); return clipInfo; }
-        }
+        public bool isFiredByAnimator { get; private set; }
+        public AnimatorClipInfo animatorClipInfo { get; private set; }
 
-        internal AnimationEvent Copy() { var e = (AnimationEvent)MemberwiseClone(); e.fired = false; e.clipInfo = default; return e; }
-        internal AnimationEvent Fired(AnimationClip clip, float weight)
+        internal AnimationEvent Fired(AnimationClip clip)
         {
-            AnimationEvent e = Copy();
-            e.fired = true;
-            e.clipInfo = new AnimatorClipInfo(clip, weight);
+            var e = (AnimationEvent)MemberwiseClone();
+            e.isFiredByAnimator = true;
+            e.animatorClipInfo = new AnimatorClipInfo(clip);
             return e;
         }
     }
 
     public struct AnimatorClipInfo
     {
-        internal AnimatorClipInfo(AnimationClip clip, float weight) { this.clip = clip; this.weight = weight; }
+        internal AnimatorClipInfo(AnimationClip clip) { this.clip = clip; }
         public AnimationClip clip { get; }
-        public float weight { get; }
+        // One clip plays at a time, at full weight.
+        public float weight => 1f;
     }
 
     public sealed class AnimationClip : Object
     {
-        AnimationEvent[] eventList = new AnimationEvent[0];
-
         // In Unity the length comes from the clip's curves; the stand-in holds no curves, so the host sets it.
         public float length { get; set; }
-        public WrapMode wrapMode { get; set; }
-        public bool isLooping => wrapMode == WrapMode.Loop;
-        // Unity hands out and stores copies, kept sorted by time.
-        public AnimationEvent[] events
-        {
-            get => eventList.Select(e => e.Copy()).ToArray();
-            set => eventList = Sorted(value ?? new AnimationEvent[0]);
-        }
-        public void AddEvent(AnimationEvent evt)
-        {
-            if (evt == null) throw new ArgumentNullException(nameof(evt));
-            eventList = Sorted(eventList.Append(evt));
-        }
-        static AnimationEvent[] Sorted(IEnumerable<AnimationEvent> list) =>
-            list.Where(e => e != null).Select(e => e.Copy()).OrderBy(e => e.time).ToArray();
-        internal AnimationEvent[] EventsNoCopy => eventList;
-
-        protected override Object CloneObject()
-        {
-            var copy = (AnimationClip)base.CloneObject();
-            copy.eventList = Sorted(eventList);
-            return copy;
-        }
+        public AnimationEvent[] events { internal get; set; } = new AnimationEvent[0];
     }
 
     public class RuntimeAnimatorController : Object
@@ -81,11 +48,10 @@ namespace UnityEngine
 
         // Unity has no public constructor (controllers are editor assets); a host without an editor
         // makes one from the clips whose states it holds. Each state is named after its clip.
-        public RuntimeAnimatorController(AnimationClip[] clips) { this.clips = clips == null ? new AnimationClip[0] : (AnimationClip[])clips.Clone(); }
-        internal RuntimeAnimatorController() { clips = new AnimationClip[0]; }
+        public RuntimeAnimatorController(AnimationClip[] clips) { this.clips = clips; }
+        internal RuntimeAnimatorController() { }
 
-        public AnimationClip[] animationClips => EffectiveClips();
-        internal virtual AnimationClip[] EffectiveClips() => (AnimationClip[])clips.Clone();
+        public AnimationClip[] animationClips => clips;
         /// <summary>The clips of the root controller, whose names are the state names.</summary>
         internal virtual AnimationClip[] StateClips() => clips;
         /// <summary>The clip that plays for a state whose original clip is given.</summary>
@@ -94,54 +60,31 @@ namespace UnityEngine
 
     public class AnimatorOverrideController : RuntimeAnimatorController
     {
-        RuntimeAnimatorController controller;
-        Dictionary<AnimationClip, AnimationClip> overrides = new Dictionary<AnimationClip, AnimationClip>();
+        readonly RuntimeAnimatorController controller;
+        readonly Dictionary<AnimationClip, AnimationClip> overrides = new Dictionary<AnimationClip, AnimationClip>();
 
-        public AnimatorOverrideController(RuntimeAnimatorController controller) { runtimeAnimatorController = controller; }
-
-        public RuntimeAnimatorController runtimeAnimatorController
-        {
-            get => controller;
-            set
-            {
-                if (ReferenceEquals(value, this)) throw new ArgumentException("An AnimatorOverrideController cannot override itself");
-                controller = value;
-                var originals = new HashSet<AnimationClip>(Originals());
-                foreach (AnimationClip key in overrides.Keys.ToArray()) if (!originals.Contains(key)) overrides.Remove(key);
-            }
-        }
-        AnimationClip[] Originals() => controller ? controller.EffectiveClips().Where(c => (object)c != null).Distinct().ToArray() : new AnimationClip[0];
+        public AnimatorOverrideController(RuntimeAnimatorController controller) { this.controller = controller; }
 
         public void GetOverrides(List<KeyValuePair<AnimationClip, AnimationClip>> overrides)
         {
-            if (overrides == null) throw new ArgumentNullException(nameof(overrides));
             overrides.Clear();
-            foreach (AnimationClip original in Originals())
+            foreach (AnimationClip original in controller.animationClips)
                 overrides.Add(new KeyValuePair<AnimationClip, AnimationClip>(original, this.overrides.TryGetValue(original, out AnimationClip o) ? o : null));
         }
         public void ApplyOverrides(IList<KeyValuePair<AnimationClip, AnimationClip>> overrides)
         {
-            if (overrides == null) throw new ArgumentNullException(nameof(overrides));
-            var originals = new HashSet<AnimationClip>(Originals());
             foreach (KeyValuePair<AnimationClip, AnimationClip> pair in overrides)
             {
-                if ((object)pair.Key == null || !originals.Contains(pair.Key)) continue;
                 if ((object)pair.Value == null) this.overrides.Remove(pair.Key);
                 else this.overrides[pair.Key] = pair.Value;
             }
         }
 
-        internal override AnimationClip[] EffectiveClips() => controller ? controller.EffectiveClips().Select(Override).ToArray() : new AnimationClip[0];
-        internal override AnimationClip[] StateClips() => controller ? controller.StateClips() : new AnimationClip[0];
-        internal override AnimationClip Resolve(AnimationClip stateClip) => controller ? Override(controller.Resolve(stateClip)) : null;
-        AnimationClip Override(AnimationClip original) =>
-            (object)original != null && overrides.TryGetValue(original, out AnimationClip o) && o ? o : original;
-
-        protected override Object CloneObject()
+        internal override AnimationClip[] StateClips() => controller.StateClips();
+        internal override AnimationClip Resolve(AnimationClip stateClip)
         {
-            var copy = (AnimatorOverrideController)base.CloneObject();
-            copy.overrides = new Dictionary<AnimationClip, AnimationClip>(overrides);
-            return copy;
+            AnimationClip original = controller.Resolve(stateClip);
+            return overrides.TryGetValue(original, out AnimationClip o) && o ? o : original;
         }
     }
 
@@ -151,7 +94,6 @@ namespace UnityEngine
         RuntimeAnimatorController controller;
         [NonSerialized] AnimationClip playing;
         [NonSerialized] float playTime;
-        [NonSerialized] bool fresh;
         [NonSerialized] int playID;
 
         public RuntimeAnimatorController runtimeAnimatorController
@@ -159,28 +101,24 @@ namespace UnityEngine
             get => controller;
             set { if (ReferenceEquals(value, controller)) return; controller = value; StopPlayback(); }
         }
-        public bool applyRootMotion { get; set; }
-        // There are no rigs here, so no animator has a humanoid avatar.
+        // There are no rigs here: no root motion, and no animator has a humanoid avatar.
+        public bool applyRootMotion { set { } }
         public bool isHuman => false;
 
         /// <summary>Starts the state named after an original clip of the controller; an override
         /// controller plays the clip that overrides it. The state advances on the next frame.</summary>
-        public void Play(string stateName, int layer = -1, float normalizedTime = float.NegativeInfinity)
+        public void Play(string stateName)
         {
-            if (!controller) { Debug.LogWarning("Animator is not playing an AnimatorController"); return; }
+            if (!controller) return;
             AnimationClip state = controller.StateClips().FirstOrDefault(c => c && c.name == stateName);
-            if (!state) { Debug.LogWarning("Animator.GotoState: State could not be found"); return; }
+            if (!state) return;
             StopPlayback();
-            AnimationClip clip = controller.Resolve(state);
-            if (!clip) return;
-            playing = clip;
-            playTime = float.IsNegativeInfinity(normalizedTime) ? 0f : Mathf.Max(0f, normalizedTime) * clip.length;
-            fresh = true;
+            playing = controller.Resolve(state);
         }
         public AnimatorClipInfo[] GetCurrentAnimatorClipInfo(int layerIndex) =>
-            layerIndex == 0 && playing ? new[] { new AnimatorClipInfo(playing, 1f) } : new AnimatorClipInfo[0];
+            layerIndex == 0 && playing ? new[] { new AnimatorClipInfo(playing) } : new AnimatorClipInfo[0];
 
-        void StopPlayback() { playing = null; playTime = 0f; fresh = false; playID++; }
+        void StopPlayback() { playing = null; playTime = 0f; playID++; }
         internal override void Message(string message) { if (message == "OnDisable") StopPlayback(); }
 
         internal override void EngineUpdate(float dt)
@@ -189,40 +127,25 @@ namespace UnityEngine
             if (!playing) { StopPlayback(); return; }
             AnimationClip clip = playing;
             int id = playID;
-            float length = clip.length, from = playTime, now = playTime + dt;
-            bool includeFrom = fresh;
-            fresh = false;
-            if (!clip.isLooping || length <= 0f)
-            {
-                Fire(clip, from, Mathf.Min(now, length), includeFrom, id);
-                if (id != playID) return;
-                if (now >= length) StopPlayback(); else playTime = now;
-                return;
-            }
-            while (true)
-            {
-                Fire(clip, from, Mathf.Min(now, length), includeFrom, id);
-                if (id != playID) return;
-                if (now < length) { playTime = now; return; }
-                now -= length; from = 0f; includeFrom = true;
-            }
+            float now = playTime + dt;
+            Fire(clip, playTime, Mathf.Min(now, clip.length), id);
+            if (id != playID) return;
+            if (now >= clip.length) StopPlayback(); else playTime = now;
         }
 
-        /// <summary>Fires the clip's events whose time lies in (from, to], or [from, to] on the first frame.</summary>
-        void Fire(AnimationClip clip, float from, float to, bool includeFrom, int id)
+        /// <summary>Fires the clip's events whose time lies in (from, to].</summary>
+        void Fire(AnimationClip clip, float from, float to, int id)
         {
-            foreach (AnimationEvent e in clip.EventsNoCopy)
+            foreach (AnimationEvent e in clip.events)
             {
-                if (e.time < from || e.time == from && !includeFrom) continue;
-                if (e.time > to) break;
-                Dispatch(e.Fired(clip, 1f), clip);
+                if (e.time <= from || e.time > to) continue;
+                Dispatch(e.Fired(clip), clip);
                 if (id != playID || !this) return;
             }
         }
 
         /// <summary>Calls the event's function on every script of this GameObject, as Unity does. The
-        /// argument follows the receiver's parameter: the event itself, or its int, float, string or
-        /// object parameter.</summary>
+        /// argument follows the receiver's parameter: the event itself or its int parameter.</summary>
         void Dispatch(AnimationEvent e, AnimationClip clip)
         {
             bool received = false;
@@ -232,22 +155,14 @@ namespace UnityEngine
                 MethodInfo method = Receiver(c.GetType(), e.functionName);
                 if (method == null) continue;
                 received = true;
-                ParameterInfo[] parameters = method.GetParameters();
                 object[] args = null;
-                if (parameters.Length == 1)
-                {
-                    Type p = parameters[0].ParameterType;
-                    object value;
-                    if (p == typeof(AnimationEvent)) value = e;
-                    else if (p == typeof(int)) value = e.intParameter;
-                    else { Debug.LogError("AnimationEvent '" + e.functionName + "' has an unsupported parameter type " + p.Name); continue; }
-                    args = new[] { value };
-                }
+                if (method.GetParameters().Length == 1)
+                    args = new[] { method.GetParameters()[0].ParameterType == typeof(AnimationEvent) ? e : (object)e.intParameter };
                 try { method.Invoke(c, args); }
                 catch (TargetInvocationException ex) { Debug.LogException(ex.InnerException); }
             }
             if (!received && e.messageOptions == SendMessageOptions.RequireReceiver)
-                Debug.LogError("AnimationEvent '" + e.functionName + "' on animation '" + clip.name + "' has no receiver! Are you missing a component?");
+                Debug.LogError("Animation event " + e.functionName + " of clip " + clip.name + " found no script to call");
         }
         static MethodInfo Receiver(Type type, string name)
         {

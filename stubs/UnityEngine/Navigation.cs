@@ -5,32 +5,26 @@
 // sampled ends; agent types and area masks are accepted and not distinguished.
 namespace UnityEngine.AI
 {
-    public enum NavMeshPathStatus { PathComplete, PathPartial, PathInvalid }
+    public enum NavMeshPathStatus { PathComplete, PathInvalid }
 
     public struct NavMeshHit
     {
-        Vector3 m_Position, m_Normal;
-        float m_Distance;
-        internal NavMeshHit(Vector3 position, Vector3 normal, float distance) { m_Position = position; m_Normal = normal; m_Distance = distance; hit = true; }
-        public Vector3 position => m_Position;
-        public Vector3 normal => m_Normal;
-        public float distance => m_Distance;
+        internal NavMeshHit(Vector3 position) { this.position = position; hit = true; }
+        public Vector3 position { get; }
         public bool hit { get; }
     }
 
     public struct NavMeshQueryFilter
     {
-        public int agentTypeID { get; set; }
-        public int areaMask { get; set; }
+        public int agentTypeID { set { } }
+        public int areaMask { set { } }
     }
 
     public sealed class NavMeshPath
     {
-        Vector3[] points = new Vector3[0];
-        public NavMeshPath() { }
-        public Vector3[] corners => (Vector3[])points.Clone();
-        public NavMeshPathStatus status { get; internal set; } = NavMeshPathStatus.PathInvalid;
-        internal void Set(NavMeshPathStatus value, params Vector3[] corners) { status = value; points = corners; }
+        public Vector3[] corners { get; private set; }
+        public NavMeshPathStatus status { get; private set; }
+        internal void Set(NavMeshPathStatus value, params Vector3[] corners) { status = value; this.corners = corners; }
     }
 
     public sealed class NavMeshAgent : Behaviour
@@ -46,10 +40,9 @@ namespace UnityEngine.AI
 
         /// <summary>The walkable ground nearest to the point straight above or below it, within
         /// maxDistance.</summary>
-        public static bool SamplePosition(Vector3 sourcePosition, out NavMeshHit hit, float maxDistance, int areaMask)
+        public static bool SamplePosition(Vector3 sourcePosition, out NavMeshHit hit, float maxDistance, NavMeshQueryFilter filter)
         {
             hit = default;
-            if (!(maxDistance > 0f)) return false;
             float best = float.PositiveInfinity;
             foreach (RaycastHit ground in Physics.RaycastAll(sourcePosition + Vector3.up * maxDistance, Vector3.down,
                 2f * maxDistance, Physics.AllLayers, QueryTriggerInteraction.Ignore))
@@ -58,19 +51,17 @@ namespace UnityEngine.AI
                 if (ground.normal.y < Walkable - 1e-4f || distance > maxDistance || distance >= best
                     || ground.collider.GetComponentInParent<CharacterController>()) continue;
                 best = distance;
-                hit = new NavMeshHit(ground.point, ground.normal, distance);
+                hit = new NavMeshHit(ground.point);
             }
             return hit.hit;
         }
-        public static bool SamplePosition(Vector3 sourcePosition, out NavMeshHit hit, float maxDistance, NavMeshQueryFilter filter) =>
-            SamplePosition(sourcePosition, out hit, maxDistance, filter.areaMask);
 
         /// <summary>A straight path between the ground under both ends; invalid (and false) when an
         /// end has no ground within a metre.</summary>
-        public static bool CalculatePath(Vector3 sourcePosition, Vector3 targetPosition, int areaMask, NavMeshPath path)
+        public static bool CalculatePath(Vector3 sourcePosition, Vector3 targetPosition, NavMeshQueryFilter filter, NavMeshPath path)
         {
-            if (!SamplePosition(sourcePosition, out NavMeshHit start, PathSampleDistance, areaMask)
-                || !SamplePosition(targetPosition, out NavMeshHit end, PathSampleDistance, areaMask))
+            if (!SamplePosition(sourcePosition, out NavMeshHit start, PathSampleDistance, filter)
+                || !SamplePosition(targetPosition, out NavMeshHit end, PathSampleDistance, filter))
             {
                 path.Set(NavMeshPathStatus.PathInvalid);
                 return false;
@@ -78,7 +69,5 @@ namespace UnityEngine.AI
             path.Set(NavMeshPathStatus.PathComplete, start.position, end.position);
             return true;
         }
-        public static bool CalculatePath(Vector3 sourcePosition, Vector3 targetPosition, NavMeshQueryFilter filter, NavMeshPath path) =>
-            CalculatePath(sourcePosition, targetPosition, filter.areaMask, path);
     }
 }

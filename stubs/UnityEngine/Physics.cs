@@ -1,21 +1,19 @@
-// Stand-in for Unity's physics (PhysX in the engine): Collider with its Box, Sphere and Capsule
-// kinds, CharacterController with a kinematic Move (slide along walls, climb steps, stay on the
-// ground), Rigidbody, LayerMask, RaycastHit and the Physics queries the plug-in makes (rays,
-// sphere and capsule casts, overlaps). Queries are computed exactly, in world space, over the
-// live colliders of the scene; transforms are always current, so nothing needs syncing.
+// Stand-in for Unity's physics (PhysX in the engine): Collider with its Box, Sphere and upright
+// Capsule kinds, CharacterController with a kinematic Move (slide along walls, climb steps, stay on
+// the ground), a Rigidbody that does nothing, LayerMask, RaycastHit and the Physics queries the
+// plug-in makes (rays, lines, sphere and capsule casts, overlaps). Queries are computed exactly, in
+// world space, over the live colliders of the scene; transforms are always current, so nothing
+// needs syncing.
 using System;
 using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    public enum QueryTriggerInteraction { UseGlobal, Ignore, Collide }
-
-    [Flags] public enum CollisionFlags { None = 0, Sides = 1, Above = 2, Below = 4 }
+    public enum QueryTriggerInteraction { Ignore, Collide }
 
     public struct LayerMask
     {
         int mask;
-        public int value { get => mask; set => mask = value; }
         public static implicit operator int(LayerMask layerMask) => layerMask.mask;
         public static implicit operator LayerMask(int intVal) => new LayerMask { mask = intVal };
     }
@@ -26,13 +24,13 @@ namespace UnityEngine
         public Vector3 normal { get; set; }
         public float distance { get; set; }
         public Collider collider { get; internal set; }
-        public Transform transform => collider ? collider.transform : null;
     }
 
     public class Rigidbody : Component
     {
-        public bool isKinematic { get; set; }
-        public bool useGravity { get; set; } = true;
+        // Nothing moves a rigidbody here, so its settings have no effect.
+        public bool isKinematic { set { } }
+        public bool useGravity { set { } }
     }
 
     public class Collider : Component
@@ -117,15 +115,11 @@ namespace UnityEngine
         public Vector3 center { get; set; }
         public float radius { get; set; } = .5f;
         public float height { get; set; } = 2f;
-        public int direction { get; set; } = 1;
-        internal override void Describe(ref int n) { Put(ref n, center); Put(ref n, radius); Put(ref n, height); Put(ref n, direction); }
+        internal override void Describe(ref int n) { Put(ref n, center); Put(ref n, radius); Put(ref n, height); }
         internal override Shape Build()
         {
             Transform t = transform; Vector3 s = t.lossyScale;
-            float along = Math.Abs(direction == 0 ? s.x : direction == 2 ? s.z : s.y);
-            float across = direction == 0 ? MaxAbs(s.y, s.z) : direction == 2 ? MaxAbs(s.x, s.y) : MaxAbs(s.x, s.z);
-            Vector3 axis = t.rotation * (direction == 0 ? Vector3.right : direction == 2 ? Vector3.forward : Vector3.up);
-            return Shape.Segment(t.TransformPoint(center), axis, Math.Abs(height) * along * .5, Math.Abs(radius) * across);
+            return Shape.Segment(t.TransformPoint(center), t.rotation * Vector3.up, Math.Abs(height * s.y) * .5, Math.Abs(radius) * MaxAbs(s.x, s.z));
         }
     }
 
@@ -153,9 +147,9 @@ namespace UnityEngine
         const double Skin = .005;
         static readonly List<Shape> obstacles = new List<Shape>();
 
-        public CollisionFlags Move(Vector3 motion)
+        public void Move(Vector3 motion)
         {
-            if (!Live) return CollisionFlags.None;
+            if (!Live) return;
             Transform t = transform;
             V start = t.position, move = motion;
             Shape self = GetShape();
@@ -174,19 +168,18 @@ namespace UnityEngine
             V from = m.pos;
             double snap = isGrounded && motion.y <= 0f ? step : 0;
             bool climbing = step > 0 && (motion.x != 0f || motion.z != 0f);
-            CollisionFlags flags = m.Go(move, step, snap, out bool grounded, out V support, out V contact);
+            m.Go(move, step, snap, out bool grounded, out V support, out V contact);
             double rise = m.pos.y - from.y, feet = from.y + m.low.y - m.r, limit = step + Math.Max(0f, motion.y) + .01;
             // A step onto ground higher than stepOffset above the feet, or that ended higher on a
             // slope too steep to stand on, is not taken: the move is done again without stepping.
             if (climbing && grounded && (contact.y - feet > limit || rise > limit || support.y < m.walkable && rise > 1e-3))
             {
                 m.pos = from;
-                flags = m.Go(move, 0, snap, out grounded, out support, out _);
+                m.Go(move, 0, snap, out grounded, out support, out _);
             }
             t.position = m.pos.F;
             isGrounded = grounded;
             velocity = Time.deltaTime > 0f ? ((m.pos - start) / Time.deltaTime).F : Vector3.zero;
-            return flags;
         }
 
         struct Mover
@@ -238,9 +231,8 @@ namespace UnityEngine
                 return moved;
             }
 
-            public CollisionFlags Go(V motion, double lift, double snap, out bool grounded, out V support, out V contact)
+            public void Go(V motion, double lift, double snap, out bool grounded, out V support, out V contact)
             {
-                var flags = CollisionFlags.None;
                 grounded = false; support = new V(0, 1, 0); contact = default;
                 V remaining = new V(motion.x, 0, motion.z);
                 if (remaining.Sq < 1e-14) lift = 0;
@@ -248,8 +240,7 @@ namespace UnityEngine
                 // Up: the upward part of the motion plus the step height.
                 if (up + lift > 0)
                 {
-                    raised = Travel(new V(0, 1, 0), up + lift, out bool ceiling, out _);
-                    if (ceiling && up > 0) flags |= CollisionFlags.Above;
+                    raised = Travel(new V(0, 1, 0), up + lift, out _, out _);
                 }
                 double stepped = Math.Min(lift, raised);
                 // Sideways: slide along walls and steep slopes, ride over walkable contacts.
@@ -258,7 +249,6 @@ namespace UnityEngine
                     double length = remaining.Length; V dir = remaining / length;
                     double moved = Travel(dir, length, out bool hit, out V n);
                     if (!hit) break;
-                    flags |= CollisionFlags.Sides;
                     remaining = dir * (length - moved);
                     if (n.y >= walkable) { remaining = remaining - n * V.Dot(remaining, n); continue; }
                     V across = new V(n.x, 0, n.z); double l = across.Length;
@@ -272,18 +262,16 @@ namespace UnityEngine
                 if (Sweep(below, reach + 2 * Skin, out double t, out V normal, out int which, out contact))
                 {
                     pos = pos + below * Math.Min(reach, Math.Max(0, t - Skin));
-                    grounded = true; flags |= CollisionFlags.Below;
+                    grounded = true;
                     support = obstacles[which].SupportNormal(contact, normal);
                 }
                 else pos = pos + below * (stepped + down);
-                return flags;
             }
         }
     }
 
     public static class Physics
     {
-        public const int DefaultRaycastLayers = ~(1 << 2);
         public const int AllLayers = -1;
         internal const double Contact = 1e-4;
         internal static readonly List<Collider> colliders = new List<Collider>();
@@ -363,69 +351,63 @@ namespace UnityEngine
             return count;
         }
 
-        public static bool Raycast(Vector3 origin, Vector3 direction, float maxDistance = Mathf.Infinity,
-            int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
-            Raycast(origin, direction, out _, maxDistance, layerMask, queryTriggerInteraction);
-        public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance = Mathf.Infinity,
-            int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
+        public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance,
+            int layerMask, QueryTriggerInteraction queryTriggerInteraction)
         {
             RayHits(origin, direction, maxDistance, layerMask, queryTriggerInteraction, true);
             hitInfo = found.Count > 0 ? found[0] : default;
             return found.Count > 0;
         }
-        public static bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance = Mathf.Infinity,
-            int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
-            Raycast(ray.origin, ray.direction, out hitInfo, maxDistance, layerMask, queryTriggerInteraction);
-        public static bool Linecast(Vector3 start, Vector3 end, int layerMask = DefaultRaycastLayers,
-            QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
+        public static bool Linecast(Vector3 start, Vector3 end, int layerMask,
+            QueryTriggerInteraction queryTriggerInteraction)
         {
             Vector3 d = end - start;
-            return Raycast(start, d, d.magnitude, layerMask, queryTriggerInteraction);
+            return Raycast(start, d, out _, d.magnitude, layerMask, queryTriggerInteraction);
         }
-        public static RaycastHit[] RaycastAll(Vector3 origin, Vector3 direction, float maxDistance = Mathf.Infinity,
-            int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
+        public static RaycastHit[] RaycastAll(Vector3 origin, Vector3 direction, float maxDistance,
+            int layerMask, QueryTriggerInteraction queryTriggerInteraction)
         {
             RayHits(origin, direction, maxDistance, layerMask, queryTriggerInteraction, false);
             return found.ToArray();
         }
-        public static int RaycastNonAlloc(Vector3 origin, Vector3 direction, RaycastHit[] results, float maxDistance = Mathf.Infinity,
-            int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
+        public static int RaycastNonAlloc(Vector3 origin, Vector3 direction, RaycastHit[] results, float maxDistance,
+            int layerMask, QueryTriggerInteraction queryTriggerInteraction)
         {
             RayHits(origin, direction, maxDistance, layerMask, queryTriggerInteraction, false);
             return Fill(found, results);
         }
-        public static RaycastHit[] SphereCastAll(Vector3 origin, float radius, Vector3 direction, float maxDistance = Mathf.Infinity,
-            int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
+        public static RaycastHit[] SphereCastAll(Vector3 origin, float radius, Vector3 direction, float maxDistance,
+            int layerMask, QueryTriggerInteraction queryTriggerInteraction)
         {
             CastHits(origin, origin, radius, direction, maxDistance, layerMask, queryTriggerInteraction);
             return found.ToArray();
         }
-        public static int SphereCastNonAlloc(Vector3 origin, float radius, Vector3 direction, RaycastHit[] results, float maxDistance = Mathf.Infinity,
-            int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
+        public static int SphereCastNonAlloc(Vector3 origin, float radius, Vector3 direction, RaycastHit[] results, float maxDistance,
+            int layerMask, QueryTriggerInteraction queryTriggerInteraction)
         {
             CastHits(origin, origin, radius, direction, maxDistance, layerMask, queryTriggerInteraction);
             return Fill(found, results);
         }
-        public static RaycastHit[] CapsuleCastAll(Vector3 point1, Vector3 point2, float radius, Vector3 direction, float maxDistance = Mathf.Infinity,
-            int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
+        public static RaycastHit[] CapsuleCastAll(Vector3 point1, Vector3 point2, float radius, Vector3 direction, float maxDistance,
+            int layerMask, QueryTriggerInteraction queryTriggerInteraction)
         {
             CastHits(point1, point2, radius, direction, maxDistance, layerMask, queryTriggerInteraction);
             return found.ToArray();
         }
-        public static Collider[] OverlapSphere(Vector3 position, float radius, int layerMask = AllLayers,
-            QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
+        public static Collider[] OverlapSphere(Vector3 position, float radius, int layerMask,
+            QueryTriggerInteraction queryTriggerInteraction)
         {
             Overlaps(position, position, radius, layerMask, queryTriggerInteraction);
             return overlapping.ToArray();
         }
-        public static int OverlapSphereNonAlloc(Vector3 position, float radius, Collider[] results, int layerMask = AllLayers,
-            QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
+        public static int OverlapSphereNonAlloc(Vector3 position, float radius, Collider[] results, int layerMask,
+            QueryTriggerInteraction queryTriggerInteraction)
         {
             Overlaps(position, position, radius, layerMask, queryTriggerInteraction);
             return Fill(overlapping, results);
         }
-        public static Collider[] OverlapCapsule(Vector3 point0, Vector3 point1, float radius, int layerMask = AllLayers,
-            QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
+        public static Collider[] OverlapCapsule(Vector3 point0, Vector3 point1, float radius, int layerMask,
+            QueryTriggerInteraction queryTriggerInteraction)
         {
             Overlaps(point0, point1, radius, layerMask, queryTriggerInteraction);
             return overlapping.ToArray();
