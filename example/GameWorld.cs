@@ -56,7 +56,7 @@ public static class GameWorld
         UnityEngine.Object.DontDestroyOnLoad(loader);
         Type type = Assembly.LoadFrom(dll).GetTypes().First(t => t.IsDefined(typeof(BepInPlugin)) && typeof(BaseUnityPlugin).IsAssignableFrom(t));
         BepInPlugin metadata = type.GetCustomAttribute<BepInPlugin>();
-        Debug.Log("[BepInEx] Loading [" + metadata.Name + " " + metadata.Version + "]");
+        Debug.Log("plug-in " + metadata.Name + " " + metadata.Version + " loaded");
         return (BaseUnityPlugin)loader.AddComponent(type);
     }
 
@@ -83,11 +83,8 @@ public static class GameWorld
     public static Character Npc(string kind, Vector3 position)
     {
         bool animal = kind.IndexOf("bandit", StringComparison.OrdinalIgnoreCase) < 0;
-        Character npc = CharacterBuilder.Build(char.ToUpper(kind[0]) + kind.Substring(1), animal ? Character.Factions.Animals : Character.Factions.Bandits,
+        return CharacterBuilder.Build(char.ToUpper(kind[0]) + kind.Substring(1), animal ? Character.Factions.Animals : Character.Factions.Bandits,
             position, Quaternion.identity, true, animal ? 80f : 120f);
-        npc.Visuals.UseDefaultVisuals = !animal;
-        npc.PathToPrefab = "Characters/" + kind;
-        return npc;
     }
 
     static void Blacksmith()
@@ -95,9 +92,8 @@ public static class GameWorld
         Character smith = CharacterBuilder.Build("Loudhammer", Character.Factions.NONE, new Vector3(0f, 0f, -3f), Quaternion.Euler(0f, 180f, 0f), false);
         var tree = new DialogueTreeExt { name = "Dialogue_Merchant_CierzoBlacksmith_01" };
         var controller = smith.gameObject.AddComponent<DialogueTreeController>();
-        controller.graph = tree; controller.actorRefKey = "name_merchant_cierzoblacksmith_01";
+        controller.graph = tree;
         tree.actorParameters.Add(new ActorParameter { name = "name_merchant_cierzoblacksmith_01 ", actor = controller });
-        tree.ActorCharacters.Add(smith);
         tree.allNodes.Add(Menu(("What do you have for sale?", "Merchant_Cierzo_Blacksmith_02", 1), ("Can you make me some armor?", "Merchant_Cierzo_Blacksmith_03", 2), ("Goodbye.", "Merchant_Cierzo_Blacksmith_04", -1)));
         tree.allNodes.Add(new DTNode { Say = new Statement("Take a look. Good steel, fair prices."), Next = 0 });
         tree.allNodes.Add(Menu(("A helmet.", "Merchant_Cierzo_Blacksmith_05", 3), ("A chest plate.", "Merchant_Cierzo_Blacksmith_06", 3), ("Boots.", "Merchant_Cierzo_Blacksmith_07", 3)));

@@ -1,6 +1,6 @@
-// Stand-in for the BepInEx loader's plug-in base and configuration: BaseUnityPlugin with Info,
-// Logger (to the console) and a Config that persists to <Paths.ConfigPath>/<GUID>.cfg and reads
-// it back; ranges clamp values.
+// Stand-in for the BepInEx loader's plug-in base and configuration: BaseUnityPlugin with Info
+// (the DLL's location), Logger (to the console) and a Config that reads <Paths.ConfigPath>/<GUID>.cfg
+// once and writes its bound settings back as "key = value" under "[Section]"; ranges clamp values.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -24,16 +24,12 @@ namespace BepInEx
     public sealed class BepInDependency : Attribute
     {
         [Flags] public enum DependencyFlags { HardDependency = 1, SoftDependency = 2 }
-        public string DependencyGUID { get; }
-        public DependencyFlags Flags { get; }
-        public BepInDependency(string DependencyGUID, DependencyFlags Flags = DependencyFlags.HardDependency) { this.DependencyGUID = DependencyGUID; this.Flags = Flags; }
+        public BepInDependency(string DependencyGUID, DependencyFlags Flags = DependencyFlags.HardDependency) { }
     }
 
     public sealed class PluginInfo
     {
-        public BepInPlugin Metadata { get; internal set; }
         public string Location { get; internal set; }
-        public BaseUnityPlugin Instance { get; internal set; }
     }
 
     public static class Paths
@@ -50,9 +46,9 @@ namespace BepInEx
         protected BaseUnityPlugin()
         {
             var metadata = (BepInPlugin)GetType().GetCustomAttributes(typeof(BepInPlugin), false).Single();
-            Info = new PluginInfo { Metadata = metadata, Location = GetType().Assembly.Location, Instance = this };
+            Info = new PluginInfo { Location = GetType().Assembly.Location };
             Logger = new ManualLogSource(metadata.Name);
-            Config = new ConfigFile(Path.Combine(Paths.ConfigPath, metadata.GUID + ".cfg"), true);
+            Config = new ConfigFile(Path.Combine(Paths.ConfigPath, metadata.GUID + ".cfg"));
         }
     }
 }
@@ -65,7 +61,7 @@ namespace BepInEx.Logging
         public ManualLogSource(string sourceName) { SourceName = sourceName; }
         void Log(string level, object data) => UnityEngine.Debug.Sink("[" + level + ":" + SourceName + "] " + data);
         public void LogWarning(object data) => Log("Warning", data);
-        public void LogError(object data) => Log("Error  ", data);
+        public void LogError(object data) => Log("Error", data);
     }
 }
 
@@ -74,7 +70,6 @@ namespace BepInEx.Configuration
     public abstract class AcceptableValueBase
     {
         public abstract object Clamp(object value);
-        public abstract string ToDescriptionString();
     }
 
     public sealed class AcceptableValueRange<T> : AcceptableValueBase where T : IComparable
@@ -88,14 +83,12 @@ namespace BepInEx.Configuration
             if (MaxValue.CompareTo(value) < 0) return MaxValue;
             return value;
         }
-        public override string ToDescriptionString() => "# Acceptable value range: From " + ConfigFile.Write(MinValue) + " to " + ConfigFile.Write(MaxValue);
     }
 
     public sealed class ConfigDescription
     {
-        public string Description { get; }
         public AcceptableValueBase AcceptableValues { get; }
-        public ConfigDescription(string description, AcceptableValueBase acceptableValues = null) { Description = description ?? ""; AcceptableValues = acceptableValues; }
+        public ConfigDescription(string description, AcceptableValueBase acceptableValues = null) { AcceptableValues = acceptableValues; }
     }
 
     public abstract class ConfigEntryBase
@@ -103,7 +96,6 @@ namespace BepInEx.Configuration
         public string Section { get; internal set; }
         public string Key { get; internal set; }
         public ConfigDescription Description { get; internal set; }
-        public object DefaultValue { get; internal set; }
         public abstract object BoxedValue { get; set; }
     }
 
@@ -132,11 +124,10 @@ namespace BepInEx.Configuration
         readonly Dictionary<(string, string), string> stored = new Dictionary<(string, string), string>();
         public string ConfigFilePath { get; }
 
-        public ConfigFile(string configPath, bool saveOnInit)
+        public ConfigFile(string configPath)
         {
             ConfigFilePath = configPath;
             if (File.Exists(configPath)) Reload();
-            else if (saveOnInit) Save();
         }
         void Reload()
         {
@@ -155,13 +146,10 @@ namespace BepInEx.Configuration
             Bind(section, key, defaultValue, new ConfigDescription(description));
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, ConfigDescription configDescription = null)
         {
-            var entry = new ConfigEntry<T>(this) { Section = section, Key = key, DefaultValue = defaultValue,
+            var entry = new ConfigEntry<T>(this) { Section = section, Key = key,
                 Description = configDescription ?? new ConfigDescription("") };
             entries.Add(entry);
-            T value = defaultValue;
-            if (stored.TryGetValue((section, key), out string text))
-                try { value = (T)Read(text, typeof(T)); } catch (FormatException) { }
-            entry.BoxedValue = value;
+            entry.BoxedValue = stored.TryGetValue((section, key), out string text) ? (T)Read(text, typeof(T)) : defaultValue;
             Save();
             return entry;
         }
@@ -177,23 +165,7 @@ namespace BepInEx.Configuration
             foreach (var section in entries.GroupBy(e => e.Section))
             {
                 lines.Add("[" + section.Key + "]");
-                lines.Add("");
-                foreach (ConfigEntryBase entry in section)
-                {
-                    if (entry.Description.Description.Length > 0) lines.Add("## " + entry.Description.Description.Replace("\n", "\n## "));
-                    lines.Add("# Setting type: " + entry.BoxedValue.GetType().Name);
-                    lines.Add("# Default value: " + Write(entry.DefaultValue));
-                    if (entry.Description.AcceptableValues != null) lines.Add(entry.Description.AcceptableValues.ToDescriptionString());
-                    lines.Add(entry.Key + " = " + Write(entry.BoxedValue));
-                    lines.Add("");
-                }
-            }
-            // Settings read from the file but not bound (yet) are kept as they were.
-            foreach (var orphan in stored.Where(s => !entries.Any(e => e.Section == s.Key.Item1 && e.Key == s.Key.Item2)).GroupBy(s => s.Key.Item1))
-            {
-                lines.Add("[" + orphan.Key + "]");
-                foreach (var pair in orphan) lines.Add(pair.Key.Item2 + " = " + pair.Value);
-                lines.Add("");
+                foreach (ConfigEntryBase entry in section) lines.Add(entry.Key + " = " + Write(entry.BoxedValue));
             }
             Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(ConfigFilePath)));
             File.WriteAllLines(ConfigFilePath, lines);

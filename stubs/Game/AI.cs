@@ -1,8 +1,8 @@
 // Stand-in for the game's NPC AI: CharacterAI looks at and walks toward its locked target, the
 // combat state measures the angle to it and strikes, the detection condition finds characters
-// through their detectability emitters by faction and locks on, squads share a hurt; and a ray
-// projectile that asks its owner's targeting whether what it hits may be struck.
-using System.Collections.Generic;
+// through their detectability emitters by faction and locks on; an empty squad hurt for the
+// plug-in to patch; and a ray projectile that asks its owner's targeting whether what it hits may
+// be struck.
 using System.Runtime.CompilerServices;
 using UnityEngine;
 
@@ -44,14 +44,12 @@ public class CharacterAI : MonoBehaviour
         controller.Move(motion * Time.deltaTime);
     }
 
-    /// <summary>The reaction to being hurt: turn on the attacker and tell the squad.</summary>
+    /// <summary>The reaction to being hurt: turn on the attacker.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void CharHurt(Character dealer)
     {
         if (!enabled || !dealer || !Character.Alive) return;
         if (dealer.LockingPoint && TargetingSystem.IsTargetable(dealer)) TargetingSystem.SetLockingPoint(dealer.LockingPoint);
-        AISquadMember member = GetComponent<AISquadMember>();
-        if (member && member.Squad) member.Squad.SquadMemberHurt(member, dealer);
     }
 }
 
@@ -123,21 +121,13 @@ public class AICEnemyDetection : AICondition
 
 public class AISquad : MonoBehaviour
 {
-    public readonly List<AISquadMember> Members = new List<AISquadMember>();
-
-    /// <summary>A hurt member's squad mates turn on the attacker too.</summary>
+    /// <summary>No squad is ever formed here, so a member's hurt goes no further.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void SquadMemberHurt(AISquadMember member, Character dealer)
-    {
-        foreach (AISquadMember mate in Members)
-            if (mate != member && mate && dealer && dealer.LockingPoint && mate.Character.TargetingSystem.IsTargetable(dealer))
-                mate.Character.TargetingSystem.SetLockingPoint(dealer.LockingPoint);
-    }
+    public void SquadMemberHurt(AISquadMember member, Character dealer) { }
 }
 
 public class AISquadMember : MonoBehaviour
 {
-    public AISquad Squad;
     public Character Character => GetComponent<Character>();
 }
 

@@ -140,11 +140,6 @@ public class Character : Photon.MonoBehaviour
         if (CurrentWeapon is MeleeWeapon melee) melee.StopHitDetection();
         if (WeaponHand) WeaponHand.localRotation = Quaternion.identity;
     }
-
-    /// <summary>A client asks the master for this character's state; here that state travels in the
-    /// plug-in's own frames, so the master has nothing more to send.</summary>
-    [PunRPC]
-    public void RequestSyncInfo() { }
 }
 
 public sealed class CharacterCheats { public bool Invincible; }
@@ -156,7 +151,7 @@ public class CharacterStats : MonoBehaviour
     public float MaxHealth = 100f;
     public float CurrentHealth = 100f;
     public float[] DamageResistance = new float[6];
-    public float Protection, Barrier, ImpactResistance, HealthRegen;
+    public float Protection, Barrier, ImpactResistance;
 
     public void SetHealth(float value) { CurrentHealth = Mathf.Clamp(value, 0f, MaxHealth); }
     public void ReceiveDamage(float value) { SetHealth(CurrentHealth - value); }
@@ -171,7 +166,6 @@ public class CharacterStats : MonoBehaviour
         }
         return result;
     }
-    void Update() { if (CurrentHealth > 0f && HealthRegen > 0f) SetHealth(CurrentHealth + HealthRegen * Time.deltaTime); }
 }
 
 public class CharacterVisuals : MonoBehaviour
@@ -282,14 +276,11 @@ public static class CharacterBuilder
         GameObject detect = Child(root, "Detectability", new Vector3(0f, 1f, 0f), DetectabilityLayer);
         var detectVolume = detect.AddComponent<SphereCollider>(); detectVolume.isTrigger = true; detectVolume.radius = 0.8f;
         DetectabilityEmitter emitter = detect.AddComponent<DetectabilityEmitter>();
-        emitter.OwnerChar = character; emitter.Faction = faction; emitter.Detectability = emitter.VisualDetectability = 15f;
+        emitter.OwnerChar = character; emitter.Faction = faction; emitter.Detectability = 15f;
         var fields = System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance;
         typeof(Character).GetField("m_lockingPoint", fields).SetValue(character, lockingPoint);
         typeof(Character).GetField("m_detectabilityEmitter", fields).SetValue(character, emitter);
 
-        GameObject body = Child(root, "Body", Vector3.zero, 0);
-        body.AddComponent<MeshFilter>().sharedMesh = BodyMesh();
-        body.AddComponent<MeshRenderer>().sharedMaterial = new Material(Shader.Find("Standard"));
         CharacterVisuals visuals = root.AddComponent<CharacterVisuals>();
         visuals.RootBone = Child(root, "Root", new Vector3(0f, 0.95f, 0f), 0).transform;
         visuals.TorsoTrans = Child(visuals.RootBone.gameObject, "Torso", new Vector3(0f, 0.35f, 0f), 0).transform;
@@ -303,7 +294,6 @@ public static class CharacterBuilder
             root.AddComponent<CharacterAI>();
             root.AddComponent<AICEnemyDetection>();
             root.AddComponent<AISCombat>();
-            root.AddComponent<AISquadMember>();
         }
         root.SetActive(true);
         return character;
@@ -317,17 +307,6 @@ public static class CharacterBuilder
         return go;
     }
 
-    static Mesh BodyMesh()
-    {
-        var mesh = new Mesh { name = "Body" };
-        var v = new List<Vector3>();
-        for (int i = 0; i < 8; i++) v.Add(new Vector3((i & 1) == 0 ? -0.3f : 0.3f, (i & 2) == 0 ? 0f : 1.8f, (i & 4) == 0 ? -0.2f : 0.2f));
-        mesh.SetVertices(v);
-        mesh.triangles = new[] { 0, 2, 1, 1, 2, 3, 4, 5, 6, 5, 7, 6, 0, 1, 4, 1, 5, 4, 2, 6, 3, 3, 6, 7, 0, 4, 2, 2, 4, 6, 1, 3, 5, 3, 7, 5 };
-        mesh.RecalculateNormals(); mesh.RecalculateBounds();
-        return mesh;
-    }
-
     /// <summary>The humanoid controller: an attack clip per weapon family and kind, whose events
     /// open and close the weapon's hit window. The two-handed mace has its family of special
     /// attack states.</summary>
@@ -338,7 +317,6 @@ public static class CharacterBuilder
         foreach (string family in new[] { "HumanOneHandedMace", "HumanTwoHandedMace" })
         {
             clips.Add(Clip(family + "Attack1", 1.0f, 0.35f, 0.6f));
-            clips.Add(Clip(family + "Attack2", 1.2f, 0.45f, 0.75f));
             foreach (string special in new[] { "SpecialAttack1_a", "SpecialAttack1_b", "SpecialAttack2_a", "SpecialAttack2_b" })
                 clips.Add(Clip(family + special, 1.7f, 0.6f, 0.95f));
         }

@@ -57,8 +57,7 @@ public class SubEffect : MonoBehaviour
 
 public class Effect : SubEffect
 {
-    public enum SyncTypes { OwnerSync, MasterSync, Everyone }
-    public SyncTypes SyncType;
+    public enum SyncTypes { OwnerSync }
     public EffectSynchronizer.EffectCategories Category;
     [SerializeField] private EffectTypeSelector m_effectType = new EffectTypeSelector();
     internal virtual void Affect(Character target) { }
@@ -68,7 +67,6 @@ public class AddStatusEffect : Effect
 {
     public string Status;
     public int ChanceToContract = 100;
-    public bool AffectController, NoDealer;
     internal override void Affect(Character target)
     {
         if (UnityEngine.Random.Range(0, 100) >= ChanceToContract || target.StatusEffects.Contains(Status)) return;
@@ -84,7 +82,7 @@ public class Item : EffectSynchronizer
 {
     public int ItemID;
     public string UID;
-    public string Name = "", Description = "";
+    public string Name = "";
     public float RawWeight;
     public int RawBaseValue;
     public int MaxStackAmount = 1;
@@ -105,7 +103,7 @@ public class Weapon : Item
     public static float BLOCK_ANGLE = 80f, SHIELD_BLOCK_ANGLE = 120f;
     public WeaponType Type;
     public DamageList Damage = new DamageList();
-    public float Impact, AttackSpeed = 1f, StamCost, MaxDurability;
+    public float Impact;
     public Character OwnerCharacter;
     public DamageList LastDealtDamages;
     public ItemVisuals EquippedVisuals;
@@ -179,11 +177,10 @@ public class ItemContainer : MonoBehaviour
     public Transform InteractionHolder;
     public Collider InteractionCollider;
     public bool CanInteract { get; private set; } = true;
-    bool keepAlive, forceInWorld;
     public IList<Item> GetContainedItems() => transform.Cast<Transform>().Select(t => t.GetComponent<Item>()).Where(i => i).ToList();
     public void ClearPouch() { foreach (Item item in GetContainedItems()) { item.DestroyWanted = true; Destroy(item.gameObject); } }
-    public void SetKeepAlive() { keepAlive = true; }
-    public void SetForceInWorld(bool value) { forceInWorld = value; }
+    public void SetKeepAlive() { }
+    public void SetForceInWorld(bool value) { }
     public void SetCanInteract(bool value) { CanInteract = value; }
 }
 
@@ -209,7 +206,6 @@ public class CharacterInventory : MonoBehaviour
         Pouch.gameObject.AddComponent<InteractionLoot>();
         Pouch.InteractionHolder = holder.transform;
         Pouch.InteractionCollider = trigger;
-        Pouch.IsForceInteractible = forceInteractible;
     }
 
     /// <summary>Equips a weapon from the pouch: its visuals are cloned into the hand.</summary>
@@ -271,8 +267,8 @@ public class ItemManager : MonoBehaviour
         }
     }
 
-    /// <summary>Sends the scene's items to a player who joined late.</summary>
-    public void RequestSceneItems(PhotonPlayer player) { Debug.Log("[Net] scene items requested by player " + player.ID); }
+    /// <summary>A late joiner asks for the scene's items; the example's scenes have none to send.</summary>
+    public void RequestSceneItems(PhotonPlayer player) { }
 }
 
 public class ResourcesPrefabManager

@@ -1,16 +1,15 @@
-// Stand-in for Photon's classic networking API (PUN): offline by default; rooms, players,
-// events and RPCs are plain data. A room's traffic goes through PhotonNetwork.Transport, which the
-// host sets (PhotonFileLink carries it between two runs through files); without one, nothing
-// leaves this process.
+// Stand-in for Photon's classic networking API (PUN): offline by default; rooms, players and
+// events are plain data, and an RPC does nothing. A room's traffic goes through
+// PhotonNetwork.Transport, which the host sets (PhotonFileLink carries it between two runs through
+// files); without one, nothing leaves this process.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Linq;
-using System.Reflection;
 using UnityEngine;
 
-public enum PhotonTargets { All, Others, MasterClient }
+public enum PhotonTargets { MasterClient }
 
 public sealed class PhotonPlayer
 {
@@ -21,14 +20,9 @@ public sealed class PhotonPlayer
 
 public sealed class RaiseEventOptions { public int[] TargetActors; }
 
-[AttributeUsage(AttributeTargets.Method)]
-public sealed class PunRPC : Attribute { }
-
 public static class PhotonNetwork
 {
     public delegate void EventCallback(byte eventCode, object content, int senderId);
-    // Photon's own code for a remote procedure call.
-    internal const byte RpcEvent = 200;
     public static bool offlineMode = true;
     public static bool inRoom;
     public static PhotonPlayer player = new PhotonPlayer(true, 1);
@@ -52,12 +46,6 @@ public static class PhotonNetwork
     /// <summary>Delivers an event that arrived from another player, as Photon's dispatch does.</summary>
     public static void Deliver(byte eventCode, object content, int senderId)
     {
-        if (eventCode == RpcEvent && content is object[] call && call.Length == 3)
-        {
-            Character target = CharacterManager.Instance ? CharacterManager.Instance.GetCharacter(call[0] as string) : null;
-            if (target && target.photonView) target.photonView.Invoke((string)call[1], (object[])call[2]);
-            return;
-        }
         OnEventCall?.Invoke(eventCode, content, senderId);
     }
 
@@ -76,28 +64,9 @@ public class PhotonView : UnityEngine.MonoBehaviour
     public PhotonPlayer owner = PhotonNetwork.player;
     public bool isMine => owner == PhotonNetwork.player;
 
-    /// <summary>Calls a [PunRPC] method of this object: here when this peer is a target, and on the
-    /// other peers through the transport (addressed by the character's UID).</summary>
-    public void RPC(string methodName, PhotonTargets target, params object[] parameters)
-    {
-        bool here = target == PhotonTargets.All || target == PhotonTargets.MasterClient && PhotonNetwork.isMasterClient;
-        if (here) Invoke(methodName, parameters);
-        if (target != PhotonTargets.MasterClient || !PhotonNetwork.isMasterClient)
-        {
-            Character character = GetComponent<Character>();
-            if (character) PhotonNetwork.RaiseEvent(PhotonNetwork.RpcEvent, new object[] { character.UID, methodName, parameters },
-                true, new RaiseEventOptions { TargetActors = target == PhotonTargets.MasterClient ? new[] { PhotonNetwork.masterClient.ID } : null });
-        }
-    }
-
-    internal void Invoke(string methodName, object[] parameters)
-    {
-        foreach (UnityEngine.MonoBehaviour behaviour in GetComponents<UnityEngine.MonoBehaviour>())
-        {
-            MethodInfo method = behaviour.GetType().GetMethod(methodName, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
-            if (method != null && method.IsDefined(typeof(PunRPC), true)) method.Invoke(behaviour, parameters);
-        }
-    }
+    /// <summary>Does nothing: the one call the plug-in makes (a client's RequestSyncInfo) asks for
+    /// state that travels in the plug-in's own frames.</summary>
+    public void RPC(string methodName, PhotonTargets target, params object[] parameters) { }
 }
 
 namespace Photon
@@ -204,12 +173,10 @@ static class PhotonCodec
         {
             case null: w.Write('n'); break;
             case bool b: w.Write('o'); w.Write(b); break;
-            case byte b: w.Write('y'); w.Write(b); break;
             case int i: w.Write('i'); w.Write(i); break;
             case float f: w.Write('f'); w.Write(f); break;
             case string s: w.Write('s'); w.Write(s); break;
             case byte[] bytes: w.Write('b'); w.Write(bytes.Length); w.Write(bytes); break;
-            case int[] ints: w.Write('I'); w.Write(ints.Length); foreach (int i in ints) w.Write(i); break;
             case Vector3 v: w.Write('v'); w.Write(v.x); w.Write(v.y); w.Write(v.z); break;
             case object[] items: w.Write('a'); w.Write(items.Length); foreach (object item in items) Put(w, item); break;
             default: throw new ArgumentException("Photon cannot serialise " + value.GetType());
@@ -225,12 +192,10 @@ static class PhotonCodec
         {
             case 'n': return null;
             case 'o': return r.ReadBoolean();
-            case 'y': return r.ReadByte();
             case 'i': return r.ReadInt32();
             case 'f': return r.ReadSingle();
             case 's': return r.ReadString();
             case 'b': return r.ReadBytes(r.ReadInt32());
-            case 'I': return Enumerable.Range(0, r.ReadInt32()).Select(_ => r.ReadInt32()).ToArray();
             case 'v': return new Vector3(r.ReadSingle(), r.ReadSingle(), r.ReadSingle());
             case 'a': return Enumerable.Range(0, r.ReadInt32()).Select(_ => Get(r)).ToArray();
             default: throw new InvalidDataException("Unknown Photon type");

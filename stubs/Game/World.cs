@@ -122,9 +122,7 @@ public class NetworkLevelLoader : MonoBehaviour
 
 public class DefeatScenariosManager : MonoBehaviour
 {
-    public static DefeatScenariosManager Instance { get; private set; }
     bool defeating;
-    void Awake() { Instance = this; }
 
     void Update()
     {

@@ -6,7 +6,6 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
-using System.Reflection;
 using UnityEngine;
 
 namespace SideLoader
@@ -32,7 +31,7 @@ namespace SideLoader
         sealed class Runner : MonoBehaviour { }
     }
 
-    public enum EditBehaviours { NONE, Override, Destroy }
+    public enum EditBehaviours { NONE, Destroy }
 
     public class SL_ItemStats
     {
@@ -53,10 +52,7 @@ namespace SideLoader
         {
             base.Apply(item);
             if (!(item is Weapon weapon)) return;
-            if (MaxDurability != null) weapon.MaxDurability = MaxDurability.Value;
-            if (AttackSpeed != null) weapon.AttackSpeed = AttackSpeed.Value;
             if (Impact != null) weapon.Impact = Impact.Value;
-            if (StamCost != null) weapon.StamCost = StamCost.Value;
             if (BaseDamage != null) weapon.Damage = new DamageList(BaseDamage.Select(d => new DamageType(d.Type, d.Damage)).ToArray());
         }
     }
@@ -83,7 +79,6 @@ namespace SideLoader
         {
             AddStatusEffect effect = holder.AddComponent<AddStatusEffect>();
             effect.Status = StatusEffect; effect.ChanceToContract = ChanceToContract;
-            effect.AffectController = AffectController; effect.NoDealer = NoDealer; effect.SyncType = SyncType;
             if (OverrideCategory != null) effect.Category = OverrideCategory.Value;
         }
     }
@@ -113,7 +108,7 @@ namespace SideLoader
             if (!CurrentPrefab)
             {
                 Item source = ResourcesPrefabManager.Instance.GetItemPrefab(Target_ItemID);
-                if (!source) throw new InvalidOperationException("SideLoader: no item prefab " + Target_ItemID);
+                if (!source) throw new InvalidOperationException("no base item " + Target_ItemID + " to clone");
                 Item clone = UnityEngine.Object.Instantiate(source);
                 clone.name = New_ItemID + "_" + Name;
                 clone.ItemID = New_ItemID;
@@ -131,7 +126,6 @@ namespace SideLoader
             }
             Item prefab = CurrentPrefab;
             if (Name != null) prefab.Name = Name;
-            if (Description != null) prefab.Description = Description;
             if (StatsHolder != null) StatsHolder.Apply(prefab);
             ApplyItem(prefab);
             Debug.Log("[SideLoader] applied item template " + New_ItemID + " " + prefab.Name);
@@ -176,15 +170,14 @@ namespace SideLoader
         public sealed class ItemVisualsLink
         {
             public Transform ItemVisuals;
-            public Sprite ItemIcon;
         }
         static readonly Dictionary<int, ItemVisualsLink> links = new Dictionary<int, ItemVisualsLink>();
         internal static ItemVisualsLink Link(int itemID) => links.TryGetValue(itemID, out var link) ? link : links[itemID] = new ItemVisualsLink();
         public static ItemVisualsLink GetItemVisualLink(Item item) => links.TryGetValue(item.ItemID, out var link) ? link : null;
-        public static void SetSpriteLink(Item item, Sprite sprite, bool setBig) { Link(item.ItemID).ItemIcon = sprite; }
+        public static void SetSpriteLink(Item item, Sprite sprite, bool setBig) { }
     }
 
-    public enum CharSaveType { Temporary, Savable }
+    public enum CharSaveType { Temporary }
 
     public sealed class SL_Character
     {
@@ -230,7 +223,6 @@ namespace SideLoader
             character.UID = characterUID;
             if (TargetableFactions != null) character.TargetingSystem.TargetableFactions = TargetableFactions;
             CharacterStats stats = character.Stats;
-            if (HealthRegen != null) stats.HealthRegen = HealthRegen.Value;
             if (ImpactResist != null) stats.ImpactResistance = ImpactResist.Value;
             if (Protection != null) stats.Protection = Protection.Value;
             if (Barrier != null) stats.Barrier = Barrier.Value;
