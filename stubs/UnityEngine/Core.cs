@@ -98,7 +98,7 @@ namespace UnityEngine
         }
         static GameObject CopyTree(GameObject original, Dictionary<Object, Object> map)
         {
-            var copy = new GameObject(original.name) { layer = original.layer, tag = original.tag };
+            var copy = new GameObject(original.name) { layer = original.layer };
             copy.activeSelf = original.activeSelf;
             map[original] = copy;
             Transform t = original.transform;
@@ -158,7 +158,6 @@ namespace UnityEngine
         public Scene scene { get; internal set; }
         public Transform transform { get; }
         public int layer;
-        public string tag = "Untagged";
         public bool activeSelf { get; internal set; } = true;
 
         public GameObject(string name)
@@ -221,7 +220,6 @@ namespace UnityEngine
                 if (t.gameObject.activeInHierarchy || t == transform) { T found = t.gameObject.GetComponent<T>(); if (found != null) return found; }
             return default;
         }
-        public bool CompareTag(string value) => tag == value;
 
         internal override void OnDestroyed()
         {
@@ -251,7 +249,6 @@ namespace UnityEngine
         public T GetComponentInChildren<T>(bool includeInactive = false) => gameObject.GetComponentInChildren<T>(includeInactive);
         public T[] GetComponentsInChildren<T>(bool includeInactive = false) => gameObject.GetComponentsInChildren<T>(includeInactive);
         public T GetComponentInParent<T>() => gameObject.GetComponentInParent<T>();
-        public bool CompareTag(string value) => gameObject.CompareTag(value);
         internal override void OnDestroyed() { if (gameObject) gameObject.components.Remove(this); }
     }
 
@@ -279,7 +276,7 @@ namespace UnityEngine
         void Enable() { active = true; Message("OnEnable"); }
         void Disable() { active = false; Message("OnDisable"); }
         internal virtual void Message(string message) { }
-        /// <summary>Engine-side work of built-in components (animators, particles, audio), run once a frame.</summary>
+        /// <summary>Engine-side work of built-in components (animators, audio), run once a frame.</summary>
         internal virtual void EngineUpdate(float dt) { }
         internal override void OnDestroyed()
         {
@@ -383,8 +380,6 @@ namespace UnityEngine
         public void SetPositionAndRotation(Vector3 position, Quaternion rotation) { this.position = position; this.rotation = rotation; }
         public Vector3 TransformPoint(Vector3 point) => localToWorldMatrix.MultiplyPoint3x4(point);
         public Vector3 InverseTransformPoint(Vector3 point) => worldToLocalMatrix.MultiplyPoint3x4(point);
-        public Vector3 TransformDirection(Vector3 direction) => rotation * direction;
-        public Vector3 InverseTransformDirection(Vector3 direction) => Quaternion.Inverse(rotation) * direction;
         public bool IsChildOf(Transform other)
         {
             for (Transform t = this; t != null; t = t.parentTransform) if (t == other) return true;
