@@ -42,9 +42,11 @@ namespace LeylineGuardian
             bool success=false;
             // success is set before completed runs, so the callback receives an asset it now owns.
             // If reading throws, or the coroutine is stopped and disposed early, the finally block
-            // destroys every Unity object created so far.
-            try { IEnumerator load=asset.Read(directory); while(load.MoveNext()) yield return load.Current; success=true; completed(asset); }
-            finally { if(!success) asset.Dispose(); }
+            // disposes the reader, which closes its file, and destroys every Unity object created
+            // so far.
+            IEnumerator load=asset.Read(directory);
+            try { while(load.MoveNext()) yield return load.Current; success=true; completed(asset); }
+            finally { ((IDisposable)load).Dispose(); if(!success) asset.Dispose(); }
         }
         private IEnumerator Read(string dir)
         {
@@ -70,7 +72,7 @@ namespace LeylineGuardian
                     bool runeBold=mapping==0 && Mathf.Max(emission.x,Mathf.Max(emission.y,emission.z))>0.5f;
                     Material material=Own(new Material(transparent?additive:(runeBold?unlitColor:standard))); material.name=name; material.SetColor("_Color",colour);
                     if(runeBold && !transparent) material.SetColor("_Color",i==3?new Color(2.8f,1.9f,4.5f,1f):new Color(1.3f,0.65f,2.5f,1f));
-                    material.SetColor("_TintColor",new Color((colour.r+emission.x)*.32f,(colour.g+emission.y)*.32f,(colour.b+emission.z)*.32f,colour.a*.5f)); material.SetFloat("_Glossiness",1f-smoothness); material.SetFloat("_Metallic",metallic);
+                    material.SetColor("_TintColor",new Color((colour.r+emission.x)*.32f,(colour.g+emission.y)*.32f,(colour.b+emission.z)*.32f,colour.a*.5f)); material.SetFloat("_Glossiness",smoothness); material.SetFloat("_Metallic",metallic);
                     if(emission.sqrMagnitude>0f){material.EnableKeyword("_EMISSION"); material.SetColor("_EmissionColor",new Color(emission.x,emission.y,emission.z));}
                     // Mapping 1 selects the stone texture set, which also gets metallic and
                     // occlusion maps. Any other non-zero mapping uses the crystal set.

@@ -78,7 +78,7 @@ namespace LeylineGuardian {
         /// humanoid. Self pairs and pairs of two Guardians or none are false.
         /// </summary>
         internal static bool CanAggro(Character a, Character b) {
-            if (!a || !b || a == b) return false;
+            if (!a || !b || a == b || IsGuardian(a) && IsGuardian(b)) return false;
             Character natural = IsGuardian(a) ? b : IsGuardian(b) ? a : null;
             return natural && !Animal(Identity(natural)) &&
                 (natural.Faction == Character.Factions.Player || IsHumanoid(natural));

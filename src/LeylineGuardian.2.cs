@@ -399,8 +399,8 @@ namespace LeylineGuardian
                 {
                     // Cracks run from 0.22 out to 0.40 inside the current radius in five steps, so
                     // they stop at the inner band.
-                    float r0 = 0.22f + (radius - 0.40f) * step / 5f;
-                    float r1 = 0.22f + (radius - 0.40f) * (step + 1) / 5f;
+                    float r0 = 0.22f + (radius - 0.62f) * step / 5f;
+                    float r1 = 0.22f + (radius - 0.62f) * (step + 1) / 5f;
                     float sagging0 = a + 0.045f * Mathf.Sin(step * 3.7f + ray);
                     float sagging1 = a + 0.045f *
                         Mathf.Sin((step + 1) * 3.7f + ray);

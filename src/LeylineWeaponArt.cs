@@ -729,7 +729,7 @@ namespace LeylineGuardian
 
         private static void ForgedMaps(string folder)
         {
-            if (forgedAlbedo) return;
+            if (forgedAlbedo && forgedNormal && forgedResponse && forgedEmission) return;
             forgedAlbedo = Own(new Texture2D(2, 2, TextureFormat.RGBA32, true, false));
             forgedAlbedo.name = "Leyline bespoke four-surface albedo";
             if (!ImageConversion.LoadImage(forgedAlbedo, File.ReadAllBytes(Path.Combine(folder, "leyline-forged-surfaces.png")), false))
@@ -738,7 +738,7 @@ namespace LeylineGuardian
             forgedAlbedo.anisoLevel = 8; forgedAlbedo.Apply(true, true);
             forgedNormal = SurfaceTexture(Path.Combine(folder, "leyline-forged-normal.png"), true, 2048);
             forgedResponse = SurfaceTexture(Path.Combine(folder, "leyline-forged-response.png"), true, 2048);
-            forgedEmission = SurfaceTexture(Path.Combine(folder, "leyline-forged-emission.png"), true, 2048);
+            forgedEmission = SurfaceTexture(Path.Combine(folder, "leyline-forged-emission.png"), false, 2048);
         }
 
         private static void BindForgedMaps(Material material, bool crystalSurface)

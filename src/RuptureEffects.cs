@@ -237,9 +237,10 @@ namespace LeylineGuardian
                     Color color=b.Base[i]; float revealScale=b.Progress[i]<0 ? 1-RuptureRules.Ease(-.06f,.18f,elapsed-b.Expiry[i]) : 1;
                     // A vertex is lit only after its reveal time has passed and before eruption
                     // plus its Expiry. Lane geometry has Expiry 0 and goes dark at the eruption,
-                    // while scattered-stone marks stay until their own delayed spire rises. The
-                    // .00001 margin makes the cutoff land exactly on the eruption frame.
-                    color.a *= age>=Mathf.Abs(b.Progress[i]) && time+.00001f<RuptureRules.Eruptions[index]+b.Expiry[i] ? flash*revealScale : 0; b.Animated[i]=color; if(color.a>.001f) warningActive=true;
+                    // while scattered-stone marks stay until their own delayed spire rises, and
+                    // fist glyphs until their fade ends .18 s later. The .00001 margin makes the
+                    // cutoff land exactly on the eruption frame.
+                    color.a *= age>=Mathf.Abs(b.Progress[i]) && time+.00001f<RuptureRules.Eruptions[index]+b.Expiry[i]+(b.Progress[i]<0 ? .18f : 0) ? flash*revealScale : 0; b.Animated[i]=color; if(color.a>.001f) warningActive=true;
                 }
                 b.Warning.colors=b.Animated; b.Renderer.enabled=warningActive;
                 foreach(RupturePattern.Stroke stroke in patterns[index].Strokes){
