@@ -15,20 +15,20 @@ namespace LeylineGuardian
         public static bool SegmentCapsule(Vector3 p, Vector3 q, Vector3 a, Vector3 b, float radius, out float fraction)
         {
             Vector3 d1 = q - p, d2 = b - a, r = p - a;
-            float aa = Vector3.Dot(d1, d1), ee = Vector3.Dot(d2, d2), ff = Vector3.Dot(d1, d2), cc = Vector3.Dot(d1, r), ff2 = Vector3.Dot(d2, r), t;
+            float d1d1 = Vector3.Dot(d1, d1), d2d2 = Vector3.Dot(d2, d2), d1d2 = Vector3.Dot(d1, d2), d1r = Vector3.Dot(d1, r), d2r = Vector3.Dot(d2, r), t;
             // Degenerate segments shorter than about 1e-4 are treated as points so the code never
             // divides by a near-zero length.
-            if (aa < 1e-8f) { fraction = 0f; t = ee < 1e-8f ? 0f : Mathf.Clamp01(ff2 / ee); }
-            else if (ee < 1e-8f) { t = 0f; fraction = Mathf.Clamp01(-cc / aa); }
+            if (d1d1 < 1e-8f) { fraction = 0f; t = d2d2 < 1e-8f ? 0f : Mathf.Clamp01(d2r / d2d2); }
+            else if (d2d2 < 1e-8f) { t = 0f; fraction = Mathf.Clamp01(-d1r / d1d1); }
             else
             {
-                float denom = aa * ee - ff * ff;
+                float denom = d1d1 * d2d2 - d1d2 * d1d2;
                 // Near-parallel segments give a denominator near zero, so the search starts from p
                 // and relies on the clamping of t below.
-                fraction = denom > 1e-8f ? Mathf.Clamp01((ff * ff2 - cc * ee) / denom) : 0f;
-                t = (ff * fraction + ff2) / ee;
-                if (t < 0f) { t = 0f; fraction = Mathf.Clamp01(-cc / aa); }
-                else if (t > 1f) { t = 1f; fraction = Mathf.Clamp01((ff - cc) / aa); }
+                fraction = denom > 1e-8f ? Mathf.Clamp01((d1d2 * d2r - d1r * d2d2) / denom) : 0f;
+                t = (d1d2 * fraction + d2r) / d2d2;
+                if (t < 0f) { t = 0f; fraction = Mathf.Clamp01(-d1r / d1d1); }
+                else if (t > 1f) { t = 1f; fraction = Mathf.Clamp01((d1d2 - d1r) / d1d1); }
             }
             return (p + d1 * fraction - a - d2 * t).sqrMagnitude <= radius * radius;
         }
@@ -352,7 +352,7 @@ namespace LeylineGuardian
                 State s = states[i];
                 // A rock blocked on return shrinks out over 0.14 s from the stop, then grows back
                 // over 0.18 s after Arrival.
-                if (s.ReturnBlocked) { float look = time < data.Rocks[i].Arrival ? 1f - BarrageRules.Smooth((time - s.ReturnStopTime) / .14f) : BarrageRules.Smooth((time - data.Rocks[i].Arrival) / .18f); rock.localScale *= look; ember.localScale *= look; }
+                if (s.ReturnBlocked) { float scale = time < data.Rocks[i].Arrival ? 1f - BarrageRules.Smooth((time - s.ReturnStopTime) / .14f) : BarrageRules.Smooth((time - data.Rocks[i].Arrival) / .18f); rock.localScale *= scale; ember.localScale *= scale; }
                 else if (s.OutBlocked && time < data.Rocks[i].Recall) ember.localScale *= .35f;
                 // Looks 0.008 s ahead but never past Settle, so the ember keeps facing its
                 // direction of travel until the path ends.

@@ -23,8 +23,8 @@ namespace LeylineGuardian
         /// Vertex and color lists stay parallel: every Vertex call adds one entry to each, so a
         /// triangle index is valid for both.
         /// </summary>
-        private readonly List<Vector3> p = new List<Vector3>(12000);
-        private readonly List<Color> c = new List<Color>(12000);
+        private readonly List<Vector3> vertices = new List<Vector3>(12000);
+        private readonly List<Color> colors = new List<Color>(12000);
         private readonly List<int> triangles = new List<int>(18000);
         internal BeamEffects(GuardianModel model)
         {
@@ -56,13 +56,13 @@ namespace LeylineGuardian
         /// Points arrive in world space. The inverse matrix is refreshed in Apply before any
         /// geometry is added, so the root's own transform is not applied twice.
         /// </summary>
-        void Vertex(Vector3 v, Color color) { p.Add(inverse.MultiplyPoint3x4(v)); c.Add(color); }
+        void Vertex(Vector3 v, Color color) { vertices.Add(inverse.MultiplyPoint3x4(v)); colors.Add(color); }
         void Line(Vector3 a, Vector3 b, Vector3 normal, float width, Color color)
         {
             // The quad is widened perpendicular to both the segment and the given normal. A normal
             // parallel to the segment gives a zero side, and the quad collapses.
             Vector3 side = Vector3.Cross(normal, b - a).normalized * width;
-            int f = p.Count;
+            int f = vertices.Count;
             Vertex(a - side, color); Vertex(a + side, color); Vertex(b + side, color); Vertex(b - side, color);
             triangles.Add(f); triangles.Add(f + 1); triangles.Add(f + 2); triangles.Add(f); triangles.Add(f + 2); triangles.Add(f + 3);
         }
@@ -76,7 +76,7 @@ namespace LeylineGuardian
         {
             Vector3 side = Vector3.Cross(normal, b - a).normalized * width;
             Color clear = color; clear.a = 0f;
-            int f = p.Count;
+            int f = vertices.Count;
             Vertex(a - side, clear); Vertex(a, color); Vertex(b, color); Vertex(b - side, clear);
             Vertex(a, color); Vertex(a + side, clear); Vertex(b + side, clear); Vertex(b, color);
             for (int i = 0; i < 2; i++)
@@ -111,7 +111,7 @@ namespace LeylineGuardian
             if (!renderer.enabled) { Hide(); return; }
             // Captured once per frame, after the renderer check and before any Vertex call.
             inverse = root.transform.worldToLocalMatrix;
-            p.Clear(); c.Clear(); triangles.Clear();
+            vertices.Clear(); colors.Clear(); triangles.Clear();
             Vector3 at = ray.Start;
             Vector3 forward = ray.End - at;
             // A zero-length ray has no direction, so the beam then points against the hit normal.
@@ -203,8 +203,8 @@ namespace LeylineGuardian
                     {
                         float spin = i * 2.399f + t * .4f, life = Mathf.Repeat(t * 2.5f + i * .123f, 1f);
                         float reach = .2f + life * 2.4f;
-                        Vector3 out_ = wallSide * Mathf.Cos(spin) + wallPlane * Mathf.Sin(spin);
-                        Glow(splash + out_ * reach + wallNormal * (.2f + Mathf.Sin(life * Mathf.PI) * .9f), splash + out_ * (reach + .28f) + wallNormal * (.12f + Mathf.Sin(life * Mathf.PI) * .8f), wallNormal, .024f, new Color(1.8f, .65f, 2.7f, power * (1f - life) * .85f));
+                        Vector3 outward = wallSide * Mathf.Cos(spin) + wallPlane * Mathf.Sin(spin);
+                        Glow(splash + outward * reach + wallNormal * (.2f + Mathf.Sin(life * Mathf.PI) * .9f), splash + outward * (reach + .28f) + wallNormal * (.12f + Mathf.Sin(life * Mathf.PI) * .8f), wallNormal, .024f, new Color(1.8f, .65f, 2.7f, power * (1f - life) * .85f));
                     }
                     for (int i = 0; i < 3; ++i)
                     {
@@ -215,7 +215,7 @@ namespace LeylineGuardian
             }
             // Clear comes first so the old triangle indices never refer past the end of the new,
             // possibly shorter, vertex list.
-            mesh.Clear(); mesh.SetVertices(p); mesh.SetColors(c); mesh.SetTriangles(triangles, 0); mesh.RecalculateBounds();
+            mesh.Clear(); mesh.SetVertices(vertices); mesh.SetColors(colors); mesh.SetTriangles(triangles, 0); mesh.RecalculateBounds();
             for (int i = 0; i < lights.Length; ++i)
             {
                 // Light 0 stays at the muzzle. Lights 1–3 sit at 1/3, 2/3 and the end of the ray.

@@ -144,12 +144,12 @@ namespace LeylineGuardian
             if (distance - targetRadius > radius ||
                 distance + targetRadius < previousRadius)
                 return false;
-            float radians = (float)(Math.Atan2(x,
+            float degrees = (float)(Math.Atan2(x,
                 z) * 180d / Math.PI);
             float angular = distance > targetRadius
                 ? (float)(Math.Asin(Math.Min(1f, targetRadius / distance)) *
                     180d / Math.PI) : 180f;
-            return Math.Abs(radians) <= halfAngle + angular;
+            return Math.Abs(degrees) <= halfAngle + angular;
         }
     }
 
@@ -364,11 +364,11 @@ namespace LeylineGuardian
         {
             float half = Mathf.Max(0f, height * .5f - bodyRadius);
             Vector3 center = feet + Vector3.up * height * .5f;
-            Vector3 normal = (ray.End - ray.Start).normalized;
+            Vector3 direction = (ray.End - ray.Start).normalized;
             // A blocked beam misses a body whose centre lies past the beam's end by more than the
             // body radius, plus the vertical half-extent scaled by how steep the beam is.
-            if (ray.Blocked && Vector3.Dot(center - ray.End, normal) >
-                bodyRadius + Mathf.Abs(normal.y) * half + .015f)
+            if (ray.Blocked && Vector3.Dot(center - ray.End, direction) >
+                bodyRadius + Mathf.Abs(direction.y) * half + .015f)
             {
                 contact = ray.End;
                 return false;
@@ -376,7 +376,7 @@ namespace LeylineGuardian
             // An unbounded beam is cut to a segment long enough to pass beyond the body: the body
             // centre's projection plus its height, its radius and 1 unit.
             Vector3 end = ray.Unbounded
-                ? ray.Start + normal * Mathf.Max(ray.Length, Vector3.Dot(center - ray.Start, normal) + height + bodyRadius + 1f)
+                ? ray.Start + direction * Mathf.Max(ray.Length, Vector3.Dot(center - ray.Start, direction) + height + bodyRadius + 1f)
                 : ray.End;
             float time;
             // The capsule is widened by 0.72 to account for the beam's own thickness.

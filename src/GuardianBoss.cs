@@ -66,7 +66,7 @@ namespace LeylineGuardian {
     private int lastAutomaticRanged = 4;
     private float hitFlash;
     private float targetDistance;
-    private bool targetVisible;
+    private bool barrageAccessible;
     private bool slamAccessible;
     private bool ruptureAccessible;
     private bool beamAccessible;
@@ -137,7 +137,7 @@ namespace LeylineGuardian {
     private Vector3 ultimateLastAim, ultimateVelocity, ultimateFinalAim, ultimateFinalVelocity;
     private readonly BeamPulseLedger ultimateHits = new BeamPulseLedger();
     private Vector3 UltimateMuzzle => ultimateActive && ultimateTracking != null ? ultimateTracking.Center : transform.TransformPoint(UltimateRules.Center);
-    private readonly System.Collections.Generic.HashSet<Character> hit =
+    private readonly System.Collections.Generic.HashSet<Character> slamHits =
       new System.Collections.Generic.HashSet<Character>();
     private readonly System.Collections.Generic.List<Hitbox> hurtboxes =
       new System.Collections.Generic.List<Hitbox>();
@@ -181,7 +181,7 @@ namespace LeylineGuardian {
       Vector3 aim = AimPoint(target);
       Vector3 velocity = target.CharacterController ? target.CharacterController.velocity : Vector3.zero;
       if (offset.magnitude > 60f || !attackAccess.Barrage(aim, velocity)) {
-        targetVisible = false; nextAccessScan = 0f;
+        barrageAccessible = false; nextAccessScan = 0f;
         // Backdating the last barrage to 11 s ago leaves 1 s of the 12 s cooldown, so a blocked
         // barrage is retried soon but not on the next frame. Min keeps an even older timestamp.
         lastAutomaticBarrage = Mathf.Min(lastAutomaticBarrage, aiClock - 11f);
@@ -348,19 +348,19 @@ namespace LeylineGuardian {
       if (dead || stopped || !CharacterManager.Instance) return;
       foreach (Character target in GuardianCombatants.World()) {
         if (!GuardianCombatants.CanDamage(Character, target)) continue;
-        Vector3 targetPosition; float radius, half;
-        GuardianCombatants.Body(target, out targetPosition, out radius, out half);
-        Vector3 local = targetPosition;
+        Vector3 targetPosition; float height, bodyRadius;
+        GuardianCombatants.Body(target, out targetPosition, out height, out bodyRadius);
+        Vector3 ground = targetPosition;
         // The stomp hits targets whose feet lie on the captured ground disk and have a ground path
         // from the origin. During travel, the body must lie within 1.5 m vertically and within the
         // swept 1.65 m body sweep.
         bool struck = impact
-          ? chargeSurface.ContainsDiskFeet(targetPosition, half, 0f, 6.5f, out local)
-            && chargeSurface.ExactGroundPath(targetPosition, out local)
+          ? chargeSurface.ContainsDiskFeet(targetPosition, bodyRadius, 0f, 6.5f, out ground)
+            && chargeSurface.ExactGroundPath(targetPosition, out ground)
           : Mathf.Abs(targetPosition.y-to.y) < 1.5f && BarrageRules.SegmentCapsule(
               from + Vector3.up, to + Vector3.up,
-              targetPosition + Vector3.up * half, targetPosition + Vector3.up * (radius - half),
-              1.65f + half, out _);
+              targetPosition + Vector3.up * bodyRadius, targetPosition + Vector3.up * (height - bodyRadius),
+              1.65f + bodyRadius, out _);
         if (!struck) continue;
         // A target already knocked down by this charge may still take the stomp, even when it
         // cannot normally receive hits.
@@ -445,8 +445,8 @@ namespace LeylineGuardian {
       });
       Transform chest = model.Find("Chest");
       // The chest follows the aim from 0.1 s to 0.65 s, and releases it between 3.7 s and 4.85 s.
-      float heightBlend = BeamRules.Smooth(0.1f, 0.65f, now) * (1f - BeamRules.Smooth(3.7f, 4.85f, now));
-      BeamRules.AimChest(model, Vector3.Slerp(chest.forward, beamAim.Direction, heightBlend));
+      float chestAimBlend = BeamRules.Smooth(0.1f, 0.65f, now) * (1f - BeamRules.Smooth(3.7f, 4.85f, now));
+      BeamRules.AimChest(model, Vector3.Slerp(chest.forward, beamAim.Direction, chestAimBlend));
       muzzle = BeamRules.Muzzle(model); beamLastMuzzle = muzzle;
       BeamTrace trace = BeamCollision.Trace(muzzle, beamAim.Direction, BeamRules.Length(now), Global.FullEnvironmentMask, transform);
       // This trace is kept for network frames, so replicas draw the same beam.
@@ -496,7 +496,7 @@ namespace LeylineGuardian {
     /// Refreshes the per-attack reachability flags. They are reused between scans to save raycasts.
     /// </summary>
     private void UpdateAttackAccess(Character player) {
-      if (!player) { targetVisible = slamAccessible = ruptureAccessible = beamAccessible = false; return; }
+      if (!player) { barrageAccessible = slamAccessible = ruptureAccessible = beamAccessible = false; return; }
       Vector3 aim = player.transform.position;
       // The cache holds for up to 0.3 s. It is dropped early if the target moves 0.75 m (0.56
       // squared), the guardian moves 0.5 m, or facing turns 12 degrees.
@@ -507,7 +507,7 @@ namespace LeylineGuardian {
       nextAccessScan = aiClock + 0.3f; accessTarget = aim;
       accessOrigin = transform.position; accessFacing = facing;
       Vector3 velocity = player.CharacterController ? player.CharacterController.velocity : Vector3.zero;
-      targetVisible = targetDistance <= 60f && attackAccess.Barrage(AimPoint(player), velocity);
+      barrageAccessible = targetDistance <= 60f && attackAccess.Barrage(AimPoint(player), velocity);
       beamAccessible = targetDistance >= 18f && targetDistance <= float.PositiveInfinity
         && BeamCollision.Clear(model, AimPoint(player), Global.FullEnvironmentMask, transform);
       ruptureAccessible = targetDistance <= 18f && attackAccess.Rupture(anchor, aim);
@@ -558,7 +558,7 @@ namespace LeylineGuardian {
           aiState = "Returning";
         } else {
         destination = target.transform.position;
-        bool hasAttack = targetVisible || beamAccessible;
+        bool hasAttack = barrageAccessible || beamAccessible;
         // With a usable ranged attack the guardian stops at 5.4 m. Otherwise it closes to 1.8 m.
         stop = hasAttack ? 5.4f : 1.8f;
         aiState = attacking ? "Attacking" : "Advancing";
@@ -573,7 +573,7 @@ namespace LeylineGuardian {
             : CombatRules.SelectAttack(
             separation.magnitude, aiClock - lastAutomaticSlam >= 6f,
             aiClock - lastAutomaticBarrage >= 12f, aiClock - lastAutomaticRupture >= Plugin.Instance.RuptureCooldown.Value,
-            lastAutomaticRanged != 5, slamAccessible, targetVisible, ruptureAccessible, chargeCooled, chargeAccess,
+            lastAutomaticRanged != 5, slamAccessible, barrageAccessible, ruptureAccessible, chargeCooled, chargeAccess,
             aiClock - lastAutomaticBeam >= Plugin.Instance.BeamCooldown.Value, beamAccessible, lastAutomaticRanged != 7);
           // Any chosen attack first waits for alignment. Holding suppresses walking, so the
           // guardian turns in place.
@@ -606,11 +606,11 @@ namespace LeylineGuardian {
       // Walking also needs CombatRules to allow it given the attack state, recovery time and
       // recent hit flash.
       bool advance = Autonomous && !Repeat && !turnAttack && !holding && CombatRules.CanAdvance(attacking, aiClock, nextAutomaticAttack, hitFlash);
-      navigation.Tick(destination, stop, dt, advance, engaged && (targetVisible || slamAccessible || ruptureAccessible || beamAccessible));
+      navigation.Tick(destination, stop, dt, advance, engaged && (barrageAccessible || slamAccessible || ruptureAccessible || beamAccessible));
       // Navigation may move and rotate the transform, so anchor and facing are re-read here.
       anchor = transform.position; facing = transform.rotation;
       if (!attacking && !advance && target && hitFlash < 0.06f
-        && (holding || turnAttack || Repeat || engaged && (targetVisible || slamAccessible || ruptureAccessible) && targetDistance <= 5.5f)) TurnToward(horizontal, dt);
+        && (holding || turnAttack || Repeat || engaged && (barrageAccessible || slamAccessible || ruptureAccessible) && targetDistance <= 5.5f)) TurnToward(horizontal, dt);
       else if (attacking && model.ClipIndex == 2 || !attacking && !advance) turning.Stop();
       // Outside attacks the clip follows movement: walk (1) while moving or stepping on the spot,
       // and idle (0) otherwise.
@@ -977,7 +977,7 @@ namespace LeylineGuardian {
       Character.Stats.SetHealth(Character.Stats.MaxHealth); lastHealth=Character.Stats.CurrentHealth;
       disengagedFor = 0f;
       combatTarget=null; nextTargetScan=aiClock+0.25f; Repeat=false;
-      CancelCharge(); CancelBeam(); CancelUltimate(); ClearTurnRequest(); hit.Clear();
+      CancelCharge(); CancelBeam(); CancelUltimate(); ClearTurnRequest(); slamHits.Clear();
       if (barrage != null) barrage.Cancel(); if (rupture != null) rupture.Cancel();
       if (groundEffects != null) groundEffects.Hide(); if (closePulse != null) closePulse.Hide(); if (navigation != null) navigation.Stop();
       if (model) model.Play(0, 0.22f);
@@ -1102,8 +1102,8 @@ namespace LeylineGuardian {
     /// Hides and disables the native body, AI and agent, resizes the capsule for the guardian, and
     /// builds the custom model, attacks and hurtboxes.
     /// </summary>
-    public void Initialize(Character character, GuardianAsset a) {
-      Character = character; asset = a; anchor = transform.position;
+    public void Initialize(Character character, GuardianAsset guardianAsset) {
+      Character = character; asset = guardianAsset; anchor = transform.position;
       facing = transform.rotation;
       character.NonSavable = true;
       GuardianCorpseLoot.Prepare(character, !Replica);
@@ -1111,14 +1111,14 @@ namespace LeylineGuardian {
       lockTarget = GuardianTargeting.Ensure(character);
       detectionEmitter = GuardianRelations.EnsureEmitter(character);
       nativeRenderers=GetComponentsInChildren<Renderer>(true); nativeColliders=GetComponentsInChildren<Collider>(true);
-      int sword = -1;
+      int nativeLayer = -1;
       // The hurtbox layer comes from a native non-block hitbox owned by this character. It must be
       // a layer that weapons hit, or the guardian is removed.
       foreach (Hitbox native in GetComponentsInChildren<Hitbox>(true))
-        if (!native.BlockBox && native.OwnerChar == character) { sword = native.gameObject.layer; break; }
-      if (sword < 0 || (Global.WeaponHittingMask & (1 << sword)) == 0)
+        if (!native.BlockBox && native.OwnerChar == character) { nativeLayer = native.gameObject.layer; break; }
+      if (nativeLayer < 0 || (Global.WeaponHittingMask & (1 << nativeLayer)) == 0)
         throw new InvalidOperationException("Native hurtbox layer unavailable; guardian removed.");
-      hurtboxLayer=sword;
+      hurtboxLayer=nativeLayer;
       GuardianTargeting.HideNativeBodyColliders(character,nativeColliders,lockTarget);
       foreach(Renderer renderer in nativeRenderers) renderer.enabled=false;
       if (character.Animator) { character.Animator.applyRootMotion=false; character.Animator.enabled=false; }
@@ -1137,21 +1137,21 @@ namespace LeylineGuardian {
       }
       GameObject visualHost = new GameObject("Leyline Guardian custom visual");
       visualHost.transform.SetParent(transform, false);
-      model = visualHost.AddComponent<GuardianModel>(); model.Build(a);
-      barrage = new BarrageAttack(model, a.Barrage, Global.FullEnvironmentMask);
+      model = visualHost.AddComponent<GuardianModel>(); model.Build(guardianAsset);
+      barrage = new BarrageAttack(model, guardianAsset.Barrage, Global.FullEnvironmentMask);
       rupture = new RuptureAttack(model, Global.FullEnvironmentMask, transform);
       surface = new TerrainWaveSurface(asset.Radius, Global.FullEnvironmentMask, transform);
       groundEffects = new TerrainWaveEffects(model);
       closeSurface = new TerrainWaveSurface(4.2f,
         Global.FullEnvironmentMask, transform);
       closePulse = new TerrainClosePulse(model, 4.2f, 1f);
-      AddHurtbox("Chest", new Vector3(0f,-0.35f,0f), 0.95f, sword);
-      AddHurtbox("Hips", Vector3.zero, 0.85f, sword); AddHurtbox("Head", new Vector3(0f,0.1f,0f), 0.48f, sword);
-      foreach (string side in new[]{"L","R"}) { AddHurtbox("Shoulder."+side, new Vector3(0f,-0.25f,0f), 0.78f, sword);
-        AddHurtbox("UpperArm."+side, new Vector3(0f,-0.4f,0f), 0.55f, sword);
-        AddHurtbox("Forearm."+side, new Vector3(0f,-0.6f,0f), 0.6f, sword); AddHurtbox("Hand."+side, new Vector3(0f,-0.4f,0f), 0.67f, sword);
-        AddHurtbox("Thigh."+side, new Vector3(0f,-0.5f,0f), 0.64f, sword);
-        AddHurtbox("Shin."+side, new Vector3(0f,-0.5f,0f), 0.67f, sword); AddHurtbox("Foot."+side, new Vector3(0f,-0.12f,0.3f), 0.72f, sword); }
+      AddHurtbox("Chest", new Vector3(0f,-0.35f,0f), 0.95f, nativeLayer);
+      AddHurtbox("Hips", Vector3.zero, 0.85f, nativeLayer); AddHurtbox("Head", new Vector3(0f,0.1f,0f), 0.48f, nativeLayer);
+      foreach (string side in new[]{"L","R"}) { AddHurtbox("Shoulder."+side, new Vector3(0f,-0.25f,0f), 0.78f, nativeLayer);
+        AddHurtbox("UpperArm."+side, new Vector3(0f,-0.4f,0f), 0.55f, nativeLayer);
+        AddHurtbox("Forearm."+side, new Vector3(0f,-0.6f,0f), 0.6f, nativeLayer); AddHurtbox("Hand."+side, new Vector3(0f,-0.4f,0f), 0.67f, nativeLayer);
+        AddHurtbox("Thigh."+side, new Vector3(0f,-0.5f,0f), 0.64f, nativeLayer);
+        AddHurtbox("Shin."+side, new Vector3(0f,-0.5f,0f), 0.67f, nativeLayer); AddHurtbox("Foot."+side, new Vector3(0f,-0.12f,0.3f), 0.72f, nativeLayer); }
       if (hitboxesField == null) throw new MissingFieldException("Character.m_hitboxes");
       hitboxesField.SetValue(character, hurtboxes.ToArray());
       InitializeAI(agentType);
@@ -1168,8 +1168,8 @@ namespace LeylineGuardian {
     }
     private void AddHurtbox(string bone, Vector3 center, float radius, int layer) {
       // A missing bone throws, so a model without it cannot spawn.
-      Transform transform = model.Find(bone); if (!transform) throw new InvalidOperationException("Missing hurtbox bone: " + bone);
-      hurtboxes.Add(GuardianHurtboxes.Create(transform, Character, center, radius, layer));
+      Transform boneTransform = model.Find(bone); if (!boneTransform) throw new InvalidOperationException("Missing hurtbox bone: " + bone);
+      hurtboxes.Add(GuardianHurtboxes.Create(boneTransform, Character, center, radius, layer));
     }
     public void StopCombat() {
       StopGuardianAudio();
@@ -1192,7 +1192,7 @@ namespace LeylineGuardian {
       closeSurface.Capture(closeOrigin, facing, anchor.y);
       PrepareAttack(2);
       repeatAttack = 2;
-      hit.Clear(); previousTime = 0f; idleTime = 0f;
+      slamHits.Clear(); previousTime = 0f; idleTime = 0f;
       model.Play(2, 0.12f);
     }
     private void LateUpdate() {
@@ -1222,7 +1222,7 @@ namespace LeylineGuardian {
       // the defeat is reported, and the corpse starts ticking in the same frame.
       if (!dead && (!Character.Alive || Character.Stats.CurrentHealth <= 0f)) {
         deathCollapse = new DeathCollapse(model, transform, Global.FullEnvironmentMask); deathCollapse.Begin();
-        dead = true; Repeat=false; CancelCharge(); CancelBeam(); CancelUltimate(); ClearTurnRequest(); hit.Clear(); barrage.Cancel(); rupture.Cancel();
+        dead = true; Repeat=false; CancelCharge(); CancelBeam(); CancelUltimate(); ClearTurnRequest(); slamHits.Clear(); barrage.Cancel(); rupture.Cancel();
         model.Play(3, 0f);
         GuardianTargeting.Disable(lockTarget);
         if (detectionEmitter) detectionEmitter.gameObject.SetActive(false);
@@ -1297,13 +1297,13 @@ namespace LeylineGuardian {
       // the first frame after impact.
       float inset = before < asset.Impact ? 0f : CombatRules.RadiusAt(before, asset.Impact, asset.WaveEnd, asset.Radius);
       float outer = CombatRules.RadiusAt(now, asset.Impact, asset.WaveEnd, asset.Radius);
-      Vector3 guardian = transform.TransformPoint(asset.WaveOrigin);
+      Vector3 waveOrigin = transform.TransformPoint(asset.WaveOrigin);
       foreach (Character target in GuardianCombatants.World()) {
-        if (!GuardianCombatants.CanDamage(Character, target) || hit.Contains(target)) continue;
+        if (!GuardianCombatants.CanDamage(Character, target) || slamHits.Contains(target)) continue;
         float radius = target.CharacterController ? target.CharacterController.radius : 0.35f;
         TerrainWaveSurface hitSurface = surface;
-        Vector3 local; bool struck = surface.ContainsFeet(target.transform.position,
-          radius, inset, outer, asset.HalfAngle, out local);
+        Vector3 ground; bool struck = surface.ContainsFeet(target.transform.position,
+          radius, inset, outer, asset.HalfAngle, out ground);
         // For 0.24 s after impact, targets the main wave missed are checked against the 4.2 m
         // close pulse.
         if (!struck && before <= asset.Impact + 0.24f) {
@@ -1311,20 +1311,20 @@ namespace LeylineGuardian {
             : CombatRules.CloseRadiusAt(before, asset.Impact, 4.2f);
           float closeOuter = CombatRules.CloseRadiusAt(now, asset.Impact, 4.2f);
           struck = closeSurface.ContainsDiskFeet(target.transform.position,
-            radius, closeInset, closeOuter, out local);
+            radius, closeInset, closeOuter, out ground);
           hitSurface = closeSurface;
         }
         if (!struck) continue;
         // A target is recorded once struck, even when it cannot receive the hit, so one slam never
         // hits it twice.
-        hit.Add(target);
+        slamHits.Add(target);
         if (!CanReceive(target)) continue;
         Vector3 direction = target.transform.position
-          - (ReferenceEquals(hitSurface, closeSurface) ? closeOrigin : guardian);
+          - (ReferenceEquals(hitSurface, closeSurface) ? closeOrigin : waveOrigin);
         direction.y = 0f;
-        if (!hitSurface.ExactGroundPath(target.transform.position, out local)) continue;
+        if (!hitSurface.ExactGroundPath(target.transform.position, out ground)) continue;
         // Targets more than 0.6 m below or 1.25 m above the ground point are not hit.
-        if (target.transform.position.y-local.y<-0.6f || target.transform.position.y-local.y>1.25f) continue;
+        if (target.transform.position.y-ground.y<-0.6f || target.transform.position.y-ground.y>1.25f) continue;
         Vector3 normal = direction.sqrMagnitude > 0.001f ? direction.normalized : transform.forward;
         float angle = Vector3.Angle(target.transform.forward, -normal);
         float side = Mathf.Sign(Vector3.Cross(normal, target.transform.forward).y);
@@ -1451,10 +1451,10 @@ namespace LeylineGuardian {
       // From 5.0125 s, each frame tells the finale lock whether the shot is guidable and steady:
       // the target is not dodging, its acceleration is under 30, and aim is within 6 degrees.
       if(!ultimateLock.Decided&&ultimateClock>=5.0125f) {
-        Vector3 latest=UltimateRules.ShotDirection(UltimateMuzzle,live,tracked,16);
+        Vector3 finaleDirection=UltimateRules.ShotDirection(UltimateMuzzle,live,tracked,16);
         bool shootable=ultimate.ResolveFinale(UltimateMuzzle,live,tracked,out Vector3 predictedVelocity);
         bool guidable=target && target.Alive && shootable;
-        bool aligned=Vector3.Angle(ultimateTracking.Rotation*Vector3.forward,latest)<6f;
+        bool aligned=Vector3.Angle(ultimateTracking.Rotation*Vector3.forward,finaleDirection)<6f;
         bool steady=guidable && !target.Dodging && ultimateAcceleration<30f && aligned;
         ultimateLock.Observe(ultimateClock,dt,steady,guidable);
         // Once released, the finale keeps the aim and velocity from the decision moment, and no
@@ -1473,13 +1473,13 @@ namespace LeylineGuardian {
       if(dead||stopped||!Character.Alive) return;
       foreach(Character target in GuardianCombatants.World()) {
         if(!GuardianCombatants.CanDamage(Character,target))continue;
-        Vector3 body;float radius,half;GuardianCombatants.Body(target,out body,out radius,out half);
+        Vector3 body;float height,bodyRadius;GuardianCombatants.Body(target,out body,out height,out bodyRadius);
         // The contact point is the body point nearest the burst height, clamped to the capsule's
         // central segment.
-        Vector3 contact=body+Vector3.up*Mathf.Clamp(burst.Position.y-body.y,half,Mathf.Max(half,radius-half));
+        Vector3 contact=body+Vector3.up*Mathf.Clamp(burst.Position.y-body.y,bodyRadius,Mathf.Max(bodyRadius,height-bodyRadius));
         bool finale=burst.Id==16;
-        // Reach is 9 m for the finale burst and 1.5 m for bolts, plus the body half height.
-        if(Vector3.Distance(contact,burst.Position)>(finale?9f:1.5f)+half) continue;
+        // Reach is 9 m for the finale burst and 1.5 m for bolts, plus the body radius.
+        if(Vector3.Distance(contact,burst.Position)>(finale?9f:1.5f)+bodyRadius) continue;
         // Beyond 0.3 m, the burst needs a clear line from just off its surface to the target.
         if(Vector3.Distance(contact,burst.Position)>0.3f&&!ultimate.Clear(burst.Position+burst.Normal*0.15f,contact)) continue;
         if(!ultimateHits.Cross(target.GetInstanceID(),burst.Id,CanReceive(target))) continue;

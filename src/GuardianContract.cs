@@ -147,9 +147,9 @@ namespace LeylineGuardian {
  }
  internal sealed class GuardianPoseSampler {
   readonly GuardianModel model; readonly Renderer[] renderers; readonly SkinnedMeshRenderer[] skins;
-  readonly Vector3[] p,s; readonly Quaternion[] q; readonly float[][] weights;
+  readonly Vector3[] positions,scales; readonly Quaternion[] rotations; readonly float[][] weights;
   internal GuardianPoseSampler(GuardianModel value) {
-   model=value; int n=model.Nodes.Length; p=new Vector3[n]; s=new Vector3[n]; q=new Quaternion[n]; weights=new float[n][]; renderers=new Renderer[n]; skins=new SkinnedMeshRenderer[n];
+   model=value; int n=model.Nodes.Length; positions=new Vector3[n]; scales=new Vector3[n]; rotations=new Quaternion[n]; weights=new float[n][]; renderers=new Renderer[n]; skins=new SkinnedMeshRenderer[n];
    for(int i=0;i<n;i++){ renderers[i]=model.Nodes[i].GetComponent<Renderer>(); skins[i]=renderers[i] as SkinnedMeshRenderer; if(skins[i]) weights[i]=new float[skins[i].sharedMesh.blendShapeCount]; }
   }
   /// <summary>
@@ -158,20 +158,20 @@ namespace LeylineGuardian {
   /// throws.
   /// </summary>
   internal void Capture(GuardianFrame frame) {
-   int count=p.Length; frame.Visible=new bool[count];
-   for(int i=0;i<count;i++){ Transform n=model.Nodes[i]; p[i]=n.localPosition;s[i]=n.localScale;q[i]=n.localRotation; frame.Visible[i]=renderers[i]&&renderers[i].enabled; if(skins[i]) for(int j=0;j<weights[i].Length;j++) weights[i][j]=skins[i].GetBlendShapeWeight(j); }
+   int count=positions.Length; frame.Visible=new bool[count];
+   for(int i=0;i<count;i++){ Transform n=model.Nodes[i]; positions[i]=n.localPosition;scales[i]=n.localScale;rotations[i]=n.localRotation; frame.Visible[i]=renderers[i]&&renderers[i].enabled; if(skins[i]) for(int j=0;j<weights[i].Length;j++) weights[i][j]=skins[i].GetBlendShapeWeight(j); }
    List<GuardianNodeFrame> nodes=new List<GuardianNodeFrame>();
    try {
     model.SampleNetworkBase(frame.Phase);
     for(int i=0;i<count;i++){
      // The thresholds ignore float noise: about 0.0001 units of movement, 0.01 degrees of rotation
      // and 0.001 of morph weight.
-     Transform n=model.Nodes[i]; bool changed=(p[i]-n.localPosition).sqrMagnitude>1e-8f || (s[i]-n.localScale).sqrMagnitude>1e-8f || Quaternion.Angle(q[i],n.localRotation)>.01f;
+     Transform n=model.Nodes[i]; bool changed=(positions[i]-n.localPosition).sqrMagnitude>1e-8f || (scales[i]-n.localScale).sqrMagnitude>1e-8f || Quaternion.Angle(rotations[i],n.localRotation)>.01f;
      if(skins[i]) for(int j=0;j<weights[i].Length;j++) if(Mathf.Abs(weights[i][j]-skins[i].GetBlendShapeWeight(j))>.001f) changed=true;
-     if(changed) nodes.Add(new GuardianNodeFrame{Index=i,Position=p[i],Scale=s[i],Rotation=q[i],Weights=weights[i]==null?null:(float[])weights[i].Clone()});
+     if(changed) nodes.Add(new GuardianNodeFrame{Index=i,Position=positions[i],Scale=scales[i],Rotation=rotations[i],Weights=weights[i]==null?null:(float[])weights[i].Clone()});
     }
    } finally {
-    for(int i=0;i<count;i++){ Transform n=model.Nodes[i]; n.localPosition=p[i]; n.localScale=s[i]; n.localRotation=q[i]; if(skins[i]) for(int j=0;j<weights[i].Length;j++) skins[i].SetBlendShapeWeight(j,weights[i][j]); }
+    for(int i=0;i<count;i++){ Transform n=model.Nodes[i]; n.localPosition=positions[i]; n.localScale=scales[i]; n.localRotation=rotations[i]; if(skins[i]) for(int j=0;j<weights[i].Length;j++) skins[i].SetBlendShapeWeight(j,weights[i][j]); }
    }
    frame.Nodes=nodes.ToArray();
   }
@@ -180,7 +180,7 @@ namespace LeylineGuardian {
   /// gets half applied.
   /// </summary>
   internal void Apply(GuardianFrame f) {
-   if(f.Visible.Length != p.Length) throw new InvalidDataException("Guardian model versions differ");
+   if(f.Visible.Length != positions.Length) throw new InvalidDataException("Guardian model versions differ");
    foreach(GuardianNodeFrame n in f.Nodes) if(n.Weights != null && (!skins[n.Index] || n.Weights.Length != weights[n.Index].Length)) throw new InvalidDataException("Guardian morph versions differ");
    // The clip is played and seeked first to set the base pose, then the sent differences are laid
    // over it.
@@ -189,7 +189,7 @@ namespace LeylineGuardian {
     Transform t=model.Nodes[n.Index]; t.localPosition=n.Position; t.localRotation=n.Rotation; t.localScale=n.Scale;
     if(n.Weights != null) for(int j=0;j<n.Weights.Length;j++) skins[n.Index].SetBlendShapeWeight(j,n.Weights[j]);
    }
-   for(int i=0;i<p.Length;i++) if(renderers[i]) renderers[i].enabled=f.Visible[i];
+   for(int i=0;i<positions.Length;i++) if(renderers[i]) renderers[i].enabled=f.Visible[i];
   }
  }
  public static class GuardianHurtboxes {

@@ -33,7 +33,7 @@ namespace LeylineGuardian
         /// </summary>
         private static float[] Floats(BinaryReader r, int n) { byte[] b = r.ReadBytes(checked(n*4)); if (b.Length != n*4) throw new EndOfStreamException(); float[] v = new float[n]; Buffer.BlockCopy(b,0,v,0,b.Length); return v; }
         private static int[] Ints(BinaryReader r, int n) { byte[] b = r.ReadBytes(checked(n*4)); if (b.Length != n*4) throw new EndOfStreamException(); int[] v = new int[n]; Buffer.BlockCopy(b,0,v,0,b.Length); return v; }
-        private static Vector3 V(BinaryReader r) { return new Vector3(r.ReadSingle(),r.ReadSingle(),r.ReadSingle()); }
+        private static Vector3 Vector(BinaryReader r) { return new Vector3(r.ReadSingle(),r.ReadSingle(),r.ReadSingle()); }
         private static Vector3[] Vectors(BinaryReader r, int n) { float[] f=Floats(r,n*3); Vector3[] v=new Vector3[n]; for(int i=0;i<n;i++)v[i]=new Vector3(f[i*3],f[i*3+1],f[i*3+2]); return v; }
         private Texture2D Texture(string dir, string filename, bool linear) { Texture2D t=Own(new Texture2D(2,2,TextureFormat.RGBA32,true,linear)); t.name=filename; if(!ImageConversion.LoadImage(t,File.ReadAllBytes(Path.Combine(dir,filename)),false)) throw new InvalidDataException("Texture failed: "+filename); t.wrapMode=TextureWrapMode.Repeat; t.filterMode=FilterMode.Trilinear; t.anisoLevel=4; return t; }
         public static IEnumerator Load(string directory, Action<GuardianAsset> completed)
@@ -66,7 +66,7 @@ namespace LeylineGuardian
                 if(!standard||!additive||!unlitColor) throw new InvalidOperationException("Required built-in Unity shaders are unavailable.");
                 for(int i=0;i<Materials.Length;i++)
                 {
-                    string name=r.ReadString(); Color colour=new Color(r.ReadSingle(),r.ReadSingle(),r.ReadSingle(),r.ReadSingle()); Vector3 emission=V(r); float smoothness=r.ReadSingle(),metallic=r.ReadSingle(); bool transparent=r.ReadInt32()!=0; int mapping=r.ReadInt32();
+                    string name=r.ReadString(); Color colour=new Color(r.ReadSingle(),r.ReadSingle(),r.ReadSingle(),r.ReadSingle()); Vector3 emission=Vector(r); float smoothness=r.ReadSingle(),metallic=r.ReadSingle(); bool transparent=r.ReadInt32()!=0; int mapping=r.ReadInt32();
                     // Materials with no texture mapping and a strong emission channel (above 0.5)
                     // switch to the unlit colour shader.
                     bool runeBold=mapping==0 && Mathf.Max(emission.x,Mathf.Max(emission.y,emission.z))>0.5f;
@@ -83,7 +83,7 @@ namespace LeylineGuardian
                 // Each parent must come before its child in the list, and -1 marks a root. Build
                 // relies on this because it parents every transform to one created earlier in the
                 // same pass.
-                for(int i=0;i<Nodes.Length;i++){Node n=new Node();n.Name=r.ReadString();n.Parent=r.ReadInt32();n.Mesh=r.ReadInt32();n.Skin=r.ReadInt32();n.Position=V(r);n.Rotation=new Quaternion(r.ReadSingle(),r.ReadSingle(),r.ReadSingle(),r.ReadSingle());n.Scale=V(r);Nodes[i]=n;if(n.Parent>=i||n.Parent<-1)throw new InvalidDataException("Node hierarchy is not ordered.");}
+                for(int i=0;i<Nodes.Length;i++){Node n=new Node();n.Name=r.ReadString();n.Parent=r.ReadInt32();n.Mesh=r.ReadInt32();n.Skin=r.ReadInt32();n.Position=Vector(r);n.Rotation=new Quaternion(r.ReadSingle(),r.ReadSingle(),r.ReadSingle(),r.ReadSingle());n.Scale=Vector(r);Nodes[i]=n;if(n.Parent>=i||n.Parent<-1)throw new InvalidDataException("Node hierarchy is not ordered.");}
                 GeometryData=new Geometry[Count(r,2000)];
                 for(int g=0;g<GeometryData.Length;g++)
                 {
@@ -92,12 +92,12 @@ namespace LeylineGuardian
                     // 32-bit indices allow meshes above 65535 vertices, which matches the vertex
                     // cap of one million.
                     Mesh mesh=Own(new Mesh());mesh.name=name;mesh.indexFormat=UnityEngine.Rendering.IndexFormat.UInt32;
-                    mesh.vertices=Vectors(r,vertexCount);mesh.normals=Vectors(r,vertexCount);float[] uvs=Floats(r,vertexCount*2);Vector2[] vec2=new Vector2[vertexCount];for(int i=0;i<vertexCount;i++)vec2[i]=new Vector2(uvs[i*2],uvs[i*2+1]);mesh.uv=vec2;
+                    mesh.vertices=Vectors(r,vertexCount);mesh.normals=Vectors(r,vertexCount);float[] uvs=Floats(r,vertexCount*2);Vector2[] uv=new Vector2[vertexCount];for(int i=0;i<vertexCount;i++)uv[i]=new Vector2(uvs[i*2],uvs[i*2+1]);mesh.uv=uv;
                     float[] colours=Floats(r,vertexCount*4);Color[] color=new Color[vertexCount];Color totalColor=Color.clear;for(int i=0;i<vertexCount;i++){color[i]=new Color(colours[i*4],colours[i*4+1],colours[i*4+2],colours[i*4+3]);totalColor+=color[i];}mesh.colors=color;
                     // Indices are validated before assignment, so a bad mesh fails with a clear
                     // error rather than inside Unity.
                     int[] triangles=Ints(r,indexCount); foreach(int i in triangles) if(i<0||i>=vertexCount)throw new InvalidDataException("Mesh index outside vertices."); mesh.triangles=triangles;
-                    if(r.ReadInt32()!=0){int[] joints=Ints(r,vertexCount*4);float[] weights=Floats(r,vertexCount*4);BoneWeight[] bw=new BoneWeight[vertexCount];for(int i=0;i<vertexCount;i++)bw[i]=new BoneWeight{boneIndex0=joints[i*4],boneIndex1=joints[i*4+1],boneIndex2=joints[i*4+2],boneIndex3=joints[i*4+3],weight0=weights[i*4],weight1=weights[i*4+1],weight2=weights[i*4+2],weight3=weights[i*4+3]};mesh.boneWeights=bw;}
+                    if(r.ReadInt32()!=0){int[] joints=Ints(r,vertexCount*4);float[] weights=Floats(r,vertexCount*4);BoneWeight[] boneWeights=new BoneWeight[vertexCount];for(int i=0;i<vertexCount;i++)boneWeights[i]=new BoneWeight{boneIndex0=joints[i*4],boneIndex1=joints[i*4+1],boneIndex2=joints[i*4+2],boneIndex3=joints[i*4+3],weight0=weights[i*4],weight1=weights[i*4+1],weight2=weights[i*4+2],weight3=weights[i*4+3]};mesh.boneWeights=boneWeights;}
                     int blendShapes=Count(r,32);float[] defaults=new float[blendShapes];
                     for(int shape=0;shape<blendShapes;shape++){Vector3[] deltaVertices=Vectors(r,vertexCount),deltaNormals=Vectors(r,vertexCount);mesh.AddBlendShapeFrame("Mana "+shape,100f,deltaVertices,deltaNormals,null);defaults[shape]=r.ReadSingle();}
                     // Tangents are only computed for meshes without blend shapes.
@@ -125,7 +125,7 @@ namespace LeylineGuardian
                     c.Channels=new Channel[Count(r,5000)];for(int i=0;i<c.Channels.Length;i++){Channel channel=new Channel{Node=r.ReadInt32(),Path=r.ReadInt32(),Width=Count(r,32)};if(channel.Node<0||channel.Node>=Nodes.Length||channel.Path<0||channel.Path>3||channel.Width<1)throw new InvalidDataException("Invalid animation channel.");channel.Values=Floats(r,checked(times*channel.Width));c.Channels[i]=channel;}
                     Clips[cidx]=c;yield return null;
                 }
-                Impact=r.ReadSingle();WaveEnd=r.ReadSingle();Radius=r.ReadSingle();HalfAngle=r.ReadSingle();WaveOrigin=V(r);
+                Impact=r.ReadSingle();WaveEnd=r.ReadSingle();Radius=r.ReadSingle();HalfAngle=r.ReadSingle();WaveOrigin=Vector(r);
                 // Any byte left after the last field rejects the file. This ensures the reader
                 // consumed exactly the layout it expects.
                 if(r.BaseStream.ReadByte()!=-1)throw new InvalidDataException("Unexpected asset data.");
@@ -146,31 +146,31 @@ namespace LeylineGuardian
     public sealed class GuardianModel : MonoBehaviour
     {
         public GuardianAsset Asset; public Transform[] Nodes; private SkinnedMeshRenderer[] skins;
-        private Vector3[] previousP, previousS; private Quaternion[] previousQ; private float[][] previousW; private float blend, blendDuration;
+        private Vector3[] previousPositions, previousScales; private Quaternion[] previousRotations; private float[][] previousWeights; private float blend, blendDuration;
         private readonly MaterialPropertyBlock properties=new MaterialPropertyBlock();
         public int ClipIndex {get;private set;} public float TimeInClip {get;private set;}
-        public void Build(GuardianAsset a)
+        public void Build(GuardianAsset asset)
         {
-            Asset=a;Nodes=new Transform[a.Nodes.Length];skins=new SkinnedMeshRenderer[Nodes.Length];previousP=new Vector3[Nodes.Length];previousS=new Vector3[Nodes.Length];previousQ=new Quaternion[Nodes.Length];previousW=new float[Nodes.Length][];
-            for(int i=0;i<Nodes.Length;i++){GuardianAsset.Node n=a.Nodes[i];Transform t=new GameObject(n.Name).transform;t.SetParent(n.Parent<0?transform:Nodes[n.Parent],false);t.localPosition=n.Position;t.localRotation=n.Rotation;t.localScale=n.Scale;Nodes[i]=t;}
+            Asset=asset;Nodes=new Transform[asset.Nodes.Length];skins=new SkinnedMeshRenderer[Nodes.Length];previousPositions=new Vector3[Nodes.Length];previousScales=new Vector3[Nodes.Length];previousRotations=new Quaternion[Nodes.Length];previousWeights=new float[Nodes.Length][];
+            for(int i=0;i<Nodes.Length;i++){GuardianAsset.Node n=asset.Nodes[i];Transform t=new GameObject(n.Name).transform;t.SetParent(n.Parent<0?transform:Nodes[n.Parent],false);t.localPosition=n.Position;t.localRotation=n.Rotation;t.localScale=n.Scale;Nodes[i]=t;}
             for(int i=0;i<Nodes.Length;i++)
             {
-                GuardianAsset.Node n=a.Nodes[i]; if(n.Mesh<0) continue; GuardianAsset.Geometry geometry=a.GeometryData[n.Mesh];
+                GuardianAsset.Node n=asset.Nodes[i]; if(n.Mesh<0) continue; GuardianAsset.Geometry geometry=asset.GeometryData[n.Mesh];
                 Renderer renderer;
                 if(n.Skin>=0 || geometry.Weights.Length>0)
                 {
                     SkinnedMeshRenderer skin=Nodes[i].gameObject.AddComponent<SkinnedMeshRenderer>(); skins[i]=skin;
                     // Joint indices map straight into Nodes, and the root bone is always the first
                     // node.
-                    if(n.Skin>=0) { GuardianAsset.Skin skinData=a.Skins[n.Skin]; geometry.Mesh.bindposes=skinData.Bindposes; Transform[] joints=new Transform[skinData.Joints.Length]; for(int j=0;j<joints.Length;j++) joints[j]=Nodes[skinData.Joints[j]]; skin.bones=joints; skin.rootBone=Nodes[0]; }
+                    if(n.Skin>=0) { GuardianAsset.Skin skinData=asset.Skins[n.Skin]; geometry.Mesh.bindposes=skinData.Bindposes; Transform[] joints=new Transform[skinData.Joints.Length]; for(int j=0;j<joints.Length;j++) joints[j]=Nodes[skinData.Joints[j]]; skin.bones=joints; skin.rootBone=Nodes[0]; }
                     else { BoneWeight[] weights=new BoneWeight[geometry.Mesh.vertexCount]; for(int v=0;v<weights.Length;v++) weights[v]=new BoneWeight{boneIndex0=0,weight0=1f}; geometry.Mesh.boneWeights=weights; geometry.Mesh.bindposes=new[]{Matrix4x4.identity}; skin.bones=new[]{Nodes[i]}; skin.rootBone=Nodes[i]; }
                     // A large fixed bound and updateWhenOffscreen keep animated parts from being
                     // culled when they move outside the mesh's rest bounds.
                     skin.sharedMesh=geometry.Mesh; skin.localBounds=new Bounds(Vector3.zero,new Vector3(80,40,80)); skin.updateWhenOffscreen=true; skin.quality=SkinQuality.Bone4; renderer=skin;
-                    previousW[i]=new float[geometry.Weights.Length]; for(int w=0;w<geometry.Weights.Length;w++) skin.SetBlendShapeWeight(w,geometry.Weights[w]*100f);
+                    previousWeights[i]=new float[geometry.Weights.Length]; for(int w=0;w<geometry.Weights.Length;w++) skin.SetBlendShapeWeight(w,geometry.Weights[w]*100f);
                 }
                 else { Nodes[i].gameObject.AddComponent<MeshFilter>().sharedMesh=geometry.Mesh; renderer=Nodes[i].gameObject.AddComponent<MeshRenderer>(); }
-                renderer.sharedMaterial=a.Materials[geometry.Material];
+                renderer.sharedMaterial=asset.Materials[geometry.Material];
                 Color sourceColor=renderer.sharedMaterial.GetColor("_Color");
                 // The per-renderer tint goes through a property block, so materials shared between
                 // parts are not modified or duplicated.
@@ -190,7 +190,7 @@ namespace LeylineGuardian
             // Captures the pose currently on screen, including any half-finished blend, so the
             // next transition starts from what is visible rather than from the previous clip's
             // keys.
-            for(int i=0;i<Nodes.Length;i++){previousP[i]=Nodes[i].localPosition;previousQ[i]=Nodes[i].localRotation;previousS[i]=Nodes[i].localScale;if(skins[i]) for(int w=0;w<previousW[i].Length;w++)previousW[i][w]=skins[i].GetBlendShapeWeight(w);}
+            for(int i=0;i<Nodes.Length;i++){previousPositions[i]=Nodes[i].localPosition;previousRotations[i]=Nodes[i].localRotation;previousScales[i]=Nodes[i].localScale;if(skins[i]) for(int w=0;w<previousWeights[i].Length;w++)previousWeights[i][w]=skins[i].GetBlendShapeWeight(w);}
             ClipIndex=clip;TimeInClip=0f;blend=0f;blendDuration=transition;Sample(0f);
         }
         /// <summary>
@@ -218,7 +218,7 @@ namespace LeylineGuardian
                 else{Vector3 from=new Vector3(Value(ch,a,0),Value(ch,a,1),Value(ch,a,2)),to=new Vector3(Value(ch,b,0),Value(ch,b,1),Value(ch,b,2));if(ch.Path==0)t.localPosition=Vector3.Lerp(from,to,u);else t.localScale=Vector3.Lerp(from,to,u);}}
             // Crossfade from the snapshot taken in Play toward the freshly sampled pose. At w=1 it
             // is skipped, and the clip pose stands unchanged.
-            if(w<1f)for(int i=0;i<Nodes.Length;i++){Transform t=Nodes[i];t.localPosition=Vector3.Lerp(previousP[i],t.localPosition,w);t.localRotation=Quaternion.Slerp(previousQ[i],t.localRotation,w);t.localScale=Vector3.Lerp(previousS[i],t.localScale,w);if(skins[i])for(int j=0;j<previousW[i].Length;j++)skins[i].SetBlendShapeWeight(j,Mathf.Lerp(previousW[i][j],skins[i].GetBlendShapeWeight(j),w));}
+            if(w<1f)for(int i=0;i<Nodes.Length;i++){Transform t=Nodes[i];t.localPosition=Vector3.Lerp(previousPositions[i],t.localPosition,w);t.localRotation=Quaternion.Slerp(previousRotations[i],t.localRotation,w);t.localScale=Vector3.Lerp(previousScales[i],t.localScale,w);if(skins[i])for(int j=0;j<previousWeights[i].Length;j++)skins[i].SetBlendShapeWeight(j,Mathf.Lerp(previousWeights[i][j],skins[i].GetBlendShapeWeight(j),w));}
         }
         // Samples the given phase directly, ignoring any transition blend in progress.
         internal void SampleNetworkBase(float phase) { float saved=blendDuration; try { blendDuration=0f; Sample(phase); } finally { blendDuration=saved; } }

@@ -106,10 +106,10 @@ namespace LeylineGuardian
                 Mathf.Abs(ground.point.y - root.position.y) > StepHeight + .15f || !ClearStep(offset)) return false;
             // Folds the ground height difference into the same move so the controller climbs or
             // descends the step in one call.
-            var wanted = root.position; body.Move(offset + Vector3.up * (ground.point.y - root.position.y));
+            var start = root.position; body.Move(offset + Vector3.up * (ground.point.y - root.position.y));
             // Counts the step as taken only if at least half of the requested horizontal distance
             // was covered; an offset of 0.4 needs 0.2. Offsets under 0.004 always pass.
-            return offset.magnitude < .004f || Vector3.ProjectOnPlane(root.position - wanted, Vector3.up).magnitude >= offset.magnitude * .5f;
+            return offset.magnitude < .004f || Vector3.ProjectOnPlane(root.position - start, Vector3.up).magnitude >= offset.magnitude * .5f;
         }
         bool ClearStepAt(Vector3 feet, Vector3 offset)
         {
@@ -159,12 +159,12 @@ namespace LeylineGuardian
             // The result is a two-corner path ending at the last supported foot point.
             var distance = Mathf.Min(12f, displacement.magnitude);
             if (distance < .01f) return false;
-            var local = root.position + displacement.normalized * distance;
+            var routeEnd = root.position + displacement.normalized * distance;
             RaycastHit feet;
             if (!Ground(root.position, out feet)) return false;
             int steps = Mathf.CeilToInt(distance / .3f);
             for (int step = 1; step <= steps; step++) {
-                var p = Vector3.Lerp(root.position, local, step / (float)steps);
+                var p = Vector3.Lerp(root.position, routeEnd, step / (float)steps);
                 p.y = feet.point.y; RaycastHit ground;
                 if (!StepGround(feet.point, p, out ground) || ground.point.y - feet.point.y > StepHeight ||
                     feet.point.y - ground.point.y > MaximumDrop || !ClearStepAt(feet.point, Vector3.ProjectOnPlane(ground.point - feet.point, Vector3.up))) return false;
@@ -211,8 +211,8 @@ namespace LeylineGuardian
                 // Look-ahead for the ground check is clamped to 0.55 to 0.8 m. At speed 1.65 and
                 // 60 fps the raw 0.18 m becomes 0.55.
                 var next = root.position + to * Mathf.Clamp(Speed * dt + .15f, .55f, .8f);
-                RaycastHit unsafeStep;
-                if (!StepGround(root.position, next, out unsafeStep) || unsafeStep.point.y - root.position.y < -MaximumDrop || unsafeStep.point.y - root.position.y > StepHeight + .15f) Status = "Stopping at unsafe terrain"; else {
+                RaycastHit groundAhead;
+                if (!StepGround(root.position, next, out groundAhead) || groundAhead.point.y - root.position.y < -MaximumDrop || groundAhead.point.y - root.position.y > StepHeight + .15f) Status = "Stopping at unsafe terrain"; else {
                     // A blocked route shortens the replan timer to at most 0.1 s so a new plan
                     // comes soon.
                     if (!ClearStep(to * Mathf.Max(.8f, Speed*dt+.15f))) { Vector3 side; if (TryDetour(to, out side)) { to=side; Status="Clearing obstacle"; } else { to=Vector3.zero; Status="Route blocked"; repathClock=Mathf.Min(repathClock,.1f); } }

@@ -110,7 +110,7 @@ namespace LeylineGuardian
                 // Non-master players may only trigger known weapon sounds in category 3,
                 // positioned within 18 m of a character they own.
                 if (sender != PhotonNetwork.masterClient.ID) {
-                    if (category != 3 || !WeaponName(sound) || !OwnedNear((string)args[7], sender, position, 18f)) return;
+                    if (category != 3 || !IsWeaponSound(sound) || !OwnedNear((string)args[7], sender, position, 18f)) return;
                 }
                 // Receiving stays set while the event is replayed, so Audio and Weapon do not send
                 // it back out. It is cleared in finally.
@@ -119,15 +119,15 @@ namespace LeylineGuardian
             } else if (kind == 3 && args.Length == 5 && args[0] is string && args[1] is string && args[2] is int && args[3] is Vector3 && args[4] is string && object.Equals(args[0], Plugin.WorldUID()) && OwnedNear((string)args[1], sender, (Vector3)args[3], 18f)) {
                 // Weapon effects from one sender are limited to one per 0.15 s.
                 float last; if (weaponTimes.TryGetValue(sender, out last) && Time.realtimeSinceStartup - last < .15f) return; weaponTimes[sender]=Time.realtimeSinceStartup;
-                var owner=CharacterManager.Instance.GetCharacter((string)args[1]); int kind3=(int)args[2];
-                Receiving = true; if (kind3==0) LeylineShockwave.Spawn((Vector3)args[3], Global.FullEnvironmentMask, null, null);
-                else if (kind3==1 && owner.CurrentWeapon && owner.CurrentWeapon.ItemID==9024781) { Character hit=CharacterManager.Instance.GetCharacter((string)args[4]); if (hit && Vector3.Distance(hit.transform.position,(Vector3)args[3])<5f) RunicBrandFx.Spawn(owner.CurrentWeapon, hit, true); }
+                var owner=CharacterManager.Instance.GetCharacter((string)args[1]); int effect=(int)args[2];
+                Receiving = true; if (effect==0) LeylineShockwave.Spawn((Vector3)args[3], Global.FullEnvironmentMask, null, null);
+                else if (effect==1 && owner.CurrentWeapon && owner.CurrentWeapon.ItemID==9024781) { Character hit=CharacterManager.Instance.GetCharacter((string)args[4]); if (hit && Vector3.Distance(hit.transform.position,(Vector3)args[3])<5f) RunicBrandFx.Spawn(owner.CurrentWeapon, hit, true); }
             }
-            } catch (Exception scope) when (!(scope is IOException || scope is InvalidDataException || scope is EndOfStreamException)) {
-                if (Time.realtimeSinceStartup >= nextFailure) { nextFailure = Time.realtimeSinceStartup + 10f; plugin.Failure(scope); }
+            } catch (Exception exception) when (!(exception is IOException || exception is InvalidDataException || exception is EndOfStreamException)) {
+                if (Time.realtimeSinceStartup >= nextFailure) { nextFailure = Time.realtimeSinceStartup + 10f; plugin.Failure(exception); }
             } catch (Exception) { } finally { Receiving = false; }
         }
-        static bool WeaponName(string name) { return name == "hammer_wave" || name == "brand_attach" || name == "brand_burst"; }
+        static bool IsWeaponSound(string name) { return name == "hammer_wave" || name == "brand_attach" || name == "brand_burst"; }
         static bool OwnedNear(string uid, int sender, Vector3 point, float range)
         {
             if (uid == null || uid.Length > 128 || !GuardianFrame.VectorValid(point, 100000f) || !CharacterManager.Instance) return false;

@@ -79,9 +79,9 @@ namespace LeylineGuardian {
         /// </summary>
         internal static bool CanAggro(Character a, Character b) {
             if (!a || !b || a == b || IsGuardian(a) && IsGuardian(b)) return false;
-            Character natural = IsGuardian(a) ? b : IsGuardian(b) ? a : null;
-            return natural && !Animal(Identity(natural)) &&
-                (natural.Faction == Character.Factions.Player || IsHumanoid(natural));
+            Character other = IsGuardian(a) ? b : IsGuardian(b) ? a : null;
+            return other && !Animal(Identity(other)) &&
+                (other.Faction == Character.Factions.Player || IsHumanoid(other));
         }
 
         private static Character Owner(TargetingSystem t) {

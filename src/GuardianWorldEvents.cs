@@ -285,13 +285,13 @@ namespace LeylineGuardian
             // ground.
             if (length > 3f) return false;
             // One sample per 0.22 units, at least one; a 1 unit reach gives 5 samples.
-            int channels = Mathf.Max(1, Mathf.CeilToInt(length / 0.22f));
+            int samples = Mathf.Max(1, Mathf.CeilToInt(length / 0.22f));
             Vector3 groundPoint = start.point;
-            for (int channel = 1; channel <= channels; channel++)
+            for (int sample = 1; sample <= samples; sample++)
             {
                 // Each sample must find ground close to the previous one, with
                 // nothing blocking the way between them.
-                Vector3 samplePoint = feet + axis * ((float)channel / channels);
+                Vector3 samplePoint = feet + axis * ((float)sample / samples);
                 // Each sample is taken at the previous ground height, so the walk follows the
                 // terrain rather than the raised hammer.
                 samplePoint.y = groundPoint.y;
@@ -304,10 +304,10 @@ namespace LeylineGuardian
                 Vector3 marginDelta = marginEnd - marginStart;
                 // The ray runs 0.12 above the ground from the previous sample to this one; any
                 // ground collider in between is a wall or lip blocking the path.
-                int supports = marginDelta.sqrMagnitude > 0.000001f ? Physics.RaycastNonAlloc(
+                int blockers = marginDelta.sqrMagnitude > 0.000001f ? Physics.RaycastNonAlloc(
                     marginStart, marginDelta.normalized, groundHits, marginDelta.magnitude, mask,
                     QueryTriggerInteraction.Ignore) : 0;
-                for (int i = 0; i < supports; i++)
+                for (int i = 0; i < blockers; i++)
                 {
                     if (GroundCollider(groundHits[i].collider, ignore)) return false;
                 }

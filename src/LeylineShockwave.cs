@@ -54,24 +54,24 @@ namespace LeylineGuardian
         private void Build(int mask)
         {
             stroke = new Texture2D(4, 64, TextureFormat.RGBA32, false);
-            Color[] colors = new Color[256];
+            Color[] pixels = new Color[256];
             for (int row = 0; row < 64; row++)
                 for (int x = 0; x < 4; x++)
-                    colors[row * 4 + x] = new Color(1, 1, 1, Mathf.Pow(Mathf.Sin(row / 63f * Mathf.PI), .7f));
-            stroke.SetPixels(colors);
+                    pixels[row * 4 + x] = new Color(1, 1, 1, Mathf.Pow(Mathf.Sin(row / 63f * Mathf.PI), .7f));
+            stroke.SetPixels(pixels);
             stroke.Apply();
             stroke.wrapMode = TextureWrapMode.Clamp;
             smoke = new Texture2D(64, 64, TextureFormat.RGBA32, false);
-            colors = new Color[4096];
+            pixels = new Color[4096];
             for (int y = 0; y < 64; y++)
                 for (int x = 0; x < 64; x++)
                 {
                     // Distance is measured from the texel-centre middle (31.5), so the disc is
                     // symmetric and reaches 0 at the edge midpoints.
                     float radius = new Vector2((x - 31.5f) / 31.5f, (y - 31.5f) / 31.5f).magnitude;
-                    colors[y * 64 + x] = new Color(1, 1, 1, Mathf.Pow(Mathf.Clamp01(1 - radius), 1.7f));
+                    pixels[y * 64 + x] = new Color(1, 1, 1, Mathf.Pow(Mathf.Clamp01(1 - radius), 1.7f));
                 }
-            smoke.SetPixels(colors); smoke.Apply(); smoke.wrapMode = TextureWrapMode.Clamp;
+            smoke.SetPixels(pixels); smoke.Apply(); smoke.wrapMode = TextureWrapMode.Clamp;
             ribbonMaterial = new Material(Shader.Find("Legacy Shaders/Particles/Additive")) { mainTexture = stroke };
             ribbonMaterial.SetColor("_TintColor", Color.white);
             ribbonMaterial.SetFloat("_InvFade", 60f);
@@ -134,8 +134,8 @@ namespace LeylineGuardian
             gradient.SetKeys(new[] { new GradientColorKey(Color.white, 0), new GradientColorKey(Color.white, 1) },
                 new[] { new GradientAlphaKey(0, 0), new GradientAlphaKey(1, .08f), new GradientAlphaKey(.5f, .55f), new GradientAlphaKey(0, 1) });
             color.color = gradient;
-            var size2 = system.sizeOverLifetime; size2.enabled = true;
-            size2.size = new ParticleSystem.MinMaxCurve(1, AnimationCurve.EaseInOut(0, .55f, 1, 1.6f));
+            var growth = system.sizeOverLifetime; growth.enabled = true;
+            growth.size = new ParticleSystem.MinMaxCurve(1, AnimationCurve.EaseInOut(0, .55f, 1, 1.6f));
             system.GetComponent<ParticleSystemRenderer>().sharedMaterial = material;
             system.Play();
             return system;
@@ -165,9 +165,9 @@ namespace LeylineGuardian
                 Ring(Radius, .27f, .035f, new Color(.48f, .14f, 1, .18f * strokeAlpha), time);
                 Ring(Radius, .08f, .065f, new Color(1, .72f, 1, .3f * strokeAlpha), time);
                 if (Radius > .3f) Ring(Radius - .23f, .09f, .04f, new Color(.66f, .28f, 1, .16f * strokeAlpha), time);
-                for (int generation = 0; generation < 18; generation++)
+                for (int crack = 0; crack < 18; crack++)
                 {
-                    float angle = generation * Mathf.PI * 2 / 18 + .12f * Mathf.Sin(generation * 3.7f);
+                    float angle = crack * Mathf.PI * 2 / 18 + .12f * Mathf.Sin(crack * 3.7f);
                     // `sideways` is the direction rotated 90° in the ground plane and gives crack
                     // width and jitter.
                     Vector3 direction = new Vector3(Mathf.Cos(angle), 0, Mathf.Sin(angle)), sideways = new Vector3(-direction.z, 0, direction.x);
@@ -175,11 +175,11 @@ namespace LeylineGuardian
                     {
                         // Clamping `far` to the current radius makes each crack grow with the
                         // front. Segments the front has not reached yet are skipped.
-                        float near = .18f + (generation % 4) * .14f + segment * .43f, far = Mathf.Min(near + .39f, Radius);
+                        float near = .18f + (crack % 4) * .14f + segment * .43f, far = Mathf.Min(near + .39f, Radius);
                         if (far <= near) continue;
-                        Vector3 first = transform.position + direction * near + sideways * (.12f * Mathf.Sin(generation + segment * 3));
-                        Vector3 second = transform.position + direction * far + sideways * (.12f * Mathf.Sin(generation + (segment + 1) * 3));
-                        float half = .012f + (generation % 3) * .005f;
+                        Vector3 first = transform.position + direction * near + sideways * (.12f * Mathf.Sin(crack + segment * 3));
+                        Vector3 second = transform.position + direction * far + sideways * (.12f * Mathf.Sin(crack + (segment + 1) * 3));
+                        float half = .012f + (crack % 3) * .005f;
                         GroundQuad(first - sideways * half, second - sideways * half, second + sideways * half, first + sideways * half,
                             .025f, new Color(.65f, .26f, 1, .5f * strokeAlpha * Mathf.Clamp01(1 - (Radius - (near + far) * .5f) / 1.25f)));
                     }
@@ -244,19 +244,19 @@ namespace LeylineGuardian
                 if (!Surface.TrySample(transform.position + horizontal * radius, out point)) continue;
                 // A small lift keeps particles from spawning inside the ground.
                 point += Vector3.up * .06f;
-                var dustParticle = new ParticleSystem.EmitParams {
+                var particle = new ParticleSystem.EmitParams {
                     position = point, velocity = horizontal * .42f + Vector3.up * .24f, startSize = impact ? .52f : .4f };
-                dust.Emit(dustParticle, 1);
-                dustParticle.velocity = horizontal * (impact ? 1.8f : 1.1f) + Vector3.up * (impact ? 2.3f : 1.2f);
-                dustParticle.startSize = .025f + (sample % 3) * .014f;
-                sparks.Emit(dustParticle, 1);
+                dust.Emit(particle, 1);
+                particle.velocity = horizontal * (impact ? 1.8f : 1.1f) + Vector3.up * (impact ? 2.3f : 1.2f);
+                particle.startSize = .025f + (sample % 3) * .014f;
+                sparks.Emit(particle, 1);
                 // Chips come from every sample on impact but only every fourth sample on later
                 // bursts.
                 if (impact || sample % 4 == 0)
                 {
-                    dustParticle.velocity = horizontal * (impact ? 1.2f : .6f) + Vector3.up * (impact ? 2.5f : 1.3f);
-                    dustParticle.startSize = .04f + (sample % 3) * .02f;
-                    chips.Emit(dustParticle, 1);
+                    particle.velocity = horizontal * (impact ? 1.2f : .6f) + Vector3.up * (impact ? 2.5f : 1.3f);
+                    particle.startSize = .04f + (sample % 3) * .02f;
+                    chips.Emit(particle, 1);
                 }
             }
         }
@@ -271,9 +271,9 @@ namespace LeylineGuardian
                 // The `hit` set ensures each character is damaged at most once per wave, however
                 // many frames it stays inside the swept band.
                 if (hit.Contains(character) || !LeylineWeaponRules.CanAffect(weapon, character)) continue;
-                GuardianCombatants.Body(character, out Vector3 center, out float radius, out float feet);
-                if (Surface.ContainsDiskFeet(center, feet, before, after, out Vector3 contact) &&
-                    Surface.ExactGroundPath(center, out contact))
+                GuardianCombatants.Body(character, out Vector3 feet, out float height, out float radius);
+                if (Surface.ContainsDiskFeet(feet, radius, before, after, out Vector3 contact) &&
+                    Surface.ExactGroundPath(feet, out contact))
                 {
                     hit.Add(character);
                     // The lease marks whether this target was a direct hit and is disposed right

@@ -171,16 +171,16 @@ namespace LeylineGuardian
             // The 5 x 4 x 5 scale offsets the crystal's small scale. Local simulation keeps the
             // motes with the core as the weapon moves.
             motes.transform.SetParent(crystalPart, false); motes.transform.localScale = new Vector3(5f, 4f, 5f);
-            ParticleSystem ring = motes.AddComponent<ParticleSystem>();
-            ring.Stop(true, ParticleSystemStopBehavior.StopEmittingAndClear);
-            ParticleSystem.MainModule main = ring.main;
+            ParticleSystem moteParticles = motes.AddComponent<ParticleSystem>();
+            moteParticles.Stop(true, ParticleSystemStopBehavior.StopEmittingAndClear);
+            ParticleSystem.MainModule main = moteParticles.main;
             main.startLifetime = .8f; main.startSpeed = .025f; main.startSize = .009f;
             main.startColor = new Color(.8f, .33f, 1f, .6f); main.maxParticles = 8;
             main.simulationSpace = ParticleSystemSimulationSpace.Local;
-            ParticleSystem.EmissionModule e = ring.emission; e.rateOverTime = 5;
-            ParticleSystem.ShapeModule shape = ring.shape; shape.shapeType = ParticleSystemShapeType.Sphere;
+            ParticleSystem.EmissionModule e = moteParticles.emission; e.rateOverTime = 5;
+            ParticleSystem.ShapeModule shape = moteParticles.shape; shape.shapeType = ParticleSystemShapeType.Sphere;
             shape.radius = .023f;
-            ParticleSystem.ColorOverLifetimeModule color = ring.colorOverLifetime; color.enabled = true;
+            ParticleSystem.ColorOverLifetimeModule color = moteParticles.colorOverLifetime; color.enabled = true;
             Gradient fade = new Gradient(); fade.SetKeys(
                 new[] { new GradientColorKey(new Color(.7f, .25f, 1), 0), new GradientColorKey(new Color(.6f, .2f, 1), 1) },
                 new[] { new GradientAlphaKey(0, 0), new GradientAlphaKey(.6f, .25f), new GradientAlphaKey(0, 1) });
@@ -201,8 +201,8 @@ namespace LeylineGuardian
                 orb.SetPixels(pixels); orb.Apply(); auraMaterial.mainTexture = orb;
                 auraMaterial.SetColor("_TintColor", Color.white);
             }
-            ParticleSystemRenderer outerRenderer = ring.GetComponent<ParticleSystemRenderer>();
-            outerRenderer.sharedMaterial = auraMaterial; ring.Play();
+            ParticleSystemRenderer outerRenderer = moteParticles.GetComponent<ParticleSystemRenderer>();
+            outerRenderer.sharedMaterial = auraMaterial; moteParticles.Play();
             GameObject aura = new GameObject("Core violet radiance"); aura.layer = t.gameObject.layer;
             aura.transform.SetParent(t, false); aura.transform.localPosition = new Vector3(0, center, 0);
             ParticleSystem halo = aura.AddComponent<ParticleSystem>();
@@ -218,18 +218,18 @@ namespace LeylineGuardian
             halo.Play();
             if (hammer)
             {
-                Transform rotation = new GameObject("Hammer head alignment").transform;
-                rotation.gameObject.layer = t.gameObject.layer;
-                rotation.SetParent(t, false); rotation.localPosition = new Vector3(0, center, 0);
+                Transform headAlignment = new GameObject("Hammer head alignment").transform;
+                headAlignment.gameObject.layer = t.gameObject.layer;
+                headAlignment.SetParent(t, false); headAlignment.localPosition = new Vector3(0, center, 0);
                 List<Transform> contents = new List<Transform>();
                 // Children are collected first and moved afterwards, because re-parenting while
                 // iterating over t's children would change the set being enumerated.
-                foreach (Transform child in t) if (child != rotation && !removed.Contains(child)) contents.Add(child);
-                foreach (Transform child in contents) child.SetParent(rotation, true);
+                foreach (Transform child in t) if (child != headAlignment && !removed.Contains(child)) contents.Add(child);
+                foreach (Transform child in contents) child.SetParent(headAlignment, true);
                 // The rotation is applied only after the children are attached with world poses
                 // kept, so the whole head turns 90 degrees about its own centre and the haft
                 // copies stay where they are.
-                rotation.localRotation = Quaternion.Euler(0, 90, 0);
+                headAlignment.localRotation = Quaternion.Euler(0, 90, 0);
             }
             // Merging has to come last, once every part exists and has its final transform. It
             // hides every renderer it merged, so the parts above survive only as per-material
@@ -431,10 +431,10 @@ namespace LeylineGuardian
                     {
                         // Plaques on the negative-z side are turned 180 degrees so their engraved
                         // face points outward.
-                        Quaternion up = Quaternion.Euler(0, z < 0 ? 180 : 0, 0);
+                        Quaternion facing = Quaternion.Euler(0, z < 0 ? 180 : 0, 0);
                         Vector3 plaqueCenter = new Vector3(side * .257f, center, z);
-                        Part(t, "Cheek plaque bevel", Plaque(false), bronze, plaqueCenter, Vector3.one, up);
-                        Part(t, "Engraved bronze cheek", Plaque(true), engraving, plaqueCenter, Vector3.one, up);
+                        Part(t, "Cheek plaque bevel", Plaque(false), bronze, plaqueCenter, Vector3.one, facing);
+                        Part(t, "Engraved bronze cheek", Plaque(true), engraving, plaqueCenter, Vector3.one, facing);
                         foreach (float pin in new[] { -.115f, .115f })
                         {
                             // The standoff, washer and pin are stepped outward by 0.001, 0.007 and
@@ -491,8 +491,8 @@ namespace LeylineGuardian
                     Line(t, "Worn rib upper ridge", middle + Vector3.up * center, upper + Vector3.up * center, .006f, edge);
                     foreach (float y in new[] { -.115f, .12f })
                     {
-                        Vector3 n = q * new Vector3(.083f, y, 0) + Vector3.up * center;
-                        Part(t, "Rib root copper rivet", cylinder, bronze, n, new Vector3(.016f, .025f, .016f), q * Quaternion.Euler(90, 0, 0));
+                        Vector3 rivet = q * new Vector3(.083f, y, 0) + Vector3.up * center;
+                        Part(t, "Rib root copper rivet", cylinder, bronze, rivet, new Vector3(.016f, .025f, .016f), q * Quaternion.Euler(90, 0, 0));
                     }
                 }
                 foreach (float height in new[] { -.139f, .145f })
@@ -558,8 +558,8 @@ namespace LeylineGuardian
             // Crystal vertices are converted into the root's space so claws and the cradle can
             // reach actual points on the stone surface.
             Vector3[] vertices = core.GetComponent<MeshFilter>().sharedMesh.vertices;
-            Vector3[] stone = new Vector3[vertices.Length];
-            for (int i = 0; i < vertices.Length; i++) stone[i] = parent.InverseTransformPoint(core.TransformPoint(vertices[i]));
+            Vector3[] stonePoints = new Vector3[vertices.Length];
+            for (int i = 0; i < vertices.Length; i++) stonePoints[i] = parent.InverseTransformPoint(core.TransformPoint(vertices[i]));
             if (hammer)
             {
                 foreach (float height in new[] { -.15f, .15f })
@@ -570,7 +570,7 @@ namespace LeylineGuardian
                         // at 22.5 degrees plus multiples of 45.
                         float a = (67.5f + side * 90) * Mathf.Deg2Rad;
                         Vector3 root = new Vector3(Mathf.Sin(a) * .147f, center + Mathf.Cos(a) * .168f, height);
-                        Retainer(parent, root, ClosestStoneVertex(stone, root), .018f, block, cylinder);
+                        Retainer(parent, root, ClosestStoneVertex(stonePoints, root), .018f, block, cylinder);
                     }
             }
             else
@@ -580,13 +580,13 @@ namespace LeylineGuardian
                     {
                         float a = (i * 120 + 30) * Mathf.Deg2Rad;
                         Vector3 root = new Vector3(Mathf.Cos(a) * .072f, center + height, Mathf.Sin(a) * .072f);
-                        Retainer(parent, root, ClosestStoneVertex(stone, root), .012f, block, cylinder);
+                        Retainer(parent, root, ClosestStoneVertex(stonePoints, root), .012f, block, cylinder);
                     }
             }
             // The lowest crystal vertex in root space becomes the cradle seat. This needs at least
             // one vertex.
-            Vector3 seat = stone[0];
-            foreach (Vector3 v in stone) if (v.y < seat.y) seat = v;
+            Vector3 seat = stonePoints[0];
+            foreach (Vector3 v in stonePoints) if (v.y < seat.y) seat = v;
             Vector3 support = new Vector3(0, center - (hammer ? .185f : .139f), 0);
             Line(parent, "Solid core cradle", support, seat, .048f, metal);
             Part(parent, "Cradle stone seat", block, dark, seat, new Vector3(.06f, .027f, .06f), Quaternion.identity);
@@ -773,17 +773,17 @@ namespace LeylineGuardian
 
         private sealed class Geometry
         {
-            private readonly List<Vector3> v = new List<Vector3>();
+            private readonly List<Vector3> vertices = new List<Vector3>();
             private readonly List<Vector2> uv = new List<Vector2>();
-            private readonly List<int> tri = new List<int>();
+            private readonly List<int> triangles = new List<int>();
             internal void Triangle(Vector3 a, Vector3 b, Vector3 c)
             {
                 // Vertices are never shared between triangles, so RecalculateNormals gives
                 // faceted, flat shading.
-                int start = v.Count; v.Add(a); v.Add(b); v.Add(c);
+                int start = vertices.Count; vertices.Add(a); vertices.Add(b); vertices.Add(c);
                 Vector3 n = Vector3.Cross(b - a, c - a);
                 uv.Add(ProjectUV(a, n)); uv.Add(ProjectUV(b, n)); uv.Add(ProjectUV(c, n));
-                tri.Add(start); tri.Add(start + 1); tri.Add(start + 2);
+                triangles.Add(start); triangles.Add(start + 1); triangles.Add(start + 2);
             }
             private static Vector2 ProjectUV(Vector3 p, Vector3 n)
             {
@@ -800,7 +800,7 @@ namespace LeylineGuardian
             internal Mesh Mesh(string name)
             {
                 Mesh m = LeylineWeaponArt.Own(new Mesh()); m.name = name;
-                m.SetVertices(v); m.SetUVs(0, uv); m.SetTriangles(tri, 0); m.RecalculateNormals();
+                m.SetVertices(vertices); m.SetUVs(0, uv); m.SetTriangles(triangles, 0); m.RecalculateNormals();
                 m.RecalculateBounds(); return m;
             }
         }

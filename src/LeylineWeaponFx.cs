@@ -62,15 +62,15 @@ internal sealed class RunicBrandFx : MonoBehaviour
     {
         // A 4x32 strip whose alpha follows a sine across its height, so line strokes are bright in
         // the middle and fade to zero at both edges.
-        stroke = new Texture2D(4, 32, TextureFormat.RGBA32, false); Color[] sp = new Color[128];
-        for (int y = 0; y < 32; y++) for (int x = 0; x < 4; x++) sp[y * 4 + x] = new Color(1f, 1f, 1f, Mathf.Sin(y / 31f * Mathf.PI));
-        stroke.SetPixels(sp); stroke.Apply(); stroke.wrapMode = TextureWrapMode.Clamp;
-        halo = new Texture2D(32, 32, TextureFormat.RGBA32, false); sp = new Color[1024];
+        stroke = new Texture2D(4, 32, TextureFormat.RGBA32, false); Color[] pixels = new Color[128];
+        for (int y = 0; y < 32; y++) for (int x = 0; x < 4; x++) pixels[y * 4 + x] = new Color(1f, 1f, 1f, Mathf.Sin(y / 31f * Mathf.PI));
+        stroke.SetPixels(pixels); stroke.Apply(); stroke.wrapMode = TextureWrapMode.Clamp;
+        halo = new Texture2D(32, 32, TextureFormat.RGBA32, false); pixels = new Color[1024];
         // Radial falloff: alpha is (1 - d)^2, 1 near the centre and 0 from the edge circle
         // outward, used as the soft spark sprite.
         for (int y = 0; y < 32; y++)
-            for (int x = 0; x < 32; x++) { Vector2 p = new Vector2((x - 15.5f) / 15.5f, (y - 15.5f) / 15.5f); float d = p.magnitude; sp[y * 32 + x] = new Color(1f, 1f, 1f, Mathf.Pow(Mathf.Clamp01(1f - d), 2f));}
-        halo.SetPixels(sp); halo.Apply(); halo.wrapMode = TextureWrapMode.Clamp;
+            for (int x = 0; x < 32; x++) { Vector2 p = new Vector2((x - 15.5f) / 15.5f, (y - 15.5f) / 15.5f); float d = p.magnitude; pixels[y * 32 + x] = new Color(1f, 1f, 1f, Mathf.Pow(Mathf.Clamp01(1f - d), 2f));}
+        halo.SetPixels(pixels); halo.Apply(); halo.wrapMode = TextureWrapMode.Clamp;
         strokeMaterial = new Material(Shader.Find("Legacy Shaders/Particles/Additive")); strokeMaterial.mainTexture = stroke; strokeMaterial.SetColor("_TintColor", Color.white); strokeMaterial.SetFloat("_InvFade", 100f);
         sparkMaterial = new Material(strokeMaterial); sparkMaterial.mainTexture = halo;
         rings[0] = Line("Outer runic seal", 64, .032f, true); rings[1] = Line("Counter-rotating inner seal", 48, .022f, true); rings[2] = Line("Detonation pressure ring", 64, .04f, true);
@@ -81,7 +81,7 @@ internal sealed class RunicBrandFx : MonoBehaviour
         GameObject emitter = new GameObject("Rune embers"); emitter.transform.SetParent(transform, false); sparks = emitter.AddComponent<ParticleSystem>(); sparks.Stop(true, ParticleSystemStopBehavior.StopEmittingAndClear);
         ParticleSystem.MainModule main = sparks.main; main.loop = false; main.playOnAwake = false; main.startLifetime = .4f; main.startSpeed = 0f; main.startSize = .035f;
         main.startColor = new Color(.8f, .3f, 1f, .8f); main.maxParticles = 36; main.simulationSpace = ParticleSystemSimulationSpace.World;
-        ParticleSystem.EmissionModule emission = sparks.emission; emission.enabled = false; ParticleSystem.ShapeModule none = sparks.shape; none.enabled = false;
+        ParticleSystem.EmissionModule emission = sparks.emission; emission.enabled = false; ParticleSystem.ShapeModule shape = sparks.shape; shape.enabled = false;
         ParticleSystem.ColorOverLifetimeModule fade = sparks.colorOverLifetime; fade.enabled = true; Gradient gradient = new Gradient();
         gradient.SetKeys(new[] { new GradientColorKey(Color.white, 0f), new GradientColorKey(Color.white, 1f) }, new[] { new GradientAlphaKey(1f, 0f), new GradientAlphaKey(0f, 1f) });
         fade.color = gradient; sparks.GetComponent<ParticleSystemRenderer>().sharedMaterial = sparkMaterial; sparks.Play();

@@ -92,7 +92,7 @@ namespace LeylineGuardian
             HumVolume = Config.Bind("Audio", "CoreHumVolume", 0.18f,
                 new ConfigDescription("Relative quiet core ambience level.",
                     new AcceptableValueRange<float>(0f, 1f)));
-            ConfigEntry<int> mix = Config.Bind(
+            ConfigEntry<int> mixRevision = Config.Bind(
                 "Audio",
                 "MixRevision",
                 0,
@@ -100,10 +100,10 @@ namespace LeylineGuardian
             // One-time mix migration: on first run with MixRevision below 1, existing footstep and
             // hum settings are capped at the new defaults, then the revision is stored as 1 so
             // later user increases are never lowered again.
-            if (mix.Value < 1) {
+            if (mixRevision.Value < 1) {
                 StepVolume.Value = Mathf.Min(StepVolume.Value, 0.6f);
                 HumVolume.Value = Mathf.Min(HumVolume.Value, 0.18f);
-                mix.Value = 1;
+                mixRevision.Value = 1;
             }
         }
         internal GuardianAudioBus AudioBus;
@@ -420,13 +420,13 @@ namespace LeylineGuardian
         System.Collections.IEnumerator SpawnWorld()
         {
             Character player = Player();
-            string visit = WorldUID();
+            string worldUID = WorldUID();
             if (!player || !Authority() || !InGuardianArea
-                || string.IsNullOrEmpty(visit) || !QuestEventManager.Instance || !NetworkLevelLoader.Instance
+                || string.IsNullOrEmpty(worldUID) || !QuestEventManager.Instance || !NetworkLevelLoader.Instance
                 || !NetworkLevelLoader.Instance.IsOverallLoadingDone)
                 yield break;
             CacheEncounter();
-            GuardianEncounterState resume = GuardianEncounterStore.ForWorld(visit);
+            GuardianEncounterState resume = GuardianEncounterStore.ForWorld(worldUID);
             // With the defeat event saved, only a corpse is spawned, never a live Guardian.
             if (QuestEventManager.Instance.HasQuestEvent("local.val.leylineguardian.defeated.v1"))
             {
@@ -485,26 +485,26 @@ namespace LeylineGuardian
             Quaternion rotation = resume != null
                 ? Quaternion.Euler(0f, resume.Yaw, 0f)
                 : Quaternion.LookRotation(GuardianWorldRules.Forward);
-            IEnumerator spawn = SpawnAt(point, rotation, visit, resume);
+            IEnumerator spawn = SpawnAt(point, rotation, worldUID, resume);
             try { while (spawn.MoveNext()) yield return spawn.Current; }
             finally { ((IDisposable)spawn).Dispose(); }
         }
         IEnumerator SpawnWorldCorpse()
         {
             Character player = Player();
-            string visit = WorldUID();
-            if (!player || !Authority() || !InGuardianArea || string.IsNullOrEmpty(visit)
+            string worldUID = WorldUID();
+            if (!player || !Authority() || !InGuardianArea || string.IsNullOrEmpty(worldUID)
                 || Boss || busy || loading || !QuestEventManager.Instance
                 || !QuestEventManager.Instance.HasQuestEvent("local.val.leylineguardian.defeated.v1")
                 || GuardianEncounterStore.InvalidPayload != null)
                 yield break;
-            GuardianEncounterState resume = GuardianEncounterStore.ForWorld(visit);
+            GuardianEncounterState resume = GuardianEncounterStore.ForWorld(worldUID);
             // Without a dead record, a corpse record is built at zero health, using the stored
             // pose if one exists or else the fixed spot.
             if (resume == null || resume.Health > 0f)
                 resume = new GuardianEncounterState
                 {
-                    WorldUID = visit,
+                    WorldUID = worldUID,
                     Position = resume != null ? resume.Position : GuardianWorldRules.Position,
                     Yaw = resume != null ? resume.Yaw : Quaternion.LookRotation(GuardianWorldRules.Forward).eulerAngles.y,
                     Health = 0f, MaximumHealth = Health.Value
@@ -517,7 +517,7 @@ namespace LeylineGuardian
             }
             corpseSuppressed = false;
             IEnumerator spawn = SpawnAt(resume.Position,
-                Quaternion.Euler(0f, resume.Yaw, 0f), visit, resume, true);
+                Quaternion.Euler(0f, resume.Yaw, 0f), worldUID, resume, true);
             try { while (spawn.MoveNext()) yield return spawn.Current; }
             finally { ((IDisposable)spawn).Dispose(); }
         }
@@ -613,8 +613,8 @@ namespace LeylineGuardian
             if (leylineMace == null || !CoreReady) return;
             // The weapons are applied only when the core is ready and all four base item prefabs
             // exist, and each prefab is applied only once.
-            foreach (int blueprint in new[] { 2020100, 2120110, 6400110, 6200130 })
-                if (!ResourcesPrefabManager.Instance.GetItemPrefab(blueprint)) return;
+            foreach (int baseItemID in new[] { 2020100, 2120110, 6400110, 6200130 })
+                if (!ResourcesPrefabManager.Instance.GetItemPrefab(baseItemID)) return;
             ValidateWeaponID(leylineMace); ValidateWeaponID(leylineHammer);
             if (!leylineMace.CurrentPrefab) leylineMace.ApplyTemplate();
             if (!leylineHammer.CurrentPrefab) leylineHammer.ApplyTemplate();

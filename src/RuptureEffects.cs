@@ -59,9 +59,9 @@ namespace LeylineGuardian
             Color[] dustPixels=new Color[32*32];
             // u and v run from -1 to 1 across the texture. The alpha is (1 - r²)² scaled by Perlin
             // flecks of .7 to 1, giving a soft round puff that is zero at the rim.
-            for(int y=0;y<32;y++) for(int x=0;x<32;x++){ float u=(x-15.5f)/15.5f,v=(y-15.5f)/15.5f,distance=u*u+v*v;
+            for(int y=0;y<32;y++) for(int x=0;x<32;x++){ float u=(x-15.5f)/15.5f,v=(y-15.5f)/15.5f,distanceSquared=u*u+v*v;
                 float fleck=.7f+.3f*Mathf.PerlinNoise(x*.21f+1.7f,y*.21f+4.3f);
-                dustPixels[y*32+x]=new Color(1,1,1,Mathf.Pow(Mathf.Max(0,1-distance),2)*fleck); }
+                dustPixels[y*32+x]=new Color(1,1,1,Mathf.Pow(Mathf.Max(0,1-distanceSquared),2)*fleck); }
             // The texture is made non-readable after upload to free its CPU copy.
             dustTexture.SetPixels(dustPixels); dustTexture.Apply(false,true);
             dustMaterial=new Material(Shader.Find("Legacy Shaders/Particles/Alpha Blended") ?? Shader.Find("Sprites/Default")); dustMaterial.mainTexture=dustTexture;
@@ -73,7 +73,7 @@ namespace LeylineGuardian
             // The effect starts hidden until Show is called.
             root.SetActive(false);
         }
-        static float Random(Random random,float min,float max){ return Mathf.Lerp(min,max,(float)random.NextDouble()); }
+        static float Range(Random random,float min,float max){ return Mathf.Lerp(min,max,(float)random.NextDouble()); }
         void Reset(){ vertices.Clear(); colors.Clear(); triangles.Clear(); progress.Clear(); expiry.Clear(); warningDelay=0f; textureUV.Clear(); }
         void Quad(Transform space,Vector3 a,Vector3 b,Vector3 c,Vector3 d,Color color,float reveal=0)
         {
@@ -123,8 +123,8 @@ namespace LeylineGuardian
         {
             Random random=new Random(seed); List<Vector3> points=new List<Vector3>(); List<Vector2> uv=new List<Vector2>(); List<int> triangles=new List<int>();
             float[] radii={.67f,.92f,.98f,.82f,.52f,.16f}; float[] heights={-.16f,.10f,.30f,.51f,.72f,.91f};
-            float phase=Random(random,0,6.28f),asymmetry=Random(random,.68f,1.03f),u=Random(random,0,5),v=Random(random,0,5);
-            float lean=Random(random,-.35f,.35f)*width,twist=Random(random,-.28f,.28f)*width;
+            float phase=Range(random,0,6.28f),asymmetry=Range(random,.68f,1.03f),u=Range(random,0,5),v=Range(random,0,5);
+            float lean=Range(random,-.35f,.35f)*width,twist=Range(random,-.28f,.28f)*width;
             for(int row=0;row<6;row++) for(int segment=0;segment<=9;segment++){
                 float angle=(segment%9)*Mathf.PI*2/9;
                 float weathering=.13f*Mathf.Sin(angle*3+row*1.7f+phase)+.07f*Mathf.Sin(angle*5-row*.9f+phase*2);
@@ -153,18 +153,18 @@ namespace LeylineGuardian
             GameObject stone=new GameObject("Rupture stone spire"); stone.transform.SetParent(b.Root.transform,false);
             // The seed mixes in the salt and the stone count, so every spire in a burst gets its
             // own shape. Lane salts start at 0 and scattered ones at 200.
-            float width=Random(random,.30f,.49f),height=Random(random,.92f,1.55f); Mesh mesh=Spire(width,height,seed+salt*73+b.Stones.Count*127);
+            float width=Range(random,.30f,.49f),height=Range(random,.92f,1.55f); Mesh mesh=Spire(width,height,seed+salt*73+b.Stones.Count*127);
             stone.AddComponent<MeshFilter>().sharedMesh=mesh; stone.AddComponent<MeshRenderer>().sharedMaterial=model.Asset.Materials[0];
-            stone.transform.rotation=Quaternion.Euler(Random(random,-8,8),Random(random,0,360),Random(random,-8,8)); stone.SetActive(false);
-            b.Stones.Add(new Piece{Transform=stone.transform,Mesh=mesh,Position=center,Height=height,Delay=delay,Scattered=scattered,Phase=Random(random,0,6.28f)});
+            stone.transform.rotation=Quaternion.Euler(Range(random,-8,8),Range(random,0,360),Range(random,-8,8)); stone.SetActive(false);
+            b.Stones.Add(new Piece{Transform=stone.transform,Mesh=mesh,Position=center,Height=height,Delay=delay,Scattered=scattered,Phase=Range(random,0,6.28f)});
 
             for(int chipIndex=0;chipIndex<3;chipIndex++){
                 GameObject gameObject=new GameObject("Ejected stone chip"); gameObject.transform.SetParent(b.Root.transform,false);
-                Mesh chipMesh=Spire(Random(random,.055f,.13f),Random(random,.09f,.22f),seed+salt*431+chipIndex*179);
+                Mesh chipMesh=Spire(Range(random,.055f,.13f),Range(random,.09f,.22f),seed+salt*431+chipIndex*179);
                 gameObject.AddComponent<MeshFilter>().sharedMesh=chipMesh; gameObject.AddComponent<MeshRenderer>().sharedMaterial=model.Asset.Materials[0];
-                float angle=Random(random,0,6.28f), speed=Random(random,1.2f,3.8f);
-                b.Chips.Add(new Chip{Transform=gameObject.transform,Mesh=chipMesh,Position=center+Vector3.up*.08f,Velocity=new Vector3(Mathf.Sin(angle)*speed,Random(random,3,5.1f),Mathf.Cos(angle)*speed),
-                    Spin=new Vector3(Random(random,-300,300),Random(random,-300,300),Random(random,-300,300)),Delay=delay+chipIndex*.025f,Lifetime=Random(random,.7f,1.1f)});
+                float angle=Range(random,0,6.28f), speed=Range(random,1.2f,3.8f);
+                b.Chips.Add(new Chip{Transform=gameObject.transform,Mesh=chipMesh,Position=center+Vector3.up*.08f,Velocity=new Vector3(Mathf.Sin(angle)*speed,Range(random,3,5.1f),Mathf.Cos(angle)*speed),
+                    Spin=new Vector3(Range(random,-300,300),Range(random,-300,300),Range(random,-300,300)),Delay=delay+chipIndex*.025f,Lifetime=Range(random,.7f,1.1f)});
                 gameObject.SetActive(false);
             }
             float ringRadius=.36f+width;
@@ -200,8 +200,8 @@ namespace LeylineGuardian
                 Ribbon(b.Root.transform,stroke.Points,.14f,new Color(.65f,.16f,1.15f,.42f),pattern);
                 for(int index=0;index<stroke.Points.Length-1;index++){
                     Vector3 start=stroke.Points[index]+Vector3.up*.18f,end=stroke.Points[index+1]+Vector3.up*.18f;
-                    float start01=(float)index/Mathf.Max(1,stroke.Points.Length-1)*.35f;
-                    Line(b.Root.transform,start,end,.014f,new Color(.9f,.48f,1.35f,.58f),Vector3.up,start01,pattern);
+                    float reveal=(float)index/Mathf.Max(1,stroke.Points.Length-1)*.35f;
+                    Line(b.Root.transform,start,end,.014f,new Color(.9f,.48f,1.35f,.58f),Vector3.up,reveal,pattern);
                 }
             }
             {
@@ -244,12 +244,12 @@ namespace LeylineGuardian
                 }
                 b.Warning.colors=b.Animated; b.Renderer.enabled=warningActive;
                 foreach(RupturePattern.Stroke stroke in patterns[index].Strokes){
-                    for(int end=0;end<stroke.Points.Length-1;end++){
+                    for(int segment=0;segment<stroke.Points.Length-1;segment++){
                         // The pulse lines only draw before the eruption, and each segment appears
                         // once age passes its share of the .35 s reveal ramp.
-                        if(elapsed>=0 || age<(float)end/stroke.Points.Length*.35f) continue;
-                        float strike=Mathf.Pow(.5f+.5f*Mathf.Sin(end*.48f-time*11f+index*1.7f),4);
-                        Vector3 from=stroke.Points[end]+Vector3.up*(.22f+.10f*strike),to=stroke.Points[end+1]+Vector3.up*(.22f+.10f*strike);
+                        if(elapsed>=0 || age<(float)segment/stroke.Points.Length*.35f) continue;
+                        float strike=Mathf.Pow(.5f+.5f*Mathf.Sin(segment*.48f-time*11f+index*1.7f),4);
+                        Vector3 from=stroke.Points[segment]+Vector3.up*(.22f+.10f*strike),to=stroke.Points[segment+1]+Vector3.up*(.22f+.10f*strike);
                         Line(root.transform,from,to,.018f+.028f*strike,new Color(.8f,.25f,1.4f,emerge*strike*.62f),Vector3.up);
                     }
                 }
@@ -293,11 +293,11 @@ namespace LeylineGuardian
                 if(local<0 || local>1.55f) continue;
                 foreach(Piece stone in burst.Stones)
                     for(int wisp=0;wisp<2;wisp++){
-                        float dust=time-(RuptureRules.Eruptions[burstIndex]+stone.Delay+wisp*.045f);
-                        if(dust<0 || dust>1.05f) continue;
-                        float angle=stone.Phase+wisp*2.3f, radius=.18f+dust*.70f, width=.20f+dust*.57f;
-                        Vector3 puff=stone.Position+new Vector3(Mathf.Sin(angle)*radius,.12f+dust*.62f,Mathf.Cos(angle)*radius);
-                        float alpha=(1-RuptureRules.Ease(.15f,1.05f,dust))*.30f;
+                        float wispAge=time-(RuptureRules.Eruptions[burstIndex]+stone.Delay+wisp*.045f);
+                        if(wispAge<0 || wispAge>1.05f) continue;
+                        float angle=stone.Phase+wisp*2.3f, radius=.18f+wispAge*.70f, width=.20f+wispAge*.57f;
+                        Vector3 puff=stone.Position+new Vector3(Mathf.Sin(angle)*radius,.12f+wispAge*.62f,Mathf.Cos(angle)*radius);
+                        float alpha=(1-RuptureRules.Ease(.15f,1.05f,wispAge))*.30f;
                         // Billboard quads are built from the camera axes, with world axes as the
                         // fallback when there is no main camera.
                         Quad(root.transform,puff-cameraRight*width-cameraUp*width*.65f,puff+cameraRight*width-cameraUp*width*.65f,

@@ -131,7 +131,7 @@ namespace LeylineGuardian
                 // Spikes are aimed where the target will be when they erupt, counting time from
                 // the mark to this burst's eruption plus the spike delay.
                 float time = RuptureRules.Eruptions[burst] - RuptureRules.Marks[burst] + delay;
-                var trajectory = spikeIndex == 0 ? target
+                var aimPoint = spikeIndex == 0 ? target
                     : spikeIndex == 1 ? target + travel * time
                     : target + travel * (time * 0.95f) + right * (burst % 2 == 0 ? 1.35f : -1.35f);
 
@@ -146,7 +146,7 @@ namespace LeylineGuardian
                         // The first try is the exact predicted spot; later tries widen outward
                         // from 0.35 to 1.6.
                         float offset = candidate == 0 ? 0f : 0.35f + 1.25f * candidate / 63f;
-                        position = trajectory + (right * Mathf.Sin(angle) + direction * Mathf.Cos(angle)) * offset;
+                        position = aimPoint + (right * Mathf.Sin(angle) + direction * Mathf.Cos(angle)) * offset;
                     }
                     else if (spikeIndex < 9)
                     {

@@ -119,7 +119,7 @@ namespace LeylineGuardian
                         var group = new Group();
                         group.Mode = reader.ReadInt32();
                         // Pivot X is negated to match the X flip applied to each key's offset and
-                        // rotation on line 135.
+                        // rotation below.
                         group.Pivot = new Vector3(-reader.ReadSingle(),
                             reader.ReadSingle(), reader.ReadSingle());
                         int nodes = reader.ReadInt32();
@@ -152,7 +152,7 @@ namespace LeylineGuardian
                                     "Invalid suspension value");
                             }
                             // Negating position X and quaternion Y and Z mirrors each key across
-                            // the X axis, the same flip applied to Pivot on line 106, so offsets
+                            // the X axis, the same flip applied to Pivot above, so offsets
                             // and rotations keep matching the mirrored pivot.
                             if (i % 7 == 0 || i % 7 == 4 || i % 7 == 5)
                             {
@@ -401,17 +401,17 @@ namespace LeylineGuardian
                     // they stop at the inner band.
                     float r0 = 0.22f + (radius - 0.62f) * step / 5f;
                     float r1 = 0.22f + (radius - 0.62f) * (step + 1) / 5f;
-                    float sagging0 = a + 0.045f * Mathf.Sin(step * 3.7f + ray);
-                    float sagging1 = a + 0.045f *
+                    float angle0 = a + 0.045f * Mathf.Sin(step * 3.7f + ray);
+                    float angle1 = a + 0.045f *
                         Mathf.Sin((step + 1) * 3.7f + ray);
                     // Width is an angle in radians, so cracks widen with distance from the centre
                     // and scale with energy.
                     float width = (0.016f + 0.007f *
                         Mathf.Sin(ray + step)) * energy;
-                    Quad(surface, Point(center, facing, sagging0 - width, r0,
-                        0.13f), Point(center, facing, sagging0 + width, r0, 0.15f),
-                        Point(center, facing, sagging1 + width, r1, 0.15f),
-                        Point(center, facing, sagging1 - width, r1, 0.13f),
+                    Quad(surface, Point(center, facing, angle0 - width, r0,
+                        0.13f), Point(center, facing, angle0 + width, r0, 0.15f),
+                        Point(center, facing, angle1 + width, r1, 0.15f),
+                        Point(center, facing, angle1 - width, r1, 0.13f),
                         new Color(1.3f, 0.55f, 2.2f, alpha * 0.65f));
                 }
             }
@@ -553,7 +553,7 @@ namespace LeylineGuardian
         internal void Apply(TerrainWaveSurface surface, bool active)
         {
             FittedVertices = 0;
-            Matrix4x4 sourceRoot = root.transform.worldToLocalMatrix;
+            Matrix4x4 worldToRoot = root.transform.worldToLocalMatrix;
             foreach (WideEffect effect in wide)
             {
                 // The skinned original stays disabled every frame. Its transform and blend shape
@@ -580,18 +580,18 @@ namespace LeylineGuardian
                             effect.Weights[shape];
                     }
                     Vector3 point = animated.MultiplyPoint3x4(local);
-                    Vector3 normal;
-                    effect.Valid[v] = surface.TrySample(point, out normal);
+                    Vector3 ground;
+                    effect.Valid[v] = surface.TrySample(point, out ground);
                     if (effect.Valid[v])
                     {
                         // Vertices are raised by the sampled height relative to ReferenceHeight,
                         // plus 0.06, so the effect rides the ground instead of sitting in it.
-                        point.y += normal.y - surface.ReferenceHeight + 0.06f;
+                        point.y += ground.y - surface.ReferenceHeight + 0.06f;
                         FittedVertices++;
                     }
                     // Output is stored relative to root, since the fitted mesh hangs under root
                     // and not under the animated source node.
-                    effect.Output[v] = sourceRoot.MultiplyPoint3x4(point);
+                    effect.Output[v] = worldToRoot.MultiplyPoint3x4(point);
                 }
                 for (int triangle = 0;
                      triangle < effect.Triangles.Length;
@@ -615,10 +615,10 @@ namespace LeylineGuardian
             }
             foreach (SmallEffect effect in small)
             {
-                Vector3 normal = Vector3.zero;
+                Vector3 ground = Vector3.zero;
                 bool shown = active && effect.Source.lossyScale.sqrMagnitude >
                     0.000001f && surface.TrySample(effect.Source.position,
-                        out normal);
+                        out ground);
                 effect.Renderer.enabled = shown;
                 if (shown)
                 {
@@ -626,7 +626,7 @@ namespace LeylineGuardian
                     // current position each call, so the animation must reset it before the next
                     // call.
                     effect.Source.position += Vector3.up *
-                        (normal.y - surface.ReferenceHeight);
+                        (ground.y - surface.ReferenceHeight);
                 }
             }
         }

@@ -137,8 +137,8 @@ namespace LeylineGuardian
             float radial = new Vector2(local.x, local.z).magnitude;
             // Points beyond the last ring are rejected. The ring index is clamped to rings - 2 so
             // that nextRing exists; at the exact edge u becomes 1.
-            float q = radial / Step; if (q > rings - 1) return false;
-            int ring = Mathf.Min(rings - 2, Mathf.FloorToInt(q)), nextRing = ring + 1; float u = q - ring;
+            float ringPosition = radial / Step; if (ringPosition > rings - 1) return false;
+            int ring = Mathf.Min(rings - 2, Mathf.FloorToInt(ringPosition)), nextRing = ring + 1; float u = ringPosition - ring;
             // Angle 0 is forward and increases toward right, matching the sin/cos directions in
             // Capture. Repeat maps negative angles into 0 to 1.
             float angle = Mathf.Repeat(Mathf.Atan2(local.x, local.z) / (Mathf.PI * 2), 1f) * Angles;

@@ -207,9 +207,9 @@ namespace LeylineGuardian
                 {
                     if (!bolt.Active) continue;
                     Vector3 start = bolt.Position, raw = start + bolt.Direction * bolt.Speed * delta, point;
-                    bool wall = World(start, raw, out point, out Vector3 normal, bolt.Id == UltimateRules.Shots ?
+                    bool blocked = World(start, raw, out point, out Vector3 normal, bolt.Id == UltimateRules.Shots ?
                         UltimateRules.FinaleRadius : UltimateRules.Radius);
-                    float closest = wall ? Vector3.Distance(start, point) : Vector3.Distance(start, raw);
+                    float closest = blocked ? Vector3.Distance(start, point) : Vector3.Distance(start, raw);
                     foreach (Character candidate in characters)
                     {
                         if (!candidate || candidate == source || !candidate.Alive ||
@@ -226,11 +226,11 @@ namespace LeylineGuardian
                         // Only a character contact closer than the current wall or character hit
                         // replaces it, so the nearest contact always wins.
                         if (diff.sqrMagnitude > closest * closest) continue;
-                        closest = diff.magnitude; point = candidatePoint; normal = -bolt.Direction; wall = true;
+                        closest = diff.magnitude; point = candidatePoint; normal = -bolt.Direction; blocked = true;
                     }
-                    bolt.Position = wall ? point : raw; bolt.Age = end - bolt.Born; bolt.Trail.Enqueue(bolt.Position);
+                    bolt.Position = blocked ? point : raw; bolt.Age = end - bolt.Born; bolt.Trail.Enqueue(bolt.Position);
                     while (bolt.Trail.Count > 18) bolt.Trail.Dequeue();
-                    if (wall)
+                    if (blocked)
                     {
                         bolt.Active = false;
                         UltimateImpact i = new UltimateImpact { Id = bolt.Id, Time = end, Position = point, Normal = normal };
@@ -252,22 +252,22 @@ namespace LeylineGuardian
                 // The header must read GUM1, and there must be between 2 and 2000 frames with
                 // finite, strictly increasing times.
                 if (new string(r.ReadChars(4)) != "GUM1") throw new InvalidDataException("Invalid ultimate motion header");
-                GuardianAsset.Clip c = new GuardianAsset.Clip { Name = r.ReadString() };
+                GuardianAsset.Clip clip = new GuardianAsset.Clip { Name = r.ReadString() };
                 int frames = r.ReadInt32();
                 if (frames < 2 || frames > 2000) throw new InvalidDataException("Invalid ultimate frames");
-                c.Times = new float[frames];
+                clip.Times = new float[frames];
                 for (int i = 0; i < frames; i++)
                 {
                     float t = r.ReadSingle();
-                    if (float.IsNaN(t) || float.IsInfinity(t) || i > 0 && t <= c.Times[i - 1])
+                    if (float.IsNaN(t) || float.IsInfinity(t) || i > 0 && t <= clip.Times[i - 1])
                         throw new InvalidDataException("Invalid ultimate timeline");
-                    c.Times[i] = t;
+                    clip.Times[i] = t;
                 }
                 int channels = r.ReadInt32();
                 // There can be at most four channels per asset node. The node name must match an
                 // existing node.
                 if (channels < 1 || channels > asset.Nodes.Length * 4) throw new InvalidDataException("Invalid ultimate channels");
-                c.Channels = new GuardianAsset.Channel[channels];
+                clip.Channels = new GuardianAsset.Channel[channels];
                 for (int i = 0; i < channels; i++)
                 {
                     string name = r.ReadString(); int node = Array.FindIndex(asset.Nodes, n => n.Name == name);
@@ -278,9 +278,9 @@ namespace LeylineGuardian
                         width < 1 || width > 32 || path < 3 &&
                         width != (path == 1 ? 4 : 3))
                         throw new InvalidDataException("Invalid ultimate channel " + name);
-                    GuardianAsset.Channel d = new GuardianAsset.Channel { Node = node, Path = path, Width = width,
+                    GuardianAsset.Channel channel = new GuardianAsset.Channel { Node = node, Path = path, Width = width,
                         Values = new float[frames * width] };
-                    for (int j = 0; j < d.Values.Length; j++)
+                    for (int j = 0; j < channel.Values.Length; j++)
                     {
                         float v = r.ReadSingle();
                         if (float.IsNaN(v) || float.IsInfinity(v)) throw new InvalidDataException("Invalid ultimate pose");
@@ -288,16 +288,16 @@ namespace LeylineGuardian
                         // components 1 and 2 of each four-value frame.
                         if (path == 0 && j % width == 0 ||
                             path == 1 && (j % 4 == 1 || j % 4 == 2)) v = -v;
-                        d.Values[j] = v;
+                        channel.Values[j] = v;
                     }
-                    c.Channels[i] = d;
+                    clip.Channels[i] = channel;
                 }
                 // The asset must hold exactly eight clips, the duration must match
                 // UltimateRules.Duration, and the whole file must be consumed. The asset is
                 // changed only after every check passes.
-                if (asset.Clips.Length != 8 || Mathf.Abs(c.Duration - UltimateRules.Duration) > .001f ||
+                if (asset.Clips.Length != 8 || Mathf.Abs(clip.Duration - UltimateRules.Duration) > .001f ||
                     r.BaseStream.Position != r.BaseStream.Length) throw new InvalidDataException("Invalid ultimate layout");
-                Array.Resize(ref asset.Clips, 9); asset.Clips[8] = c;
+                Array.Resize(ref asset.Clips, 9); asset.Clips[8] = clip;
             }
         }
     }

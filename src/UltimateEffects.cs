@@ -50,11 +50,11 @@ namespace LeylineGuardian
             Hide();
         }
 
-        private void V(Vector3 p, Color c) { vertices.Add(inverse.MultiplyPoint3x4(p)); colors.Add(c); }
+        private void Vertex(Vector3 p, Color c) { vertices.Add(inverse.MultiplyPoint3x4(p)); colors.Add(c); }
 
         private void Quad(Vector3 a, Vector3 b, Vector3 c, Vector3 d, Color ca, Color cb, Color cc, Color cd)
         {
-            int i = vertices.Count; V(a, ca); V(b, cb); V(c, cc); V(d, cd);
+            int i = vertices.Count; Vertex(a, ca); Vertex(b, cb); Vertex(c, cc); Vertex(d, cd);
             indices.Add(i); indices.Add(i + 1); indices.Add(i + 2); indices.Add(i); indices.Add(i + 2); indices.Add(i + 3);
         }
 
@@ -63,12 +63,12 @@ namespace LeylineGuardian
             // The width runs perpendicular to both the segment and the normal. If the segment is
             // zero length or parallel to the normal, the cross product vanishes and the code falls
             // back to world right.
-            Vector3 width2 = Vector3.Cross(normal, b - a).normalized * width;
-            if (width2.sqrMagnitude < 1e-7f) width2 = Vector3.right * width;
+            Vector3 side = Vector3.Cross(normal, b - a).normalized * width;
+            if (side.sqrMagnitude < 1e-7f) side = Vector3.right * width;
             // Two quads meet at the centre line with full colour and fade to alpha 0 at both outer
             // edges, so the ribbon is soft on each side.
-            Color clear = color; clear.a = 0; Quad(a - width2, a, b, b - width2, clear, color, color, clear);
-            Quad(a, a + width2, b + width2, b, color, clear, clear, color);
+            Color clear = color; clear.a = 0; Quad(a - side, a, b, b - side, clear, color, color, clear);
+            Quad(a, a + side, b + side, b, color, clear, clear, color);
         }
         private void Glow(Vector3 a, Vector3 b, Vector3 normal, float width, Color color)
         { Color soft = color; soft.a *= .12f; Ribbon(a, b, normal, width * 4, soft); Ribbon(a, b, normal, width, color); }
@@ -117,7 +117,7 @@ namespace LeylineGuardian
             for (int i = 0; i < steps; i++)
             {
                 float a = i * Mathf.PI*2/steps, b = (i+1)*Mathf.PI*2/steps; int j = vertices.Count;
-                V(at, color); V(at + (x*Mathf.Cos(a)+y*Mathf.Sin(a)) * radius, edge); V(at + (x*Mathf.Cos(b)+y*Mathf.Sin(b)) * radius, edge);
+                Vertex(at, color); Vertex(at + (x*Mathf.Cos(a)+y*Mathf.Sin(a)) * radius, edge); Vertex(at + (x*Mathf.Cos(b)+y*Mathf.Sin(b)) * radius, edge);
                 indices.Add(j); indices.Add(j + 1); indices.Add(j + 2);
             }
         }
@@ -152,9 +152,9 @@ namespace LeylineGuardian
                         for(int step=1;step<=12;step++){float s=step/12f; float wave=Mathf.Sin(s*Mathf.PI)*(.23f+.1f*orb); Vector3 p=Vector3.Lerp(from,center,s)+right*(Mathf.Sin(s*8-age*4+i)*wave)+normal*(Mathf.Cos(s*7-age*3+i)*wave); Glow(prev,p,normal,.013f,new Color(.85f,.35f,1.9f,ability*orb*.35f)); prev=p;}
                         Vector3 spark=Vector3.Lerp(from,center,progress)+normal*(Mathf.Sin(progress*Mathf.PI)*.2f); Arc(spark,right,up,.055f,0,Mathf.PI*2,.025f,new Color(1.8f,1,2.7f,ability*Mathf.Sin(progress*Mathf.PI)));
                     }
-                    Vector3 sideUp = right * Mathf.Cos(phase) + up * Mathf.Sin(phase), sideSide = -right*Mathf.Sin(phase)+up*Mathf.Cos(phase), blade = center + sideUp*2.34f;
-                    Glow(blade-sideUp*.1f,blade+sideUp*.1f,normal,.016f,new Color(1,.4f,2.3f,ability*.6f));
-                    Glow(blade,blade+sideSide*.1f+sideUp*.04f,normal,.014f,new Color(.8f,.3f,2,ability*.5f));
+                    Vector3 radial = right * Mathf.Cos(phase) + up * Mathf.Sin(phase), tangent = -right*Mathf.Sin(phase)+up*Mathf.Cos(phase), blade = center + radial*2.34f;
+                    Glow(blade-radial*.1f,blade+radial*.1f,normal,.016f,new Color(1,.4f,2.3f,ability*.6f));
+                    Glow(blade,blade+tangent*.1f+radial*.04f,normal,.014f,new Color(.8f,.3f,2,ability*.5f));
                 }
             }
             if (orb > .001f)
