@@ -118,8 +118,8 @@ namespace LeylineGuardian
             Vector3 dir = forward.normalized; if (dir.sqrMagnitude < .01f) dir = -ray.Normal;
             // If up is parallel to the beam, the cross product vanishes, and world right is used
             // so the ring basis stays valid.
-            Vector3 x = Vector3.Cross(up, dir); Vector3 side = x.normalized; if (side.sqrMagnitude < .01f) side = Vector3.right;
-            Vector3 y = Vector3.Cross(dir, side); Vector3 normal = y.normalized;
+            Vector3 side = Vector3.Cross(up, dir).normalized; if (side.sqrMagnitude < .01f) side = Vector3.right;
+            Vector3 normal = Vector3.Cross(dir, side).normalized;
             // Colour channels above 1 push the additive blend towards white. Alpha carries the
             // fade.
             Color violet = new Color(.65f, .15f, 1.8f, charge * .65f), white = new Color(2.2f, 1.35f, 3f, charge * .85f);
@@ -195,10 +195,10 @@ namespace LeylineGuardian
                 {
                     // The wall basis is built from world up. A horizontal wall falls back to the
                     // beam's side vector.
-                    Vector3 wallNormal = ray.Normal, wallX = Vector3.Cross(wallNormal, Vector3.up), wallSide = wallX.normalized;
+                    Vector3 wallNormal = ray.Normal, wallSide = Vector3.Cross(wallNormal, Vector3.up).normalized;
                     if (wallSide.sqrMagnitude < .01f) wallSide = side;
                     // The splash sits 0.08 off the surface so it does not z-fight with the wall.
-                    Vector3 wallY = Vector3.Cross(wallNormal, wallSide), wallPlane = wallY.normalized, splash = ray.End + wallNormal * .08f;
+                    Vector3 wallPlane = Vector3.Cross(wallNormal, wallSide).normalized, splash = ray.End + wallNormal * .08f;
                     for (int i = 0; i < 32; ++i)
                     {
                         float spin = i * 2.399f + t * .4f, life = Mathf.Repeat(t * 2.5f + i * .123f, 1f);

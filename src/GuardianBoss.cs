@@ -137,10 +137,10 @@ namespace LeylineGuardian {
     private Vector3 ultimateLastAim, ultimateVelocity, ultimateFinalAim, ultimateFinalVelocity;
     private readonly BeamPulseLedger ultimateHits = new BeamPulseLedger();
     private Vector3 UltimateMuzzle => ultimateActive && ultimateTracking != null ? ultimateTracking.Center : transform.TransformPoint(UltimateRules.Center);
-    private readonly System.Collections.Generic.HashSet<Character> slamHits =
-      new System.Collections.Generic.HashSet<Character>();
-    private readonly System.Collections.Generic.List<Hitbox> hurtboxes =
-      new System.Collections.Generic.List<Hitbox>();
+    private readonly HashSet<Character> slamHits =
+      new HashSet<Character>();
+    private readonly List<Hitbox> hurtboxes =
+      new List<Hitbox>();
     /// <summary>
     /// Clips 2 and 4 to 8 are attacks. Clip 0 is idle, 1 is walking and 3 is death, so none of
     /// those count.
@@ -250,7 +250,6 @@ namespace LeylineGuardian {
         DamageList damage = new DamageList(
           new DamageType(DamageType.Types.Physical, instance.BarragePhysical.Value),
           new DamageType(DamageType.Types.Ethereal, instance.BarrageEthereal.Value));
-        float previousHealth = target.Stats.CurrentHealth;
         // A block counts only when the target faces the rock within the block cone. A shield
         // widens that cone.
         bool blocked = target.Blocking
@@ -475,7 +474,6 @@ namespace LeylineGuardian {
         float side = Mathf.Sign(Vector3.Cross(direction, target.transform.forward).y);
         Plugin instance = Plugin.Instance;
         DamageList damage = new DamageList(new DamageType(DamageType.Types.Ethereal, instance.BeamEthereal.Value));
-        float before = target.Stats.CurrentHealth;
         target.ReceiveHit(this, damage, direction, contact, angle, side, Character, instance.BeamImpact.Value, true);
       }
     }
@@ -1332,7 +1330,6 @@ namespace LeylineGuardian {
         DamageList damage = new DamageList(
           new DamageType(DamageType.Types.Physical, instance.PhysicalDamage.Value),
           new DamageType(DamageType.Types.Ethereal, instance.EtherealDamage.Value));
-        float previousHealth = target.Stats.CurrentHealth;
         target.ReceiveHit(this, damage, normal, target.transform.position + Vector3.up * 0.1f,
           angle, side, Character, instance.Impact.Value, true);
       }
@@ -1395,7 +1392,6 @@ namespace LeylineGuardian {
         float angle = Vector3.Angle(target.transform.forward, -direction);
         float side = Mathf.Sign(Vector3.Cross(direction, target.transform.forward).y);
         Plugin instance = Plugin.Instance;
-        float before = target.Stats.CurrentHealth;
         DamageList damage = new DamageList(
           new DamageType(DamageType.Types.Physical, instance.RupturePhysical.Value),
           new DamageType(DamageType.Types.Ethereal, instance.RuptureEthereal.Value));

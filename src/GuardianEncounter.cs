@@ -160,7 +160,7 @@ namespace LeylineGuardian
                     Name = model.Asset.Nodes[i].Name,
                     Position = t.localPosition, Rotation = t.localRotation,
                     Scale = t.localScale,
-                    Visible = (bool)renderer && renderer.enabled
+                    Visible = renderer && renderer.enabled
                 };
                 SkinnedMeshRenderer skinned = renderer as SkinnedMeshRenderer;
                 if (skinned)
@@ -243,7 +243,7 @@ namespace LeylineGuardian
             // Returns null for a living character or one without an inventory pouch; callers must
             // handle that.
             if (!character || character.Alive || !character.Inventory ||
-                !(bool)character.Inventory.Pouch) return null;
+                !character.Inventory.Pouch) return null;
             ItemContainer pouch = character.Inventory.Pouch;
             // MakeLootable runs only once, so a later call does not rebuild an existing loot
             // interaction.
@@ -321,9 +321,8 @@ namespace LeylineGuardian
             outward.Normalize();
             // The ray starts 0.1 outside the sphere and travels its diameter plus 0.3, so it
             // always crosses the surface and yields a real contact point and normal.
-            bool hit = stone.Raycast(new Ray(center + outward * (stoneRadius + .1f), -outward),
+            return stone.Raycast(new Ray(center + outward * (stoneRadius + .1f), -outward),
                 out contact, stoneRadius * 2f + .3f);
-            return hit;
         }
     }
 

@@ -85,9 +85,9 @@ namespace LeylineGuardian
         internal Character Owner;
         private Animator animator;
         private RuntimeAnimatorController original;
-        private readonly System.Collections.Generic.List<System.Collections.Generic.KeyValuePair<AnimationClip, AnimationClip>>
-            nativeOverrides = new System.Collections.Generic.List<System.Collections.Generic.KeyValuePair<AnimationClip, AnimationClip>>();
-        private readonly System.Collections.Generic.HashSet<Character> directHits = new System.Collections.Generic.HashSet<Character>();
+        private readonly List<KeyValuePair<AnimationClip, AnimationClip>>
+            nativeOverrides = new List<KeyValuePair<AnimationClip, AnimationClip>>();
+        private readonly HashSet<Character> directHits = new HashSet<Character>();
         internal AnimatorOverrideController Controller;
         internal AnimationClip Clip;
         private bool armed;
@@ -242,8 +242,7 @@ namespace LeylineGuardian
             center = Vector3.zero;
             // Without the hammer head art there is no contact point.
             if (!head) return false;
-            Vector3 point = head.position;
-            return GroundAt(point, owner.transform.position, Global.FullEnvironmentMask, owner.transform, out center);
+            return GroundAt(head.position, owner.transform.position, Global.FullEnvironmentMask, owner.transform, out center);
         }
 
         private static bool GroundCollider(Collider collider, Transform ignore)

@@ -122,10 +122,10 @@ namespace LeylineGuardian
             {
                 // With no current node, the tree itself stands in as the key, so the check at 108
                 // still has a stable value to compare.
-                seen = Traverse.Create(__instance).Field("currentNode").GetValue() ?? (object)__instance;
+                seen = Traverse.Create(__instance).Field("currentNode").GetValue() ?? __instance;
                 menus.Add(__instance, seen);
             }
-            object current = Traverse.Create(__instance).Field("currentNode").GetValue() ?? (object)__instance;
+            object current = Traverse.Create(__instance).Field("currentNode").GetValue() ?? __instance;
             if (seen != current) { return; }
 
             MultipleChoiceRequestInfo original = __0;

@@ -201,8 +201,7 @@ namespace LeylineGuardian
                 orb.SetPixels(pixels); orb.Apply(); auraMaterial.mainTexture = orb;
                 auraMaterial.SetColor("_TintColor", Color.white);
             }
-            ParticleSystemRenderer outerRenderer = moteParticles.GetComponent<ParticleSystemRenderer>();
-            outerRenderer.sharedMaterial = auraMaterial; moteParticles.Play();
+            moteParticles.GetComponent<ParticleSystemRenderer>().sharedMaterial = auraMaterial; moteParticles.Play();
             GameObject aura = new GameObject("Core violet radiance"); aura.layer = t.gameObject.layer;
             aura.transform.SetParent(t, false); aura.transform.localPosition = new Vector3(0, center, 0);
             ParticleSystem halo = aura.AddComponent<ParticleSystem>();

@@ -417,7 +417,7 @@ namespace LeylineGuardian
                 return;
             StartCoroutine(Guard(SpawnWorld()));
         }
-        System.Collections.IEnumerator SpawnWorld()
+        IEnumerator SpawnWorld()
         {
             Character player = Player();
             string worldUID = WorldUID();
@@ -545,7 +545,8 @@ namespace LeylineGuardian
         private void RegisterLeylineWeapons()
         {
             leylineMace = WeaponTemplate(false);
-            leylineHammer = WeaponTemplate(true);          LeylineWeaponHits.Install();
+            leylineHammer = WeaponTemplate(true);
+            LeylineWeaponHits.Install();
             LeylineSmith.Install();
         }
         SL_Weapon WeaponTemplate(bool hammer)
