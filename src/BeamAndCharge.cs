@@ -184,10 +184,10 @@ namespace LeylineGuardian
                 {
                     // Seven travelling rings are spaced a seventh of the length apart, starting at
                     // the fire time of 2.15.
-                    float a = Mathf.Repeat((t - 2.15f) * 2.1f - i / 7f, 1f);
+                    float a = Mathf.Repeat((t - BeamRules.Fire) * 2.1f - i / 7f, 1f);
                     Ring(at + dir * (length * a), side, normal, .78f + .22f * Mathf.Sin(a * Mathf.PI), t * 4f + i, Mathf.PI * .6f, .026f, new Color(1.2f, .6f, 2.8f, power * .6f));
                 }
-                float pulseAge = t - 2.15f;
+                float pulseAge = t - BeamRules.Fire;
                 // A single shock ring spreads from radius 0.6 to 3.0 and fades out over the first
                 // 0.4 s after firing.
                 if (pulseAge < .4f) Ring(at + dir * .2f, side, normal, .6f + pulseAge * 6f, 0f, Mathf.PI * 2f, .05f, new Color(1.4f, .5f, 2.8f, (1f - pulseAge / .4f) * .7f));
@@ -208,7 +208,7 @@ namespace LeylineGuardian
                     }
                     for (int i = 0; i < 3; ++i)
                     {
-                        float a = Mathf.Repeat((t - 2.15f) * 2.3f + i / 3f, 1f);
+                        float a = Mathf.Repeat((t - BeamRules.Fire) * 2.3f + i / 3f, 1f);
                         Ring(splash + wallNormal * .06f, wallSide, wallPlane, .4f + a * 2.2f, t, Mathf.PI * 2f, .035f, new Color(.65f, .12f, 1.6f, power * (1f - a) * .65f));
                     }
                 }

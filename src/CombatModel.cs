@@ -73,14 +73,14 @@ namespace LeylineGuardian
             if (distance <= RupturePreferredRange && ruptureReady)
                 return ruptureReachable ? 5 : -1;
             // Charge is only chosen up to 22 units.
-            if (distance <= 22f && chargeReady && chargeReachable)
+            if (distance <= ChargeRules.Range && chargeReady && chargeReachable)
                 return 6;
             bool preferred = ruptureReady && ruptureReachable
                 && distance <= RuptureCastRange;
             if (preferred && (preferRupture || !barrageReady)) return 5;
             bool beam = beamReady && beamReachable
                 && distance >= RuptureCastRange
-                && distance <= float.PositiveInfinity;
+                && distance <= BeamRules.Range;
             if (beam && (preferBeam || !barrageReady || !barrageReachable)) return 7;
             if (distance <= BarrageRange && barrageReady && barrageReachable)
                 return 4;
@@ -214,7 +214,7 @@ namespace LeylineGuardian
                 // and the clip must last 4.85 s to within 1 ms. The beam clip always ends up at
                 // index 7.
                 if (file.BaseStream.Position != file.BaseStream.Length ||
-                    asset.Clips.Length != 7 || Math.Abs(clip.Duration - 4.85f) > .001f)
+                    asset.Clips.Length != 7 || Math.Abs(clip.Duration - BeamRules.Duration) > .001f)
                     throw new InvalidDataException("Invalid Core Beam layout");
                 Array.Resize(ref asset.Clips, 8);
                 asset.Clips[7] = clip;
@@ -251,20 +251,20 @@ namespace LeylineGuardian
             while (cursor < now - 1e-6f)
             {
                 float start = cursor, next = Mathf.Min(now, cursor + 1f / 120f);
-                if (cursor < 2.15f)
-                    next = Mathf.Min(next, 2.15f);
-                if (cursor < 3.55f && next > 3.55f)
-                    next = 3.55f;
+                if (cursor < BeamRules.Fire)
+                    next = Mathf.Min(next, BeamRules.Fire);
+                if (cursor < BeamRules.End && next > BeamRules.End)
+                    next = BeamRules.End;
                 foreach (float boundary in BeamRules.Pulses)
                     if (cursor < boundary && next > boundary)
                         next = boundary;
                 // From 3.55 s on, the direction is frozen.
-                if (cursor >= 3.55f) break;
+                if (cursor >= BeamRules.End) break;
                 Vector3 goal = wanted.normalized;
                 float rate = 65f;
                 // From 2.15 s on, the release direction is captured once. The goal is then held
                 // within 18° of it, and turning slows to 12°/s.
-                if (cursor >= 2.15f)
+                if (cursor >= BeamRules.Fire)
                 {
                     if (!committed)
                     {
@@ -272,8 +272,8 @@ namespace LeylineGuardian
                         committed = true;
                     }
                     goal = Vector3.RotateTowards(release, goal,
-                        18f * Mathf.Deg2Rad, 0f);
-                    rate = 12f;
+                        BeamRules.MaximumTurn * Mathf.Deg2Rad, 0f);
+                    rate = BeamRules.TurnRate;
                 }
                 Direction = Vector3.RotateTowards(Direction, goal,
                     rate * Mathf.Deg2Rad * (next - cursor), 0f).normalized;
@@ -309,7 +309,7 @@ namespace LeylineGuardian
             float limit = Mathf.Max(0f, maximum);
             bool unbounded = Single.IsPositiveInfinity(limit);
             var trace = new BeamTrace { Start = origin,
-                End = origin + direction * (unbounded ? 1000f : limit),
+                End = origin + direction * (unbounded ? BeamRules.VisualReach : limit),
                 Normal = -direction, Unbounded = unbounded };
             if (mask == 0 || limit < .0001f) return trace;
             // If the muzzle sphere already overlaps an obstacle, the beam has zero length and is
@@ -383,14 +383,14 @@ namespace LeylineGuardian
             bool hit = ray.Length > .01f && BarrageRules.SegmentCapsule(
                 ray.Start, end, center - Vector3.up * half,
                 center + Vector3.up * half,
-                bodyRadius + .72f, out time);
+                bodyRadius + BeamRules.Radius, out time);
             contact = ray.Start;
             if (hit)
             {
                 BarrageRules.SegmentCapsule(ray.Start, end,
                     center - Vector3.up * half,
                     center + Vector3.up * half,
-                    bodyRadius + .72f, out time);
+                    bodyRadius + BeamRules.Radius, out time);
                 contact = Vector3.Lerp(ray.Start, end, time);
             }
             return hit;

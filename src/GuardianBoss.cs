@@ -174,13 +174,13 @@ namespace LeylineGuardian {
       Character target = AttackTarget();
       if (!target) return;
       Vector3 offset = target.transform.position - anchor; offset.y = 0f;
-      if (offset.magnitude <= 6.2f) { Slam(); return; }
+      if (offset.magnitude <= CombatRules.SlamRange) { Slam(); return; }
       // Starts only when already facing the target. Otherwise a turn is queued, and TickAI replays
       // the attack once aligned.
       if (!FaceBeforeAttack(4, offset)) return;
       Vector3 aim = AimPoint(target);
       Vector3 velocity = target.CharacterController ? target.CharacterController.velocity : Vector3.zero;
-      if (offset.magnitude > 60f || !attackAccess.Barrage(aim, velocity)) {
+      if (offset.magnitude > CombatRules.BarrageRange || !attackAccess.Barrage(aim, velocity)) {
         barrageAccessible = false; nextAccessScan = 0f;
         // Backdating the last barrage to 11 s ago leaves 1 s of the 12 s cooldown, so a blocked
         // barrage is retried soon but not on the next frame. Min keeps an even older timestamp.
@@ -267,14 +267,14 @@ namespace LeylineGuardian {
       if (!ready || dead || stopped || IsAttacking) return;
       Character target = AttackTarget(); if (!target) return;
       Vector3 offset = Vector3.ProjectOnPlane(target.transform.position - anchor, Vector3.up);
-      if (offset.magnitude <= 6.2f) { Slam(); return; }
-      if (offset.magnitude > 22f || !navigation.RushRoute(target.transform.position)) return;
+      if (offset.magnitude <= CombatRules.SlamRange) { Slam(); return; }
+      if (offset.magnitude > ChargeRules.Range || !navigation.RushRoute(target.transform.position)) return;
       if (!FaceBeforeAttack(6, offset)) return;
       // The charge surface, pulse and effects are created on the first charge and reused
       // afterwards.
       if (chargeSurface == null) {
-        chargeSurface = new TerrainWaveSurface(6.5f, Global.FullEnvironmentMask, transform);
-        chargePulse = new TerrainClosePulse(model, 6.5f, 1.45f);
+        chargeSurface = new TerrainWaveSurface(ChargeRules.StompRadius, Global.FullEnvironmentMask, transform);
+        chargePulse = new TerrainClosePulse(model, ChargeRules.StompRadius, 1.45f);
         chargeFx = new ChargeFx(model, asset, Global.FullEnvironmentMask, transform);
       }
       PrepareAttack(6); groundEffects.Hide(); closePulse.Hide(); repeatAttack = 6; chargeHits.Clear(); chargeKnockedTargets.Clear();
@@ -286,11 +286,11 @@ namespace LeylineGuardian {
       Character target = AttackTarget();
       // Until 0.72 s into the clip the guardian turns freely toward the target. From then on the
       // heading is locked and only steering changes it.
-      if (!chargeLocked && now < 0.72f && target) TurnToward(target.transform.position - anchor, Time.deltaTime, 65f);
-      if (!chargeLocked && now >= 0.72f) { chargeLocked = true; chargeDirection = transform.forward; chargeSteering.Begin(facing); turning.Stop(); }
+      if (!chargeLocked && now < ChargeRules.Lock && target) TurnToward(target.transform.position - anchor, Time.deltaTime, 65f);
+      if (!chargeLocked && now >= ChargeRules.Lock) { chargeLocked = true; chargeDirection = transform.forward; chargeSteering.Begin(facing); turning.Stop(); }
       // Travel runs from 0.9 s to 2.05 s of the clip. Progress is the difference in the charge
       // distance curve across this frame.
-      if (now >= 0.9f && !chargeStopped) {
+      if (now >= ChargeRules.Windup && !chargeStopped) {
         float progressed = ChargeRules.DistanceAt(now) - ChargeRules.DistanceAt(before);
         if (target && progressed > 0f) {
           Vector3 velocity = target.CharacterController
@@ -313,18 +313,18 @@ namespace LeylineGuardian {
           Vector3 previous = transform.position;
           // When the rush is blocked, the clip jumps to the end of travel at 2.05 s, so the impact
           // stomp follows at once.
-          if (!navigation.RushStep(chargeDirection * step)) { chargeStopped = true; model.Seek(2.05f); now = 2.05f; break; }
+          if (!navigation.RushStep(chargeDirection * step)) { chargeStopped = true; model.Seek(ChargeRules.DashEnd); now = ChargeRules.DashEnd; break; }
           anchor = transform.position;
           chargeTravel += Vector3.ProjectOnPlane(anchor - previous, Vector3.up).magnitude;
           DamageCharge(previous, anchor, false);
         }
-        if (now >= 2.05f) chargeStopped = true;
+        if (now >= ChargeRules.DashEnd) chargeStopped = true;
       }
       // The stomp fires once, at 2.69 s. It fires even when the charge stopped early.
-      if (now >= 2.69f && !chargeImpacted) ImpactCharge();
+      if (now >= ChargeRules.Impact && !chargeImpacted) ImpactCharge();
       chargeFx.Apply(now, transform.position, facing, chargeDirection, chargeImpacted);
-      chargePulse.Apply(chargeSurface, chargeOrigin, facing, now, 2.69f, chargeImpacted);
-      if (now >= 3.85f) { chargeFx.Stop(); chargePulse.Hide(); turning.Stop(); model.Play(0, 0.24f); idleTime = 0f; }
+      chargePulse.Apply(chargeSurface, chargeOrigin, facing, now, ChargeRules.Impact, chargeImpacted);
+      if (now >= ChargeRules.Duration) { chargeFx.Stop(); chargePulse.Hide(); turning.Stop(); model.Play(0, 0.24f); idleTime = 0f; }
     }
     /// <summary>
     /// The burst is centred on the left foot at body height. It uses a ground sample when one
@@ -332,7 +332,7 @@ namespace LeylineGuardian {
     /// </summary>
     private void ImpactCharge() {
       chargeImpacted = true;
-      Transform foot = model.Find("Foot.L");
+      Transform foot = model.Find(ChargeRules.StompFoot);
       chargeOrigin = foot ? foot.position : transform.position;
       chargeOrigin.y = transform.position.y;
       chargeSurface.Capture(chargeOrigin, facing, chargeOrigin.y);
@@ -354,12 +354,12 @@ namespace LeylineGuardian {
         // from the origin. During travel, the body must lie within 1.5 m vertically and within the
         // swept 1.65 m body sweep.
         bool struck = impact
-          ? chargeSurface.ContainsDiskFeet(targetPosition, bodyRadius, 0f, 6.5f, out ground)
+          ? chargeSurface.ContainsDiskFeet(targetPosition, bodyRadius, 0f, ChargeRules.StompRadius, out ground)
             && chargeSurface.ExactGroundPath(targetPosition, out ground)
           : Mathf.Abs(targetPosition.y-to.y) < 1.5f && BarrageRules.SegmentCapsule(
               from + Vector3.up, to + Vector3.up,
               targetPosition + Vector3.up * bodyRadius, targetPosition + Vector3.up * (height - bodyRadius),
-              1.65f + bodyRadius, out _);
+              ChargeRules.BodyRadius + bodyRadius, out _);
         if (!struck) continue;
         // A target already knocked down by this charge may still take the stomp, even when it
         // cannot normally receive hits.
@@ -407,8 +407,8 @@ namespace LeylineGuardian {
       Character target = AttackTarget(); if (!target) return;
       Vector3 offset = target.transform.position - anchor; offset.y = 0f;
       float distance = offset.magnitude;
-      if (distance <= 6.2f) { Slam(); return; }
-      if (distance < 18f) return;
+      if (distance <= CombatRules.SlamRange) { Slam(); return; }
+      if (distance < BeamRules.MinimumRange) return;
       if (!FaceBeforeAttack(7, offset)) return;
       Vector3 aim = AimPoint(target);
       // Zeroing the scan time makes the next AI tick recheck access rather than keep a stale
@@ -424,8 +424,8 @@ namespace LeylineGuardian {
       Character target = AttackTarget();
       float interval = now - before;
       // Tracking turns stop at 2.15 s. The step is capped so the turn never runs past that time.
-      if (target && before < 2.15f) {
-        TurnToward(target.transform.position - anchor, Mathf.Min(interval, 2.15f - before), 55f);
+      if (target && before < BeamRules.Fire) {
+        TurnToward(target.transform.position - anchor, Mathf.Min(interval, BeamRules.Fire - before), 55f);
       } else turning.Stop();
       Vector3 muzzle = BeamRules.Muzzle(model);
       Vector3 aimVector = target ? AimPoint(target) - muzzle : beamAim.Direction;
@@ -453,8 +453,8 @@ namespace LeylineGuardian {
       beamFx.Apply(now, trace, model.Find("Chest").up);
       // The contact sound plays only while the beam is firing (2.15 s to 3.55 s) and is blocked by
       // something.
-      if (sound) sound.Loop(beamContactSound, trace.End, now >= 2.15f && now < 3.55f && trace.Blocked ? 0.55f : 0f, interval, 1f);
-      if (now >= 4.85f) { CancelBeam(); turning.Stop(); model.Play(0, 0.22f); idleTime = 0f; }
+      if (sound) sound.Loop(beamContactSound, trace.End, now >= BeamRules.Fire && now < BeamRules.End && trace.Blocked ? 0.55f : 0f, interval, 1f);
+      if (now >= BeamRules.Duration) { CancelBeam(); turning.Stop(); model.Play(0, 0.22f); idleTime = 0f; }
     }
     private void DamageBeam(int pulse, BeamTrace ray) {
       if (dead || stopped || !Character.Alive || !CharacterManager.Instance) return;
@@ -505,16 +505,16 @@ namespace LeylineGuardian {
       nextAccessScan = aiClock + 0.3f; accessTarget = aim;
       accessOrigin = transform.position; accessFacing = facing;
       Vector3 velocity = player.CharacterController ? player.CharacterController.velocity : Vector3.zero;
-      barrageAccessible = targetDistance <= 60f && attackAccess.Barrage(AimPoint(player), velocity);
-      beamAccessible = targetDistance >= 18f && targetDistance <= float.PositiveInfinity
+      barrageAccessible = targetDistance <= CombatRules.BarrageRange && attackAccess.Barrage(AimPoint(player), velocity);
+      beamAccessible = targetDistance >= BeamRules.MinimumRange && targetDistance <= BeamRules.Range
         && BeamCollision.Clear(model, AimPoint(player), Global.FullEnvironmentMask, transform);
-      ruptureAccessible = targetDistance <= 18f && attackAccess.Rupture(anchor, aim);
+      ruptureAccessible = targetDistance <= CombatRules.RuptureCastRange && attackAccess.Rupture(anchor, aim);
       Vector3 toTarget = aim - anchor; toTarget.y = 0f;
       Quaternion direction = toTarget.sqrMagnitude > 0.01f ? Quaternion.LookRotation(toTarget) : facing;
       // A slam reaches when the wave surface has a path to the target, or when the target is
       // within 4.2 m and the close pulse surface reaches it.
-      slamAccessible = targetDistance <= 6.2f && (surface.Reachable(anchor + direction * asset.WaveOrigin, aim)
-        || targetDistance <= 4.2f && closeSurface.Reachable(anchor, aim));
+      slamAccessible = targetDistance <= CombatRules.SlamRange && (surface.Reachable(anchor + direction * asset.WaveOrigin, aim)
+        || targetDistance <= CombatRules.CloseSlamRadius && closeSurface.Reachable(anchor, aim));
     }
     private void PrepareAttack(int clip) {
       if (navigation != null) navigation.Stop();
@@ -563,8 +563,8 @@ namespace LeylineGuardian {
         // An attack is chosen only after the recovery time has passed and 1.05 s of idle.
         if (!attacking && aiClock >= nextAutomaticAttack && idleTime >= 1.05f) {
           bool chargeCooled = aiClock - lastAutomaticCharge >= Plugin.Instance.ChargeCooldown.Value;
-          bool chargeAccess = chargeCooled && separation.magnitude > 6.2f
-            && separation.magnitude <= 22f
+          bool chargeAccess = chargeCooled && separation.magnitude > CombatRules.SlamRange
+            && separation.magnitude <= ChargeRules.Range
             && navigation.RushRoute(target.transform.position);
           // When the ultimate is available it takes priority over every other attack.
           int selected = UltimateReady(target) ? 8
@@ -669,12 +669,12 @@ namespace LeylineGuardian {
       bool core = clip != 3 && !dead;
       // The core hum drops to 0.035 during attacks, from 0.22 at rest, so attack sounds stand out.
       sound.Loop(coreHum, source, core ? (IsAttacking ? 0.035f : 0.22f) : 0f, dt, 1f);
-      sound.Loop(rushSound, source, clip == 6 && now >= 0.9f && now < 2.05f && !chargeStopped ? 0.8f : 0f, dt, 1f);
-      sound.Loop(beamSound, source, clip == 7 && now >= 2.15f && now < 3.55f ? 0.9f : 0f, dt, 1f);
+      sound.Loop(rushSound, source, clip == 6 && now >= ChargeRules.Windup && now < ChargeRules.DashEnd && !chargeStopped ? 0.8f : 0f, dt, 1f);
+      sound.Loop(beamSound, source, clip == 7 && now >= BeamRules.Fire && now < BeamRules.End ? 0.9f : 0f, dt, 1f);
       if (clip != 7) sound.Loop(beamContactSound, source, 0f, dt, 1f);
       // The orb loop fades in from 1.7 s, going from 0.25 to 0.8 over 3 s. Pitch rises up to 12
       // percent over 5 s. It falls silent once the finale is decided.
-      sound.Loop(orbSound, clip == 8 ? UltimateMuzzle : source, clip == 8 && ultimateActive && !ultimateLock.Decided && now >= 1.7f ? 0.25f + 0.55f * Mathf.Clamp01((now-1.7f)/3f) : 0f, dt, clip == 8 ? 1f + 0.12f*Mathf.Clamp01((now-1.7f)/5f) : 1f);
+      sound.Loop(orbSound, clip == 8 ? UltimateMuzzle : source, clip == 8 && ultimateActive && !ultimateLock.Decided && now >= UltimateRules.Charge ? 0.25f + 0.55f * Mathf.Clamp01((now-UltimateRules.Charge)/3f) : 0f, dt, clip == 8 ? 1f + 0.12f*Mathf.Clamp01((now-UltimateRules.Charge)/5f) : 1f);
       if (clip == 1 && (navigation.ActualSpeed > 0.06f || turning.Stepping))
         foreach (GuardianFootfall footfall in footsteps)
           if (GuardianAudioTiming.WalkCrossed(before, now, footfall.Time, now < before))
@@ -688,8 +688,8 @@ namespace LeylineGuardian {
         foreach (GuardianFootfall footfall in chargeFootsteps)
           if (GuardianAudioTiming.Crossed(before, now, footfall.Time))
             sound.Variant("step", 5, model.Find(footfall.Side == 0 ? "Foot.L" : "Foot.R").position, 0.8f, 1.2f, 1);
-      if (clip == 7 && GuardianAudioTiming.Crossed(before, now, 2.15f)) Sound("beam_start", source, 1f, 3f);
-      if (clip == 7 && GuardianAudioTiming.Crossed(before, now, 3.55f)) Sound("beam_end", source, 0.8f, 1.5f);
+      if (clip == 7 && GuardianAudioTiming.Crossed(before, now, BeamRules.Fire)) Sound("beam_start", source, 1f, 3f);
+      if (clip == 7 && GuardianAudioTiming.Crossed(before, now, BeamRules.End)) Sound("beam_end", source, 0.8f, 1.5f);
       if (clip == 3 && !deathSilent) {
         if (GuardianAudioTiming.Crossed(before, now, 0.48f)) Sound("death_crumble", anchor, 0.98f, 3f);
         if (GuardianAudioTiming.Crossed(before, now, 2.05f)) Sound("death_settle", anchor, 0.65f, 1f);
@@ -992,7 +992,7 @@ namespace LeylineGuardian {
       if (Replica) throw new InvalidOperationException("Replicas cannot publish encounter state");
       GuardianFrame frame = new GuardianFrame {
         Epoch=epoch, Sequence=sequence, World=PersistentWorldUID, Actor=(string)Character.UID,
-        Scene="ChersoneseNewTerrain", Clip=model.ClipIndex, Phase=model.TimeInClip,
+        Scene=GuardianWorldRules.Scene, Clip=model.ClipIndex, Phase=model.TimeInClip,
         Clock=ultimateClock,
         Position=transform.position, Rotation=facing, Dead=dead,
         Health=Mathf.Clamp(Character.Stats.CurrentHealth,0f,Character.Stats.MaxHealth),
@@ -1063,7 +1063,7 @@ namespace LeylineGuardian {
       // Patterns build from the sent marks only once per burst, keeping eruptions identical to the
       // authority.
       if (remote.Clip==5) { for (int burst=0;burst<3;burst++) if ((remote.RuptureMask&(1<<burst))!=0 && rupture.Patterns[burst]==null) rupture.BuildPattern(burst,remote.Marks[burst],remote.Velocities[burst]); rupture.Effects.Apply(rupture.Patterns,remote.Phase); }
-      if (remote.Clip==6) { if(chargeSurface==null){chargeSurface=new TerrainWaveSurface(6.5f,Global.FullEnvironmentMask,transform);chargePulse=new TerrainClosePulse(model,6.5f,1.45f);chargeFx=new ChargeFx(model,asset,Global.FullEnvironmentMask,transform);} if(fresh) chargeFx.Begin(); if(remote.ChargeImpact&&!remoteStomp){remoteStomp=true;chargeSurface.Capture(remote.ChargeOrigin,facing,remote.ChargeOrigin.y);chargeFx.Impact(remote.ChargeOrigin);} chargeFx.Apply(remote.Phase,anchor,facing,remote.ChargeDirection,remote.ChargeImpact);chargePulse.Apply(chargeSurface,remote.ChargeOrigin,facing,remote.Phase,2.69f,remote.ChargeImpact); }
+      if (remote.Clip==6) { if(chargeSurface==null){chargeSurface=new TerrainWaveSurface(ChargeRules.StompRadius,Global.FullEnvironmentMask,transform);chargePulse=new TerrainClosePulse(model,ChargeRules.StompRadius,1.45f);chargeFx=new ChargeFx(model,asset,Global.FullEnvironmentMask,transform);} if(fresh) chargeFx.Begin(); if(remote.ChargeImpact&&!remoteStomp){remoteStomp=true;chargeSurface.Capture(remote.ChargeOrigin,facing,remote.ChargeOrigin.y);chargeFx.Impact(remote.ChargeOrigin);} chargeFx.Apply(remote.Phase,anchor,facing,remote.ChargeDirection,remote.ChargeImpact);chargePulse.Apply(chargeSurface,remote.ChargeOrigin,facing,remote.Phase,ChargeRules.Impact,remote.ChargeImpact); }
       if (remote.Clip==7) { if(beamFx==null) beamFx=new BeamEffects(model); beamFx.Apply(remote.Phase,remote.Beam,model.Find("Chest").up); }
       // Bolts are matched by Id. The existing trail is kept, positions blend from the prior frame,
       // and the trail holds at most 8 points.
@@ -1084,7 +1084,7 @@ namespace LeylineGuardian {
       pendingTurnAttack = -1; transform.rotation = facing; turning.Stop();
       return true;
     }
-    private void TurnToward(Vector3 direction,float dt,float rate=105f) {
+    private void TurnToward(Vector3 direction,float dt,float rate=GuardianTurning.WalkRate) {
       facing=turning.Step(facing,direction,dt,rate); transform.rotation=facing; }
     private void ClearTurnRequest() { pendingTurnAttack=-1; turning.Stop(); }
     private void StartTurnedAttack(int clip) {
@@ -1126,9 +1126,9 @@ namespace LeylineGuardian {
       NavMeshAgent nativeAgent=GetComponent<NavMeshAgent>(); int agentType=nativeAgent ? nativeAgent.agentTypeID : 0; if(nativeAgent) nativeAgent.enabled=false;
       character.RagdollIsHitbox = false;
       CharacterController capsule = character.CharacterController;
-      capsule.height = 5.8f; capsule.radius = 1.05f;
-      capsule.center = new Vector3(0f, 2.9f, 0f); capsule.stepOffset = 0.95f;
-      capsule.slopeLimit = 55f;
+      capsule.height = SpawnPlacement.Height; capsule.radius = 1.05f;
+      capsule.center = new Vector3(0f, 2.9f, 0f); capsule.stepOffset = GuardianNavigation.StepHeight;
+      capsule.slopeLimit = GuardianNavigation.SlopeLimit;
       if (character.CharMoveBlockCollider) {
         character.CharMoveBlockCollider.center = new Vector3(0f, 2.85f, 0f);
         character.CharMoveBlockCollider.size = new Vector3(2.25f, 5.7f, 1.65f);
@@ -1140,9 +1140,9 @@ namespace LeylineGuardian {
       rupture = new RuptureAttack(model, Global.FullEnvironmentMask, transform);
       surface = new TerrainWaveSurface(asset.Radius, Global.FullEnvironmentMask, transform);
       groundEffects = new TerrainWaveEffects(model);
-      closeSurface = new TerrainWaveSurface(4.2f,
+      closeSurface = new TerrainWaveSurface(CombatRules.CloseSlamRadius,
         Global.FullEnvironmentMask, transform);
-      closePulse = new TerrainClosePulse(model, 4.2f, 1f);
+      closePulse = new TerrainClosePulse(model, CombatRules.CloseSlamRadius, 1f);
       AddHurtbox("Chest", new Vector3(0f,-0.35f,0f), 0.95f, nativeLayer);
       AddHurtbox("Hips", Vector3.zero, 0.85f, nativeLayer); AddHurtbox("Head", new Vector3(0f,0.1f,0f), 0.48f, nativeLayer);
       foreach (string side in new[]{"L","R"}) { AddHurtbox("Shoulder."+side, new Vector3(0f,-0.25f,0f), 0.78f, nativeLayer);
@@ -1304,10 +1304,10 @@ namespace LeylineGuardian {
           radius, inset, outer, asset.HalfAngle, out ground);
         // For 0.24 s after impact, targets the main wave missed are checked against the 4.2 m
         // close pulse.
-        if (!struck && before <= asset.Impact + 0.24f) {
+        if (!struck && before <= asset.Impact + CombatRules.CloseSlamTravel) {
           float closeInset = before < asset.Impact ? 0f
-            : CombatRules.CloseRadiusAt(before, asset.Impact, 4.2f);
-          float closeOuter = CombatRules.CloseRadiusAt(now, asset.Impact, 4.2f);
+            : CombatRules.CloseRadiusAt(before, asset.Impact, CombatRules.CloseSlamRadius);
+          float closeOuter = CombatRules.CloseRadiusAt(now, asset.Impact, CombatRules.CloseSlamRadius);
           struck = closeSurface.ContainsDiskFeet(target.transform.position,
             radius, closeInset, closeOuter, out ground);
           hitSurface = closeSurface;
@@ -1351,8 +1351,8 @@ namespace LeylineGuardian {
       Character target = AttackTarget(); if (!target) return;
       Vector3 offset = target.transform.position - anchor; offset.y = 0f;
       // Rupture falls back to a slam under 4 m and needs the target within 18 m.
-      if (offset.magnitude < 4f) { Slam(); return; }
-      if (offset.magnitude > 18f) return;
+      if (offset.magnitude < CombatRules.RuptureMinimumRange) { Slam(); return; }
+      if (offset.magnitude > CombatRules.RuptureCastRange) return;
       if (!FaceBeforeAttack(5, offset)) return;
       PrepareAttack(5); groundEffects.Hide(); closePulse.Hide(); repeatAttack = 5;
       ruptureHits.Clear(); previousTime = 0f; idleTime = 0f; model.Play(5, 0.16f);
@@ -1419,7 +1419,7 @@ namespace LeylineGuardian {
       if(ultimate==null) ultimate=new UltimateAttack(Global.FullEnvironmentMask,transform);
       PrepareAttack(8);repeatAttack=8;groundEffects.Hide();closePulse.Hide();ultimateHits.Clear();
       if(ultimateTracking==null) ultimateTracking=new UltimateTracking(model,transform); ultimateTracking.Begin();
-      ultimate.LaunchedSound=(id,at)=>{if(id==16) Sound("orb_release",at,1f,3f);else if(sound) sound.Variant("bolt",3,at,0.54f,1.4f,0);};
+      ultimate.LaunchedSound=(id,at)=>{if(id==UltimateRules.Shots) Sound("orb_release",at,1f,3f);else if(sound) sound.Variant("bolt",3,at,0.54f,1.4f,0);};
       ultimateClock=0f;ultimateAcceleration=0f;ultimateLock.Reset();ultimate.Begin(true);if(ultimateFx==null) ultimateFx=new UltimateEffects(model);ultimateActive=true;lastUltimate=aiClock;previousTime=idleTime=0f;
       model.Play(8,0.22f);
     }
@@ -1441,13 +1441,13 @@ namespace LeylineGuardian {
       }
       Vector3 tracked = target ? ultimateVelocity : Vector3.zero;
       // The aim leads the target by the intercept time at the speed of projectile 16.
-      Vector3 fire = live + tracked * UltimateRules.InterceptTime(live - UltimateMuzzle, tracked, UltimateRules.Speed(16));
+      Vector3 fire = live + tracked * UltimateRules.InterceptTime(live - UltimateMuzzle, tracked, UltimateRules.Speed(UltimateRules.Shots));
       float visual=ultimateLock.VisualTime(ultimateClock);model.Seek(visual);
       ultimateTracking.Apply(visual,dt,fire,Mathf.Max(0f,ultimateClock-visual)*95f);
       // From 5.0125 s, each frame tells the finale lock whether the shot is guidable and steady:
       // the target is not dodging, its acceleration is under 30, and aim is within 6 degrees.
-      if(!ultimateLock.Decided&&ultimateClock>=5.0125f) {
-        Vector3 finaleDirection=UltimateRules.ShotDirection(UltimateMuzzle,live,tracked,16);
+      if(!ultimateLock.Decided&&ultimateClock>=UltimateRules.Last) {
+        Vector3 finaleDirection=UltimateRules.ShotDirection(UltimateMuzzle,live,tracked,UltimateRules.Shots);
         bool shootable=ultimate.ResolveFinale(UltimateMuzzle,live,tracked,out Vector3 predictedVelocity);
         bool guidable=target && target.Alive && shootable;
         bool aligned=Vector3.Angle(ultimateTracking.Rotation*Vector3.forward,finaleDirection)<6f;
@@ -1461,10 +1461,10 @@ namespace LeylineGuardian {
       visual=ultimateLock.VisualTime(ultimateClock);
       ultimate.Advance(previous,ultimateClock,UltimateMuzzle,ultimateLock.Released?ultimateFinalAim:live,ultimateLock.Released?ultimateFinalVelocity:tracked,GuardianCombatants.World(),Character,DamageUltimate,ultimateTracking.Right,ultimateTracking.Up);
       ultimateFx.Apply(visual,UltimateMuzzle,ultimateTracking.Right,ultimateTracking.Up,ultimate,ultimateClock);
-      if(visual>=12.2f) { CancelUltimate();turning.Stop();model.Play(0,0.24f);idleTime=0f; }
+      if(visual>=UltimateRules.Duration) { CancelUltimate();turning.Stop();model.Play(0,0.24f);idleTime=0f; }
     }
     private void DamageUltimate(UltimateImpact burst) {
-      if (burst.Id==16) Sound("orb_explosion",burst.Position,1f,4f);
+      if (burst.Id==UltimateRules.Shots) Sound("orb_explosion",burst.Position,1f,4f);
       else if (sound) sound.Variant("bolt_hit",3,burst.Position,0.7f,1.3f,0);
       if(dead||stopped||!Character.Alive) return;
       foreach(Character target in GuardianCombatants.World()) {
@@ -1473,9 +1473,9 @@ namespace LeylineGuardian {
         // The contact point is the body point nearest the burst height, clamped to the capsule's
         // central segment.
         Vector3 contact=body+Vector3.up*Mathf.Clamp(burst.Position.y-body.y,bodyRadius,Mathf.Max(bodyRadius,height-bodyRadius));
-        bool finale=burst.Id==16;
+        bool finale=burst.Id==UltimateRules.Shots;
         // Reach is 9 m for the finale burst and 1.5 m for bolts, plus the body radius.
-        if(Vector3.Distance(contact,burst.Position)>(finale?9f:1.5f)+bodyRadius) continue;
+        if(Vector3.Distance(contact,burst.Position)>(finale?UltimateRules.FinaleBlastRadius:UltimateRules.BlastRadius)+bodyRadius) continue;
         // Beyond 0.3 m, the burst needs a clear line from just off its surface to the target.
         if(Vector3.Distance(contact,burst.Position)>0.3f&&!ultimate.Clear(burst.Position+burst.Normal*0.15f,contact)) continue;
         if(!ultimateHits.Cross(target.GetInstanceID(),burst.Id,CanReceive(target))) continue;

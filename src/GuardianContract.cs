@@ -121,9 +121,9 @@ namespace LeylineGuardian {
    // Bolt and impact ids are read as bytes and capped at 16, so at most 17 distinct entries are
    // expected.
    int count=Count(r,17);
-   for(int i=0;i<count;i++){ UltimateBolt b=new UltimateBolt{Id=r.ReadByte(),Born=F(r,120f),Age=F(r,120f),Speed=F(r,500f),Position=V(r),Direction=V(r,2f)}; if(b.Id > 16 || b.Speed<0 || b.Age<0) throw new InvalidDataException("Invalid bolt"); f.Bolts.Add(b); }
+   for(int i=0;i<count;i++){ UltimateBolt b=new UltimateBolt{Id=r.ReadByte(),Born=F(r,120f),Age=F(r,120f),Speed=F(r,500f),Position=V(r),Direction=V(r,2f)}; if(b.Id > UltimateRules.Shots || b.Speed<0 || b.Age<0) throw new InvalidDataException("Invalid bolt"); f.Bolts.Add(b); }
    count=Count(r,17);
-   for(int i=0;i<count;i++){ UltimateImpact m=new UltimateImpact{Id=r.ReadByte(),Time=F(r,120f),Position=V(r),Normal=V(r,2f)}; if(m.Id > 16) throw new InvalidDataException("Invalid impact"); f.Impacts.Add(m); }
+   for(int i=0;i<count;i++){ UltimateImpact m=new UltimateImpact{Id=r.ReadByte(),Time=F(r,120f),Position=V(r),Normal=V(r,2f)}; if(m.Id > UltimateRules.Shots) throw new InvalidDataException("Invalid impact"); f.Impacts.Add(m); }
    count=Count(r,2048); if(count == 0) throw new InvalidDataException("Empty Guardian layout");
    f.Visible=new bool[count]; for(int i=0;i<count;i++) f.Visible[i]=r.ReadBoolean();
    // There can be no more pose entries than layout nodes, and each index must be unique and inside

@@ -331,7 +331,7 @@ namespace LeylineGuardian
     {
         public int Version = 1;
         public string WorldUID;
-        public string Scene = "ChersoneseNewTerrain";
+        public string Scene = GuardianWorldRules.Scene;
         public bool Autonomous = true;
         public string TargetUID;
         public Vector3 Position;
@@ -356,14 +356,14 @@ namespace LeylineGuardian
         internal bool Valid()
         {
             if (Version != 1 || string.IsNullOrEmpty(WorldUID) ||
-                Scene != "ChersoneseNewTerrain" ||
+                Scene != GuardianWorldRules.Scene ||
                 !Finite(Position.x) || !Finite(Position.y) || !Finite(Position.z) ||
                 !Finite(Yaw)) return false;
             // Positions beyond 100000 units are rejected. Up to 0.1 of health above the maximum is
             // allowed for float rounding.
             if (Position.sqrMagnitude > 1e10f || !Finite(Health) || !Finite(MaximumHealth) ||
                 Health < 0f || MaximumHealth <= 0f || Health > MaximumHealth + .1f) return false;
-            if (!Finite(DisengagedFor) || DisengagedFor < 0f || DisengagedFor > 3f) return false;
+            if (!Finite(DisengagedFor) || DisengagedFor < 0f || DisengagedFor > GuardianRecoveryRules.Delay) return false;
             if (!GuardianLootRules.Valid(LootVersion, LootCounts)) return false;
             // Loot exists only in a corpse, and a corpse never reads as alive.
             if (Health > 0f && LootVersion != 0) return false;

@@ -216,7 +216,7 @@ namespace LeylineGuardian
                     // A blocked route shortens the replan timer to at most 0.1 s so a new plan
                     // comes soon.
                     if (!ClearStep(to * Mathf.Max(.8f, Speed*dt+.15f))) { Vector3 side; if (TryDetour(to, out side)) { to=side; Status="Clearing obstacle"; } else { to=Vector3.zero; Status="Route blocked"; repathClock=Mathf.Min(repathClock,.1f); } }
-                    if (to.sqrMagnitude>.01f) { root.rotation = turning.Step(root.rotation, to, dt, 105f); moving=true;
+                    if (to.sqrMagnitude>.01f) { root.rotation = turning.Step(root.rotation, to, dt, GuardianTurning.WalkRate); moving=true;
                         var alignment = Mathf.Clamp01(Vector3.Dot(root.forward, to));
                         // Facing away slows the guardian to 25 percent, rising to full speed as it
                         // turns toward the corner, so it does not slide sideways.
@@ -227,7 +227,7 @@ namespace LeylineGuardian
             } else if (HasPath) Status="In range";
             // Without move, velocity is zeroed at once instead of easing down.
             if (!move) { velocity=Vector3.zero; Status="Holding attack"; }
-            if (move && !moving) { if (faceWhenStopped) root.rotation = turning.Step(root.rotation, destination - root.position, dt, 105f); else turning.Stop(); }
+            if (move && !moving) { if (faceWhenStopped) root.rotation = turning.Step(root.rotation, destination - root.position, dt, GuardianTurning.WalkRate); else turning.Stop(); }
             velocity = Vector3.MoveTowards(velocity, desiredVelocity, 4f * dt);
             // Caps the speed so this tick cannot pass the stopping distance or the current corner.
             // With nothing remaining, the cap is zero.

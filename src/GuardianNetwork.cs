@@ -39,7 +39,7 @@ namespace LeylineGuardian
             // despawned and all tracking restarts.
             if (master != 0 && owner != master) { plugin.Despawn(); Reset(); }
             master = owner;
-            if (SceneManager.GetActiveScene().name != "ChersoneseNewTerrain") return;
+            if (SceneManager.GetActiveScene().name != GuardianWorldRules.Scene) return;
             if (!Authority) {
                 // Clients ask the master for a frame when they have none, have no boss, or their
                 // frame is over 3 s old. They ask at most once per 3 s.
@@ -121,7 +121,7 @@ namespace LeylineGuardian
                 float last; if (weaponTimes.TryGetValue(sender, out last) && Time.realtimeSinceStartup - last < .15f) return; weaponTimes[sender]=Time.realtimeSinceStartup;
                 var owner=CharacterManager.Instance.GetCharacter((string)args[1]); int effect=(int)args[2];
                 Receiving = true; if (effect==0) LeylineShockwave.Spawn((Vector3)args[3], Global.FullEnvironmentMask, null, null);
-                else if (effect==1 && owner.CurrentWeapon && owner.CurrentWeapon.ItemID==9024781) { Character hit=CharacterManager.Instance.GetCharacter((string)args[4]); if (hit && Vector3.Distance(hit.transform.position,(Vector3)args[3])<5f) RunicBrandFx.Spawn(owner.CurrentWeapon, hit, true); }
+                else if (effect==1 && owner.CurrentWeapon && owner.CurrentWeapon.ItemID==LeylineWeaponRules.MaceID) { Character hit=CharacterManager.Instance.GetCharacter((string)args[4]); if (hit && Vector3.Distance(hit.transform.position,(Vector3)args[3])<5f) RunicBrandFx.Spawn(owner.CurrentWeapon, hit, true); }
             }
             } catch (Exception exception) when (!(exception is IOException || exception is InvalidDataException || exception is EndOfStreamException)) {
                 if (Time.realtimeSinceStartup >= nextFailure) { nextFailure = Time.realtimeSinceStartup + 10f; plugin.Failure(exception); }

@@ -94,7 +94,7 @@ namespace LeylineGuardian
         private bool spent;
         private bool overheadEnabled;
 
-        internal static bool UsesSmash(int itemID) { return itemID == 9024782; }
+        internal static bool UsesSmash(int itemID) { return itemID == LeylineWeaponRules.HammerID; }
 
         internal static void Refresh(Character owner)
         {

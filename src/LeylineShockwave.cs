@@ -41,7 +41,7 @@ namespace LeylineGuardian
             // The direct-hit set is copied, so later changes to the caller's set do not affect
             // this wave.
             wave.direct = directHits == null ? null : new HashSet<Character>(directHits);
-            wave.Surface = new TerrainWaveSurface(4.5f, mask, wave.owner ? wave.owner.transform : null);
+            wave.Surface = new TerrainWaveSurface(LeylineWeaponRules.HammerRadius, mask, wave.owner ? wave.owner.transform : null);
             // The surface is captured before Build, because Build's opening EmitFront and the
             // first Sample both sample it.
             wave.Surface.Capture(point, Quaternion.identity, point.y);
@@ -152,7 +152,7 @@ namespace LeylineGuardian
         /// The front starts moving at .025s and reaches the full 4.5 radius at .505s. For example,
         /// time .265 gives 4.5 × .5 = 2.25.
         /// </summary>
-        internal static float Front(float time) { return 4.5f * Mathf.Clamp01((time - .025f) / TravelTime); }
+        internal static float Front(float time) { return LeylineWeaponRules.HammerRadius * Mathf.Clamp01((time - .025f) / TravelTime); }
 
         internal void Sample(float time)
         {
@@ -279,7 +279,7 @@ namespace LeylineGuardian
                     // The lease marks whether this target was a direct hit and is disposed right
                     // after the damage call.
                     using var followup = new HammerFollowupLease(character, direct != null && direct.Contains(character));
-                    LeylineWeaponHits.Damage(weapon, character, contact, 10, 14, 65, true, true);
+                    LeylineWeaponHits.Damage(weapon, character, contact, LeylineWeaponRules.HammerPhysical, LeylineWeaponRules.HammerEthereal, LeylineWeaponRules.HammerImpact, true, true);
                 }
             }
         }

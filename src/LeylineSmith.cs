@@ -23,7 +23,7 @@ namespace LeylineGuardian
         /// item 9024780; the hammer needs 3, 2 and 1.
         /// </summary>
         internal static int[] Counts(bool hammer) { return new int[] { hammer ? 3 : 2, hammer ? 2 : 1, 1 }; }
-        internal static int[] IDs { get { return new int[] { BlueSand, Hackmanite, 9024780 }; } }
+        internal static int[] IDs { get { return new int[] { BlueSand, Hackmanite, GuardianLootRules.CoreID }; } }
 
         internal static string Cost(bool hammer)
         {
@@ -283,7 +283,7 @@ namespace LeylineGuardian
             foreach (int id in IDs) { held.AddRange(player.Inventory.GetOwnedItems(id)); }
             KeyValuePair<string, int>[] consumed;
             if (!Plan(held, hammer, out consumed)) { return false; }
-            int result = hammer ? 9024782 : 9024781;
+            int result = hammer ? LeylineWeaponRules.HammerID : LeylineWeaponRules.MaceID;
             // The result item must have a registered prefab before one is generated.
             if (!ResourcesPrefabManager.Instance.GetItemPrefab(result)) { return false; }
             Item product = ItemManager.Instance.GenerateItemNetwork(result);

@@ -106,11 +106,11 @@ internal sealed class RunicBrandFx : MonoBehaviour
         }
         // The detonated flag makes the burst fire once even though Sample runs every frame past
         // 1.2s.
-        if (!detonated && time >= 1.2f)
+        if (!detonated && time >= LeylineWeaponRules.BrandDelay)
         {
             detonated = true; DetonationCount++; Detonate();
         }
-        float fade = Mathf.Clamp01(time / 1.2f), expansion = Mathf.Max(0f, time - 1.2f);
+        float fade = Mathf.Clamp01(time / LeylineWeaponRules.BrandDelay), expansion = Mathf.Max(0f, time - LeylineWeaponRules.BrandDelay);
         // Before the burst, opacity ramps 0.4 to 0.9 over 1.2s; after it, opacity drops to zero
         // over 0.65s, reached at age 1.85, just before the 1.9s destroy.
         float opacity = detonated ? Mathf.Clamp01(1f - expansion / .65f) : Mathf.Lerp(.4f, .9f, fade);
@@ -154,25 +154,25 @@ internal sealed class RunicBrandFx : MonoBehaviour
             // The brand is re-checked at burst time because the target may have died, become
             // untargetable or left the level during the 1.2s delay.
             if (marked && LeylineWeaponRules.CanAffect(source, marked))
-                LeylineWeaponHits.Damage(source, marked, center, 0f, 18f, 35f, true, true);
+                LeylineWeaponHits.Damage(source, marked, center, 0f, LeylineWeaponRules.BrandDamage, LeylineWeaponRules.BrandImpact, true, true);
             List<Character> candidates = new List<Character>();
             foreach (Character candidate in GuardianCombatants.World())
             {
                 if (candidate == marked || !LeylineWeaponRules.CanAffect(source, candidate)) continue;
                 Vector3 point = BodyCenter(candidate);
-                if (Vector3.Distance(center, point) <= 5f && ArcClear(center, point, Global.FullEnvironmentMask)) candidates.Add(candidate);
+                if (Vector3.Distance(center, point) <= LeylineWeaponRules.BrandRange && ArcClear(center, point, Global.FullEnvironmentMask)) candidates.Add(candidate);
             }
             // Nearest first; ties are broken by instance ID so the chosen arc targets stay stable
             // when distances are equal.
             candidates.Sort((a, b) => { int z = (BodyCenter(a) - center).sqrMagnitude.CompareTo((BodyCenter(b) - center).sqrMagnitude); return z == 0 ? a.GetInstanceID().CompareTo(b.GetInstanceID()) : z; });
             // At most 3 arcs, matching BrandArcs. The target is re-checked because the brand's own
             // damage may have killed or changed it.
-            for (int i = 0; i < Mathf.Min(3, candidates.Count); i++)
+            for (int i = 0; i < Mathf.Min(LeylineWeaponRules.BrandArcs, candidates.Count); i++)
             {
                 Character target = candidates[i]; if (!LeylineWeaponRules.CanAffect(source, target)) continue;
                 Vector3 point = BodyCenter(target);
                 AddArc(center, point, i);
-                LeylineWeaponHits.Damage(source, target, point, 0f, 12f, 18f);
+                LeylineWeaponHits.Damage(source, target, point, 0f, LeylineWeaponRules.BrandArcDamage, LeylineWeaponRules.BrandArcImpact);
             }
         }
         for (int i = 0; i < 30; i++)

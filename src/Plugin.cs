@@ -151,16 +151,16 @@ namespace LeylineGuardian
 
         private void BindDefenses()
         {
-            PhysicalResistance = Config.Bind("Defenses", "PhysicalResistance", 40f,
+            PhysicalResistance = Config.Bind("Defenses", "PhysicalResistance", CombatRules.GuardianPhysicalResistance,
                 new ConfigDescription("Physical damage resistance percentage for newly spawned Guardians.",
                     new AcceptableValueRange<float>(0f, 100f)));
-            MagicResistance = Config.Bind("Defenses", "MagicResistance", 80f,
+            MagicResistance = Config.Bind("Defenses", "MagicResistance", CombatRules.GuardianMagicResistance,
                 new ConfigDescription("Ethereal, decay, lightning and frost resistance percentage for newly spawned Guardians.",
                     new AcceptableValueRange<float>(0f, 100f)));
-            FireResistance = Config.Bind("Defenses", "FireResistance", 95f,
+            FireResistance = Config.Bind("Defenses", "FireResistance", CombatRules.GuardianFireResistance,
                 new ConfigDescription("Fire damage resistance percentage for newly spawned Guardians.",
                     new AcceptableValueRange<float>(0f, 100f)));
-            Barrier = Config.Bind("Defenses", "Barrier", 8f,
+            Barrier = Config.Bind("Defenses", "Barrier", CombatRules.GuardianBarrier,
                 new ConfigDescription("Flat magical barrier for newly spawned Guardians, before native resistance calculations.",
                     new AcceptableValueRange<float>(0f, 50f)));
         }
@@ -224,9 +224,9 @@ namespace LeylineGuardian
             coreIcon.name = "Leyline Core";
             coreTemplate = new SL_Item
             {
-                Target_ItemID = 6200130, New_ItemID = 9024780,
-                Name = "Leyline Core Shard",
-                Description = "A fractured heart of crystallized mana, torn from the Leyline Guardian's chest. Violet energy still courses through its weathered stone shell, stirring runes that should have fallen silent.",
+                Target_ItemID = LeylineSmith.Hackmanite, New_ItemID = GuardianLootRules.CoreID,
+                Name = GuardianLootRules.CoreName,
+                Description = GuardianLootRules.CoreDescription,
                 IsUsable = false, IsPickable = true, OverrideSellModifier = 1f,
                 StatsHolder = new SL_ItemStats { RawWeight = 0.5f, BaseValue = 250 }
             };
@@ -275,7 +275,7 @@ namespace LeylineGuardian
             while (character && (!character.IsStartInitDone || !character.IsLateInitDone)) yield return null;
             // The host also receives this spawn event but has its own path; the wait and the init
             // loop make sure the character has finished starting before a controller is attached.
-            if (!character || Authority() || SceneManager.GetActiveScene().name != "ChersoneseNewTerrain") yield break;
+            if (!character || Authority() || SceneManager.GetActiveScene().name != GuardianWorldRules.Scene) yield break;
             // At most one Guardian per client: a second replica character is destroyed locally.
             if (Boss) { if (Boss.Character != character) GuardianNetwork.DestroyLocal(character); yield break; }
             if (Asset == null)
@@ -292,7 +292,7 @@ namespace LeylineGuardian
             // The state is checked again after the asset load, since the scene or authority may
             // have changed while waiting.
             if (character && !Authority()
-                && SceneManager.GetActiveScene().name == "ChersoneseNewTerrain" && !Boss)
+                && SceneManager.GetActiveScene().name == GuardianWorldRules.Scene && !Boss)
             {
                 Boss = character.gameObject.AddComponent<GuardianBoss>();
                 Boss.Replica = true; Boss.PersistentWorldUID = WorldUID();
@@ -311,7 +311,7 @@ namespace LeylineGuardian
             // complete and the game is not paused, so a stored encounter heals while nobody is
             // near it.
             if (Boss || busy || loading || PhotonNetwork.isNonMasterClientInRoom
-                || SceneManager.GetActiveScene().name == "ChersoneseNewTerrain" || !Player()) return;
+                || SceneManager.GetActiveScene().name == GuardianWorldRules.Scene || !Player()) return;
             NetworkLevelLoader loader = NetworkLevelLoader.Instance;
             if (!loader || !loader.IsOverallLoadingDone || loader.IsGameplayPaused
                 || GuardianEncounterStore.InvalidPayload != null) return;
@@ -356,7 +356,7 @@ namespace LeylineGuardian
             if (!host || !host.IsWorldHost) return null;
             return (string)host.UID;
         }
-        bool InGuardianArea => worldSpawnEnabled.Value && SceneManager.GetActiveScene().name == "ChersoneseNewTerrain";
+        bool InGuardianArea => worldSpawnEnabled.Value && SceneManager.GetActiveScene().name == GuardianWorldRules.Scene;
         private void ResetWorldVisit()
         {
             activeWorldUID = null;
@@ -389,7 +389,7 @@ namespace LeylineGuardian
             // The defeat event counts only after loading is finished, so an incomplete quest state
             // cannot be read as "not defeated".
             bool defeated = loaded
-                && QuestEventManager.Instance.HasQuestEvent("local.val.leylineguardian.defeated.v1");
+                && QuestEventManager.Instance.HasQuestEvent(GuardianWorldRules.DefeatedEvent);
             // Restoring the corpse takes priority; spawning a live Guardian is considered only
             // when no corpse is due.
             if (worldSpawnEnabled.Value
@@ -428,7 +428,7 @@ namespace LeylineGuardian
             CacheEncounter();
             GuardianEncounterState resume = GuardianEncounterStore.ForWorld(worldUID);
             // With the defeat event saved, only a corpse is spawned, never a live Guardian.
-            if (QuestEventManager.Instance.HasQuestEvent("local.val.leylineguardian.defeated.v1"))
+            if (QuestEventManager.Instance.HasQuestEvent(GuardianWorldRules.DefeatedEvent))
             {
                 if (Boss && Boss.IsCorpse)
                     yield break;
@@ -457,7 +457,7 @@ namespace LeylineGuardian
             Vector3 point = resume != null ? resume.Position : GuardianWorldRules.Position;
             // A resumed position accepts slopes up to 55 degrees (normal.y about 0.574); the fixed
             // spot needs about 30 degrees or less (0.87).
-            float minNormalY = resume != null ? Mathf.Cos(55f * Mathf.Deg2Rad) : 0.87f;
+            float minNormalY = resume != null ? Mathf.Cos(GuardianNavigation.SlopeLimit * Mathf.Deg2Rad) : 0.87f;
             // The ray starts 3 m above the point and reaches 8 m down, so ground up to 5 m below
             // the stored point is found.
             if (!UnityEngine.Physics.Raycast(point + Vector3.up * 3f, Vector3.down,
@@ -475,8 +475,8 @@ namespace LeylineGuardian
             // A resumed spawn uses a narrower clearance radius, 1.05 instead of 1.3, because it
             // returns where the Guardian already stood.
             if (SpawnPlacement.Blockers(point, hit.normal, Global.FullEnvironmentMask,
-                resume != null ? 1.05f : 1.3f,
-                5.8f).Length > 0)
+                resume != null ? 1.05f : SpawnPlacement.Radius,
+                SpawnPlacement.Height).Length > 0)
             {
                 nextWorldCheck = Time.realtimeSinceStartup + 8f;
                 yield break;
@@ -495,7 +495,7 @@ namespace LeylineGuardian
             string worldUID = WorldUID();
             if (!player || !Authority() || !InGuardianArea || string.IsNullOrEmpty(worldUID)
                 || Boss || busy || loading || !QuestEventManager.Instance
-                || !QuestEventManager.Instance.HasQuestEvent("local.val.leylineguardian.defeated.v1")
+                || !QuestEventManager.Instance.HasQuestEvent(GuardianWorldRules.DefeatedEvent)
                 || GuardianEncounterStore.InvalidPayload != null)
                 yield break;
             GuardianEncounterState resume = GuardianEncounterStore.ForWorld(worldUID);
@@ -535,7 +535,7 @@ namespace LeylineGuardian
             // Failing to store the event throws so that Guard logs the failure and despawns,
             // rather than pretending the defeat was saved.
             if (!QuestEventManager.Instance
-                || !QuestEventManager.Instance.AddEvent("local.val.leylineguardian.defeated.v1", 1, false))
+                || !QuestEventManager.Instance.AddEvent(GuardianWorldRules.DefeatedEvent, 1, false))
                 throw new InvalidOperationException("Could not record Guardian's permanent defeat.");
             SaveManager.Instance.SetSaveRequired();
         }
@@ -553,14 +553,14 @@ namespace LeylineGuardian
         {
             SL_Weapon weapon = new SL_Weapon
             {
-                Target_ItemID = hammer ? 2120110 : 2020100, New_ItemID = hammer ? 9024782 : 9024781,
+                Target_ItemID = hammer ? LeylineWeaponRules.HammerBase : LeylineWeaponRules.MaceBase, New_ItemID = hammer ? LeylineWeaponRules.HammerID : LeylineWeaponRules.MaceID,
                 Name = hammer ? "Faultbreaker" : "Leyline Resonator",
                 IsUsable = false, IsPickable = true, Unblockable = false,
                 HealthLeechRatio = 0f, HealthBurnLeechRatio = 0f,
                 IgnoreHalfResistances = false,
                 Description = hammer
-                    ? "A heavy hammer built around the Guardian's glowing heart.\n\nFault Pulse: Special Attack releases a 4.5m shockwave that deals 24 damage, knocks enemies down and inflicts Pain. Direct hits also deal weapon damage. 12s cooldown."
-                    : "A runic mace forged around the Guardian's glowing heart.\n\nRunic Brand: Special Attack marks a foe. After 1.2s, the rune bursts for 18 Ethereal damage, knocks them down and inflicts Haunted. Arcs hit up to 3 nearby enemies for 12 damage each. 10s cooldown.",
+                    ? LeylineWeaponRules.HammerDescription
+                    : LeylineWeaponRules.MaceDescription,
                 WeaponType = hammer ? Weapon.WeaponType.Mace_2H : Weapon.WeaponType.Mace_1H,
                 EffectBehaviour = EditBehaviours.Destroy,
                 EffectTransforms = new[] { new SL_EffectTransform {
@@ -614,7 +614,7 @@ namespace LeylineGuardian
             if (leylineMace == null || !CoreReady) return;
             // The weapons are applied only when the core is ready and all four base item prefabs
             // exist, and each prefab is applied only once.
-            foreach (int baseItemID in new[] { 2020100, 2120110, 6400110, 6200130 })
+            foreach (int baseItemID in new[] { LeylineWeaponRules.MaceBase, LeylineWeaponRules.HammerBase, LeylineSmith.BlueSand, LeylineSmith.Hackmanite })
                 if (!ResourcesPrefabManager.Instance.GetItemPrefab(baseItemID)) return;
             ValidateWeaponID(leylineMace); ValidateWeaponID(leylineHammer);
             if (!leylineMace.CurrentPrefab) leylineMace.ApplyTemplate();
@@ -624,7 +624,7 @@ namespace LeylineGuardian
         {
             Instance = this;
             Health = Config.Bind("Combat", "Health", 1200f, new ConfigDescription("Guardian maximum health.", new AcceptableValueRange<float>(100f, 20000f)));
-            Protection = Config.Bind("Combat", "Protection", 12f, new ConfigDescription("Guardian physical protection.", new AcceptableValueRange<float>(0f, 50f)));
+            Protection = Config.Bind("Combat", "Protection", CombatRules.GuardianProtection, new ConfigDescription("Guardian physical protection.", new AcceptableValueRange<float>(0f, 50f)));
             PhysicalDamage = Config.Bind("Combat", "PhysicalDamage", 18f);
             EtherealDamage = Config.Bind("Combat", "EtherealDamage", 22f);
             Impact = Config.Bind("Combat", "Impact", 45f);
@@ -760,7 +760,7 @@ namespace LeylineGuardian
             // spawn but not a corpse spawn.
             if (!Player() || !Authority() || (worldUID != null
                 && (!InGuardianArea || WorldUID() != worldUID || !QuestEventManager.Instance
-                    || (!corpse && QuestEventManager.Instance.HasQuestEvent("local.val.leylineguardian.defeated.v1")))))
+                    || (!corpse && QuestEventManager.Instance.HasQuestEvent(GuardianWorldRules.DefeatedEvent)))))
             { Despawn(); yield break; }
 
             RegisterBossTemplate();
@@ -804,7 +804,7 @@ namespace LeylineGuardian
                 // area or the defeat event may have been recorded meanwhile.
                 if (pendingWorldUID != null && (!InGuardianArea || WorldUID() != pendingWorldUID
                     || !QuestEventManager.Instance || (!pendingCorpse
-                        && QuestEventManager.Instance.HasQuestEvent("local.val.leylineguardian.defeated.v1"))))
+                        && QuestEventManager.Instance.HasQuestEvent(GuardianWorldRules.DefeatedEvent))))
                 { Despawn(); yield break; }
                 GuardianBoss boss = character.gameObject.AddComponent<GuardianBoss>();
                 Boss = boss; boss.PersistentWorldUID = pendingWorldUID;

@@ -57,7 +57,7 @@ namespace LeylineGuardian
                 Patterns[i].ContactBefore = before;
                 Patterns[i].ContactNow = now;
                 if (now >= RuptureRules.Eruptions[i] &&
-                    before <= RuptureRules.Eruptions[i] + 0.5f + 0.75f &&
+                    before <= RuptureRules.Eruptions[i] + RuptureRules.ScatterLastDelay + RuptureRules.ScatterDanger &&
                     hit != null) hit(i, Patterns[i]);
             }
             effects.Apply(Patterns, now);

@@ -362,7 +362,7 @@ namespace LeylineGuardian
             int before = vertices.Count;
             // The charge fades in between 1.2 s and 2.15 s and out between
             // 3.75 s and 4.25 s.
-            WardCharge = RuptureRules.Ease(1.2f, 2.15f, time) * (1 - RuptureRules.Ease(3.75f, 4.25f, time));
+            WardCharge = RuptureRules.Ease(RuptureRules.WardChargeStart, RuptureRules.WardChargeReady, time) * (1 - RuptureRules.Ease(RuptureRules.WardFadeStart, RuptureRules.WardFadeEnd, time));
             for(int index = 0; index < 2; index++)
             {
                 Transform hand = model.Find("Hand." + (index == 0 ? "L" : "R"));

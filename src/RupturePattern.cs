@@ -75,7 +75,7 @@ namespace LeylineGuardian
             Vector3 right = Vector3.Cross(Vector3.up, direction);
             // Lane length is kept between 4 and 26, so a target 40 away gets an aim point 26
             // ahead.
-            float baseReach = Mathf.Clamp(magnitude, 4f, 26f);
+            float baseReach = Mathf.Clamp(magnitude, 4f, RuptureRules.Range);
             Aim = caster + direction * baseReach;
 
             Vector3 root;
@@ -95,7 +95,7 @@ namespace LeylineGuardian
                 Vector3 endReach = end - caster;
                 endReach.y = 0f;
                 // Clamps the lane end to the same 26 radius that limits spike placement.
-                if (endReach.magnitude > 26f) end = caster + endReach.normalized * 26f;
+                if (endReach.magnitude > RuptureRules.Range) end = caster + endReach.normalized * RuptureRules.Range;
                 Stroke second = Trace(first.Points[first.Points.Length - 1], end, right,
                     0.2f + burst * 0.035f, seed + side * 137);
                 second.Connection = first.Points;
@@ -121,7 +121,7 @@ namespace LeylineGuardian
             // same seed, burst and input.
             var random = new System.Random(seed ^ 6567);
             Vector3 travel = velocity.sqrMagnitude > 0.04f ? velocity : direction * 2.2f;
-            for (int spikeIndex = 0; spikeIndex < 16; spikeIndex++)
+            for (int spikeIndex = 0; spikeIndex < RuptureRules.ScatterCount; spikeIndex++)
             {
                 // Spike 0 lands at once on the target, spikes 1-2 follow within about 0.2 s, and
                 // the rest spread over 0.03-0.49 s.
@@ -179,15 +179,15 @@ namespace LeylineGuardian
                     fromCaster.y = 0f;
                     // Spikes must be 3 to 26 from the caster horizontally, so none erupts on the
                     // caster.
-                    if (fromCaster.magnitude > 26f || fromCaster.magnitude < 3f) continue;
-                    if (NearestRockDistance(position) < 1.25f) continue;
+                    if (fromCaster.magnitude > RuptureRules.Range || fromCaster.magnitude < 3f) continue;
+                    if (NearestRockDistance(position) < RuptureRules.LaneRockClearance) continue;
                     // Target-tracking spikes 0-2 may sit on a lane; the rest must keep 1.05 clear
                     // of it.
                     if (spikeIndex >= 3 && LaneDistance(position) < 1.05f) continue;
                     bool crowded = false;
                     foreach (var existing in Scattered)
                     {
-                        if (HorizontalDistance(existing.Position, position) < 1.75f) crowded = true;
+                        if (HorizontalDistance(existing.Position, position) < RuptureRules.ScatterSpacing) crowded = true;
                     }
                     if (occupied != null)
                     {
@@ -330,7 +330,7 @@ namespace LeylineGuardian
                     float vertical = feet.y - near.y;
                     // Lanes hit within 0.7 plus body radius horizontally, from 0.6 below to 1.5
                     // above the crack.
-                    if (planar.sqrMagnitude > Mathf.Pow(0.7f + bodyRadius, 2f)) continue;
+                    if (planar.sqrMagnitude > Mathf.Pow(RuptureRules.Width + bodyRadius, 2f)) continue;
                     if (vertical < -0.6f || vertical > 1.5f) continue;
                     if (recheck && (!PrefixValid(stroke.Connection, stroke.Connection.Length - 1) ||
                         !PrefixValid(stroke.Points, i)))
@@ -349,7 +349,7 @@ namespace LeylineGuardian
             Vector3 offset = feet - spike.Position;
             float vertical = offset.y;
             offset.y = 0f;
-            return offset.sqrMagnitude <= Mathf.Pow(0.6f + bodyRadius, 2f) &&
+            return offset.sqrMagnitude <= Mathf.Pow(RuptureRules.ScatterRadius + bodyRadius, 2f) &&
                    vertical >= -0.6f && vertical <= 1.5f &&
                    (!recheck || PrefixValid(spike.Connection, spike.Connection.Length - 1));
         }
@@ -361,7 +361,7 @@ namespace LeylineGuardian
             contact = feet;
             // A spike hurts from its eruption moment for 0.75 s; comparing against the before/now
             // window lets a short window spanning the moment still hit.
-            return now >= moment && before <= moment + 0.75f && ContactScatter(index, feet, bodyRadius, recheck, out contact);
+            return now >= moment && before <= moment + RuptureRules.ScatterDanger && ContactScatter(index, feet, bodyRadius, recheck, out contact);
         }
 
         internal bool ContactActive(int burst, Vector3 feet, float bodyRadius, bool recheck,

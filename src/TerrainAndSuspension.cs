@@ -269,7 +269,7 @@ namespace LeylineGuardian
         internal Mesh Mesh { get { return mesh; } }
         internal Transform Transform { get { return root.transform; } }
 
-        internal TerrainClosePulse(GuardianModel model, float radius = 4.2f,
+        internal TerrainClosePulse(GuardianModel model, float radius = CombatRules.CloseSlamRadius,
             float strength = 1f)
         {
             maximumRadius = radius;

@@ -134,9 +134,9 @@ namespace LeylineGuardian
             // The ability layer fades in over 0.2–1.6 and fades out over 7.65–8.45.
             float ability = UltimateRules.Ease(.2f,1.6f,t) * (1 - UltimateRules.Ease(7.65f,8.45f,t));
             // peak is a hard 0/1 window that adds the orb's rapid pulse and extra light.
-            float orb = UltimateRules.Orb(t), peak = t >= 4.25f && t <= 5.2325f ? 1f : 0f;
+            float orb = UltimateRules.Orb(t), peak = t >= UltimateRules.Fire && t <= 5.2325f ? 1f : 0f;
             // The orb shrinks by up to 15% between 7.25 and 7.6.
-            Vector3 normal = Vector3.Cross(right, up); OrbRadius = 1.18f * orb * (1 - .15f * UltimateRules.Ease(7.25f,7.6f,t));
+            Vector3 normal = Vector3.Cross(right, up); OrbRadius = 1.18f * orb * (1 - .15f * UltimateRules.Ease(7.25f,UltimateRules.Finale,t));
 
             if (ability > .001f)
             {
@@ -146,7 +146,7 @@ namespace LeylineGuardian
                     Vector3 from = stones[i].position; float phase = i * Mathf.PI / 6 + t * 1.1f;
                     // Streams and travelling sparks exist only from 1.7 up to 7.6. The stone
                     // blades are drawn whenever ability is visible.
-                    if (t >= 1.7f && t < 7.6f)
+                    if (t >= UltimateRules.Charge && t < UltimateRules.Finale)
                     {
                         float progress = Mathf.Repeat(age*(.6f+i*.013f)+i*0.371f,1f); Vector3 prev=from;
                         for(int step=1;step<=12;step++){float s=step/12f; float wave=Mathf.Sin(s*Mathf.PI)*(.23f+.1f*orb); Vector3 p=Vector3.Lerp(from,center,s)+right*(Mathf.Sin(s*8-age*4+i)*wave)+normal*(Mathf.Cos(s*7-age*3+i)*wave); Glow(prev,p,normal,.013f,new Color(.85f,.35f,1.9f,ability*orb*.35f)); prev=p;}
@@ -167,18 +167,18 @@ namespace LeylineGuardian
                 if (!bolt.Active) continue;
                 // Id 16 marks the finale bolt and impact, which get the larger orb, trail and ring
                 // treatment.
-                bool last=bolt.Id==16; Vector3 before=Vector3.zero; bool first=true;
+                bool last=bolt.Id==UltimateRules.Shots; Vector3 before=Vector3.zero; bool first=true;
                 // rank climbs from 0 toward 1 along the trail, so width and alpha grow toward
                 // later points while the wobble shrinks there.
                 int point=0; foreach(Vector3 raw in bolt.Trail){float rank=(float)point/bolt.Trail.Count;Vector3 seen=raw+right*(Mathf.Sin(point*1.1f-bolt.Age*11)*.08f*(1-rank))+up*(Mathf.Cos(point*.9f-bolt.Age*8)*.06f*(1-rank));if(!first){Glow(before,seen,up,(last?.65f:.14f)*rank,new Color(.7f,.22f,1.8f,rank*.85f));Glow(before,seen,right,(last?.28f:.07f)*rank,new Color(1.7f,1f,2.6f,rank));}before=seen;first=false;point++;}
-                if(last){Orb(bolt.Position,1.05f,bolt.Age*2,1);Arc(bolt.Position,right,up,1.36f,bolt.Age*7,5.4f,.06f,new Color(1.9f,1,3,1));}
+                if(last){Orb(bolt.Position,UltimateRules.FinaleRadius,bolt.Age*2,1);Arc(bolt.Position,right,up,1.36f,bolt.Age*7,5.4f,.06f,new Color(1.9f,1,3,1));}
                 else{Arc(bolt.Position,right,up,.23f,bolt.Age*10,Mathf.PI*2,.045f,new Color(1.6f,.8f,2.6f,1));Arc(bolt.Position,up,normal,.18f,-bolt.Age*12,Mathf.PI*2,.055f,new Color(2.1f,1.6f,2.8f,.9f));Disc(bolt.Position,right,up,.32f,new Color(2.1f,1.5f,3,.95f));Disc(bolt.Position,right,normal,.28f,new Color(2,1.35f,2.9f,.9f));}
             }
             foreach (UltimateImpact impact in attack.Impacts)
             {
                 // Impacts show only within their lifetime after impact.Time: 1.15 for the finale,
                 // 0.55 otherwise. Impacts timed after the current age are skipped too.
-                bool last=impact.Id==16; float life = last?1.15f:.55f, impactAge = age - impact.Time;
+                bool last=impact.Id==UltimateRules.Shots; float life = last?1.15f:.55f, impactAge = age - impact.Time;
                 // A vertical normal makes the cross product with up vanish, so the effect's right
                 // axis serves as the surface tangent instead.
                 if(impactAge<0||impactAge>life)continue;float r=impactAge/life,a=1-r;Vector3 across=Vector3.Cross(impact.Normal,Vector3.up).normalized;if(across.sqrMagnitude<.1f)across=right;Vector3 along=Vector3.Cross(impact.Normal,across);
@@ -232,7 +232,7 @@ namespace LeylineGuardian
             float close=1-UltimateRules.Ease(3,14,planar.magnitude);
             // The forward offset never exceeds 45% of the horizontal distance. At distance 2:
             // close = 1, so min(2.55, 0.9) = 0.9 forward and 8.25 up.
-            return owner.position+forward*Mathf.Min(1.15f+close*1.4f,planar.magnitude*.45f)+Vector3.up*(8.95f-close*.7f);
+            return owner.position+forward*Mathf.Min(UltimateRules.Center.z+close*1.4f,planar.magnitude*.45f)+Vector3.up*(UltimateRules.Center.y-close*.7f);
         }
 
         internal static Quaternion Aim(Vector3 center,Vector3 target,Vector3 fallbackForward)
@@ -285,14 +285,14 @@ namespace LeylineGuardian
         {
             // After a decision the lock ignores further input until Reset. Before 5.0125,
             // confidence is not even tracked.
-            if(Decided||time<5.0125f)return;
+            if(Decided||time<UltimateRules.Last)return;
             // Stability only builds on consecutive confident frames, so the first confident frame
             // adds nothing. Each frame adds at most 0.05, so reaching RequiredStable (0.12) takes
             // at least four confident frames in a row. Any unconfident frame resets it.
             if(!confident)stable=0;else if(wasConfident)stable+=Mathf.Clamp(dt,0,.05f);
             wasConfident=confident;
             // Confidence is tracked from 5.0125, but release or cancel is only decided from 7.6.
-            if(time<7.6f)return;
+            if(time<UltimateRules.Finale)return;
             // A clear opportunity releases only from 8.6. Without stability or an opportunity the
             // ultimate cancels at 10.6.
             if(stable>=RequiredStable||(clearOpportunity&&time>=8.6f)){Released=true;DecisionTime=time;}
@@ -306,7 +306,7 @@ namespace LeylineGuardian
             // Once decided, visual time resumes from 7.6 at the decision moment and caps at 12.2.
             // A release at real time 9.0 gives 9.0 - (9.0 - 7.6) = 7.6 then, and 10.0 a second
             // later.
-            return Mathf.Min(12.2f,realTime-(DecisionTime-7.6f));
+            return Mathf.Min(UltimateRules.Duration,realTime-(DecisionTime-UltimateRules.Finale));
         }
         internal const float HoldPose = 7.59f, MaximumHold = 3f, RequiredStable = .12f, ClearShotDeadline = 1f;
     }
