@@ -76,7 +76,7 @@ public class CombatTests
         GameWorld.Player.transform.position = GameWorld.GuardianSpot + new Vector3(0f, 0f, 150f);
         GameWorld.Npc("bandit", guardian.transform.position + guardian.transform.forward * 8f);
         Game.Run(1f);
-        var target = typeof(GuardianBoss).GetField("combatTarget", BindingFlags.NonPublic | BindingFlags.Instance);
+        var combatTargetField = typeof(GuardianBoss).GetField("combatTarget", BindingFlags.NonPublic | BindingFlags.Instance);
         Character player = GameWorld.Player;
         GameWorld.Give(2020100, 1);
         GameWorld.Equip(2020100);
@@ -87,6 +87,6 @@ public class CombatTests
         Game.Run(1f);
         // 25 physical, less 12 protection, less 40 % resistance.
         Assert.Equal(before - 7.8f, guardian.Character.Stats.CurrentHealth, 2);
-        Assert.Same(player, target.GetValue(guardian));
+        Assert.Same(player, combatTargetField.GetValue(guardian));
     }
 }

@@ -13,11 +13,11 @@ public class CoopTests
     static void Capture()
     {
         sent.Clear();
-        var link = PhotonNetwork.Transport;
+        var previousTransport = PhotonNetwork.Transport;
         PhotonNetwork.Transport = (code, content, targets) =>
         {
             if (code == GuardianNetwork.EventCode) { var e = (object[])content; sent.Add((Time.time, (int)e[1], (object[])e[2])); }
-            link?.Invoke(code, content, targets);
+            previousTransport?.Invoke(code, content, targets);
         };
     }
 

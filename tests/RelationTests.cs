@@ -55,9 +55,9 @@ public class RelationTests
         Assert.True(guardian.Character.Stats.CurrentHealth < before);
         GameWorld.Give(9024781, 1);
         GameWorld.Equip(9024781);
-        var effect = ((Weapon)GameWorld.Player.CurrentWeapon).GetComponentInChildren<AddStatusEffect>();
+        var effect = GameWorld.Player.CurrentWeapon.GetComponentInChildren<AddStatusEffect>();
         Assert.True(effect.IsTargetable(guardian.Character));
-        ((Weapon)GameWorld.Player.CurrentWeapon).SynchronizeEffects(EffectSynchronizer.EffectCategories.Weapon, guardian.Character);
+        GameWorld.Player.CurrentWeapon.SynchronizeEffects(EffectSynchronizer.EffectCategories.Weapon, guardian.Character);
         Assert.Contains("Haunted", guardian.Character.StatusEffects);
     }
 

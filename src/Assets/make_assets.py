@@ -9,7 +9,7 @@ OUT = os.path.dirname(os.path.abspath(__file__))
 AUDIO = os.path.join(OUT, "Audio")
 
 
-class W:
+class Writer:
     def __init__(self): self.b = bytearray()
     def i(self, *v): self.b += struct.pack("<%di" % len(v), *v); return self
     def f(self, *v): self.b += struct.pack("<%df" % len(v), *v); return self
@@ -64,11 +64,11 @@ STEP = [0.20, 0.08, 0, 0.01, 0.02, 0.04, 0.10, 0.25, 0.20]
 CLIPS = [("Idle", [0, 2], []), ("Walk", WALK_T, [lift("Foot.L", STEP), lift("Foot.R", STEP[4:8] + STEP[:5])]),
          ("Slam", [0, 2.6], []), ("Death", [0, 2.6], []), ("Barrage", [0, 5.8], []), ("Rupture", [0, 5.25], [])]
 # Slam: impact and wave end times, wave radius, half angle, wave origin.
-TRAILER = (0.95, 1.7, 9.0, 55.0, (0, 0, 2.8))
+SLAM_WAVE = (0.95, 1.7, 9.0, 55.0, (0, 0, 2.8))
 
 
 def write_asset():
-    w = W().tag("LGAR").i(2).s("blank placeholder 1")
+    w = Writer().tag("LGAR").i(2).s("blank placeholder 1")
     # One material: name, colour, emission, smoothness, metallic, transparent, mapping (1 stone textures).
     w.i(1).s("Stone").f(0.6, 0.6, 0.6, 1).f(0, 0, 0).f(0.85, 0).i(0, 1)
     w.i(len(nodes))
@@ -79,13 +79,13 @@ def write_asset():
     for name, times, channels in CLIPS:
         w.s(name).i(len(times)).f(*times).i(len(channels))
         for target, path, keys in channels: w.i(index[target], path, 3).fs(keys)
-    w.f(*TRAILER[:4]).f(*TRAILER[4])
+    w.f(*SLAM_WAVE[:4]).f(*SLAM_WAVE[4])
     save("guardian.lga.gz", gzip.compress(bytes(w.b), 9, mtime=0))
 
 
 def write_motion(filename, magic, name, times, channels):
     # The plug-in mirrors positions across X on load; every x here is 0.
-    w = W().tag(magic).s(name).i(len(times)).f(*times).i(len(channels))
+    w = Writer().tag(magic).s(name).i(len(times)).f(*times).i(len(channels))
     for target, path, keys in channels: w.s(target).i(path, 3).fs(keys)
     save(filename, bytes(w.b))
 
@@ -100,7 +100,7 @@ def write_motions():
     write_motion("core-beam-motion.bin", "GBM1", "Core beam", [0, 4.85], [("Leyline core", 2, [(1, 1, 1)] * 2)])
     write_motion("ultimate-motion.bin", "GUM1", "Runic cataclysm", [0, 12.2], [("Leyline core", 2, [(1, 1, 1)] * 2)])
     # Two still suspensions, for walk (clip 1) and charge (clip 6): times, one group (mode, pivot, nodes, offset and turn).
-    w = W().tag("GSM1").i(2)
+    w = Writer().tag("GSM1").i(2)
     for clip, duration in ((1, WALK_T[-1]), (6, CHARGE_T[-1])):
         w.i(clip, 2).f(0, duration).i(1).i(0).f(0, 0, 0).i(1).s("Fragment pivot 0").f(*[0, 0, 0, 0, 0, 0, 1] * 2)
     save("stone-suspension.bin", bytes(w.b))
@@ -108,7 +108,7 @@ def write_motions():
 
 def write_barrage():
     # Per rock: node, ember, then fire, out end, recall, arrival, settle, entry and radius on the barrage clip.
-    w = W().tag("LGBR").i(1, 12)
+    w = Writer().tag("LGBR").i(1, 12)
     for i in range(12):
         fire, arrival = 1.3 + 0.9 * i / 11, 4.95 + 0.02 * i
         w.i(index["Barrage rock %d" % i], index["Barrage ember %d" % i])
@@ -123,7 +123,7 @@ def write_barrage():
 def write_parts():
     # The crystal and the stone socket, both the one shape.
     P, N, UV, T = SHAPE
-    w = W().tag("LGWP").i(1, 2)
+    w = Writer().tag("LGWP").i(1, 2)
     for _ in range(2): w.i(len(P), len(T)).fs(P).fs(N).fs(UV).i(*T)
     save("weapon-forged-parts.bin", bytes(w.b))
 

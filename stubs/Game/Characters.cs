@@ -277,9 +277,9 @@ public static class CharacterBuilder
         var detectVolume = detect.AddComponent<SphereCollider>(); detectVolume.isTrigger = true; detectVolume.radius = 0.8f;
         DetectabilityEmitter emitter = detect.AddComponent<DetectabilityEmitter>();
         emitter.OwnerChar = character; emitter.Faction = faction; emitter.Detectability = 15f;
-        var fields = System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance;
-        typeof(Character).GetField("m_lockingPoint", fields).SetValue(character, lockingPoint);
-        typeof(Character).GetField("m_detectabilityEmitter", fields).SetValue(character, emitter);
+        var flags = System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance;
+        typeof(Character).GetField("m_lockingPoint", flags).SetValue(character, lockingPoint);
+        typeof(Character).GetField("m_detectabilityEmitter", flags).SetValue(character, emitter);
 
         CharacterVisuals visuals = root.AddComponent<CharacterVisuals>();
         visuals.RootBone = Child(root, "Root", new Vector3(0f, 0.95f, 0f), 0).transform;

@@ -91,7 +91,7 @@ public sealed class PhotonFileLink : UnityEngine.MonoBehaviour
     // nor for a peer not seen yet.
     const double Idle = 2.0;
     string outgoing, incoming;
-    long read;
+    long readOffset;
     float joined, peerClock;
     bool peerSeen, peerLeft;
     readonly System.Diagnostics.Stopwatch sincePeerMoved = System.Diagnostics.Stopwatch.StartNew();
@@ -129,10 +129,10 @@ public sealed class PhotonFileLink : UnityEngine.MonoBehaviour
         if (!File.Exists(incoming)) return;
         using (var stream = new FileStream(incoming, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
         {
-            stream.Position = read;
+            stream.Position = readOffset;
             string text = new StreamReader(stream).ReadToEnd();
             text = text.Substring(0, text.LastIndexOf('\n') + 1);
-            read += System.Text.Encoding.UTF8.GetByteCount(text);
+            readOffset += System.Text.Encoding.UTF8.GetByteCount(text);
             foreach (string line in text.Split(new[] { '\n' }, StringSplitOptions.RemoveEmptyEntries))
             {
                 string[] fields = line.Split('\t');

@@ -83,7 +83,7 @@ namespace UnityEngine
     /// copies; events and other non-serialised state start fresh.</summary>
     static class Cloner
     {
-        const BindingFlags Fields = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly;
+        const BindingFlags FieldFlags = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly;
         public static GameObject Clone(GameObject original, Transform parent)
         {
             var map = new Dictionary<Object, Object>();
@@ -119,7 +119,7 @@ namespace UnityEngine
         static void CopyFields(object from, object to, Type type, Dictionary<Object, Object> map)
         {
             for (Type t = type; t != null && t != typeof(Component) && t != typeof(Object) && t != typeof(object); t = t.BaseType)
-                foreach (FieldInfo field in t.GetFields(Fields))
+                foreach (FieldInfo field in t.GetFields(FieldFlags))
                     if ((t != typeof(Behaviour) || field.Name == "enabledValue") && !field.IsDefined(typeof(NonSerializedAttribute)) && Copyable(field.FieldType))
                         field.SetValue(to, CopyValue(field.GetValue(from), map));
         }

@@ -41,7 +41,7 @@ namespace UnityEngine
         public Collider() { Physics.colliders.Add(this); }
         internal override void OnDestroyed() { Physics.colliders.Remove(this); base.OnDestroyed(); }
         internal bool Live => !destroyed && enabled && (object)gameObject != null && gameObject.activeInHierarchy;
-        internal virtual Shape Build() { V p = transform.position; return Shape.Capsule(p, p, 0); }
+        internal virtual Shape Build() { Vector3d p = transform.position; return Shape.Capsule(p, p, 0); }
         internal virtual void Describe(ref int n) { }
 
         // The world shape is kept with a key of everything it depends on (the collider's settings
@@ -71,14 +71,14 @@ namespace UnityEngine
             return cached;
         }
 
-        public Bounds bounds { get { Shape s = GetShape(); var b = new Bounds(); b.SetMinMax(s.min.F, s.max.F); return b; } }
+        public Bounds bounds { get { Shape s = GetShape(); var b = new Bounds(); b.SetMinMax(s.min.AsVector3, s.max.AsVector3); return b; } }
         public Vector3 ClosestPoint(Vector3 position) =>
-            GetShape().PointDistance(position, out _, out V surface) <= 0 ? position : surface.F;
+            GetShape().PointDistance(position, out _, out Vector3d surface) <= 0 ? position : surface.AsVector3;
         public bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance)
         {
             hitInfo = default;
-            V o = ray.origin, d = ((V)ray.direction).Normalized;
-            if (d.Sq == 0 || !(maxDistance >= 0) || !GetShape().Ray(o, d, maxDistance, out double t, out V n)) return false;
+            Vector3d o = ray.origin, d = ((Vector3d)ray.direction).Normalized;
+            if (d.Sq == 0 || !(maxDistance >= 0) || !GetShape().Ray(o, d, maxDistance, out double t, out Vector3d n)) return false;
             hitInfo = Physics.Hit(this, o + d * t, n, t);
             return true;
         }
@@ -92,9 +92,9 @@ namespace UnityEngine
         internal override void Describe(ref int n) { Put(ref n, center); Put(ref n, size); }
         internal override Shape Build()
         {
-            Transform t = transform; Vector3 s = t.lossyScale, z = size;
+            Transform t = transform; Vector3 s = t.lossyScale, boxSize = size;
             return Shape.Box(t.TransformPoint(center), t.rotation,
-                new V(Math.Abs(z.x * s.x) * .5, Math.Abs(z.y * s.y) * .5, Math.Abs(z.z * s.z) * .5));
+                new Vector3d(Math.Abs(boxSize.x * s.x) * .5, Math.Abs(boxSize.y * s.y) * .5, Math.Abs(boxSize.z * s.z) * .5));
         }
     }
 
@@ -105,7 +105,7 @@ namespace UnityEngine
         internal override void Describe(ref int n) { Put(ref n, center); Put(ref n, radius); }
         internal override Shape Build()
         {
-            Transform t = transform; Vector3 s = t.lossyScale; V p = t.TransformPoint(center);
+            Transform t = transform; Vector3 s = t.lossyScale; Vector3d p = t.TransformPoint(center);
             return Shape.Capsule(p, p, Math.Abs(radius) * MaxAbs(MaxAbs(s.x, s.y), s.z));
         }
     }
@@ -151,10 +151,10 @@ namespace UnityEngine
         {
             if (!Live) return;
             Transform t = transform;
-            V start = t.position, move = motion;
+            Vector3d start = t.position, move = motion;
             Shape self = GetShape();
             double step = Math.Max(0f, stepOffset), reach = move.Length + 2 * step + .5;
-            V margin = new V(reach, reach, reach);
+            Vector3d margin = new Vector3d(reach, reach, reach);
             obstacles.Clear();
             foreach (Collider c in Physics.colliders)
                 if (c != this && c.Live && !c.isTrigger && !c.transform.IsChildOf(t) && !Physics.Ignoring(this, c))
@@ -165,10 +165,10 @@ namespace UnityEngine
             var m = new Mover { pos = start, low = self.a - start, high = self.b - start, r = self.r,
                 walkable = Math.Cos(slopeLimit * Mathf.Deg2Rad) - 1e-6 };
             m.Depenetrate();
-            V from = m.pos;
+            Vector3d from = m.pos;
             double snap = isGrounded && motion.y <= 0f ? step : 0;
             bool climbing = step > 0 && (motion.x != 0f || motion.z != 0f);
-            m.Go(move, step, snap, out bool grounded, out V support, out V contact);
+            m.Go(move, step, snap, out bool grounded, out Vector3d support, out Vector3d contact);
             double rise = m.pos.y - from.y, feet = from.y + m.low.y - m.r, limit = step + Math.Max(0f, motion.y) + .01;
             // A step onto ground higher than stepOffset above the feet, or that ended higher on a
             // slope too steep to stand on, is not taken: the move is done again without stepping.
@@ -177,14 +177,14 @@ namespace UnityEngine
                 m.pos = from;
                 m.Go(move, 0, snap, out grounded, out support, out _);
             }
-            t.position = m.pos.F;
+            t.position = m.pos.AsVector3;
             isGrounded = grounded;
-            velocity = Time.deltaTime > 0f ? ((m.pos - start) / Time.deltaTime).F : Vector3.zero;
+            velocity = Time.deltaTime > 0f ? ((m.pos - start) / Time.deltaTime).AsVector3 : Vector3.zero;
         }
 
         struct Mover
         {
-            public V pos, low, high;
+            public Vector3d pos, low, high;
             public double r, walkable;
 
             public void Depenetrate()
@@ -194,7 +194,7 @@ namespace UnityEngine
                     bool pushed = false;
                     foreach (Shape s in obstacles)
                     {
-                        double gap = s.SegmentDistance(pos + low, pos + high, out _, out V n, out _) - r;
+                        double gap = s.SegmentDistance(pos + low, pos + high, out _, out Vector3d n, out _) - r;
                         if (gap < -Physics.Contact) { pos = pos + n * (Skin - gap); pushed = true; }
                     }
                     if (!pushed) return;
@@ -203,17 +203,17 @@ namespace UnityEngine
 
             /// <summary>Nearest contact of the capsule moved along dir within distance; contacts
             /// it already touches count only if the move goes into them.</summary>
-            bool Sweep(V dir, double distance, out double hitT, out V normal, out int which, out V point)
+            bool Sweep(Vector3d dir, double distance, out double hitT, out Vector3d normal, out int which, out Vector3d point)
             {
                 hitT = double.PositiveInfinity; normal = default; which = -1; point = default;
-                V a = pos + low, b = pos + high;
+                Vector3d a = pos + low, b = pos + high;
                 for (int k = 0; k < obstacles.Count; k++)
                 {
                     Shape s = obstacles[k];
-                    double gap = s.SegmentDistance(a, b, out _, out V n, out V p) - r, t;
+                    double gap = s.SegmentDistance(a, b, out _, out Vector3d n, out Vector3d p) - r, t;
                     if (gap <= Physics.Contact)
                     {
-                        if (V.Dot(dir, n) >= -1e-6) continue;
+                        if (Vector3d.Dot(dir, n) >= -1e-6) continue;
                         t = 0;
                     }
                     else if (!s.March(a, b, r, dir, 0, Math.Min(distance, hitT), out t, out n, out p)) continue;
@@ -223,7 +223,7 @@ namespace UnityEngine
             }
 
             /// <summary>Moves up to distance along dir, stopping Skin short of a contact.</summary>
-            double Travel(V dir, double distance, out bool hit, out V normal)
+            double Travel(Vector3d dir, double distance, out bool hit, out Vector3d normal)
             {
                 hit = Sweep(dir, distance + Skin, out double t, out normal, out _, out _);
                 double moved = hit ? Math.Min(distance, Math.Max(0, t - Skin)) : distance;
@@ -231,35 +231,35 @@ namespace UnityEngine
                 return moved;
             }
 
-            public void Go(V motion, double lift, double snap, out bool grounded, out V support, out V contact)
+            public void Go(Vector3d motion, double lift, double snap, out bool grounded, out Vector3d support, out Vector3d contact)
             {
-                grounded = false; support = new V(0, 1, 0); contact = default;
-                V remaining = new V(motion.x, 0, motion.z);
+                grounded = false; support = new Vector3d(0, 1, 0); contact = default;
+                Vector3d remaining = new Vector3d(motion.x, 0, motion.z);
                 if (remaining.Sq < 1e-14) lift = 0;
                 double up = Math.Max(0, motion.y), down = Math.Max(0, -motion.y), raised = 0;
                 // Up: the upward part of the motion plus the step height.
                 if (up + lift > 0)
                 {
-                    raised = Travel(new V(0, 1, 0), up + lift, out _, out _);
+                    raised = Travel(new Vector3d(0, 1, 0), up + lift, out _, out _);
                 }
                 double stepped = Math.Min(lift, raised);
                 // Sideways: slide along walls and steep slopes, ride over walkable contacts.
                 for (int i = 0; i < 5 && remaining.Sq > 1e-14; i++)
                 {
-                    double length = remaining.Length; V dir = remaining / length;
-                    double moved = Travel(dir, length, out bool hit, out V n);
+                    double length = remaining.Length; Vector3d dir = remaining / length;
+                    double moved = Travel(dir, length, out bool hit, out Vector3d n);
                     if (!hit) break;
                     remaining = dir * (length - moved);
-                    if (n.y >= walkable) { remaining = remaining - n * V.Dot(remaining, n); continue; }
-                    V across = new V(n.x, 0, n.z); double l = across.Length;
+                    if (n.y >= walkable) { remaining = remaining - n * Vector3d.Dot(remaining, n); continue; }
+                    Vector3d across = new Vector3d(n.x, 0, n.z); double l = across.Length;
                     if (l < 1e-6) break;
                     across = across / l;
-                    remaining = remaining - across * V.Dot(remaining, across);
+                    remaining = remaining - across * Vector3d.Dot(remaining, across);
                 }
                 // Down: undo the step, apply the downward motion, and snap to ground within reach.
                 double reach = stepped + down + snap;
-                V below = new V(0, -1, 0);
-                if (Sweep(below, reach + 2 * Skin, out double t, out V normal, out int which, out contact))
+                Vector3d below = new Vector3d(0, -1, 0);
+                if (Sweep(below, reach + 2 * Skin, out double t, out Vector3d normal, out int which, out contact))
                 {
                     pos = pos + below * Math.Min(reach, Math.Max(0, t - Skin));
                     grounded = true;
@@ -283,15 +283,15 @@ namespace UnityEngine
             !c.destroyed && c.enabled && !(c.isTrigger && query == QueryTriggerInteraction.Ignore) && (object)c.gameObject != null
             && (mask & (1 << c.gameObject.layer)) != 0 && c.gameObject.activeInHierarchy;
 
-        internal static RaycastHit Hit(Collider c, V point, V normal, double distance) =>
-            new RaycastHit { point = point.F, normal = normal.F, distance = (float)distance, collider = c };
+        internal static RaycastHit Hit(Collider c, Vector3d point, Vector3d normal, double distance) =>
+            new RaycastHit { point = point.AsVector3, normal = normal.AsVector3, distance = (float)distance, collider = c };
 
         /// <summary>Fills found with the ray's hits (only the nearest if asked). A ray starting
         /// inside a collider does not hit it.</summary>
         static void RayHits(Vector3 origin, Vector3 direction, float maxDistance, int mask, QueryTriggerInteraction query, bool nearestOnly)
         {
             found.Clear();
-            V o = origin, d = ((V)direction).Normalized;
+            Vector3d o = origin, d = ((Vector3d)direction).Normalized;
             if (d.Sq == 0 || !(maxDistance >= 0)) return;
             RaycastHit best = default; double bestT = double.PositiveInfinity;
             for (int i = 0; i < colliders.Count; i++)
@@ -300,7 +300,7 @@ namespace UnityEngine
                 if (!Considered(c, mask, query)) continue;
                 Shape s = c.GetShape();
                 if (!Shape.Slab(s.min, s.max, o, d, out double t0, out double t1) || t1 < 0 || t0 > maxDistance) continue;
-                if (!s.Ray(o, d, maxDistance, out double t, out V n)) continue;
+                if (!s.Ray(o, d, maxDistance, out double t, out Vector3d n)) continue;
                 if (!nearestOnly) found.Add(Hit(c, o + d * t, n, t));
                 else if (t < bestT) { bestT = t; best = Hit(c, o + d * t, n, t); }
             }
@@ -310,13 +310,13 @@ namespace UnityEngine
         /// <summary>Fills found with the hits of the sphere (p0 == p1) or capsule swept along
         /// direction. One overlapping at the start reports distance 0, the start point and the
         /// opposite of the direction as normal, like Unity.</summary>
-        static void CastHits(V p0, V p1, double radius, Vector3 direction, float maxDistance, int mask, QueryTriggerInteraction query)
+        static void CastHits(Vector3d p0, Vector3d p1, double radius, Vector3 direction, float maxDistance, int mask, QueryTriggerInteraction query)
         {
             found.Clear();
-            V d = ((V)direction).Normalized;
+            Vector3d d = ((Vector3d)direction).Normalized;
             radius = Math.Abs(radius);
             if (d.Sq == 0 || !(maxDistance >= 0)) return;
-            V extent = (V.Max(p0, p1) - V.Min(p0, p1)) * .5 + new V(radius, radius, radius), middle = (p0 + p1) * .5;
+            Vector3d extent = (Vector3d.Max(p0, p1) - Vector3d.Min(p0, p1)) * .5 + new Vector3d(radius, radius, radius), middle = (p0 + p1) * .5;
             for (int i = 0; i < colliders.Count; i++)
             {
                 Collider c = colliders[i];
@@ -325,16 +325,16 @@ namespace UnityEngine
                 // The stretch of the sweep over which the two bounding boxes meet.
                 if (!Shape.Slab(s.min - extent, s.max + extent, middle, d, out double t0, out double t1) || t1 < 0 || t0 > maxDistance) continue;
                 if (t0 <= 0 && s.SegmentDistance(p0, p1, out _, out _, out _) - radius <= 0) { found.Add(Hit(c, p0, -d, 0)); continue; }
-                if (s.March(p0, p1, radius, d, Math.Max(0, t0), Math.Min(maxDistance, t1), out double t, out V n, out V point))
+                if (s.March(p0, p1, radius, d, Math.Max(0, t0), Math.Min(maxDistance, t1), out double t, out Vector3d n, out Vector3d point))
                     found.Add(Hit(c, point, n, t));
             }
         }
 
-        static void Overlaps(V p0, V p1, double radius, int mask, QueryTriggerInteraction query)
+        static void Overlaps(Vector3d p0, Vector3d p1, double radius, int mask, QueryTriggerInteraction query)
         {
             overlapping.Clear();
             radius = Math.Abs(radius);
-            V r = new V(radius, radius, radius), min = V.Min(p0, p1) - r, max = V.Max(p0, p1) + r;
+            Vector3d r = new Vector3d(radius, radius, radius), min = Vector3d.Min(p0, p1) - r, max = Vector3d.Max(p0, p1) + r;
             for (int i = 0; i < colliders.Count; i++)
             {
                 Collider c = colliders[i];
@@ -429,27 +429,27 @@ namespace UnityEngine
     }
 
     /// <summary>Double-precision vector for the geometry.</summary>
-    internal struct V
+    internal struct Vector3d
     {
         public double x, y, z;
-        public V(double x, double y, double z) { this.x = x; this.y = y; this.z = z; }
-        public static implicit operator V(Vector3 v) => new V(v.x, v.y, v.z);
-        public Vector3 F => new Vector3((float)x, (float)y, (float)z);
-        public static V operator +(V a, V b) => new V(a.x + b.x, a.y + b.y, a.z + b.z);
-        public static V operator -(V a, V b) => new V(a.x - b.x, a.y - b.y, a.z - b.z);
-        public static V operator -(V a) => new V(-a.x, -a.y, -a.z);
-        public static V operator *(V a, double d) => new V(a.x * d, a.y * d, a.z * d);
-        public static V operator /(V a, double d) => new V(a.x / d, a.y / d, a.z / d);
-        public static double Dot(V a, V b) => a.x * b.x + a.y * b.y + a.z * b.z;
-        public static V Cross(V a, V b) => new V(a.y * b.z - a.z * b.y, a.z * b.x - a.x * b.z, a.x * b.y - a.y * b.x);
-        public static V Min(V a, V b) => new V(Math.Min(a.x, b.x), Math.Min(a.y, b.y), Math.Min(a.z, b.z));
-        public static V Max(V a, V b) => new V(Math.Max(a.x, b.x), Math.Max(a.y, b.y), Math.Max(a.z, b.z));
+        public Vector3d(double x, double y, double z) { this.x = x; this.y = y; this.z = z; }
+        public static implicit operator Vector3d(Vector3 v) => new Vector3d(v.x, v.y, v.z);
+        public Vector3 AsVector3 => new Vector3((float)x, (float)y, (float)z);
+        public static Vector3d operator +(Vector3d a, Vector3d b) => new Vector3d(a.x + b.x, a.y + b.y, a.z + b.z);
+        public static Vector3d operator -(Vector3d a, Vector3d b) => new Vector3d(a.x - b.x, a.y - b.y, a.z - b.z);
+        public static Vector3d operator -(Vector3d a) => new Vector3d(-a.x, -a.y, -a.z);
+        public static Vector3d operator *(Vector3d a, double d) => new Vector3d(a.x * d, a.y * d, a.z * d);
+        public static Vector3d operator /(Vector3d a, double d) => new Vector3d(a.x / d, a.y / d, a.z / d);
+        public static double Dot(Vector3d a, Vector3d b) => a.x * b.x + a.y * b.y + a.z * b.z;
+        public static Vector3d Cross(Vector3d a, Vector3d b) => new Vector3d(a.y * b.z - a.z * b.y, a.z * b.x - a.x * b.z, a.x * b.y - a.y * b.x);
+        public static Vector3d Min(Vector3d a, Vector3d b) => new Vector3d(Math.Min(a.x, b.x), Math.Min(a.y, b.y), Math.Min(a.z, b.z));
+        public static Vector3d Max(Vector3d a, Vector3d b) => new Vector3d(Math.Max(a.x, b.x), Math.Max(a.y, b.y), Math.Max(a.z, b.z));
         public double Sq => x * x + y * y + z * z;
         public double Length => Math.Sqrt(Sq);
-        public V Normalized { get { double l = Length; return l > 1e-12 ? this / l : default; } }
+        public Vector3d Normalized { get { double l = Length; return l > 1e-12 ? this / l : default; } }
         public double this[int i] => i == 0 ? x : i == 1 ? y : z;
-        public V With(int i, double value) => new V(i == 0 ? value : x, i == 1 ? value : y, i == 2 ? value : z);
-        public static V Axis(int i, double value) => default(V).With(i, value);
+        public Vector3d With(int i, double value) => new Vector3d(i == 0 ? value : x, i == 1 ? value : y, i == 2 ? value : z);
+        public static Vector3d Axis(int i, double value) => default(Vector3d).With(i, value);
     }
 
     /// <summary>A collider's solid in world space: a capsule (segment a-b swollen by r; a sphere
@@ -457,40 +457,40 @@ namespace UnityEngine
     internal sealed class Shape
     {
         public bool box;
-        public V a, b; public double r;
-        public V c, ax, ay, az, h;
-        public V min, max;
+        public Vector3d a, b; public double r;
+        public Vector3d c, ax, ay, az, h;
+        public Vector3d min, max;
 
-        public static Shape Capsule(V a, V b, double r)
+        public static Shape Capsule(Vector3d a, Vector3d b, double r)
         {
-            V e = new V(r, r, r);
-            return new Shape { a = a, b = b, r = r, min = V.Min(a, b) - e, max = V.Max(a, b) + e };
+            Vector3d e = new Vector3d(r, r, r);
+            return new Shape { a = a, b = b, r = r, min = Vector3d.Min(a, b) - e, max = Vector3d.Max(a, b) + e };
         }
-        public static Shape Segment(V center, V axis, double halfHeight, double r)
+        public static Shape Segment(Vector3d center, Vector3d axis, double halfHeight, double r)
         {
-            V half = axis.Normalized * Math.Max(0, halfHeight - r);
+            Vector3d half = axis.Normalized * Math.Max(0, halfHeight - r);
             return Capsule(center - half, center + half, r);
         }
-        public static Shape Box(V c, Quaternion q, V h)
+        public static Shape Box(Vector3d c, Quaternion q, Vector3d h)
         {
-            V ax = (q * Vector3.right), ay = (q * Vector3.up), az = (q * Vector3.forward);
+            Vector3d ax = (q * Vector3.right), ay = (q * Vector3.up), az = (q * Vector3.forward);
             ax = ax.Normalized; ay = ay.Normalized; az = az.Normalized;
-            V e = new V(Math.Abs(ax.x) * h.x + Math.Abs(ay.x) * h.y + Math.Abs(az.x) * h.z,
+            Vector3d e = new Vector3d(Math.Abs(ax.x) * h.x + Math.Abs(ay.x) * h.y + Math.Abs(az.x) * h.z,
                 Math.Abs(ax.y) * h.x + Math.Abs(ay.y) * h.y + Math.Abs(az.y) * h.z,
                 Math.Abs(ax.z) * h.x + Math.Abs(ay.z) * h.y + Math.Abs(az.z) * h.z);
             return new Shape { box = true, c = c, ax = ax, ay = ay, az = az, h = h, min = c - e, max = c + e };
         }
 
-        V Local(V p) { V d = p - c; return new V(V.Dot(d, ax), V.Dot(d, ay), V.Dot(d, az)); }
-        V LocalDir(V d) => new V(V.Dot(d, ax), V.Dot(d, ay), V.Dot(d, az));
-        V World(V l) => c + WorldDir(l);
-        V WorldDir(V l) => ax * l.x + ay * l.y + az * l.z;
+        Vector3d Local(Vector3d p) { Vector3d d = p - c; return new Vector3d(Vector3d.Dot(d, ax), Vector3d.Dot(d, ay), Vector3d.Dot(d, az)); }
+        Vector3d LocalDir(Vector3d d) => new Vector3d(Vector3d.Dot(d, ax), Vector3d.Dot(d, ay), Vector3d.Dot(d, az));
+        Vector3d World(Vector3d l) => c + WorldDir(l);
+        Vector3d WorldDir(Vector3d l) => ax * l.x + ay * l.y + az * l.z;
 
-        public static bool Overlap(V min1, V max1, V min2, V max2) =>
+        public static bool Overlap(Vector3d min1, Vector3d max1, Vector3d min2, Vector3d max2) =>
             min1.x <= max2.x && max1.x >= min2.x && min1.y <= max2.y && max1.y >= min2.y && min1.z <= max2.z && max1.z >= min2.z;
 
         /// <summary>The parameter interval over which the ray o + t d lies in the box min-max.</summary>
-        public static bool Slab(V min, V max, V o, V d, out double t0, out double t1)
+        public static bool Slab(Vector3d min, Vector3d max, Vector3d o, Vector3d d, out double t0, out double t1)
         {
             t0 = double.NegativeInfinity; t1 = double.PositiveInfinity;
             for (int i = 0; i < 3; i++)
@@ -506,25 +506,25 @@ namespace UnityEngine
             return true;
         }
 
-        static V ClosestOnSegment(V a, V b, V p)
+        static Vector3d ClosestOnSegment(Vector3d a, Vector3d b, Vector3d p)
         {
-            V ab = b - a; double l = ab.Sq;
-            return l < 1e-18 ? a : a + ab * Math.Max(0, Math.Min(1, V.Dot(p - a, ab) / l));
+            Vector3d ab = b - a; double l = ab.Sq;
+            return l < 1e-18 ? a : a + ab * Math.Max(0, Math.Min(1, Vector3d.Dot(p - a, ab) / l));
         }
         /// <summary>Closest points of segments p1-q1 and p2-q2 (Ericson, Real-Time Collision Detection 5.1.9).</summary>
-        static void ClosestSegments(V p1, V q1, V p2, V q2, out V c1, out V c2)
+        static void ClosestSegments(Vector3d p1, Vector3d q1, Vector3d p2, Vector3d q2, out Vector3d c1, out Vector3d c2)
         {
-            V d1 = q1 - p1, d2 = q2 - p2, w = p1 - p2;
-            double a = d1.Sq, e = d2.Sq, f = V.Dot(d2, w), s, t;
+            Vector3d d1 = q1 - p1, d2 = q2 - p2, w = p1 - p2;
+            double a = d1.Sq, e = d2.Sq, f = Vector3d.Dot(d2, w), s, t;
             if (a < 1e-18 && e < 1e-18) s = t = 0;
             else if (a < 1e-18) { s = 0; t = Math.Max(0, Math.Min(1, f / e)); }
             else
             {
-                double cc = V.Dot(d1, w);
+                double cc = Vector3d.Dot(d1, w);
                 if (e < 1e-18) { t = 0; s = Math.Max(0, Math.Min(1, -cc / a)); }
                 else
                 {
-                    double bb = V.Dot(d1, d2), denom = a * e - bb * bb;
+                    double bb = Vector3d.Dot(d1, d2), denom = a * e - bb * bb;
                     s = denom > 1e-12 * a * e ? Math.Max(0, Math.Min(1, (bb * f - cc * e) / denom)) : 0;
                     t = (bb * s + f) / e;
                     if (t < 0) { t = 0; s = Math.Max(0, Math.Min(1, -cc / a)); }
@@ -533,13 +533,13 @@ namespace UnityEngine
             }
             c1 = p1 + d1 * s; c2 = p2 + d2 * t;
         }
-        static V Perpendicular(V axis)
+        static Vector3d Perpendicular(Vector3d axis)
         {
-            V p = V.Cross(axis, new V(0, 1, 0));
-            if (p.Sq < 1e-18) return axis.Sq < 1e-18 ? new V(0, 1, 0) : new V(1, 0, 0);
+            Vector3d p = Vector3d.Cross(axis, new Vector3d(0, 1, 0));
+            if (p.Sq < 1e-18) return axis.Sq < 1e-18 ? new Vector3d(0, 1, 0) : new Vector3d(1, 0, 0);
             return p.Normalized;
         }
-        static double BoxDistance(V l, V h)
+        static double BoxDistance(Vector3d l, Vector3d h)
         {
             double qx = Math.Abs(l.x) - h.x, qy = Math.Abs(l.y) - h.y, qz = Math.Abs(l.z) - h.z;
             double ox = Math.Max(qx, 0), oy = Math.Max(qy, 0), oz = Math.Max(qz, 0);
@@ -548,46 +548,46 @@ namespace UnityEngine
 
         /// <summary>Signed distance from p to the solid (negative inside), the unit normal pointing
         /// out of the solid toward p, and the nearest surface point.</summary>
-        public double PointDistance(V p, out V normal, out V surface)
+        public double PointDistance(Vector3d p, out Vector3d normal, out Vector3d surface)
         {
             if (!box)
             {
-                V k = ClosestOnSegment(a, b, p), d = p - k; double m = d.Length;
+                Vector3d k = ClosestOnSegment(a, b, p), d = p - k; double m = d.Length;
                 normal = m > 1e-12 ? d / m : Perpendicular(b - a);
                 surface = k + normal * r;
                 return m - r;
             }
-            V l = Local(p);
+            Vector3d l = Local(p);
             double qx = Math.Abs(l.x) - h.x, qy = Math.Abs(l.y) - h.y, qz = Math.Abs(l.z) - h.z;
             if (qx > 0 || qy > 0 || qz > 0)
             {
-                V k = new V(Math.Max(-h.x, Math.Min(h.x, l.x)), Math.Max(-h.y, Math.Min(h.y, l.y)), Math.Max(-h.z, Math.Min(h.z, l.z)));
-                V d = l - k; double m = d.Length;
+                Vector3d k = new Vector3d(Math.Max(-h.x, Math.Min(h.x, l.x)), Math.Max(-h.y, Math.Min(h.y, l.y)), Math.Max(-h.z, Math.Min(h.z, l.z)));
+                Vector3d d = l - k; double m = d.Length;
                 normal = WorldDir(d / m); surface = World(k);
                 return m;
             }
             int i = qx >= qy && qx >= qz ? 0 : qy >= qz ? 1 : 2;
             double sign = l[i] < 0 ? -1 : 1;
-            normal = WorldDir(V.Axis(i, sign)); surface = World(l.With(i, sign * h[i]));
+            normal = WorldDir(Vector3d.Axis(i, sign)); surface = World(l.With(i, sign * h[i]));
             return i == 0 ? qx : i == 1 ? qy : qz;
         }
 
         /// <summary>Signed distance between segment s0-s1 and the solid, the segment's nearest point,
         /// the unit normal from the solid toward it, and the solid's nearest surface point.</summary>
-        public double SegmentDistance(V s0, V s1, out V onSegment, out V normal, out V surface)
+        public double SegmentDistance(Vector3d s0, Vector3d s1, out Vector3d onSegment, out Vector3d normal, out Vector3d surface)
         {
             if ((s1 - s0).Sq < 1e-18) { onSegment = s0; return PointDistance(s0, out normal, out surface); }
             if (!box)
             {
-                ClosestSegments(s0, s1, a, b, out V c1, out V c2);
-                V d = c1 - c2; double m = d.Length;
+                ClosestSegments(s0, s1, a, b, out Vector3d c1, out Vector3d c2);
+                Vector3d d = c1 - c2; double m = d.Length;
                 if (m > 1e-12) normal = d / m;
-                else { V cross = V.Cross(s1 - s0, b - a); normal = cross.Sq > 1e-18 ? cross.Normalized : Perpendicular(b - a); }
+                else { Vector3d cross = Vector3d.Cross(s1 - s0, b - a); normal = cross.Sq > 1e-18 ? cross.Normalized : Perpendicular(b - a); }
                 onSegment = c1; surface = c2 + normal * r;
                 return m - r;
             }
             // The signed distance is convex along the segment: golden-section search for its minimum.
-            V l0 = Local(s0), ld = Local(s1) - l0;
+            Vector3d l0 = Local(s0), ld = Local(s1) - l0;
             const double g = .6180339887498949;
             double lo = 0, hi = 1, x1 = hi - g, x2 = g;
             double f1 = BoxDistance(l0 + ld * x1, h), f2 = BoxDistance(l0 + ld * x2, h);
@@ -602,12 +602,12 @@ namespace UnityEngine
         }
 
         /// <summary>Exact ray test (d unit). A ray starting inside the solid does not hit it.</summary>
-        public bool Ray(V o, V d, double maxDistance, out double t, out V normal)
+        public bool Ray(Vector3d o, Vector3d d, double maxDistance, out double t, out Vector3d normal)
         {
             t = 0; normal = default;
             if (box)
             {
-                V lo = Local(o), ld = LocalDir(d);
+                Vector3d lo = Local(o), ld = LocalDir(d);
                 double tmin = double.NegativeInfinity, tmax = double.PositiveInfinity; int axis = -1;
                 for (int i = 0; i < 3; i++)
                 {
@@ -619,22 +619,22 @@ namespace UnityEngine
                     if (t2 < tmax) tmax = t2;
                 }
                 if (axis < 0 || tmin > tmax || tmin < 0 || tmin > maxDistance) return false;
-                t = tmin; normal = WorldDir(V.Axis(axis, ld[axis] > 0 ? -1 : 1));
+                t = tmin; normal = WorldDir(Vector3d.Axis(axis, ld[axis] > 0 ? -1 : 1));
                 return true;
             }
             if (PointDistance(o, out _, out _) <= 0) return false;
             double best = double.PositiveInfinity;
             RaySphere(o, d, a, r, ref best);
-            V w = b - a; double length = w.Length;
+            Vector3d w = b - a; double length = w.Length;
             if (length > 1e-12)
             {
                 RaySphere(o, d, b, r, ref best);
                 w = w / length;
-                V oc = o - a, op = oc - w * V.Dot(oc, w), dp = d - w * V.Dot(d, w);
-                double qa = dp.Sq, qb = V.Dot(op, dp), qc = op.Sq - r * r, disc = qb * qb - qa * qc;
+                Vector3d oc = o - a, op = oc - w * Vector3d.Dot(oc, w), dp = d - w * Vector3d.Dot(d, w);
+                double qa = dp.Sq, qb = Vector3d.Dot(op, dp), qc = op.Sq - r * r, disc = qb * qb - qa * qc;
                 if (qa > 1e-18 && disc >= 0)
                 {
-                    double tc = (-qb - Math.Sqrt(disc)) / qa, y = V.Dot(oc + d * tc, w);
+                    double tc = (-qb - Math.Sqrt(disc)) / qa, y = Vector3d.Dot(oc + d * tc, w);
                     if (tc >= 0 && y >= 0 && y <= length && tc < best) best = tc;
                 }
             }
@@ -643,10 +643,10 @@ namespace UnityEngine
             PointDistance(o + d * t, out normal, out _);
             return true;
         }
-        static void RaySphere(V o, V d, V center, double r, ref double best)
+        static void RaySphere(Vector3d o, Vector3d d, Vector3d center, double r, ref double best)
         {
-            V oc = o - center;
-            double qb = V.Dot(oc, d), disc = qb * qb - (oc.Sq - r * r);
+            Vector3d oc = o - center;
+            double qb = Vector3d.Dot(oc, d), disc = qb * qb - (oc.Sq - r * r);
             if (disc < 0) return;
             double t = -qb - Math.Sqrt(disc);
             if (t >= 0 && t < best) best = t;
@@ -655,15 +655,15 @@ namespace UnityEngine
         /// <summary>Sweeps segment s0-s1 swollen by radius along unit dir from t to tEnd and finds
         /// the first contact. The gap is convex in t, so Newton steps from below never pass the
         /// contact, and a gap that stops shrinking means there is none.</summary>
-        public bool March(V s0, V s1, double radius, V dir, double t, double tEnd, out double hitT, out V normal, out V surface)
+        public bool March(Vector3d s0, Vector3d s1, double radius, Vector3d dir, double t, double tEnd, out double hitT, out Vector3d normal, out Vector3d surface)
         {
             hitT = 0; normal = default; surface = default;
             for (int i = 0; i < 64; i++)
             {
-                V shift = dir * t;
+                Vector3d shift = dir * t;
                 double gap = SegmentDistance(s0 + shift, s1 + shift, out _, out normal, out surface) - radius;
                 if (gap <= Physics.Contact) { hitT = t; return true; }
-                double slope = V.Dot(dir, normal);
+                double slope = Vector3d.Dot(dir, normal);
                 if (slope > -1e-9) return false;
                 t += gap / -slope;
                 if (t > tEnd) return false;
@@ -673,14 +673,14 @@ namespace UnityEngine
 
         /// <summary>The normal of the surface a contact stands on: for a box, the most upward of the
         /// faces meeting at the contact point (an edge of a step counts as its top face).</summary>
-        public V SupportNormal(V point, V contactNormal)
+        public Vector3d SupportNormal(Vector3d point, Vector3d contactNormal)
         {
             if (!box) return contactNormal;
-            V l = Local(point), best = contactNormal; double top = double.NegativeInfinity;
+            Vector3d l = Local(point), best = contactNormal; double top = double.NegativeInfinity;
             for (int i = 0; i < 3; i++)
                 if (Math.Abs(l[i]) >= h[i] - 1e-4)
                 {
-                    V n = WorldDir(V.Axis(i, l[i] < 0 ? -1 : 1));
+                    Vector3d n = WorldDir(Vector3d.Axis(i, l[i] < 0 ? -1 : 1));
                     if (n.y > top) { top = n.y; best = n; }
                 }
             return best;
